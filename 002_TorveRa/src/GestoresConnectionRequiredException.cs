@@ -1,0 +1,11 @@
+using System;
+
+namespace TorveRa;
+
+internal sealed class GestoresConnectionRequiredException : InvalidOperationException
+{
+    public GestoresConnectionRequiredException(string message)
+        : base(message)
+    {
+    }
+}

@@ -1,0 +1,72 @@
+using MivaNia.Api.Infrastructure;
+using MivaNia.Api.Models;
+using MivaNia.Api.Services;
+using MivaNia.Api.Services.Gestores;
+using Microsoft.AspNetCore.Mvc;
+using Npgsql;
+
+namespace MivaNia.Api.Controllers;
+
+[ApiController]
+[Route("api/monitor")]
+public sealed partial class MonitorController(
+    AppJsonRepository repo,
+    GestoresBootstrapService gestoresBootstrapService,
+    GestoresDatabaseService gestoresDatabase,
+    FiscalDocumentCertificateService fiscalCertificates) : ControllerBase
+{
+    [HttpPost("branches/{branchId}/fiscal-documents/certificate")]
+    public async Task<ActionResult<FiscalDocumentCertificateStatusDto>> FiscalDocumentCertificateForm(
+        string branchId,
+        IFormFile certificate,
+        [FromForm] bool enabled,
+        [FromForm] string passphrase,
+        [FromForm] string? environment,
+        CancellationToken cancellationToken)
+    {
+        if (certificate is null || certificate.Length == 0)
+        {
+            return BadRequest("Selecione um arquivo de certificado A1.");
+        }
+
+        var formSettings = repo.GetSettings();
+        if (!IsGestoresConfigured(formSettings.Gestores))
+        {
+            return BadRequest("Informe usuario e senha do Gestores antes de configurar certificado A1.");
+        }
+
+        var effectiveGestores = await gestoresBootstrapService.ValidateAndEnsureAsync(formSettings.Gestores, cancellationToken);
+        if (!effectiveGestores.GestoresConnected || !effectiveGestores.SupportDatabaseReady)
+        {
+            return BadRequest(effectiveGestores);
+        }
+
+        var persistedSettings = await ReadPersistedSettingsAsync(formSettings.Gestores, cancellationToken) ?? formSettings;
+        var dbBranches = BuildBranchSettings(effectiveGestores.Branches, persistedSettings.Branches, preserveConfigEnabled: true);
+        var requestedBranch = dbBranches.FirstOrDefault(x => x.Id == branchId);
+        if (requestedBranch is null)
+        {
+            return NotFound("Filial nao encontrada no Gestores.");
+        }
+
+        await using var fileStream = certificate.OpenReadStream();
+        await using var rawStream = new MemoryStream();
+        await fileStream.CopyToAsync(rawStream, cancellationToken);
+        try
+        {
+            var status = await fiscalCertificates.SaveAsync(
+                persistedSettings.Gestores,
+                requestedBranch,
+                environment ?? requestedBranch.Environment,
+                enabled,
+                rawStream.ToArray(),
+                passphrase ?? string.Empty,
+                cancellationToken);
+            return Ok(status);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or NpgsqlException)
+        {
+            return BadRequest(ex.Message);
+        }
+    }
+}

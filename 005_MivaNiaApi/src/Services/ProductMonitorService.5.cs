@@ -1,0 +1,140 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.ComponentModel;
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+using MivaNia.Api.Models;
+using MivaNia.Api.Services.GestoresProgress;
+using Dapper;
+using Npgsql;
+using SkiaSharp;
+
+namespace MivaNia.Api.Services;
+
+public sealed partial class ProductMonitorService : IProductMonitorService
+{
+    private sealed partial record Lc224ReportBranch;
+
+    private sealed record Lc224SalesReportRow(string BranchId, string InternalCode, string Barcode, string Description, decimal Quantity, decimal TotalSold);
+
+    private sealed record PdfLine(string Text, bool Bold);
+
+    private async Task EnsureMonitorReadyAsync(GestoresConnectionSettingsDto settings, CancellationToken cancellationToken)
+    {
+        // Rows are buffered so the connection is disposed before the per-branch inserts, which
+        // take settings rather than this connection.
+        var sendRequestRows = new List<(long RequestId, string? LastResponse)>();
+        try
+        {
+            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _environment.SupportDatabaseName, 120));
+            await connection.OpenAsync(cancellationToken);
+
+            // A request stays eligible until some event row references it; each call handles at
+            // most the 20 newest.
+            await using var sendRequestsCommand = new NpgsqlCommand("""
+select id, last_response
+from monitor_send_requests request
+where request.status = 'sent'
+  and request.last_response is not null
+  and not exists (
+        select 1
+        from monitor_product_send_events event
+        where event.request_id = request.id
+      )
+order by request.id desc
+limit 20;
+""", connection);
+
+            await using (var reader = await sendRequestsCommand.ExecuteReaderAsync(cancellationToken))
+            {
+                while (await reader.ReadAsync(cancellationToken))
+                {
+                    sendRequestRows.Add((reader.GetInt64(0), GetString(reader, 1)));
+                }
+            }
+        }
+        catch (PostgresException exception) when (exception.SqlState == "42P01")
+        {
+            // 42P01 is PostgreSQL's undefined-table code, so the monitor does nothing until the
+            // tracking tables exist.
+            return;
+        }
+
+        foreach (var row in sendRequestRows)
+        {
+            SentBranchPayload[] sentBranches;
+            try
+            {
+                // ToArray runs the lazy iterator inside this try, so a JsonException from parsing
+                // is caught here rather than escaping during later enumeration.
+                sentBranches = ExtractSentBranchPayloads(row.LastResponse).ToArray();
+            }
+            catch (JsonException)
+            {
+                // A malformed response skips only this request, which is picked up again on the
+                // next call.
+                continue;
+            }
+
+            for (var index = 0; index < sentBranches.Length; index++)
+            {
+                var branch = sentBranches[index];
+                // A branch whose payload file is missing gets no events.
+                if (!File.Exists(branch.PayloadFile))
+                {
+                    continue;
+                }
+
+                var productCodes = await ReadPayloadProductCodesAsync(branch.PayloadFile, cancellationToken);
+                await InsertProductSendEventsAsync(
+                    settings,
+                    row.RequestId,
+                    branch.BranchId,
+                    branch.BranchName,
+                    branch.ScenarioCode,
+                    branch.PayloadFile,
+                    branch.ResponseBody,
+                    productCodes,
+                    cancellationToken);
+            }
+        }
+    }
+
+    private static IEnumerable<SentBranchPayload> ExtractSentBranchPayloads(string? lastResponse)
+    {
+        if (string.IsNullOrWhiteSpace(lastResponse))
+        {
+            yield break;
+        }
+
+        using var document = JsonDocument.Parse(lastResponse);
+        // A non-array root yields no branches rather than an error.
+        if (document.RootElement.ValueKind != JsonValueKind.Array)
+        {
+            yield break;
+        }
+
+        foreach (var element in document.RootElement.EnumerateArray())
+        {
+            if (element.ValueKind != JsonValueKind.Object)
+            {
+                continue;
+            }
+
+            var branchId = ReadJsonString(element, "branchId");
+            var payloadFile = ReadJsonString(element, "payloadFile");
+            // Only branchId and payloadFile are required; the other fields may be null.
+            if (string.IsNullOrWhiteSpace(branchId) || string.IsNullOrWhiteSpace(payloadFile))
+            {
+                continue;
+            }
+
+            yield return new SentBranchPayload(
+                branchId,
+                ReadJsonString(element, "branchName"),
+                ReadJsonString(element, "scenario"),
+                payloadFile,
+                ReadJsonString(element, "responseBody"));
+        }
+    }
+}
