@@ -1,0 +1,38 @@
+-- Stand-in for the data of a small store in the Gestores ERP database: three branches (1 active,
+-- 2 active with a malformed CNPJ and sharing branch 1's catalog, 3 inactive), the seg_tabela
+-- sequence rows, a MixFiscal token for branch 1 only, a few products. Loaded by up.sh after schema.sql.
+-- Each part appends its own block below, headed by a comment naming the part.
+
+-- == Base (issue 4) ==
+insert into cad_filiais (cod_filial, fantasia, razao_social, cnpj, cidade, uf, cod_municipio, regime_tributario,
+    crt, perfil_sped_fiscal, tipo_atividade, insc_estadual, logradouro, numero, bairro, sit) values
+(1, 'Mercado Centro', 'Mercado Exemplo Ltda', '12.345.678/0001-95', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+    '244123456119', 'Rua das Flores', '100', 'Centro', 'A'),
+(2, 'Mercado Bairro', 'Mercado Exemplo Ltda', '12.345.678/0002', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+    '244123457117', 'Avenida Brasil', '2500', 'Jardim', 'A'),
+(3, 'Deposito Antigo', 'Mercado Exemplo Ltda', '12.345.678/0003-57', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+    '244123458115', 'Rua do Porto', '7', 'Industrial', 'I');
+
+insert into cad_filiais_compartilhar_dados (cod_filial, filial_comp, sit) values (1, 2, 'A');
+
+insert into seg_tabela (cod_filial, tabela, seq)
+select f.cod_filial, t.tabela, 0
+from (values (1), (2)) as f(cod_filial)
+cross join (values ('est_produto'), ('mv_nota_entrada'), ('mv_nota_entrada_itens'), ('est_movimentacao'),
+    ('mv_nota_entrada_faturamento'), ('ctp_documento'), ('ctp_custo_rateio'), ('mv_nota_entrada_rateio_custo'),
+    ('est_fornecedor'), ('import_produto')) as t(tabela);
+update seg_tabela set seq = 3 where cod_filial = 1 and tabela = 'est_produto';
+
+insert into tab_configuracao (cod_filial, token_mix_fiscal) values
+(1, 'mixfiscal-token-filial-1'),
+(2, '   ');
+
+insert into est_produto (id_produto, cod_filial, cod_produto, desc_produto, cod_barra, cbarra, eantrib, ncm, cest,
+    preco_venda, preco_compra, preco_custo, preco_custo_medio, custo_contabil, sit, inativo) values
+(100001, 1, 1, 'ARROZ TIPO 1 5KG', '7891000100103', '7891000100103', '7891000100103', '10063021', null,
+    27.90, 19.50, 19.50, 19.50, 19.50, 'A', 'N'),
+(100002, 1, 2, 'FEIJAO CARIOCA 1KG', '7891000200209', '7891000200209', '7891000200209', '07133319', null,
+    8.49, 5.80, 5.80, 5.80, 5.80, 'A', 'N'),
+(100003, 1, 3, 'REFRIGERANTE COLA 2L', '7891000300305', '7891000300305', '7891000300305', '22021000', '0300700',
+    10.99, 6.90, 6.90, 6.90, 6.90, 'A', 'S');
+-- == end of base block ==
