@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace MivaNia.Api.Catalog.Products;
+namespace Core.Domain.Products;
 
 /// <summary>
 /// Record equality compares the tax dictionaries by reference, so two instances holding identical

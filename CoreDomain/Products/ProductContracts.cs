@@ -1,4 +1,4 @@
-namespace MivaNia.Api.Catalog.Products;
+namespace Core.Domain.Products;
 
 /// <summary>
 /// Saida defaults to "SNC" and Branch to 0 when the caller leaves them out.

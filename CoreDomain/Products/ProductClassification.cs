@@ -1,4 +1,4 @@
-namespace MivaNia.Api.Catalog.Products;
+namespace Core.Domain.Products;
 
 public sealed record ProductGroup(long Id, int Code, string Description);
 

@@ -1,4 +1,4 @@
-namespace MivaNia.Api.Catalog.Settings;
+namespace Core.Domain.Settings;
 
 public sealed record CoreSettings
 {
