@@ -15,12 +15,20 @@ insert into cad_filiais (cod_filial, fantasia, razao_social, cnpj, cidade, uf, c
 
 insert into cad_filiais_compartilhar_dados (cod_filial, filial_comp, sit) values (1, 2, 'A');
 
+-- Sequence rows: catalog tables for cadastro branch 1 (branch 2 registers there); fiscal-entry
+-- tables for both operating branches. seq is the last code used.
+insert into seg_tabela (cod_filial, tabela, seq)
+select 1, t.tabela, 0
+from (values ('est_produto'), ('est_produto_foto'), ('est_grupo'), ('est_subgrupo'), ('est_marca'), ('cad_unidade'),
+    ('est_produto_preco'), ('est_estoque'), ('cal_icms'), ('cal_icms_uf'), ('calc_icms_ecf'), ('fis_figura'),
+    ('fis_codigo_beneficio'), ('cal_ibs_cbs'), ('cal_ibs_cbs_nfe'), ('cal_ibs_cbs_nfce')) as t(tabela);
 insert into seg_tabela (cod_filial, tabela, seq)
 select f.cod_filial, t.tabela, 0
 from (values (1), (2)) as f(cod_filial)
-cross join (values ('est_produto'), ('mv_nota_entrada'), ('mv_nota_entrada_itens'), ('est_movimentacao'),
-    ('mv_nota_entrada_faturamento'), ('ctp_documento'), ('ctp_custo_rateio'), ('mv_nota_entrada_rateio_custo'),
-    ('est_fornecedor'), ('import_produto')) as t(tabela);
+cross join (values ('mv_nota_entrada'), ('mv_nota_entrada_itens'), ('est_movimentacao'), ('mv_nota_entrada_rentabilidade'),
+    ('mv_perda'), ('mv_perda_item'), ('est_movimentacao_transferencia'), ('mv_nota_entrada_faturamento'),
+    ('ctp_documento'), ('ctp_custo_rateio'), ('mv_nota_entrada_rateio_custo'), ('import_produto'),
+    ('est_fornecedor')) as t(tabela);
 update seg_tabela set seq = 3 where cod_filial = 1 and tabela = 'est_produto';
 
 insert into tab_configuracao (cod_filial, token_mix_fiscal) values
@@ -28,11 +36,13 @@ insert into tab_configuracao (cod_filial, token_mix_fiscal) values
 (2, '   ');
 
 insert into est_produto (id_produto, cod_filial, cod_produto, desc_produto, cod_barra, cbarra, eantrib, ncm, cest,
-    preco_venda, preco_compra, preco_custo, preco_custo_medio, custo_contabil, sit, inativo) values
+    participa_lei_224_2025, preco_venda, preco_compra, preco_custo, preco_custo_medio, custo_contabil,
+    usa_rentabilidade, tipo_rentabilidade, usa_grade, usa_serial, controla_lote, usa_combustivel,
+    possui_quebra_perda, percentual_perda, adicionar_perda_estoque, sit, inativo) values
 (100001, 1, 1, 'ARROZ TIPO 1 5KG', '7891000100103', '7891000100103', '7891000100103', '10063021', null,
-    27.90, 19.50, 19.50, 19.50, 19.50, 'A', 'N'),
+    'N', 27.90, 19.50, 19.50, 19.50, 19.50, 'N', 'P', 'N', 'N', 'N', 'N', 'N', 0, 'N', 'A', 'N'),
 (100002, 1, 2, 'FEIJAO CARIOCA 1KG', '7891000200209', '7891000200209', '7891000200209', '07133319', null,
-    8.49, 5.80, 5.80, 5.80, 5.80, 'A', 'N'),
+    'N', 8.49, 5.80, 5.80, 5.80, 5.80, 'N', 'P', 'N', 'N', 'N', 'N', 'N', 0, 'N', 'A', 'N'),
 (100003, 1, 3, 'REFRIGERANTE COLA 2L', '7891000300305', '7891000300305', '7891000300305', '22021000', '0300700',
-    10.99, 6.90, 6.90, 6.90, 6.90, 'A', 'S');
+    'N', 10.99, 6.90, 6.90, 6.90, 6.90, 'N', 'P', 'N', 'N', 'N', 'N', 'N', 0, 'N', 'A', 'S');
 -- == end of base block ==

@@ -31,21 +31,21 @@ if ! grep -Eq '^[[:space:]]*host[[:space:]]+all[[:space:]]+all[[:space:]]+127\.0
   as_root sed -i '1i host all all 127.0.0.1/32 scram-sha-256' "$conf/pg_hba.conf"
   reload=1
 fi
-if ! grep -Eq "^[[:space:]]*listen_addresses[[:space:]]*=[[:space:]]*'(localhost|127\.0\.0\.1|\*)" "$conf/postgresql.conf"; then
-  grep -Eq '^[[:space:]]*listen_addresses' "$conf/postgresql.conf" \
-    && as_root sed -i "s/^[[:space:]]*listen_addresses.*/listen_addresses = 'localhost'/" "$conf/postgresql.conf" \
-    || echo "listen_addresses = 'localhost'" | as_root tee -a "$conf/postgresql.conf" >/dev/null
+# The default listen_addresses (commented out) is 'localhost'; only a setting that leaves out loopback is changed.
+if grep -Eq '^[[:space:]]*listen_addresses' "$conf/postgresql.conf" &&
+   ! grep -Eq "^[[:space:]]*listen_addresses[[:space:]]*=[[:space:]]*'[^']*(localhost|127\.0\.0\.1|\*)" "$conf/postgresql.conf"; then
+  as_root sed -i "s/^[[:space:]]*listen_addresses.*/listen_addresses = 'localhost'/" "$conf/postgresql.conf"
   reload=restart
 fi
 
 as_root install -d -o postgres -g postgres -m 2775 /var/run/postgresql
 if pg_lsclusters -h | awk -v v="$ver" -v n="$name" '$1 == v && $2 == n && $4 == "online" { f = 1 } END { exit !f }'; then
   case "${reload:-}" in
-    restart) as_root pg_ctlcluster "$ver" "$name" restart ;;
-    1) as_root pg_ctlcluster "$ver" "$name" reload ;;
+    restart) as_root pg_ctlcluster --skip-systemctl-redirect "$ver" "$name" restart ;;
+    1) as_root pg_ctlcluster --skip-systemctl-redirect "$ver" "$name" reload ;;
   esac
 else
-  as_root pg_ctlcluster "$ver" "$name" start
+  as_root pg_ctlcluster --skip-systemctl-redirect "$ver" "$name" start
 fi
 
 as_pg psql -q -X -v ON_ERROR_STOP=1 -p "$port" -d postgres <<'SQL'
