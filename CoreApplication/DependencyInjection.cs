@@ -1,0 +1,13 @@
+using Core.Application.Products;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Core.Application;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection AddCoreApplication(this IServiceCollection services)
+    {
+        services.AddSingleton<FiscalDescriptionService>();
+        return services;
+    }
+}
