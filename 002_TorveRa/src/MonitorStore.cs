@@ -10,7 +10,7 @@ internal sealed class MonitoredProgram
 }
 internal static class MonitorStore
 {
-    private static readonly string Root = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garrobex", "TorveRa");
+    internal static readonly string Root = Environment.GetEnvironmentVariable("TORVERA_DATA_DIR") is { Length: > 0 } dataDir ? dataDir : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garrobex", "TorveRa");
     private static readonly string FilePath = System.IO.Path.Combine(Root, "monitored-programs.json");
     private static readonly object Sync = new();
     private static readonly SemaphoreSlim CheckGate = new(1, 1);
@@ -24,6 +24,19 @@ internal static class MonitorStore
         }
     }
     public static void Remove(string path) { lock (Sync) { var items = Load(); items.RemoveAll(item => item.Path.Equals(path, StringComparison.OrdinalIgnoreCase)); Save(items); } }
+    public static async Task EnsureRunningAsync()
+    {
+        if (!await CheckGate.WaitAsync(0)) return;
+        try { await Task.Run(() => { lock (Sync) { var items = Load(); var due = items.Where(item => item.Enabled && File.Exists(item.Path) && !IsRunning(item.Path)).ToList();
+            foreach (var item in due)
+            {
+                item.LastStartAttempt = DateTimeOffset.UtcNow;
+                try { Process.Start(new ProcessStartInfo(item.Path) { UseShellExecute = false, WorkingDirectory = System.IO.Path.GetDirectoryName(item.Path) })?.Dispose(); item.LastError = null; }
+                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) { item.LastError = ex.Message; }
+            }
+            if (due.Count > 0) Save(items); } }); }
+        finally { CheckGate.Release(); }
+    }
     public static string GetStatus(MonitoredProgram item) => !item.Enabled ? "Desativado" : !File.Exists(item.Path) ? "Arquivo nao encontrado" : IsRunning(item.Path) ? "Rodando" : "Aguardando inicio";
     private static bool IsRunning(string path)
     {
