@@ -27,7 +27,7 @@ public sealed class MixFiscalTokenCaptureController(MixFiscalTokenCaptureService
             return BadRequest(new { erro = "Código de filial inválido." });
         try
         {
-            var result = await capture.CaptureAsync(branchId, persist: true, cancellationToken);
+            var result = await capture.CaptureAsync(branchId, overwrite: true, cancellationToken);
             return result.Captured ? Ok(result) : BadRequest(result);
         }
         catch (LocalConfigurationException)

@@ -76,12 +76,12 @@ public sealed class GestoresBootstrapService : IGestoresBootstrapService
         }
 
         return new GestoresBootstrapStatusDto(
-            Success: true,
+            IsConfigured: true,
             GestoresConnected: true,
             SupportDatabaseReady: true,
             SupportDatabaseName,
             Message: $"Conexao Gestores validada, banco de apoio {SupportDatabaseName} pronto e {branches.Count} filiais carregadas.",
-            ValidatedAt: DateTimeOffset.UtcNow,
+            LastCheckedAt: DateTimeOffset.UtcNow,
             Branches: branches);
     }
 
@@ -1430,7 +1430,7 @@ order by cod_filial;
     private GestoresBootstrapStatusDto Failure(bool gestoresConnected, bool supportDatabaseReady, string message)
     {
         return new GestoresBootstrapStatusDto(
-            Success: false,
+            IsConfigured: false,
             GestoresConnected: gestoresConnected,
             SupportDatabaseReady: supportDatabaseReady,
             SupportDatabaseName,

@@ -131,7 +131,7 @@ public sealed class MixFiscalTokenCaptureService(
             return ApplyTokens(local.Branches.Count == 0 ? current : local, tokensByBranch, overwrite, branchId, current);
         }, ct);
 
-        return new(captured, unavailable, captured == 0
+        return new(Success: unavailable == 0, Captured: captured > 0, captured == 0
             ? "Nenhum token foi capturado. Confira se a filial tem um único token preenchido no Gestores. A configuração atual foi preservada."
             : unavailable == 0
                 ? "Token Mix capturado e gravado."
@@ -190,5 +190,3 @@ public sealed class MixFiscalTokenCaptureService(
         return builder.ConnectionString;
     }
 }
-
-public sealed record MixFiscalTokenCaptureResult(int CapturedBranches, int UnavailableBranches, string Message);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using MivaNia.Api.Security;
 
 namespace MivaNia.Api.Services;
 

@@ -1,0 +1,51 @@
+using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.AspNetCore.DataProtection;
+using MivaNia.Api.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+if (OperatingSystem.IsWindows())
+{
+    builder.Host.UseWindowsService(options => options.ServiceName = "GarrobexMivaNia");
+}
+
+// Core calls http://127.0.0.1:5038; the standard "urls" setting (ASPNETCORE_URLS, --urls) overrides it.
+builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5038");
+
+builder.Services.AddControllers();
+builder.Services.AddRateLimiter(options =>
+{
+    options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+    options.AddFixedWindowLimiter("mixfiscal-runtime-read", limiter =>
+    {
+        limiter.PermitLimit = 60;
+        limiter.Window = TimeSpan.FromMinutes(1);
+    });
+    options.AddFixedWindowLimiter("mixfiscal-runtime-write", limiter =>
+    {
+        limiter.PermitLimit = 10;
+        limiter.Window = TimeSpan.FromMinutes(1);
+    });
+});
+builder.Services.AddDataProtection()
+    .SetApplicationName("MivaNia.Api")
+    .PersistKeysToFileSystem(new DirectoryInfo(
+        builder.Configuration["DataProtection:KeysPath"] ?? Path.Combine(AppContext.BaseDirectory, "DataProtection-Keys")));
+
+builder.Services.AddSingleton<IGestoresBootstrapService, GestoresBootstrapService>();
+builder.Services.AddSingleton<IIntegrationSettingsSecretProtector, IntegrationSettingsSecretProtector>();
+builder.Services.AddSingleton<MonitorDataService>();
+builder.Services.AddSingleton<IMonitorDataService>(services => services.GetRequiredService<MonitorDataService>());
+builder.Services.AddSingleton<MixFiscalTokenCaptureService>();
+
+var app = builder.Build();
+GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;
+
+app.UseRateLimiter();
+app.MapControllers();
+
+// Validates Gestores, creates the support database MonitorFiscal and loads the saved settings and
+// branches before the first request.
+await app.Services.GetRequiredService<MonitorDataService>().RefreshAsync(app.Lifetime.ApplicationStopping);
+
+app.Run();
