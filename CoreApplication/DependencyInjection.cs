@@ -1,3 +1,4 @@
+using Core.Application.One;
 using Core.Application.Products;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +9,8 @@ public static class DependencyInjection
     public static IServiceCollection AddCoreApplication(this IServiceCollection services)
     {
         services.AddSingleton<FiscalDescriptionService>();
+        services.AddScoped<CoreOneAccessService>();
+        services.AddScoped<CoreWriteAuthorizationService>();
         return services;
     }
 }
