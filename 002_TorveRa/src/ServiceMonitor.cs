@@ -42,7 +42,7 @@ internal static class ServiceMonitor
                 Save(new(serviceName, displayName, "Rodando", "Servico ativo.", checkedAt, LastStartAttempt(serviceName)));
                 return;
             }
-            if (service.StartType == ServiceStartMode.Disabled)
+            if (StartType(service) == ServiceStartMode.Disabled)
             {
                 Save(new(serviceName, displayName, "Desativado", "Servico desativado; o tray nao tenta inicia-lo.", checkedAt, LastStartAttempt(serviceName)));
                 return;
@@ -62,9 +62,11 @@ internal static class ServiceMonitor
             catch (InvalidOperationException) { Save(new(serviceName, displayName, "Parado", "O servico nao aceitou a tentativa local de inicio.", checkedAt, checkedAt)); }
             catch (System.ServiceProcess.TimeoutException) { Save(new(serviceName, displayName, "Inicializando", "Inicio solicitado; aguardando o Windows concluir.", checkedAt, checkedAt)); }
         }
-        catch (InvalidOperationException) { Save(new(serviceName, displayName, "Nao instalado", "Servico ausente ou indisponivel nesta maquina.", checkedAt, null)); }
+        catch (Exception ex) when (ex is InvalidOperationException or NotImplementedException) { Save(new(serviceName, displayName, "Nao instalado", "Servico ausente ou indisponivel nesta maquina.", checkedAt, null)); }
         catch (System.ComponentModel.Win32Exception) { Save(new(serviceName, displayName, "Indisponivel", "O Windows nao permitiu consultar este servico.", checkedAt, null)); }
     }
+    // Its own method, so a runtime without StartType (Mono) fails here and not when the caller is compiled.
+    private static ServiceStartMode StartType(ServiceController service) => service.StartType;
     private static DateTimeOffset? LastStartAttempt(string serviceName) { lock (Sync) return State.TryGetValue(serviceName, out var state) ? state.LastStartAttempt : null; }
     private static void Save(MonitoredService service) { lock (Sync) State[service.ServiceName] = service; }
 }
