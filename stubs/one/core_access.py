@@ -137,15 +137,16 @@ def handle(handler, method, body):
     """Answers Core's routes: (status, body), or None when the path is not one of them."""
     url = urlparse(handler.path)
     path, data = url.path.rstrip("/"), handler.server.data
+    body = body if isinstance(body, dict) else {}
     if method == "POST" and path == "/api/auth/login":
-        return login(handler, data, body or {})
+        return login(handler, data, body)
     match = re.fullmatch(r"/api/auth/2fa/challenges/([^/]+)/verify", path)
     if method == "POST" and match:
-        return verify(data, match.group(1), body or {})
+        return verify(data, match.group(1), body)
     if method == "GET" and path == "/api/auth/access-context":
         return access_context(handler, data, parse_qs(url.query))
     if method == "POST" and path == "/api/core/job-tickets":
-        return issue_ticket(handler, data, body or {})
+        return issue_ticket(handler, data, body)
     if method == "GET" and path == "/api/core/job-tickets/current":
         return current_ticket(handler)
     return None
