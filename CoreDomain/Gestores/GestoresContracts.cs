@@ -1,7 +1,7 @@
 namespace Core.Domain.Gestores;
 
-/// <summary>Placeholder: the Gestores catalog issue fills in its members.</summary>
-public sealed record GestoresStatus;
+/// <summary>Whether the Gestores database answered for the branch, with the reason when it did not.</summary>
+public sealed record GestoresStatus(bool Connected, int Branch, int CadastroBranch, string Message);
 
 public sealed record GestoresBranchResolution(int OperationalBranch, int CadastroBranch, bool SharedCadastro);
 

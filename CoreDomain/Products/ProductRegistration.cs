@@ -13,8 +13,8 @@ public sealed record ProductBranch
     public string? Cnpj { get; init; }
 }
 
-/// <summary>Placeholder: the products issue fills in its members.</summary>
-public sealed record ProductBrand;
+/// <summary>A brand of the Gestores catalog (est_marca), as ProductGroup holds a group.</summary>
+public sealed record ProductBrand(long Id, int Code, string Description);
 
 public sealed record ProductRegistrationOptions
 {
@@ -33,8 +33,16 @@ public sealed record ProductRegistrationResult(
     IReadOnlyList<string> Messages,
     IReadOnlyList<string> Warnings);
 
-/// <summary>Placeholder: the products issue fills in its members.</summary>
-public sealed record ProductFiscalReviewLookupRequest;
+/// <summary>A lookup for one row of an import batch; Query, CnpjEmpresa and Branch default to the row and the batch.</summary>
+public sealed record ProductFiscalReviewLookupRequest
+{
+    public int RowNumber { get; init; }
+    public string? Query { get; init; }
+    public string UfSaida { get; init; } = string.Empty;
+    public string Saida { get; init; } = "SNC";
+    public string? CnpjEmpresa { get; init; }
+    public int? Branch { get; init; }
+}
 
 public sealed record ProductFiscalReviewLookupContext
 {
