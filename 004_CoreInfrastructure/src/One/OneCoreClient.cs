@@ -1,5 +1,5 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Application.One;
@@ -76,7 +76,7 @@ public sealed class OneCoreClient : IOneCoreClient
         using var request = new HttpRequestMessage(method, new Uri(settings.BaseUrl.TrimEnd('/') + path));
         if (body is not null)
         {
-            request.Content = JsonContent.Create(body, options: JsonOptions);
+            request.Content = new StringContent(JsonSerializer.Serialize(body, JsonOptions), Encoding.UTF8, "application/json");
         }
 
         if (!string.IsNullOrWhiteSpace(bearerToken))
