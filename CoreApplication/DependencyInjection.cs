@@ -1,3 +1,5 @@
+using Core.Application.Csv;
+using Core.Application.Imports;
 using Core.Application.One;
 using Core.Application.Products;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,6 +13,10 @@ public static class DependencyInjection
         services.AddSingleton<FiscalDescriptionService>();
         services.AddScoped<CoreOneAccessService>();
         services.AddScoped<CoreWriteAuthorizationService>();
+        services.AddSingleton<CsvImportService>();
+        services.AddScoped<ImportBatchService>();
+        services.AddScoped<ImportBatchCommitService>();
+        services.AddScoped<ProductFiscalReviewService>();
         return services;
     }
 }

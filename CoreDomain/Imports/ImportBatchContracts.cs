@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Core.Domain.Csv;
 
 namespace Core.Domain.Imports;
 
@@ -124,4 +125,71 @@ public sealed record ImportBatchCommitAudit
     public string? AuditUser { get; init; }
     public int? OperationalBranch { get; init; }
     public int? CadastroBranch { get; init; }
+}
+
+public sealed record ImportBatchCommitPlanItem
+{
+    public int RowNumber { get; init; }
+    public string Barcode { get; init; } = string.Empty;
+    public string Description { get; init; } = string.Empty;
+    /// <summary>create, update or skip.</summary>
+    public string Action { get; init; } = string.Empty;
+    public string? Reason { get; init; }
+    public long? ProductId { get; init; }
+}
+
+public sealed record ImportBatchCommitPlan
+{
+    public string BatchId { get; init; } = string.Empty;
+    public string Kind { get; init; } = string.Empty;
+    public string Status { get; init; } = string.Empty;
+    public int OperationalBranch { get; init; }
+    public int CadastroBranch { get; init; }
+    public bool SharedCadastro { get; init; }
+    public bool SequencesReady { get; init; }
+    public IReadOnlyList<string> MissingSequences { get; init; } = [];
+    public int CreateCount { get; init; }
+    public int UpdateCount { get; init; }
+    public int SkipCount { get; init; }
+    public IReadOnlyList<ImportBatchCommitPlanItem> Items { get; init; } = [];
+}
+
+public sealed record ImportBatchCommitResult
+{
+    public bool Success { get; init; }
+    public string BatchId { get; init; } = string.Empty;
+    public string Status { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+    public int OperationalBranch { get; init; }
+    public int CadastroBranch { get; init; }
+    public int Created { get; init; }
+    public int Updated { get; init; }
+    public int Skipped { get; init; }
+    public IReadOnlyList<ImportBatchCommitPlanItem> Items { get; init; } = [];
+}
+
+/// <summary>The products of a batch to write into the catalog of one Gestores branch.</summary>
+public sealed record GestoresProductImport
+{
+    public int CadastroBranch { get; init; }
+    public string AuditUser { get; init; } = string.Empty;
+    public IReadOnlyList<CsvProductRow> Products { get; init; } = [];
+}
+
+/// <summary>Action is created or updated.</summary>
+public sealed record GestoresProductImportResult(string Barcode, long ProductId, string Action);
+
+public sealed record ProductFiscalReviewItem
+{
+    public int RowNumber { get; init; }
+    public string Barcode { get; init; } = string.Empty;
+    public string Description { get; init; } = string.Empty;
+    public IReadOnlyList<string> MissingFields { get; init; } = [];
+}
+
+public sealed record ProductFiscalReviewQueue
+{
+    public string BatchId { get; init; } = string.Empty;
+    public int Pending { get; init; }
+    public IReadOnlyList<ProductFiscalReviewItem> Items { get; init; } = [];
 }
