@@ -15,6 +15,8 @@ internal static class MonitorStore
     private static readonly object Sync = new();
     private static readonly SemaphoreSlim CheckGate = new(1, 1);
     private static List<MonitoredProgram>? _items;
+    // What the tray started: under Mono a started .exe runs as the runtime (mono-sgen), so the name check below never finds it.
+    private static readonly Dictionary<string, Process> Started = new(StringComparer.OrdinalIgnoreCase);
     public static IReadOnlyList<MonitoredProgram> List() { lock (Sync) return Load().Select(Clone).ToList(); }
     public static MonitoredProgram Add(string path, bool enabled)
     {
@@ -31,7 +33,7 @@ internal static class MonitorStore
             foreach (var item in due)
             {
                 item.LastStartAttempt = DateTimeOffset.UtcNow;
-                try { Process.Start(new ProcessStartInfo(item.Path) { UseShellExecute = false, WorkingDirectory = System.IO.Path.GetDirectoryName(item.Path) })?.Dispose(); item.LastError = null; }
+                try { var process = Process.Start(new ProcessStartInfo(item.Path) { UseShellExecute = false, WorkingDirectory = System.IO.Path.GetDirectoryName(item.Path) }); lock (Started) { if (Started.TryGetValue(item.Path, out var previous)) previous.Dispose(); if (process is not null) Started[item.Path] = process; } item.LastError = null; }
                 catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) { item.LastError = ex.Message; }
             }
             if (due.Count > 0) Save(items); } }); }
@@ -41,6 +43,7 @@ internal static class MonitorStore
     private static bool IsRunning(string path)
     {
         var full = Normalize(path);
+        lock (Started) if (Started.TryGetValue(full, out var own) && !own.HasExited) return true;
         foreach (var process in Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(full)))
         {
             try { if (process.MainModule?.FileName is { } file && Normalize(file).Equals(full, StringComparison.OrdinalIgnoreCase)) return true; }

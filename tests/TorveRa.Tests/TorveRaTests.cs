@@ -142,7 +142,7 @@ public sealed class TorveRaTests : IDisposable
         if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;
         var started = Path.Combine(DataDir, "started.txt");
         var program = Path.Combine(DataDir, "integracao.exe");
-        File.WriteAllText(program, $"#!/bin/sh\necho started > '{started}'\n");
+        File.WriteAllText(program, $"#!/bin/sh\necho started >> '{started}'\nsleep 5\n");
         Process.Start("chmod", $"+x '{program}'")!.WaitForExit();
         try
         {
@@ -153,6 +153,9 @@ public sealed class TorveRaTests : IDisposable
             Assert.Null(item.LastError);
             for (var i = 0; i < 50 && !File.Exists(started); i++) await Task.Delay(100);
             Assert.True(File.Exists(started));
+            Assert.Equal("Rodando", MonitorStore.GetStatus(item));
+            await MonitorStore.EnsureRunningAsync();
+            Assert.Single(File.ReadAllLines(started));
 
             MonitorStore.Add(program, enabled: false);
             Assert.Equal("Desativado", MonitorStore.GetStatus(MonitorStore.List().Single(p => p.Path == program)));
