@@ -17,6 +17,7 @@ public static class DependencyInjection
         services.AddScoped<ImportBatchService>();
         services.AddScoped<ImportBatchCommitService>();
         services.AddScoped<ProductFiscalReviewService>();
+        services.AddScoped<ProductRegistrationService>();
         return services;
     }
 }

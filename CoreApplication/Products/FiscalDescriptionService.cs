@@ -1,49 +1,77 @@
+using System.Globalization;
 using Core.Domain.Products;
 
 namespace Core.Application.Products;
 
 /// <summary>
-/// Short ICMS and PIS/COFINS texts for the PDV, built the way MivaNia's tax normalization builds
-/// them: ICMS parts in priority order, each kept only while the text stays within 100 characters.
+/// Short ICMS and PIS/COFINS texts for the PDV, the one copy for Core and MivaNia's tax
+/// normalization: ICMS parts in priority order, each kept only while the text stays within 100 characters.
 /// </summary>
 public sealed class FiscalDescriptionService
 {
     private const int DescriptionMaxLength = 100;
 
     public string BuildIcmsDescription(IcmsTaxInfo icms, string cBenef, string legalBasis)
+        => BuildIcmsDescription(new Dictionary<string, object?>
+        {
+            ["cst"] = icms.CstSaida,
+            ["csosn"] = icms.Csosn,
+            ["aliq_icms"] = icms.AliquotaSaida,
+            ["aliq_reducao"] = icms.ReducaoSaida,
+            ["aliq_icms_st"] = icms.AliquotaSt,
+            ["st_reducao"] = icms.ReducaoSt,
+            ["pfcp"] = icms.Fecp,
+            ["cbenef"] = cBenef,
+            ["mva"] = icms.Mva,
+            ["aliq_icms_diferido"] = icms.AliquotaIcmsDiferido,
+            ["aliq_icms_monofasico"] = icms.AliquotaIcmsMonofasico,
+            ["ccredpresumido"] = icms.CcredPresumido,
+            ["pcredpresumido"] = icms.PercentualCredPresumido,
+            ["modbc"] = icms.Modbc,
+            ["calcular_icms_desonerado"] = icms.CalcularIcmsDesonerado
+        });
+
+    /// <summary>
+    /// The ICMS text from the columns of a Gestores ICMS rule (cst, csosn, aliq_icms, cbenef, ...), as
+    /// MivaNia's tax normalization holds them: a missing or null percent adds no part.
+    /// </summary>
+    public string BuildIcmsDescription(IReadOnlyDictionary<string, object?> values)
     {
+        var cst = values.GetValueOrDefault("cst")?.ToString();
+        var csosn = values.GetValueOrDefault("csosn")?.ToString();
         var parts = new List<string> { "ICMS" };
         // Codigos primeiro: e a informacao mais importante para o PDV e nao pode ser
         // cortada apenas por causa das aliquotas.
-        if (!string.IsNullOrWhiteSpace(icms.CstSaida))
+        if (!string.IsNullOrWhiteSpace(cst))
         {
-            parts.Add("CST" + icms.CstSaida);
+            parts.Add("CST" + cst);
         }
 
-        if (!string.IsNullOrWhiteSpace(icms.Csosn))
+        if (!string.IsNullOrWhiteSpace(csosn))
         {
-            parts.Add("CSOSN" + icms.Csosn);
+            parts.Add("CSOSN" + csosn);
         }
 
-        var taxCode = !string.IsNullOrWhiteSpace(icms.CstSaida) ? icms.CstSaida : icms.Csosn;
+        var taxCode = !string.IsNullOrWhiteSpace(cst) ? cst : csosn;
         if (!string.IsNullOrWhiteSpace(taxCode))
         {
             parts.Add(CompactIcmsTaxDescription(taxCode));
         }
 
-        AddPercent(parts, icms.AliquotaSaida, "ALQ");
-        AddPercent(parts, icms.ReducaoSaida, "RED");
-        AddPercent(parts, icms.AliquotaSt, "ST");
-        AddPercent(parts, icms.ReducaoSt, "RST");
-        AddPercent(parts, icms.Fecp, "FCP");
+        AddPercent(parts, values, "aliq_icms", "ALQ");
+        AddPercent(parts, values, "aliq_reducao", "RED");
+        AddPercent(parts, values, "aliq_icms_st", "ST");
+        AddPercent(parts, values, "st_reducao", "RST");
+        AddPercent(parts, values, "pfcp", "FCP");
+        var cBenef = values.GetValueOrDefault("cbenef")?.ToString();
         parts.Add(string.IsNullOrWhiteSpace(cBenef) ? "SEM-CB" : "CB " + cBenef.Trim());
-        AddPercent(parts, icms.Mva, "MVA");
-        AddPercent(parts, icms.AliquotaIcmsDiferido, "DIF");
-        AddPercent(parts, icms.AliquotaIcmsMonofasico, "MONO");
-        AddText(parts, icms.CcredPresumido, "CRED");
-        AddPercent(parts, icms.PercentualCredPresumido, "PCRED");
-        AddText(parts, icms.Modbc, "MBC");
-        AddText(parts, icms.CalcularIcmsDesonerado, "DES");
+        AddPercent(parts, values, "mva", "MVA");
+        AddPercent(parts, values, "aliq_icms_diferido", "DIF");
+        AddPercent(parts, values, "aliq_icms_monofasico", "MONO");
+        AddText(parts, values, "ccredpresumido", "CRED");
+        AddPercent(parts, values, "pcredpresumido", "PCRED");
+        AddText(parts, values, "modbc", "MBC");
+        AddText(parts, values, "calcular_icms_desonerado", "DES");
 
         var result = string.Empty;
         foreach (var part in parts)
@@ -70,17 +98,23 @@ public sealed class FiscalDescriptionService
         return description.Length <= DescriptionMaxLength ? description : description[..DescriptionMaxLength];
     }
 
-    // A value that is set (not null) always yields a part, zero included, as "ALQ0%".
-    private static void AddPercent(List<string> parts, decimal? value, string label)
+    // A value that is set (not null) always yields a part, zero included, as "ALQ0%"; text that is
+    // no number counts as zero.
+    private static void AddPercent(List<string> parts, IReadOnlyDictionary<string, object?> values, string key, string label)
     {
-        if (value is not null)
+        if (values.GetValueOrDefault(key) is not { } value)
         {
-            parts.Add($"{label}{Math.Round(value.Value, 4, MidpointRounding.AwayFromZero):0.####}%");
+            return;
         }
+
+        var number = value is decimal d ? d
+            : decimal.TryParse(value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
+        parts.Add($"{label}{Math.Round(number, 4, MidpointRounding.AwayFromZero):0.####}%");
     }
 
-    private static void AddText(List<string> parts, string value, string label)
+    private static void AddText(List<string> parts, IReadOnlyDictionary<string, object?> values, string key, string label)
     {
+        var value = values.GetValueOrDefault(key)?.ToString();
         if (!string.IsNullOrWhiteSpace(value))
         {
             parts.Add(label + " " + value.Trim());
