@@ -1,5 +1,6 @@
 using Core.Application.Csv;
 using Core.Application.Imports;
+using Core.Application.Migration;
 using Core.Application.One;
 using Core.Application.Products;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,6 +19,10 @@ public static class DependencyInjection
         services.AddScoped<ImportBatchCommitService>();
         services.AddScoped<ProductFiscalReviewService>();
         services.AddScoped<ProductRegistrationService>();
+        services.AddSingleton<SqlSelectOnlyValidator>();
+        services.AddScoped<MigrationCatalogService>();
+        services.AddScoped<DatabaseImportPreviewJobService>();
+        services.AddScoped<DatabaseImportPreviewResultService>();
         return services;
     }
 }

@@ -1,3 +1,4 @@
+using Core.Domain.Migration;
 using Core.Domain.One;
 using Core.Domain.RemoteEngine;
 using Core.Domain.Settings;
@@ -36,5 +37,22 @@ public interface IOneCoreClient
     Task<OneJobTicket> ValidateJobTicketAsync(
         OneSettings settings,
         string ticket,
+        CancellationToken cancellationToken);
+
+    // Migration catalog (added by the migration issue, 12).
+
+    /// <summary>The legacy ERPs and query sets One publishes; erp (id or name) narrows the list.</summary>
+    Task<MigrationCatalog> GetMigrationCatalogAsync(
+        OneSettings settings,
+        string bearerToken,
+        string? erp,
+        CancellationToken cancellationToken);
+
+    /// <summary>One version of a query set with its SQL, as One publishes it (not yet validated).</summary>
+    Task<MigrationQuery> GetMigrationQueryAsync(
+        OneSettings settings,
+        string bearerToken,
+        string querySetId,
+        int version,
         CancellationToken cancellationToken);
 }

@@ -8,7 +8,7 @@ Plain python3 (standard library), bound to 127.0.0.1. Answers from its JSON data
 One route per call the code makes:
   POST /api/engine/activate {token, machineId}  (TorveRa DiagnosticsReader.SaveOneActivationTokenAsync)
       -> {success, data: ActivationData, error}; a new engine token is issued for each activation.
-  Core's sign-in, access context and job tickets: see core_access.py.
+  Core's sign-in, access context and job tickets: see core_access.py; the migration catalog: migration_catalog.py.
 Usage: server.py --port N [--data data.json] [--outbox 2fa-outbox.jsonl]
 """
 import argparse
@@ -18,6 +18,7 @@ import secrets
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 import core_access
+import migration_catalog
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -45,7 +46,7 @@ class Handler(BaseHTTPRequestHandler):
         self.core("GET", None)
 
     def core(self, method, body):
-        answer = core_access.handle(self, method, body)
+        answer = core_access.handle(self, method, body) or migration_catalog.handle(self, method, body)
         if answer is not None:
             return self._send(*answer)
         self._send(404, {"success": False, "data": None, "error": "Rota desconhecida: " + self.path})

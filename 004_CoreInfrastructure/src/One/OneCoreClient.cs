@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Application.One;
+using Core.Domain.Migration;
 using Core.Domain.One;
 using Core.Domain.RemoteEngine;
 using Core.Domain.Settings;
@@ -59,6 +60,26 @@ public sealed class OneCoreClient : IOneCoreClient
 
     public Task<OneJobTicket> ValidateJobTicketAsync(OneSettings settings, string ticket, CancellationToken cancellationToken)
         => SendAsync<OneJobTicket>(settings, HttpMethod.Get, "/api/core/job-tickets/current", ticket, null, cancellationToken);
+
+    // Migration catalog (added by the migration issue, 12).
+    public Task<MigrationCatalog> GetMigrationCatalogAsync(OneSettings settings, string bearerToken, string? erp, CancellationToken cancellationToken)
+        => SendAsync<MigrationCatalog>(
+            settings,
+            HttpMethod.Get,
+            $"/api/core/migration/catalog?productCode={Uri.EscapeDataString(settings.ProductCode)}"
+                + (string.IsNullOrWhiteSpace(erp) ? string.Empty : $"&erp={Uri.EscapeDataString(erp.Trim())}"),
+            bearerToken,
+            null,
+            cancellationToken);
+
+    public Task<MigrationQuery> GetMigrationQueryAsync(OneSettings settings, string bearerToken, string querySetId, int version, CancellationToken cancellationToken)
+        => SendAsync<MigrationQuery>(
+            settings,
+            HttpMethod.Get,
+            $"/api/core/migration/query-sets/{Uri.EscapeDataString(querySetId)}/versions/{version}",
+            bearerToken,
+            null,
+            cancellationToken);
 
     private async Task<T> SendAsync<T>(
         OneSettings settings,
