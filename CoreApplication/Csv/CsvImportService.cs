@@ -45,6 +45,11 @@ public sealed class CsvImportService
         };
     }
 
+    // People and financial titles are no longer imported: Program.cs answers their routes 410 before they get here.
+    public CsvPreview PreviewPeople(Stream stream, string kind) => Preview(stream);
+
+    public CsvPreview PreviewFinancialTitles(Stream stream, string kind) => Preview(stream);
+
     public CsvImportPreview<CsvProductRow> PreviewProducts(Stream stream)
     {
         var seen = new Dictionary<string, int>(StringComparer.Ordinal);
