@@ -47,30 +47,9 @@ public static class IntegrationSettingsDefaults
     /// CFOP estadual vs interestadual: ex. "1102" e "2102" para compra.
     /// </summary>
     public static readonly IReadOnlyList<IcmsCfopRuleDto> IcmsCfopRules =
-    [
-        // COMPRA (C/E) - 1102/2102 e 1403/2403
-        new IcmsCfopRuleDto("C", "1102", "2102", ["000", "020", "040", "050", "051", "090"], Direcao: "Entrada"),
-        new IcmsCfopRuleDto("C", "1403", "2403", ["010", "030", "060", "070"], Direcao: "Entrada"),
-        new IcmsCfopRuleDto("E", "1102", "2102", ["000", "020", "040", "050", "051", "090"], Direcao: "Entrada"),
-        new IcmsCfopRuleDto("E", "1403", "2403", ["010", "030", "060", "070"], Direcao: "Entrada"),
-        // VENDA (V/S) - 5102/6102 e 5405/6405
-        new IcmsCfopRuleDto("V", "5102", "6102", ["000", "020", "040", "050", "051", "090"], Direcao: "Saida"),
-        new IcmsCfopRuleDto("V", "5405", "6405", ["010", "030", "060", "070"], Direcao: "Saida"),
-        new IcmsCfopRuleDto("S", "5102", "6102", ["000", "020", "040", "050", "051", "090"], Direcao: "Saida"),
-        new IcmsCfopRuleDto("S", "5405", "6405", ["010", "030", "060", "070"], Direcao: "Saida"),
-        // TRANSFERÊNCIA (T) entrada - 1152/2152 e 1409/2409
-        new IcmsCfopRuleDto("T", "1152", "2152", ["000", "020", "040", "050", "051", "090"], Direcao: "Entrada"),
-        new IcmsCfopRuleDto("T", "1409", "2409", ["010", "030", "060", "070"], Direcao: "Entrada"),
-        // TRANSFERÊNCIA (A) saída - 5152/6152 e 5409/6409
-        new IcmsCfopRuleDto("A", "5152", "6152", ["000", "020", "040", "050", "051", "090"], Direcao: "Saida"),
-        new IcmsCfopRuleDto("A", "5409", "6409", ["010", "030", "060", "070"], Direcao: "Saida"),
-        // DEVOLUÇÃO (D) entrada - 1202/2202 e 1411/2411
-        new IcmsCfopRuleDto("D", "1202", "2202", ["000", "020", "040", "050", "051", "090"], Direcao: "Entrada"),
-        new IcmsCfopRuleDto("D", "1411", "2411", ["010", "030", "060", "070"], Direcao: "Entrada"),
-        // DEVOLUÇÃO (L) saída - 5202/6202 e 5411/6411
-        new IcmsCfopRuleDto("L", "5202", "6202", ["000", "020", "040", "050", "051", "090"], Direcao: "Saida"),
-        new IcmsCfopRuleDto("L", "5411", "6411", ["010", "030", "060", "070"], Direcao: "Saida"),
-    ];
+        Core.Domain.Settings.DefaultIcmsCfopRules.All
+            .Select(rule => new IcmsCfopRuleDto(rule.Tipo, rule.CfopEstadual, rule.CfopInterestadual, rule.Csts, rule.Direcao))
+            .ToArray();
 
     /// <summary>
     /// Mapeamento padrão CST/CSOSN para Simples Nacional.
