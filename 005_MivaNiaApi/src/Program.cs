@@ -37,6 +37,9 @@ builder.Services.AddSingleton<IIntegrationSettingsSecretProtector, IntegrationSe
 builder.Services.AddSingleton<MonitorDataService>();
 builder.Services.AddSingleton<IMonitorDataService>(services => services.GetRequiredService<MonitorDataService>());
 builder.Services.AddSingleton<MixFiscalTokenCaptureService>();
+builder.Services.AddSingleton<ProductTaxNormalizationService>();
+builder.Services.AddSingleton<MivaNia.Api.Catalog.GestoresProductRepository>();
+builder.Services.AddSingleton<Core.Infrastructure.Gestores.GestoresSequenceService>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;

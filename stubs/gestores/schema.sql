@@ -93,3 +93,123 @@ create table est_produto (
 );
 
 -- == end of base block ==
+
+-- == Catalog bridge: brands and tax rules of product registration (issue 8) ==
+
+-- Catalog.GestoresProductRepository: brands listed and created (id = cod_filial * 100000 + cod_marca).
+create table est_marca (
+    id_marca   integer primary key,
+    cod_marca  integer not null,
+    cod_filial integer not null,
+    desc_marca varchar(60) not null,
+    sit        varchar(1) default 'A',
+    data_al    date,
+    hora_al    time(0),
+    use_al     varchar(30),
+    data_ex    timestamp
+);
+alter table est_produto add column id_marca integer;
+
+-- ProductTaxNormalizationService (registration path): the ICMS rule and its UF detail, PIS/COFINS
+-- figure, IBS/CBS rule and its NF-e/NFC-e details (id = cod_filial digits then the code).
+create table cal_icms (
+    id_calc_icms   bigint primary key,
+    cod_calc_icms  integer not null,
+    cod_filial     integer not null,
+    desc_calc_icms varchar(120),
+    cenario_mix    varchar(30),
+    sit            varchar(1) default 'A',
+    data_in        date,
+    hora_in        time(0),
+    use_in         varchar(30),
+    data_ex        timestamp
+);
+create table cal_icms_uf (
+    id_calc_uf     bigint primary key,
+    cod_calc_uf    integer not null,
+    id_calc_icms   bigint not null,
+    cod_filial     integer not null,
+    uf_origem      varchar(2),
+    uf_destino     varchar(2),
+    cfop           varchar(4) not null,
+    tipo           varchar(1),
+    id_sub_tipo    integer,
+    cst            varchar(3),
+    csosn          varchar(3),
+    aliq_icms      numeric(7,4),
+    aliq_reducao   numeric(7,4),
+    pfcp           numeric(7,4),
+    mva            numeric(7,4),
+    aliq_icms_st   numeric(7,4),
+    st_reducao     numeric(7,4),
+    modbc          varchar(2),
+    cbenef         varchar(10),
+    aliq_icms_diferido   numeric(7,4),
+    aliq_icms_monofasico numeric(7,4),
+    ccredpresumido varchar(10),
+    pcredpresumido numeric(7,4),
+    calcular_icms_desonerado varchar(1),
+    sit            varchar(1) default 'A',
+    data_in        date,
+    hora_in        time(0),
+    use_in         varchar(30),
+    data_ex        timestamp
+);
+create table fis_figura (
+    id_figura          bigint primary key,
+    cod_figura         integer not null,
+    cod_filial         integer not null,
+    desc_figura        varchar(120),
+    cst_venda          varchar(2),
+    aliq_pis           numeric(7,4),
+    aliq_cofins        numeric(7,4),
+    nat_rec            varchar(3),
+    cst_venda_suframa  varchar(2),
+    nat_rec_suf        varchar(3),
+    cst_dev_fornecedor varchar(2),
+    cst_dev_cliente    varchar(2),
+    nat_rec_dev        varchar(3),
+    cst_compra_j       varchar(2),
+    aliq_cred_j_pis    numeric(7,4),
+    aliq_cred_j_cofins numeric(7,4),
+    tp_cred_pj         varchar(3),
+    cst_compra_f       varchar(2),
+    aliq_cred_f_pis    numeric(7,4),
+    aliq_cred_f_cofins numeric(7,4),
+    tp_cred_pf         varchar(3),
+    tp_cred_dev        varchar(3),
+    sit                varchar(1) default 'A',
+    data_in            date,
+    hora_in            time(0),
+    use_in             varchar(30),
+    data_ex            timestamp
+);
+create table cal_ibs_cbs (
+    id_calc_ibs_cbs   bigint primary key,
+    cod_calc_ibs_cbs  integer not null,
+    cod_filial        integer not null,
+    desc_calc_ibs_cbs varchar(120),
+    uf_origem         varchar(2),
+    cst_ibs_cbs       varchar(3),
+    classtrib         varchar(6),
+    aliq_ibs_estadual numeric(7,4), reducao_ibs_estadual numeric(7,4),
+    aliq_ibs_municipal numeric(7,4), reducao_ibs_municipal numeric(7,4),
+    aliq_cbs numeric(7,4), reducao_cbs numeric(7,4),
+    cstreg varchar(3), cclasstribreg varchar(6),
+    paliqefetregibsuf numeric(7,4), paliqefetregibsmun numeric(7,4), paliqefetregcbs numeric(7,4),
+    sit               varchar(1) default 'A',
+    data_in           date,
+    hora_in           time(0),
+    use_in            varchar(30),
+    data_ex           timestamp
+);
+create table cal_ibs_cbs_nfe (like cal_ibs_cbs);
+alter table cal_ibs_cbs_nfe drop column cod_calc_ibs_cbs, drop column desc_calc_ibs_cbs,
+    add column id_ibs_cbs_nfe bigint primary key, add column cod_ibs_cbs_nfe integer not null,
+    add column uf_destino varchar(2), add column tipo varchar(1), add column id_sub_tipo integer;
+create table cal_ibs_cbs_nfce (like cal_ibs_cbs);
+alter table cal_ibs_cbs_nfce drop column cod_calc_ibs_cbs, drop column desc_calc_ibs_cbs,
+    add column id_ibs_cbs_nfce bigint primary key, add column cod_ibs_cbs_nfce integer not null,
+    add column tipo_documento varchar(2);
+
+-- == end of catalog bridge block ==

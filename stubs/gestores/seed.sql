@@ -46,3 +46,19 @@ insert into est_produto (id_produto, cod_filial, cod_produto, desc_produto, cod_
 (100003, 1, 3, 'REFRIGERANTE COLA 2L', '7891000300305', '7891000300305', '7891000300305', '22021000', '0300700',
     'N', 10.99, 6.90, 6.90, 6.90, 6.90, 'N', 'P', 'N', 'N', 'N', 'N', 'N', 0, 'N', 'A', 'S');
 -- == end of base block ==
+
+-- == Catalog bridge (issue 8): two brands and one tax setup (ICMS 18%, PIS/COFINS 01) of branch 1's
+-- catalog, linked to the rice; the sequences count them. ==
+insert into est_marca (id_marca, cod_marca, cod_filial, desc_marca, sit) values
+(100001, 1, 1, 'TIO GRAO', 'A'),
+(100002, 2, 1, 'BOA SAFRA', 'A');
+insert into cal_icms (id_calc_icms, cod_calc_icms, cod_filial, desc_calc_icms, cenario_mix, sit) values
+(11, 1, 1, 'ICMS CST 000 18%', 'MonitorFiscal', 'A');
+insert into cal_icms_uf (id_calc_uf, cod_calc_uf, id_calc_icms, cod_filial, uf_origem, uf_destino, cfop, tipo, cst, aliq_icms, sit) values
+(11, 1, 11, 1, 'SP', 'SP', '5102', 'V', '000', 18, 'A');
+insert into fis_figura (id_figura, cod_figura, cod_filial, desc_figura, cst_venda, aliq_pis, aliq_cofins, sit) values
+(11, 1, 1, 'PIS/COFINS CST 01 - PIS 1.65% - COFINS 7.6%', '01', 1.65, 7.6, 'A');
+update est_produto set id_marca = 100001, id_calc_icms = 11, id_figura = 11 where id_produto = 100001;
+update seg_tabela set seq = 2 where cod_filial = 1 and tabela = 'est_marca';
+update seg_tabela set seq = 1 where cod_filial = 1 and tabela in ('cal_icms', 'cal_icms_uf', 'fis_figura');
+-- == end of catalog bridge block ==

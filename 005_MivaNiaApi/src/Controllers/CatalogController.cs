@@ -7,13 +7,13 @@ namespace MivaNia.Api.Controllers;
 
 [ApiController]
 [Route("api/catalog")]
-public sealed class CatalogController(IMonitorDataService monitor, Catalog.GestoresProductRepository products, Catalog.GestoresSequenceService sequences) : ControllerBase
+public sealed class CatalogController(IMonitorDataService monitor, Catalog.GestoresProductRepository products, Core.Infrastructure.Gestores.GestoresSequenceService sequences) : ControllerBase
 {
     /// <summary>
     /// Every endpoint goes through here, so a non-loopback caller or an unknown branch ends in
     /// InvalidOperationException before any query runs.
     /// </summary>
-    private async Task<Catalog.Settings.GestoresSettings> SettingsAsync(int branch, CancellationToken ct)
+    private async Task<Core.Domain.Settings.GestoresSettings> SettingsAsync(int branch, CancellationToken ct)
     {
         // Sem autenticacao de usuario isolada ainda, aceitar apenas o
         // processo local garante que o cadastro em Gestores seja iniciado
@@ -22,8 +22,8 @@ public sealed class CatalogController(IMonitorDataService monitor, Catalog.Gesto
             || !System.Net.IPAddress.IsLoopback(remote))
             throw new InvalidOperationException("O cadastro deve ser executado pelo servico local autorizado.");
 
-        var gestores = monitor.GetSettings().Gestores;
-        var settings = new Catalog.Settings.GestoresSettings
+        var gestores = GestoresConnectionXmlSettings.Resolve(monitor.GetSettings().Gestores);
+        var settings = new Core.Domain.Settings.GestoresSettings
         {
             Host = gestores.Host,
             Port = gestores.Port,
@@ -49,7 +49,7 @@ public sealed class CatalogController(IMonitorDataService monitor, Catalog.Gesto
     /// </summary>
     [HttpPost("register")]
     [RequestSizeLimit(12 * 1024 * 1024)]
-    public async Task<IActionResult> Register(Catalog.Products.ProductRegistrationOptions options, CancellationToken ct)
+    public async Task<IActionResult> Register(Core.Domain.Products.ProductRegistrationOptions options, CancellationToken ct)
     {
         // At least one of the Gestores user id or person id is required. This check runs before
         // the local-caller check, so an invalid body gets 400 from any address.

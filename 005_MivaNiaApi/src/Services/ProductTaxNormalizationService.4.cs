@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Options;
-using MivaNia.Api.Catalog.Settings;
-using MivaNia.Api.Catalog.Products;
+using Core.Domain.Settings;
+using Core.Domain.Products;
 using MivaNia.Api.Models;
 using Npgsql;
 using System.Data.Common;
@@ -65,7 +65,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
         var tax=MapRegistrationTaxes(candidate,settings.Branch);tax.IdProduto=productId??0;ValidateRequest(tax);tax.UserName=auditUser;tax.Source="Core consulta";
         // Built-in defaults supply CFOP rules and CST/CSOSN mappings when no settings are
         // available.
-        tax.IcmsCfopRules=bbh?.GetSettings().IcmsCfopRules??IntegrationSettingsDefaults.IcmsCfopRules;tax.IcmsCstCsosnMappings=bbh?.GetSettings().IcmsCstCsosnMappings??IntegrationSettingsDefaults.IcmsCstCsosnMappings;
+        tax.IcmsCfopRules=_monitorData?.GetSettings().IcmsCfopRules??IntegrationSettingsDefaults.IcmsCfopRules;tax.IcmsCstCsosnMappings=_monitorData?.GetSettings().IcmsCstCsosnMappings??IntegrationSettingsDefaults.IcmsCstCsosnMappings;
         // Restored in finally, so a failed normalization does not leave this audit user set for
         // later work.
         var previous=RegistrationAuditUser.Value;RegistrationAuditUser.Value=auditUser;
@@ -135,7 +135,7 @@ for share;
         // PIS/COFINS and IBS/CBS must agree across all branches. ICMS-only requests check only
         // branches in the operational UF.
         var ufsToValidate=request.PisCofins is not null||request.IbsCbs is not null?branches:branches.Where(b=>b.Uf==operational.Uf).ToList();
-        var configuration=bbh?.GetSettings().Branches;
+        var configuration=_monitorData?.GetSettings().Branches;
         var configured=configuration?.FirstOrDefault(b=>b.BranchId==request.CodFilialOperacional.ToString());
         // Perfil and TipoAtividade are compared trimmed and case-insensitively. The default output
         // code matters only for ICMS on same-UF branches. Unconfigured branches never conflict,

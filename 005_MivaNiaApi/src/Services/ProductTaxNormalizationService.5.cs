@@ -43,8 +43,6 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
           ["cal_ibs_cbs_nfe"] = new("id_ibs_cbs_nfe", "cod_ibs_cbs_nfe", 100000, new[] { "cal_ibs_cbs_nfe", "id_ibs_cbs_nfe" }),
           ["cal_ibs_cbs_nfce"] = new("id_ibs_cbs_nfce", "cod_ibs_cbs_nfce", 100000, new[] { "cal_ibs_cbs_nfce", "id_ibs_cbs_nfce" }) };
 
-    internal sealed partial record RegistrationTaxResolution(long IcmsId, long PisCofinsId, long? IbsCbsId, IReadOnlyList<ProductTaxNormalizationChangeDto> Changes);
-
     private sealed record TransactionOutcome(ProductTaxProduct Product, int CadastroBranch, List<ProductTaxNormalizationChangeDto> Changes);
     /// <summary>
     /// Fills empty request values from the active, non-deleted row with the same id and branch, and

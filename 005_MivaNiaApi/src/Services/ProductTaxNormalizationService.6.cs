@@ -7,12 +7,6 @@ namespace MivaNia.Api.Services;
 
 public sealed partial class ProductTaxNormalizationService : IProductTaxNormalizationService
 {
-    internal sealed partial record RegistrationTaxResolution(
-        long IcmsId,
-        long PisCofinsId,
-        long? IbsCbsId,
-        IReadOnlyList<ProductTaxNormalizationChangeDto> Changes);
-
     private sealed record ProductTaxProduct(
         long IdProduto,
         int CodFilial,

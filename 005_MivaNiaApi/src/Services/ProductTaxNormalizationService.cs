@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using MivaNia.Api.Configuration;
 using MivaNia.Api.Models;
 using Npgsql;
 using NpgsqlTypes;
