@@ -1355,30 +1355,9 @@ order by cod_filial;
             : null;
     }
 
-    /// <summary>
-    /// Every connection is built here, so these limits apply to all of them: 5 s to connect, and 60
-    /// s per command unless a command sets its own timeout. Pooling is off, so each open makes a
-    /// new physical connection that closes on dispose.
-    /// </summary>
-    private static string BuildConnectionString(GestoresConnectionSettingsDto settings, string database)
-    {
-        settings = GestoresConnectionXmlSettings.Resolve(settings);
-        // A blank database name falls back to the Gestores database from the settings.
-        var normalizedDatabase = string.IsNullOrWhiteSpace(database) ? settings.Database.Trim() : database.Trim();
-        var builder = new NpgsqlConnectionStringBuilder
-        {
-            Host = settings.Host.Trim(),
-            Port = settings.Port,
-            Database = normalizedDatabase,
-            Username = settings.User.Trim(),
-            Password = settings.Password,
-            Timeout = 5,
-            CommandTimeout = 60,
-            Pooling = false
-        };
-
-        return builder.ConnectionString;
-    }
+    /// <summary>60 s per command unless a command sets its own timeout.</summary>
+    private static string BuildConnectionString(GestoresConnectionSettingsDto settings, string database) =>
+        DatabaseConnectionStrings.Support(settings, database, 60);
 
     /// <summary>
     /// The password and the Gestores database name are not part of the key. After a password change

@@ -177,16 +177,7 @@ public sealed class MixFiscalTokenCaptureService(
         return changed ? settings with { Branches = branches } : settings;
     }
 
-    private static string ConnectionString(GestoresConnectionSettingsDto settings, string database)
-    {
-        settings = GestoresConnectionXmlSettings.Resolve(settings);
-        // Timeout is 5 seconds to connect and CommandTimeout is 10 seconds per command.
-        NpgsqlConnectionStringBuilder builder = new()
-        {
-            Host = settings.Host, Port = settings.Port, Database = database,
-            Username = settings.User, Password = settings.Password,
-            Timeout = 5, CommandTimeout = 10, Pooling = false
-        };
-        return builder.ConnectionString;
-    }
+    // 10 seconds per command.
+    private static string ConnectionString(GestoresConnectionSettingsDto settings, string database) =>
+        DatabaseConnectionStrings.Support(settings, database, 10);
 }
