@@ -40,6 +40,8 @@ builder.Services.AddSingleton<MixFiscalTokenCaptureService>();
 builder.Services.AddSingleton<ProductTaxNormalizationService>();
 builder.Services.AddSingleton<MivaNia.Api.Catalog.GestoresProductRepository>();
 builder.Services.AddSingleton<Core.Infrastructure.Gestores.GestoresSequenceService>();
+// plumbing: communication log, MixFiscal lease and activity state (singletons: background work holds them)
+builder.Services.AddSingleton<ICommunicationEventService, CommunicationEventService>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;

@@ -416,7 +416,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
             status.GestoresConnected ? "success" : "failed",
             "Validacao da conexao",
             status.Message,
-            ElapsedMs: ElapsedMs(startedAt)), cancellationToken);
+            DurationMs: ElapsedMs(startedAt)), cancellationToken);
 
         return Ok(status);
     }
@@ -465,7 +465,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
             "success",
             "Conexao Gestores validada",
             $"{status.Branches.Count} filiais carregadas e banco MonitorFiscal pronto.",
-            ElapsedMs: ElapsedMs(startedAt)), cancellationToken);
+            DurationMs: ElapsedMs(startedAt)), cancellationToken);
 
         return Ok(status);
     }
