@@ -40,8 +40,11 @@ builder.Services.AddSingleton<MixFiscalTokenCaptureService>();
 builder.Services.AddSingleton<ProductTaxNormalizationService>();
 builder.Services.AddSingleton<MivaNia.Api.Catalog.GestoresProductRepository>();
 builder.Services.AddSingleton<Core.Infrastructure.Gestores.GestoresSequenceService>();
-// plumbing: communication log, MixFiscal lease and activity state (singletons: background work holds them)
+// plumbing: communication log, MixFiscal lease, activity and runtime state (singletons: background work holds them)
 builder.Services.AddSingleton<ICommunicationEventService, CommunicationEventService>();
+builder.Services.AddSingleton<IMixFiscalCommunicationCoordinator, MixFiscalCommunicationCoordinator>();
+builder.Services.AddSingleton<IMonitorActivityStateService, MonitorActivityStateService>();
+builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeStateService>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;

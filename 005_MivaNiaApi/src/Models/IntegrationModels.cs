@@ -175,6 +175,24 @@ public static partial class MixFiscalRuntimeContract
             || request.ClearToken;
 
     /// <summary>
+    /// Schedules and the switches of Pricing, FiscalEntry, FiscalDocuments and ProductReturns apply to the
+    /// whole installation; BranchEnabled and the token belong to the branch alone.
+    /// </summary>
+    public static bool HasIntegrationScopedChange(MixFiscalRuntimeConfigureRequestDto request)
+        => request.SendAt is not null
+            || request.SendAt2 is not null
+            || request.ReturnAt is not null
+            || request.PricingEnabled is not null
+            || request.PricingSkipFiscalDocumentsWithoutAccessKey is not null
+            || request.PricingApplyReleasedProductPrices is not null
+            || request.PricingRequireProductPriceApproval is not null
+            || request.FiscalEntryEnabled is not null
+            || request.FiscalEntryAutomaticMode is not null
+            || request.FiscalDocumentsMonitoringEnabled is not null
+            || request.FiscalDocumentsStoreInGestoresManifestTables is not null
+            || request.ProductReturnsApplyTaxCorrectionsToItems is not null;
+
+    /// <summary>
     /// Null means the time was not requested, so it is valid. "HH:mm" needs a two-digit hour, so
     /// "9:30" fails and "09:30" passes.
     /// </summary>

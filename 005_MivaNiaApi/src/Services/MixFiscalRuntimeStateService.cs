@@ -227,7 +227,7 @@ public sealed class MixFiscalRuntimeStateService : IMixFiscalRuntimeStateService
     }
 
     /// <summary>
-    /// Returns Started when this call inserted the pending row, Duplicate when the id already
+    /// Returns Started when this call inserted the pending row, AlreadyCompleted when the id already
     /// completed, otherwise InProgress.
     /// </summary>
     public async Task<MixFiscalRuntimeOperationStartResult> TryStartOperationAsync(
@@ -282,7 +282,7 @@ public sealed class MixFiscalRuntimeStateService : IMixFiscalRuntimeStateService
         // A row deleted between the insert and this read yields null and is reported as
         // InProgress.
         return string.Equals(currentStatus, "completed", StringComparison.OrdinalIgnoreCase)
-            ? MixFiscalRuntimeOperationStartResult.Duplicate
+            ? MixFiscalRuntimeOperationStartResult.AlreadyCompleted
             : MixFiscalRuntimeOperationStartResult.InProgress;
     }
 
