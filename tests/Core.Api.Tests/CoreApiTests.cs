@@ -149,13 +149,16 @@ public sealed class CoreApiTests(CoreApiFixture core) : IClassFixture<CoreApiFix
     {
         var staff = await core.StaffAsync();
         var barcode = "789" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
-        var csv = $"codigo_barras;descricao;ncm;preco_venda\n{barcode};BISCOITO TESTE 200G;19053100;4,50\n123;SEM NCM;1;x\n";
+        var csv = $"codigo_barras;descricao;ncm;preco_venda\n{barcode};BISCOITO TESTE 200G;;4,50\n123;SEM NCM;1;x\n";
         var (_, preview) = await ReadAsync(staff.PostAsync("/api/imports/products/csv/preview", Csv(csv)));
         Assert.Equal(1, preview.GetProperty("validRows").GetInt32());
         Assert.Equal(1, preview.GetProperty("errorRows").GetInt32());
 
         var (_, batch) = await ReadAsync(staff.PostAsync("/api/imports/products/csv/batches/preview", Csv(csv, ("branchId", "1"))));
         var id = batch.GetProperty("batchId").GetString();
+        Assert.Equal(1, (await ReadAsync(staff.GetAsync($"/api/imports/batches/{id}/fiscal-review/pending"))).Body.GetProperty("pending").GetInt32());
+        var (_, review) = await ReadAsync(staff.PostAsJsonAsync($"/api/imports/batches/{id}/fiscal-review/lookup", new { rowNumber = 2, query = "7891000100103", ufSaida = "SP" }));
+        Assert.Equal("04029900", review.GetProperty("lookupResult").GetProperty("ncm").GetString());
         var (refusedStatus, refused) = await ReadAsync(staff.PostAsync($"/api/imports/batches/{id}/commit?branch=1", null));
         Assert.Equal(HttpStatusCode.Conflict, refusedStatus);
         Assert.Equal("refused", refused.GetProperty("status").GetString());
