@@ -45,6 +45,10 @@ builder.Services.AddSingleton<ICommunicationEventService, CommunicationEventServ
 builder.Services.AddSingleton<IMixFiscalCommunicationCoordinator, MixFiscalCommunicationCoordinator>();
 builder.Services.AddSingleton<IMonitorActivityStateService, MonitorActivityStateService>();
 builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeStateService>();
+// SPED 0200 sends: the typed client's base is the MixFiscal API (setting MixFiscal:BaseUrl); start-up recovery of interrupted sends
+builder.Services.AddHttpClient<ISped0200SendRequestService, Sped0200SendRequestService>(client =>
+    client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
+builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;

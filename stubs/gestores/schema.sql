@@ -213,3 +213,50 @@ alter table cal_ibs_cbs_nfce drop column cod_calc_ibs_cbs, drop column desc_calc
     add column tipo_documento varchar(2);
 
 -- == end of catalog bridge block ==
+
+-- == SPED 0200 sends (MivaNia Sped0200SendRequestService) ==
+-- Units of measure (0190, the product's unid_inv) and a product's other selling units with their
+-- factor (0220); stock per branch (qtde_estoque); suppliers linked to products (0150 participants).
+-- est_produto_mult_unid and est_fornecedor carry the columns fiscal entry's SQL names too.
+create table if not exists cad_unidade (
+    id_unidade  integer primary key,
+    cod_unidade integer not null,
+    cod_filial  integer not null,
+    sigla       varchar(6) not null,
+    descricao   varchar(60)
+);
+create table if not exists est_produto_mult_unid (
+    id_produto integer not null,
+    cod_filial integer not null,
+    cod_barra  varchar(20),
+    id_unidade integer,
+    fator      numeric(15,4)
+);
+create table if not exists est_estoque (
+    id_estoque integer primary key,
+    id_produto integer not null,
+    cod_filial integer not null,
+    quantidade numeric(15,4)
+);
+create table if not exists cad_pessoa (
+    id_pessoa     bigint primary key,
+    nome          varchar(60),
+    cnpj_cpf      varchar(18),
+    insc_estadual varchar(20),
+    cod_municipio varchar(7),
+    sit           varchar(1) default 'A'
+);
+create table if not exists est_fornecedor (
+    id_estfornecedor  integer primary key,
+    cod_estfornecedor integer,
+    id_produto        integer not null,
+    cod_filial        integer not null,
+    id_pessoa         bigint not null,
+    valor_unitario    numeric(15,4),
+    data              date,
+    ultima_compra     date,
+    quantidade        numeric(15,4),
+    origem_mxf_fiscal varchar(30),
+    nota_fiscal       varchar(20)
+);
+-- == end of SPED 0200 block ==

@@ -62,3 +62,22 @@ update est_produto set id_marca = 100001, id_calc_icms = 11, id_figura = 11 wher
 update seg_tabela set seq = 2 where cod_filial = 1 and tabela = 'est_marca';
 update seg_tabela set seq = 1 where cod_filial = 1 and tabela in ('cal_icms', 'cal_icms_uf', 'fis_figura');
 -- == end of catalog bridge block ==
+
+-- == SPED 0200 sends (MivaNia): units UN and FD (a bale of 6 rice bags at branch 1), stock at
+-- branch 1, one supplier of the rice. ==
+insert into cad_unidade (id_unidade, cod_unidade, cod_filial, sigla, descricao) values
+(100001, 1, 1, 'UN', 'UNIDADE'),
+(100002, 2, 1, 'FD', 'FARDO');
+update est_produto set id_unidade = 100001 where cod_filial = 1;
+insert into est_produto_mult_unid (id_produto, cod_filial, cod_barra, id_unidade, fator) values
+(100001, 1, '17891000100100', 100002, 6);
+insert into est_estoque (id_estoque, id_produto, cod_filial, quantidade) values
+(100001, 100001, 1, 40),
+(100002, 100002, 1, 25);
+insert into cad_pessoa (id_pessoa, nome, cnpj_cpf, insc_estadual, cod_municipio, sit) values
+(1, 'CEREALISTA PAULISTA LTDA', '98.765.432/0001-98', '111222333444', '3550308', 'A');
+insert into est_fornecedor (id_estfornecedor, cod_estfornecedor, id_produto, cod_filial, id_pessoa, valor_unitario, data) values
+(100001, 1, 100001, 1, 1, 19.50, current_date);
+update seg_tabela set seq = 2 where cod_filial = 1 and tabela = 'cad_unidade';
+update seg_tabela set seq = 1 where cod_filial = 1 and tabela = 'est_fornecedor';
+-- == end of SPED 0200 block ==

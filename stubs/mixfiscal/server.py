@@ -6,13 +6,16 @@ Answers with the ICMS / PIS rows of a JSON data file: {"token": "...", "icms": [
 A row is found by its "prod_ean" (leading zeros ignored; a row may name the EAN it answers for in
 "ean_consulta" instead) or by a piece of its "descritivo_produto"; ICMS rows with "uf_origem" must
 match ufSaida. Every request needs the header X-API-Key equal to the file's token (or --token).
-usage: server.py --port N [--data FILE] [--token TOKEN]
+SPED and pricing intake routes: see sped.py.
+usage: server.py --port N [--data FILE] [--token TOKEN] [--store FILE]
 """
 import argparse
 import json
 import os
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+
+import sped
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 
@@ -50,6 +53,8 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def do_GET(self):
+        if sped.handle(self, "GET"):
+            return
         url = urlparse(self.path)
         data = load(self.server.data_path)
         token = self.server.token or data.get("token", "")
@@ -64,6 +69,10 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(200, find(data.get("pis", []), query))
         self.reply(404, {"error": "not_found", "message": "Rota desconhecida: " + url.path})
 
+    def do_POST(self):
+        if not sped.handle(self, "POST"):
+            self.reply(404, {"error": "not_found", "message": "Rota desconhecida: " + self.path})
+
     def log_message(self, *args):
         pass
 
@@ -73,9 +82,10 @@ def main():
     parser.add_argument("--port", type=int, required=True)
     parser.add_argument("--data", default=os.path.join(HERE, "data.json"))
     parser.add_argument("--token", default="")
+    parser.add_argument("--store", default="")
     args = parser.parse_args()
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.data_path, server.token = args.data, args.token
+    server.data_path, server.token, server.store_path = args.data, args.token, args.store
     server.serve_forever()
 
 

@@ -543,7 +543,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         // change the key.
         request.Headers.TryAddWithoutValidation("X-API-Key", token.Trim());
 
-        using var response = await bbw.SendAsync(request, cancellationToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         // A failed status or an empty body is treated as "no remote scenarios". The caller will
         // then try to create every default.

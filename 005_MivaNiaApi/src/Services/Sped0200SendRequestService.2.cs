@@ -197,7 +197,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
                     responses.Add(BuildCatalogBatchResponse(branch, sendBranch.CredentialBranch, scenarios, result));
                     if (!result.Success)
                     {
-                        await FailCatalogBatchAsync(settings, requestId, branch, result, totalBranches, totalSent, totalSkipped, responses, cancellationToken);
+                        await ThrowCatalogBatchFailureAsync(result, branch, settings, requestId, totalBranches, totalSent, totalSkipped, responses, cancellationToken);
                     }
                     branchSent += result.Items.Count;
                     totalSent += result.Items.Count;
@@ -242,7 +242,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
 
                 if (firstAppendFailure is not null)
                 {
-                    await FailCatalogBatchAsync(settings, requestId, branch, firstAppendFailure, totalBranches, totalSent, totalSkipped, responses, cancellationToken);
+                    await ThrowCatalogBatchFailureAsync(firstAppendFailure, branch, settings, requestId, totalBranches, totalSent, totalSkipped, responses, cancellationToken);
                 }
             }
 
@@ -266,7 +266,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
             // the number of branches finished before it.
             totalBranches++;
             var conversionsSent = await SendConversionFactorsAsync(settings, requestId, branch, token, sourceCnpj, mixFiscalCnpj, cancellationToken);
-            var documentsSent = await bbu.SendForBranchAsync(
+            var documentsSent = await _fiscalDocumentSendService.SendForBranchAsync(
                 settings,
                 requestId,
                 branch,
@@ -299,7 +299,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
 
     private void ReportProgress(string title, string message, int productsRead = 0, int productsSent = 0, int productsSkipped = 0, string? branchName = null)
     {
-        bbv.Update(
+        _monitorActivities.Update(
             "mixfiscal-sped0200",
             "running",
             title,
@@ -346,7 +346,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
 
         await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(
             settings,
-            bbs.SupportDatabaseName,
+            _gestoresBootstrap.SupportDatabaseName,
             120));
         await connection.OpenAsync(cancellationToken);
 

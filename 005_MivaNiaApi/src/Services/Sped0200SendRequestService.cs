@@ -14,11 +14,11 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         IMonitorActivityStateService monitorActivities,
         HttpClient httpClient)
     {
-        bbs = gestoresBootstrap;
-        bbt = communicationEvents;
-        bbu = fiscalDocumentSendService;
-        bbv = monitorActivities;
-        bbw = httpClient;
+        _gestoresBootstrap = gestoresBootstrap;
+        _communicationEvents = communicationEvents;
+        _fiscalDocumentSendService = fiscalDocumentSendService;
+        _monitorActivities = monitorActivities;
+        _httpClient = httpClient;
     }
 
     public async Task<Sped0200SendRequestDto> RequestSendNowAsync(
@@ -66,7 +66,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         string message,
         CancellationToken cancellationToken)
     {
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings.Gestores, bbs.SupportDatabaseName, 120));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings.Gestores, _gestoresBootstrap.SupportDatabaseName, 120));
         await connection.OpenAsync(cancellationToken);
 
         await using var command = new NpgsqlCommand(
@@ -173,7 +173,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         string branchCnpj,
         CancellationToken cancellationToken)
     {
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, bbs.SupportDatabaseName, 120));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         // The supersede must run before the insert, or the new 'building' row would match the
@@ -224,7 +224,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
             return;
         }
 
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, bbs.SupportDatabaseName, 120));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
         await connection.OpenAsync(cancellationToken);
 
         foreach (var batch in items.Chunk(ProductBatchSize))
@@ -281,7 +281,7 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         // Ordinal keys and the ordered select keep the identities independent of culture, and the
         // count is of distinct product codes.
         var identities = new Dictionary<string, string>(StringComparer.Ordinal);
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, bbs.SupportDatabaseName, 120));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
         await connection.OpenAsync(cancellationToken);
 
         await using (var read = new NpgsqlCommand(
