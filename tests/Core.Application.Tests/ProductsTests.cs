@@ -141,4 +141,34 @@ public sealed class ProductsTests(ProductsFixture fixture) : IClassFixture<Produ
         Assert.False(await _service.IsBranchInUserScopeAsync(1, ["99.999.999/0001-99"], CancellationToken.None));
         Assert.False(await _service.IsBranchInUserScopeAsync(1, [], CancellationToken.None));
     }
+
+    [Fact]
+    public async Task Register_sends_the_product_through_the_catalog_bridge_into_gestores()
+    {
+        var candidate = await _service.LookupAsync(new ProductLookupRequest("7894900011517", "SP", Branch: 1), CancellationToken.None);
+
+        var result = await _service.RegisterAsync(new ProductRegistrationOptions
+        {
+            Product = candidate! with { Barcode = _newBarcode },
+            Branch = 1,
+            AuditUser = "ANA",
+            AuditGestoresUserId = 7
+        }, CancellationToken.None);
+
+        Assert.True(result.Success, string.Join(" ", result.Messages));
+        var connection = new NpgsqlConnectionStringBuilder
+        {
+            Host = ProductsFixture.Env("GESTORES_HOST", "127.0.0.1"),
+            Port = int.Parse(ProductsFixture.Env("GESTORES_PORT", "5432")),
+            Database = ProductsFixture.Env("GESTORES_DB", "gestores"),
+            Username = ProductsFixture.Env("GESTORES_USER", "garrobex"),
+            Password = ProductsFixture.Env("GESTORES_PASSWORD", "garrobex")
+        };
+        await using var db = new NpgsqlConnection(connection.ConnectionString);
+        await db.OpenAsync();
+        await using var command = new NpgsqlCommand("select id_produto from est_produto where cod_barra = @barcode", db);
+        command.Parameters.AddWithValue("barcode", _newBarcode);
+        Assert.Equal(result.ProductId, Convert.ToInt64(await command.ExecuteScalarAsync()));
+        Assert.False(await _service.IsBarcodeAvailableAsync(new BarcodeAvailabilityRequest(_newBarcode, Branch: 1), CancellationToken.None));
+    }
 }
