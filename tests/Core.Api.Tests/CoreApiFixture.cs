@@ -28,7 +28,7 @@ public sealed class CoreApiFixture : IDisposable
             root = root.Parent!;
         }
 
-        var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+        var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!;
         int one = FreePort(), mixFiscal = FreePort(), remote = FreePort(), mivaNia = FreePort(), core = FreePort();
         var stubs = Path.Combine(root.FullName, "stubs");
         Start(one, "python3", [Path.Combine(stubs, "one", "server.py"), "--port", $"{one}", "--outbox", Path.Combine(_dir, "2fa.jsonl")]);
@@ -119,6 +119,7 @@ public sealed class CoreApiFixture : IDisposable
     {
         var start = new ProcessStartInfo(program) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(args[0])! };
         args.ToList().ForEach(start.ArgumentList.Add);
+        start.Environment["Logging__LogLevel__Default"] = "Warning";
         foreach (var (name, value) in env ?? [])
         {
             start.Environment[name] = value;

@@ -53,7 +53,7 @@ public sealed class CoreApiTests(CoreApiFixture core) : IClassFixture<CoreApiFix
         Assert.Equal(HttpStatusCode.Forbidden, (await ReadAsync(client.GetAsync("/api/one/access-context"))).Status);
 
         var (refused, _) = await ReadAsync(core.Anonymous.PostAsJsonAsync("/api/one/login", new { email = "suporte@garrobex.example", password = "errada" }));
-        Assert.NotEqual(HttpStatusCode.OK, refused);
+        Assert.Equal(HttpStatusCode.BadRequest, refused);
     }
 
     [Fact]
