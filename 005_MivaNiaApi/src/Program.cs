@@ -49,6 +49,9 @@ builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeSta
 builder.Services.AddHttpClient<ISped0200SendRequestService, Sped0200SendRequestService>(client =>
     client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
 builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
+// fiscal documents: A1 certificates and NSU state for the engine, received documents
+builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
+builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;
