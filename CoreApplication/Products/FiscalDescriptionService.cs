@@ -87,13 +87,24 @@ public sealed class FiscalDescriptionService
     }
 
     public string BuildPisCofinsDescription(PisCofinsTaxInfo pisCofins)
+        => BuildPisCofinsDescription(new Dictionary<string, object?>
+        {
+            ["cst_venda"] = pisCofins.CstSaidaPis,
+            ["aliq_pis"] = pisCofins.AliquotaSaidaPis,
+            ["aliq_cofins"] = pisCofins.AliquotaSaidaCofins,
+            ["nat_rec"] = pisCofins.NaturezaReceita,
+            ["cst_compra_j"] = pisCofins.CstEntradaPis
+        });
+
+    /// <summary>The PIS/COFINS text from the columns of a Gestores PIS/COFINS rule (cst_venda, aliq_pis, ...).</summary>
+    public string BuildPisCofinsDescription(IReadOnlyDictionary<string, object?> values)
     {
         var parts = new List<string>();
-        AddPart(parts, pisCofins.CstSaidaPis, "PIS/COFINS CST ");
-        AddNonZeroPercent(parts, pisCofins.AliquotaSaidaPis, "PIS ");
-        AddNonZeroPercent(parts, pisCofins.AliquotaSaidaCofins, "COFINS ");
-        AddPart(parts, pisCofins.NaturezaReceita, "Nat ");
-        AddPart(parts, pisCofins.CstEntradaPis, "Ent ");
+        AddPart(parts, values.GetValueOrDefault("cst_venda"), "PIS/COFINS CST ");
+        AddNonZeroPercent(parts, values.GetValueOrDefault("aliq_pis"), "PIS ");
+        AddNonZeroPercent(parts, values.GetValueOrDefault("aliq_cofins"), "COFINS ");
+        AddPart(parts, values.GetValueOrDefault("nat_rec"), "Nat ");
+        AddPart(parts, values.GetValueOrDefault("cst_compra_j"), "Ent ");
         var description = parts.Count == 0 ? "PIS/COFINS MonitorFiscal" : string.Join(" - ", parts);
         return description.Length <= DescriptionMaxLength ? description : description[..DescriptionMaxLength];
     }
@@ -121,19 +132,20 @@ public sealed class FiscalDescriptionService
         }
     }
 
-    private static void AddPart(List<string> parts, string value, string prefix)
+    // Only text yields a part, and only a decimal that is not zero.
+    private static void AddPart(List<string> parts, object? value, string prefix)
     {
-        if (!string.IsNullOrWhiteSpace(value))
+        if (value is string text && !string.IsNullOrWhiteSpace(text))
         {
-            parts.Add(prefix + value);
+            parts.Add(prefix + text);
         }
     }
 
-    private static void AddNonZeroPercent(List<string> parts, decimal value, string prefix)
+    private static void AddNonZeroPercent(List<string> parts, object? value, string prefix)
     {
-        if (value != 0)
+        if (value is decimal number && number != 0)
         {
-            parts.Add(prefix + value.ToString("0.####") + "%");
+            parts.Add(prefix + number.ToString("0.####") + "%");
         }
     }
 
