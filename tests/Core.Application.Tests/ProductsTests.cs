@@ -5,8 +5,7 @@ using Core.Application.Abstractions;
 using Core.Application.Products;
 using Core.Domain.Products;
 using Core.Domain.Settings;
-using Core.Infrastructure.Gestores;
-using Core.Infrastructure.MixFiscal;
+using Core.Infrastructure;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,13 +58,8 @@ public sealed class ProductsFixture : WebApplicationFactory<Program>
             MixFiscal = new MixFiscalSettings { BaseUrl = $"http://127.0.0.1:{port}", Token = "mixfiscal-local-token" },
             Gestores = new GestoresSettings { Branch = 1 }
         };
-        // AddCoreInfrastructure's products part (DependencyInjection.cs is not yet in Core.Infrastructure's build).
-        var services = new ServiceCollection().AddCoreApplication();
+        var services = new ServiceCollection().AddCoreApplication().AddCoreInfrastructure();
         services.AddSingleton<ICoreSettingsStore>(new FixedSettings(settings));
-        services.AddSingleton<IMixFiscalConsultaClient>(sp => new MixFiscalConsultaClient(new HttpClient(), sp.GetRequiredService<FiscalDescriptionService>()));
-        services.AddSingleton(new GestoresProductRepository(new HttpClient()));
-        services.AddSingleton<IGestoresProductRepository>(sp => sp.GetRequiredService<GestoresProductRepository>());
-        services.AddSingleton<IGestoresSequenceService>(sp => sp.GetRequiredService<GestoresProductRepository>());
         _provider = services.BuildServiceProvider();
     }
 
