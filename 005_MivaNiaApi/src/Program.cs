@@ -52,6 +52,14 @@ builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();
+// MixFiscal returns: read per module, applied to the products' tax rows; start-up recovery of pending returns
+builder.Services.AddSingleton<IProductTaxNormalizationService>(services => services.GetRequiredService<ProductTaxNormalizationService>());
+builder.Services.AddSingleton<IProductTaxCounterService, ProductTaxCounterService>();
+builder.Services.AddSingleton<IProductReturnApplicationService, ProductReturnApplicationService>();
+builder.Services.AddHttpClient(MixFiscalReturnCheckService.HttpClientName, client =>
+    client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
+builder.Services.AddSingleton<IMixFiscalReturnCheckService, MixFiscalReturnCheckService>();
+builder.Services.AddHostedService<ProductReturnRecoveryWorker>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;

@@ -115,4 +115,13 @@ public sealed record ProductTaxNormalizationChangeDto(
     bool CreatedRule,
     string Description,
     string? OldDescription = null,
-    string? NewDescription = null);
+    string? NewDescription = null,
+    string? Source = null,
+    string? Module = null)
+{
+    /// <summary>The proof behind an automatic IBS/CBS decision (MixFiscal return applications); null when none was made.</summary>
+    public ProductTaxDecisionVerification? Verification { get; init; }
+}
+
+/// <summary>Proof behind an automatic decision: how many fields matched and the decision's confidence.</summary>
+public sealed record ProductTaxDecisionVerification(int ProvenFields, decimal Confidence);

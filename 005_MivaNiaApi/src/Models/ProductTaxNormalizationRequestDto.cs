@@ -16,6 +16,10 @@ public sealed class ProductTaxNormalizationRequestDto
     public string? UserName { get; set; }
     public string? AuditRoundId { get; set; }
     public string? ExpectedEan { get; set; }
+    /// <summary>Set when the fiscal data comes from a confirmed MixFiscal reference (conformance evidence, 2026 IBS municipal rate).</summary>
+    public bool ConfirmedMixFiscalReference { get; set; }
+    public DateOnly? FiscalReferenceDate { get; set; }
+    public string? ConformanceContext { get; set; }
     /// <summary>
     /// Empty when omitted from the JSON, but an explicit null sets it to null.
     /// </summary>

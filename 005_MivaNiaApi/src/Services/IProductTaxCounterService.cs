@@ -14,4 +14,11 @@ public interface IProductTaxCounterService
         string operationId,
         IReadOnlyList<ProductTaxCounterChange> changes,
         CancellationToken cancellationToken);
+
+    /// <summary>Sets the branch counters a MixFiscal return carries (cest_ean = ICMS input CST).</summary>
+    Task<IReadOnlyList<ProductTaxCounterWriteDto>> UpsertAsync(
+        IntegrationSettingsDto settings,
+        string branchId,
+        ProductTaxCounterRequestDto request,
+        CancellationToken cancellationToken);
 }

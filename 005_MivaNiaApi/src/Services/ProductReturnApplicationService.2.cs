@@ -131,7 +131,7 @@ where id_produto = @id_produto;
         // This runs after the commit, so a failure here surfaces with the product values already
         // saved. It runs only when at least one field actually changed.
         if (changed.Count > 0)
-            await bas.RecordAsync(
+            await _taxCounters.RecordAsync(
                 settings,
                 request.CodFilialOperacional.ToString(CultureInfo.InvariantCulture),
                 request.AuditRoundId ?? string.Empty,
@@ -227,7 +227,7 @@ limit 1;
     {
         // The audit rows go to the support database on their own connection with no transaction. A
         // failure partway leaves the earlier rows in place.
-        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, baq.SupportDatabaseName));
+        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, _gestoresBootstrap.SupportDatabaseName));
         await connection.OpenAsync(cancellationToken);
         // Normalized once, so every row of this call shares one round id.
         var roundId = NormalizeRoundId(request.AuditRoundId);
@@ -341,7 +341,7 @@ values (
             selectedValues.Add($"(@branch_id_{i}, @product_code_{i}, @scenario_code_{i})");
         }
 
-        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, baq.SupportDatabaseName));
+        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, _gestoresBootstrap.SupportDatabaseName));
         await connection.OpenAsync(cancellationToken);
         await using var command = new NpgsqlCommand($"""
 with selected(branch_id, product_code, scenario_code) as (
@@ -412,7 +412,7 @@ order by r.received_at asc, r.id asc;
         string branchId,
         CancellationToken cancellationToken)
     {
-        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, baq.SupportDatabaseName));
+        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, _gestoresBootstrap.SupportDatabaseName));
         await connection.OpenAsync(cancellationToken);
         await using var command = new NpgsqlCommand("""
 select

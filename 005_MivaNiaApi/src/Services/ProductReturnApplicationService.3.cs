@@ -80,7 +80,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         }
         catch (Exception exception) when (exception is NpgsqlException or TimeoutException)
         {
-            bat.LogWarning(
+            _logger.LogWarning(
                 exception,
                 "Nao foi possivel enriquecer descricoes de {Count} retorno(s) MixFiscal pendente(s). A aplicacao continuara usando o codigo do produto.",
                 records.Count);
@@ -96,7 +96,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         // This only returns early when every record already has an id. Otherwise all of them go
         // through the upsert, which resets status and attempt counters on conflict.
         if (records.Count == 0 || records.All(static record => record.PersistedId > 0)) return records;
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings.Gestores, baq.SupportDatabaseName, 120));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings.Gestores, _gestoresBootstrap.SupportDatabaseName, 120));
         await connection.OpenAsync(token);
         await using var transaction = await connection.BeginTransactionAsync(token);
         var stored = new List<MixFiscalNormalizedReturnRecord>();
@@ -339,7 +339,7 @@ returning id;
             .ToArray();
         if (persistedIds.Length == 0) return;
 
-        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, baq.SupportDatabaseName));
+        await using var connection = new NpgsqlConnection(BuildConnectionString(settings, _gestoresBootstrap.SupportDatabaseName));
         await connection.OpenAsync(cancellationToken);
         // In an UPDATE every expression reads the row as it was before the update, so
         // attempt_count here is the old count. A retry sets next_attempt_at to 1, 2, 4 … minutes
@@ -392,7 +392,7 @@ where id = any(@ids);
                 }
 
                 var first = records.FirstOrDefault();
-                bat.LogWarning("Nao foi possivel atualizar status {Status} do retorno MixFiscal no monitor apos {Attempts} tentativa(s). Produto {ProductCode}, filial {BranchId}. Erro: {Error}",
+                _logger.LogWarning("Nao foi possivel atualizar status {Status} do retorno MixFiscal no monitor apos {Attempts} tentativa(s). Produto {ProductCode}, filial {BranchId}. Erro: {Error}",
                     status, maxAttempts, first?.ProductCode, first?.BranchId, exception.Message);
             }
         }

@@ -51,7 +51,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
             {
                 if (attempt == maxAttempts)
                 {
-                    bat.LogWarning(
+                    _logger.LogWarning(
                         "Nao foi possivel registrar evento de retorno MixFiscal no monitor apos {Attempts} tentativa(s). Produto {ProductCode}, filial {BranchId}. Erro: {Error}",
                         maxAttempts,
                         productCode,
@@ -81,7 +81,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         FiscalIntegrationFailure? failure = null)
     {
         await using var connection = new NpgsqlConnection(
-            BuildConnectionString(settings, baq.SupportDatabaseName));
+            BuildConnectionString(settings, _gestoresBootstrap.SupportDatabaseName));
 
         await connection.OpenAsync(cancellationToken);
 

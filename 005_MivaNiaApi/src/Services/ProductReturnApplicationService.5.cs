@@ -1,6 +1,4 @@
-using Dapper;
 using MivaNia.Api.Models;
-using MivaNia.Api.Repositories;
 using System.Security.Cryptography;
 using System.Text.Json;
 

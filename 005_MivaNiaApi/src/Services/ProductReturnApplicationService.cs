@@ -231,6 +231,9 @@ where cod_filial = @cod_filial;
         _ = progress;
 
         var progressLock = new object();
+        // Each group's record state is written once its item is known, after the loop.
+        var recordStates = new ConcurrentBag<IGrouping<ReturnGroupKey, ReturnRecord>>();
+        void WriteMonitorRecordState(IGrouping<ReturnGroupKey, ReturnRecord> group, bool preserveLc224) => recordStates.Add(group);
 
         // At most four groups run at once. Items and summary lines arrive in no fixed order, which
         // is why the summary is deduplicated and sorted before returning.
@@ -262,7 +265,7 @@ where cod_filial = @cod_filial;
             // Branch is null when the monitor id is not in the supplied list. It is passed as-is
             // with the integration's default branch id.
             var branch = branches.FirstOrDefault(item => item.Id == monitorBranchId);
-            var cadastroBranch = ResolveCadastroBranch(branch, first, settings.Gestores.BranchId);
+            var cadastroBranch = ResolveCadastroBranch(branch, first);
 
             Dictionary<string, object?> fields;
             // Dispatch order matters. The ncm_cest module is checked first, then direct fields by
@@ -422,7 +425,7 @@ where cod_filial = @cod_filial;
                 // The writes list is filled by WriteProductFieldsAsync and later extended with
                 // counter writes. It drives both the summary text and the reuse count.
                 var writes = new List<ProductTaxCounterWriteDto>();
-                var primaryChanges = await WriteProductFieldsAsync(settings.Gestores, branch, cadastroBranch, group.Key.ProductCode, governedFields, cancellationToken, writes);
+                var primaryChanges = await WriteProductFieldsAsync(settings, branch, cadastroBranch, group.Key.ProductCode, governedFields, cancellationToken, writes, group.ToArray());
                 var changes = primaryChanges.ToList();
                 IReadOnlyList<ProductTaxCounterWriteDto> counterWrites = [];
                 // The cest_ean counter is upserted only for the ICMS input module, and only when
@@ -443,13 +446,14 @@ where cod_filial = @cod_filial;
                         changes.Add(new ProductTaxNormalizationChangeDto(
                             "ICMS_ENTRADA",
                             "cst_ean",
-                            "CST do ICMS entrada",
-                            counterWrite.FoundInRemoteCatalog ? counterWrite.OldValue : "Sem valor",
-                            cstEan.ToString(CultureInfo.InvariantCulture),
+                            null,
+                            cstEan,
+                            !counterWrite.FoundInRemoteCatalog,
                             counterWrite.FoundInRemoteCatalog
                                 ? "cest_ean atualizado por CST = nomenclatura."
                                 : "cest_ean criado por CST = nomenclatura.",
-                            "monitor.cest_ean.cst_ean",
+                            counterWrite.FoundInRemoteCatalog ? counterWrite.OldValue : "Sem valor",
+                            cstEan.ToString(CultureInfo.InvariantCulture),
                             Source: "local atualizado",
                             Module: MonitorTaxModuleNames.IcmsInput));
                     }
@@ -458,7 +462,7 @@ where cod_filial = @cod_filial;
                 // deduplicated and sorted case-insensitively, so the same field reported twice
                 // appears once.
                 var appliedFields = changes
-                    .Select(change => ProductTaxParameterScopeDto.NormalizeModule(change.Module, settings.Gestores.IbsCbsCalculationMode) + ":" + change.TaxType)
+                    .Select(change => ProductTaxParameterScopeDto.NormalizeModule(change.Module) + ":" + change.TaxType)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(field => field, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
@@ -488,7 +492,7 @@ where cod_filial = @cod_filial;
                 // module list.
                 var writtenTaxKinds = changes
                     .Select(change => new List<string> { "cest", "cest_ean", change.TaxType }
-                        .FirstOrDefault(kind => MonitorTaxCodes.VisibleParameterKindsForModule(change.Module, settings.Gestores.IbsCbsCalculationMode).Contains(kind, StringComparer.OrdinalIgnoreCase)))
+                        .FirstOrDefault(kind => MonitorTaxCodes.VisibleParameterKindsForModule(change.Module).Contains(kind, StringComparer.OrdinalIgnoreCase)))
                     .Where(kind => !string.IsNullOrWhiteSpace(kind))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
@@ -539,6 +543,7 @@ where cod_filial = @cod_filial;
                 WriteMonitorRecordState(group, preserveLc224Flag);
             }
         });
+        await WriteMonitorRecordStatesAsync(settings.Gestores, recordStates, items, cancellationToken);
 
         return new ProductReturnApplicationResultDto(
             DateTimeOffset.UtcNow,
@@ -642,7 +647,7 @@ where cod_filial = @cod_filial;
             .Select(item =>
             {
                 var moduleItems = items
-                    .Where(result => ModulesForMessage(result.Module, result.Status, result.Message)
+                    .Where(result => ModulesForMessage(result.Modules.FirstOrDefault() ?? string.Empty, result.Status, result.Message)
                         .Contains(item.Key, StringComparer.OrdinalIgnoreCase))
                     .ToArray();
 

@@ -8,7 +8,7 @@ namespace MivaNia.Api.Services;
 /// <summary>
 /// Records per-branch tax correction counters; database failures are logged, never rethrown.
 /// </summary>
-public sealed class ProductTaxCounterService(
+public sealed partial class ProductTaxCounterService(
     IGestoresBootstrapService gestoresBootstrap,
     ILogger<ProductTaxCounterService> logger)
     : IProductTaxCounterService
