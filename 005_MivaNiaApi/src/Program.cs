@@ -49,6 +49,9 @@ builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeSta
 builder.Services.AddHttpClient<ISped0200SendRequestService, Sped0200SendRequestService>(client =>
     client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
 builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
+// products: tax details, send preferences and audit log
+builder.Services.AddSingleton<IProductTaxDetailsService, ProductTaxDetailsService>();
+builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceService>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();

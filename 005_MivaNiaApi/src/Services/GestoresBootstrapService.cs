@@ -939,6 +939,36 @@ create table if not exists monitor_tax_topic_initial_snapshots (
 create index if not exists ix_monitor_tax_topic_initial_snapshots_scope
     on monitor_tax_topic_initial_snapshots (scope_key, topic_key);
 
+create table if not exists monitor_tax_correction_state (
+    branch_id text not null,
+    topic_key text not null,
+    product_code text not null,
+    first_corrected_at timestamptz not null default now(),
+    last_corrected_at timestamptz not null default now(),
+    last_event_key text null,
+    constraint uq_monitor_tax_correction_state unique (branch_id, topic_key, product_code)
+);
+
+create table if not exists monitor_tax_correction_totals (
+    branch_id text not null,
+    topic_key text not null,
+    correction_count integer not null default 0,
+    first_changed_at timestamptz not null default now(),
+    last_changed_at timestamptz not null default now(),
+    constraint uq_monitor_tax_correction_totals unique (branch_id, topic_key)
+);
+
+create table if not exists monitor_product_tax_last_changes (
+    branch_id text not null,
+    product_code text not null,
+    field_name text not null,
+    topic_key text not null,
+    previous_value text null,
+    current_value text null,
+    changed_at timestamptz not null default now(),
+    constraint uq_monitor_product_tax_last_changes unique (branch_id, product_code, field_name)
+);
+
 create table if not exists monitor_fiscal_entry_operation_rules (
     id bigserial primary key,
     branch_id text not null,
