@@ -55,6 +55,9 @@ builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceServic
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();
+// C100/C170 sends to MixFiscal (SPED 0200 sends call them too): same MixFiscal base as the SPED client
+builder.Services.AddHttpClient<IFiscalDocumentSendService, FiscalDocumentSendService>(client =>
+    client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
 // MixFiscal returns: read per module, applied to the products' tax rows; start-up recovery of pending returns
 builder.Services.AddSingleton<IProductTaxNormalizationService>(services => services.GetRequiredService<ProductTaxNormalizationService>());
 builder.Services.AddSingleton<IProductTaxCounterService, ProductTaxCounterService>();

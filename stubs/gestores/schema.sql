@@ -260,3 +260,32 @@ create table if not exists est_fornecedor (
     nota_fiscal       varchar(20)
 );
 -- == end of SPED 0200 block ==
+
+-- == Fiscal documents: C100/C170 sends (MivaNia FiscalDocumentSendService) ==
+-- Entry notes and their items, only the columns the send reads. Written as add-column-if-not-exists
+-- so the fiscal entry block (which inserts many more columns) may stand before or after this one.
+create table if not exists mv_nota_entrada (id_nota_ent bigint primary key);
+alter table mv_nota_entrada
+    add column if not exists cod_filial integer,
+    add column if not exists numero integer,
+    add column if not exists modelo varchar(2),
+    add column if not exists serie varchar(3),
+    add column if not exists data_emissao date,
+    add column if not exists chave varchar(44),
+    add column if not exists total_nota numeric(15,2),
+    add column if not exists sit varchar(1) default 'A',
+    add column if not exists situacao_documento varchar(2),
+    add column if not exists id_pessoa integer;
+create table if not exists mv_nota_entrada_itens (id_item bigint primary key);
+alter table mv_nota_entrada_itens
+    add column if not exists id_nota_ent bigint,
+    add column if not exists item integer,
+    add column if not exists cod_item varchar(60),
+    add column if not exists desc_item varchar(120),
+    add column if not exists cfop varchar(4),
+    add column if not exists quantidade numeric(15,4),
+    add column if not exists total numeric(15,2),
+    add column if not exists cst_icms varchar(3),
+    add column if not exists p_compra numeric(15,4),
+    add column if not exists p_custo numeric(15,4);
+-- == end of fiscal documents block ==
