@@ -49,6 +49,8 @@ builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeSta
 builder.Services.AddHttpClient<ISped0200SendRequestService, Sped0200SendRequestService>(client =>
     client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
 builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
+// fiscal entry: NF-e queue, CFOP rules, launches into Gestores; MixFiscal calls carry absolute URIs and the branch key
+builder.Services.AddHttpClient<IFiscalEntryService, FiscalEntryService>();
 // products: tax details, send preferences and audit log
 builder.Services.AddSingleton<IProductTaxDetailsService, ProductTaxDetailsService>();
 builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceService>();

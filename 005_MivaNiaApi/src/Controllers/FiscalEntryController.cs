@@ -183,14 +183,13 @@ public sealed class FiscalEntryController : ControllerBase
                 readySettings ?? settings,
                 file.FileName,
                 xmlContent,
-                "manual_upload",
                 cancellationToken);
 
             // Only the status is normalized. The message is shown prefixed with the invoice key.
             monitorActivities.Finish(
                 MixFiscalActivityKey,
                 ResolveManualXmlActivityStatus(result.Status),
-                $"{result.InvoiceKey}: {result.Message}");
+                $"{result.AccessKey}: {result.Message}");
             activityFinished = true;
             return Ok(result);
         }
@@ -271,19 +270,17 @@ public sealed class FiscalEntryController : ControllerBase
                 return BadRequest("O XML selecionado esta vazio.");
             }
 
-            var result = await fiscalEntryService.UploadManualXmlForLaunchAsync(
+            var result = await fiscalEntryService.LaunchManualXmlAsync(
                 readySettings ?? settings,
                 file.FileName,
                 xmlContent,
-                "manual_upload",
                 cancellationToken);
 
-            // The activity outcome comes from LaunchCompleted, not from result.Status. An
-            // incomplete launch is recorded as failed even though the response is 200.
+            // An incomplete launch is recorded as failed even though the response is 200.
             monitorActivities.Finish(
                 MixFiscalActivityKey,
-                result.LaunchCompleted ? "success" : "failed",
-                $"{result.InvoiceKey}: {result.Message}");
+                result.Status == "launched" ? "success" : "failed",
+                $"{result.DocumentId}: {result.Message}");
             activityFinished = true;
             return Ok(result);
         }

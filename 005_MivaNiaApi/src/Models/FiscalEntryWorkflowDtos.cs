@@ -16,7 +16,7 @@ public sealed record FiscalEntryLaunchPlanDto(
 /// <summary>
 /// GestoresEntryId is nullable, so a result can lack an ERP entry id.
 /// </summary>
-public sealed record FiscalEntryLaunchResultDto(long DocumentId, string Status, string Message, long? GestoresEntryId);
+public sealed record FiscalEntryLaunchResultDto(long DocumentId, string Status, string Message, long? GestoresEntryId = null);
 
 public sealed record FiscalEntryProductActivationResultDto(
     long DocumentId,

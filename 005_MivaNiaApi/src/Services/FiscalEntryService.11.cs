@@ -5,10 +5,6 @@ namespace MivaNia.Api.Services;
 
 public sealed partial class FiscalEntryService : IFiscalEntryService
 {
-    /// <summary>
-    /// LocalId, PlanAccountId and CostCenterId may be null.
-    /// </summary>
-    private sealed record LaunchOperation(int Id, int Code, string Description, bool MovimentaEstoque, bool GeraFaturamento, string PurchaseFinancialMode, bool SemPagamento, string Type, string DocumentType, string EntryCfop, int? LocalId, int? PlanAccountId, int? CostCenterId);
     private sealed record LaunchFinancialDefaults(int PortadorId, int DocumentTypeId, int PlanAccountId);
     private sealed record LaunchParcel(int Number, string Document, DateOnly DueDate, decimal Value);
     private sealed record LaunchProductTaxRule(string EntryCfop, string IcmsCst);
@@ -23,7 +19,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
     /// Raw is a JsonElement that reads from its parent JsonDocument, so that document must not be
     /// disposed while Raw is still read.
     /// </summary>
-    private sealed record LaunchItem(
+    private sealed partial record LaunchItem(
         JsonElement Raw,
         int ProductId,
         int ProductCode,

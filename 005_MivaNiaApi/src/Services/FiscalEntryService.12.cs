@@ -8,26 +8,26 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
 {
     private sealed partial record LaunchItem
     {
-        public decimal SalePrice { get; init; }
-        public decimal AverageCost { get; init; }
-        public decimal AccountingCost { get; init; }
-        public string? Ncm { get; init; }
-        public string? Cest { get; init; }
-        public string? EntryCfop { get; init; }
-        public string? IcmsCst { get; init; }
-        public decimal Quantity { get; init; }
-        public decimal ConvertedQuantity { get; init; }
-        public decimal UnitValue { get; init; }
-        public decimal ConvertedUnitValue { get; init; }
-        public decimal Total { get; init; }
-        public bool UsesRentability { get; init; }
-        public bool HasLoss { get; init; }
-        public string? RentabilityType { get; init; }
-        public decimal LossPercent { get; init; }
-        public bool AddLossToStock { get; init; }
-        public int? LossReasonId { get; init; }
-        public int? LossSectorId { get; init; }
-        public int? LossLocalId { get; init; }
+        public decimal SalePrice { get; init; } = SalePrice;
+        public decimal AverageCost { get; init; } = AverageCost;
+        public decimal AccountingCost { get; init; } = AccountingCost;
+        public string? Ncm { get; init; } = Ncm;
+        public string? Cest { get; init; } = Cest;
+        public string? EntryCfop { get; init; } = EntryCfop;
+        public string? IcmsCst { get; init; } = IcmsCst;
+        public decimal Quantity { get; init; } = Quantity;
+        public decimal ConvertedQuantity { get; init; } = ConvertedQuantity;
+        public decimal UnitValue { get; init; } = UnitValue;
+        public decimal ConvertedUnitValue { get; init; } = ConvertedUnitValue;
+        public decimal Total { get; init; } = Total;
+        public bool UsesRentability { get; init; } = UsesRentability;
+        public bool HasLoss { get; init; } = HasLoss;
+        public string? RentabilityType { get; init; } = RentabilityType;
+        public decimal LossPercent { get; init; } = LossPercent;
+        public bool AddLossToStock { get; init; } = AddLossToStock;
+        public int? LossReasonId { get; init; } = LossReasonId;
+        public int? LossSectorId { get; init; } = LossSectorId;
+        public int? LossLocalId { get; init; } = LossLocalId;
 
         /// <summary>
         /// Only these three can be changed after construction; every other value is fixed at init.

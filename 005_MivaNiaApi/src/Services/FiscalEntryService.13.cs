@@ -15,7 +15,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
     /// branch, then revalidates the invoice. Every precondition failure throws
     /// InvalidOperationException.
     /// </summary>
-    public async Task<FiscalEntryProductLinkResultDto> LinkProductAsync(FiscalEntryProductLinkRequestDto request, IntegrationSettingsDto settings, long documentId, CancellationToken cancellationToken)
+    public async Task<FiscalEntryProductLinkResultDto> LinkSupplierProductAsync(IntegrationSettingsDto settings, long documentId, FiscalEntryProductLinkRequestDto request, CancellationToken cancellationToken)
     {
         // The trimmed code is what gets matched and stored, so " ABC " and "ABC" link the same
         // way.
@@ -39,7 +39,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             {
                 // Matching ignores case and takes the first item with this code. The purchase
                 // context for the link comes only from that item.
-                if (string.Equals(candidate.GetStringOrDefault("COD_ITEM"), supplierCode, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(candidate.GetStringOrDefault("COD_ITEM", ""), supplierCode, StringComparison.OrdinalIgnoreCase))
                 {
                     matchedItem = candidate;
                     itemFound = true;
@@ -61,7 +61,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         var emitente = raw.GetPropertyOrDefault("Emitente");
-        var supplierCnpj = OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF"));
+        var supplierCnpj = OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF", ""));
         // A missing or digit-free CNPJ skips the lookup and fails the same way as an unknown
         // supplier.
         var supplierIdValue = string.IsNullOrWhiteSpace(supplierCnpj) ? (long?)null : await ResolveSupplierIdAsync(settings.Gestores, supplierCnpj, cancellationToken);
@@ -100,70 +100,6 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var message = $"Produto do fornecedor {supplierCode} vinculado ao produto {product.ProductCode} - {product.Description}. A nota foi revalidada.";
         return new FiscalEntryProductLinkResultDto(documentId, supplierCode, request.ProductId, message, refreshed);
     }
-
-    /// <summary>
-    /// Returns one blocker per matching product row for each item code on the invoice.
-    /// </summary>
-    private static async Task<IReadOnlyList<ProductCostSafetyBlocker>> FindImportProductCostBlockersAsync(string branchId, GestoresConnectionSettingsDto settings, IReadOnlyList<JsonElement> items, long supplierId, CancellationToken cancellationToken)
-    {
-        // An empty item list returns without opening a connection.
-        if (items.Count == 0)
-        {
-            return [];
-        }
-
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Gestores(settings));
-        await connection.OpenAsync(cancellationToken);
-        var blockers = new List<ProductCostSafetyBlocker>();
-        foreach (var item in items)
-        {
-            // Each item runs its own query, so cancellation is checked between items.
-            cancellationToken.ThrowIfCancellationRequested();
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            // Items with no supplier code produce no blocker.
-            if (string.IsNullOrWhiteSpace(supplierCode))
-            {
-                continue;
-            }
-
-            const string sql = """
-SELECT pr."Produto"
-FROM "ProdutoRede" pr
-WHERE pr."Ativo" = true
-  AND pr."CodigoImportacao" = @Codigo
-  AND pr."Filial" = @Prefixo
-  AND pr."Fornecedor" IN (@Fornecedor, @CodigoEmpresa)
-  AND pr."QuantidadeFracaoFornecedor" IS NOT NULL
-  AND pr."QuantidadeFracaoFornecedor" > 0
-ORDER BY pr."Produto"
-""";
-
-            await using var command = new NpgsqlCommand(sql, connection);
-            command.Parameters.AddWithValue("Prefixo", branchId);
-            command.Parameters.AddWithValue("CodigoEmpresa", branchId);
-            command.Parameters.AddWithValue("Fornecedor", supplierId);
-            command.Parameters.AddWithValue("Codigo", supplierCode.Trim());
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                var productId = reader.GetInt64(0);
-                blockers.Add(new ProductCostSafetyBlocker(
-                    "NOTA-FISCAL-ZERO",
-                    "Fator ZERO antigo",
-                    productId,
-                    supplierId,
-                    supplierCode.Trim(),
-                    0m,
-                    0m,
-                    0m,
-                    $"Produto {productId} possui fator ZERO no codigo {supplierCode.Trim()} do fornecedor {supplierId}.",
-                    string.Empty));
-            }
-        }
-
-        return blockers;
-    }
-
 
     #endregion Fiscal Entry Consistency Mirror
 

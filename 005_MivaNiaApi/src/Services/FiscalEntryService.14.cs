@@ -9,10 +9,10 @@ namespace MivaNia.Api.Services;
 public sealed partial class FiscalEntryService : IFiscalEntryService
 {
     private async Task<IReadOnlyList<ProductCostSafetyBlocker>> ValidateProductCostSafetyAsync(
-        string branchId,
         GestoresConnectionSettingsDto settings,
-        IReadOnlyList<JsonElement> items,
+        string branchId,
         long supplierId,
+        IReadOnlyList<JsonElement> items,
         CancellationToken cancellationToken)
     {
         // A non-numeric branch returns one blocker at once, before any connection is opened.
@@ -109,11 +109,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
     }
 
     public async Task<IReadOnlyList<string>> ValidateProductPurchaseTaxRulesAsync(
-        string branchId,
         GestoresConnectionSettingsDto settings,
+        string branchId,
+        long supplierId,
         IReadOnlyList<JsonElement> items,
         IReadOnlyDictionary<string, string> itemEntryCfops,
-        long supplierId,
         CancellationToken cancellationToken)
     {
         // A non-numeric branch returns a single issue before any database access.

@@ -30,7 +30,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var messages = new List<string>();
         foreach (var item in items)
         {
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
             if (string.IsNullOrWhiteSpace(supplierCode))
             {
                 // Lines without COD_ITEM are skipped silently and add no message.
@@ -104,7 +104,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             // NUM_ITEM may arrive as a JSON number or a string. Numbers are formatted with the
             // invariant culture, so 12 becomes "Item 12".
             var productNumber = item.GetIntOrNull("NUM_ITEM")?.ToString(CultureInfo.InvariantCulture)
-                ?? item.GetStringOrDefault("NUM_ITEM");
+                ?? item.GetStringOrDefault("NUM_ITEM", "");
             var label = string.IsNullOrWhiteSpace(productNumber) ? "Item" : $"Item {productNumber}";
 
             var unsupportedFlowFlags = UnsupportedProductSpecialFlowFlags(
@@ -175,7 +175,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         InactiveRentabilityProduct,
         InactiveSupplierLink,
         MissingSupplierLink,
-        MultipleBarcodeProducts
+        MultipleBarcodeProducts,
+        ProductNotLinkedToSupplier = MissingSupplierLink,
+        MultiplePurchaseProducts = MultipleBarcodeProducts,
+        MultipleSupplierLinks,
+        PriceMarkupOutOfRange
     }
 
     private enum FiscalEntryWrittenStatusNotificationResult

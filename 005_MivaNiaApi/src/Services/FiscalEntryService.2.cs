@@ -466,17 +466,17 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
 
         var operationId = stored.OperationRule.GestoresOperationId.Value;
         var accessKey = NormalizeFiscalAccessKey(fiscalDocument.GetStringOrDefault("CHV_NFE", stored.AccessKey));
-        var number = fiscalDocument.GetStringOrDefault("NUM_DOC");
-        var model = fiscalDocument.GetStringOrDefault("COD_MOD");
-        var series = fiscalDocument.GetStringOrDefault("SER");
+        var number = fiscalDocument.GetStringOrDefault("NUM_DOC", "");
+        var model = fiscalDocument.GetStringOrDefault("COD_MOD", "");
+        var series = fiscalDocument.GetStringOrDefault("SER", "");
         // DateTime.Today uses the server's local clock. The entry date is always today, and the
         // issue date falls back to today when DT_DOC does not parse.
         var today = DateOnly.FromDateTime(DateTime.Today);
-        var issueDate = ParseMixDate(fiscalDocument.GetStringOrDefault("DT_DOC")) ?? today;
+        var issueDate = ParseMixDate(fiscalDocument.GetStringOrDefault("DT_DOC", "")) ?? today;
         var entryDate = today;
         // A missing VL_DOC becomes 0, and that value also feeds the entry cost allocation.
         var totalNote = DecimalOrZero(fiscalDocument.GetDecimalOrNull("VL_DOC"));
-        var supplierCnpj = OnlyDigits(emitter.GetStringOrDefault("CNPJ_CPF"));
+        var supplierCnpj = OnlyDigits(emitter.GetStringOrDefault("CNPJ_CPF", ""));
         // A blank CNPJ skips the lookup and ends in the not-found error below.
         var supplierId = string.IsNullOrWhiteSpace(supplierCnpj)
             ? null
@@ -538,7 +538,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
 
             foreach (var item in itemArray)
             {
-                var cfop = OnlyDigits(item.GetStringOrDefault("CFOP"));
+                var cfop = OnlyDigits(item.GetStringOrDefault("CFOP", ""));
 
                 if (string.IsNullOrWhiteSpace(cfop) || !itemEntryCfops.TryGetValue(cfop, out var entryCfop))
                 {

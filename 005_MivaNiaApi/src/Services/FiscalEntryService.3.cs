@@ -169,7 +169,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
 
         // Non-digit characters are stripped before the lookup. If no digits remain, the lookup is
         // skipped and the supplier counts as not found.
-        string supplierCnpj = FiscalEntryService.OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF"));
+        string supplierCnpj = FiscalEntryService.OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF", ""));
         long? supplierId = string.IsNullOrWhiteSpace(supplierCnpj) ? null : (await ResolveSupplierIdAsync(settings.Gestores, supplierCnpj, cancellationToken));
         if (!supplierId.HasValue)
         {
@@ -223,7 +223,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         // The access key is sent twice, at the top level and under Chave_nfe.
         object data = new
         {
-            CHV_NFE = nfe.GetStringOrDefault("CHV_NFE"),
+            CHV_NFE = nfe.GetStringOrDefault("CHV_NFE", ""),
             COD_FILIAL = branchId,
             ID_CFOP = new
             {
@@ -233,20 +233,20 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             COD_ET = operationRule?.EntryCfop,
             Chave_nfe = new
             {
-                CHAVE = nfe.GetStringOrDefault("CHV_NFE")
+                CHAVE = nfe.GetStringOrDefault("CHV_NFE", "")
             },
             NOTA = new
             {
-                MODELO = nfe.GetStringOrDefault("COD_MOD"),
-                NR_NOTA_FISCAL = nfe.GetStringOrDefault("NUM_DOC"),
-                SERIE_NOTA_FISCAL = nfe.GetStringOrDefault("SER"),
-                DT_EMISSAO = ParseMixDate(nfe.GetStringOrDefault("DT_DOC")),
+                MODELO = nfe.GetStringOrDefault("COD_MOD", ""),
+                NR_NOTA_FISCAL = nfe.GetStringOrDefault("NUM_DOC", ""),
+                SERIE_NOTA_FISCAL = nfe.GetStringOrDefault("SER", ""),
+                DT_EMISSAO = ParseMixDate(nfe.GetStringOrDefault("DT_DOC", "")),
                 DT_ENTRADA = DateOnly.FromDateTime(DateTime.Today),
                 OBSERVACAO = operationRule?.EntryCfop ?? string.Empty
             },
             FORNECEDOR = new
             {
-                CNPJ_CPF = FiscalEntryService.OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF"))
+                CNPJ_CPF = FiscalEntryService.OnlyDigits(emitente.GetStringOrDefault("CNPJ_CPF", ""))
             },
             TOTAIS = new
             {
@@ -272,8 +272,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
                 DUPLICATAS = duplicates.ValueKind == JsonValueKind.Array
                     ? duplicates.EnumerateArray().Select(item => (object)new
                     {
-                        NUM_DOC = item.GetStringOrDefault("NDUP"),
-                        DATA_VENCTO = item.GetStringOrDefault("DVENC"),
+                        NUM_DOC = item.GetStringOrDefault("NDUP", ""),
+                        DATA_VENCTO = item.GetStringOrDefault("DVENC", ""),
                         VL_DUPLICATA = item.GetDecimalOrNull("VDUP")
                     }).ToArray()
                     : Array.Empty<object>()
@@ -282,18 +282,18 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
                 ? items.EnumerateArray().Select(item => (object)new
                 {
                     NUM_ITEM = item.GetIntOrNull("NUM_ITEM"),
-                    COD_ITEM = item.GetStringOrDefault("COD_ITEM"),
-                    COD_BARRA = item.GetStringOrDefault("COD_BARRA"),
-                    DESCR_ITEM = item.GetStringOrDefault("DESCR_ITEM"),
+                    COD_ITEM = item.GetStringOrDefault("COD_ITEM", ""),
+                    COD_BARRA = item.GetStringOrDefault("COD_BARRA", ""),
+                    DESCR_ITEM = item.GetStringOrDefault("DESCR_ITEM", ""),
                     QTD = item.GetDecimalOrNull("QTD"),
-                    UNID_VENDA = item.GetStringOrDefault("UNID"),
+                    UNID_VENDA = item.GetStringOrDefault("UNID", ""),
                     VL_ITEM = item.GetDecimalOrNull("VL_ITEM"),
                     VL_DESC = item.GetDecimalOrNull("VL_DESC"),
-                    CFOP_NF = item.GetStringOrDefault("CFOP"),
-                    CFOP_ET = item.GetStringOrDefault("CFOP"),
+                    CFOP_NF = item.GetStringOrDefault("CFOP", ""),
+                    CFOP_ET = item.GetStringOrDefault("CFOP", ""),
                     ItensTributosTabela = new
                     {
-                        CST_ICMS = FiscalEntryService.NormalizeThreeDigitTaxCode(item.GetStringOrDefault("CST_ICMS")),
+                        CST_ICMS = FiscalEntryService.NormalizeThreeDigitTaxCode(item.GetStringOrDefault("CST_ICMS", "")),
                         VL_BASE_ICMS_ET = item.GetDecimalOrNull("VL_BC_ICMS"),
                         ALIQ_ICMS_ET = item.GetDecimalOrNull("ALIQ_ICMS"),
                         RED_ICMS_ET = item.GetDecimalOrNull("ICMS_REDUCAO"),
@@ -311,20 +311,20 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
                         VL_BASE_FCP_ST_RET_ET = item.GetDecimalOrNull("VBCFCPSTRET"),
                         PERC_FCP_ST_RET_ET = item.GetDecimalOrNull("PFCPSTRET"),
                         VL_FCP_ST_RET_ET = item.GetDecimalOrNull("VFCPSTRET"),
-                        CST_IPI = FiscalEntryService.NormalizeIpiEntryCst(item.GetStringOrDefault("CST_IPI")),
+                        CST_IPI = FiscalEntryService.NormalizeIpiEntryCst(item.GetStringOrDefault("CST_IPI", "")),
                         VL_BASE_IPI_ET = item.GetDecimalOrNull("VL_BC_IPI"),
                         ALIQ_IPI_ET = item.GetDecimalOrNull("ALIQ_IPI"),
                         VL_IPI_ET = item.GetDecimalOrNull("VL_IPI"),
-                        CST_PIS = FiscalEntryService.NormalizePisCofinsEntryCst(item.GetStringOrDefault("CST_PIS")),
+                        CST_PIS = FiscalEntryService.NormalizePisCofinsEntryCst(item.GetStringOrDefault("CST_PIS", "")),
                         VL_BASE_PIS_ET = item.GetDecimalOrNull("VL_BC_PIS"),
                         ALIQ_PIS_ET = item.GetDecimalOrNull("ALIQ_PIS"),
                         VL_PIS_ET = item.GetDecimalOrNull("VL_PIS"),
-                        CST_COFINS = FiscalEntryService.NormalizePisCofinsEntryCst(item.GetStringOrDefault("CST_COFINS")),
+                        CST_COFINS = FiscalEntryService.NormalizePisCofinsEntryCst(item.GetStringOrDefault("CST_COFINS", "")),
                         VL_BASE_COFINS_ET = item.GetDecimalOrNull("VL_BC_COFINS"),
                         ALIQ_COFINS_ET = item.GetDecimalOrNull("ALIQ_COFINS"),
                         VL_COFINS_ET = item.GetDecimalOrNull("VL_COFINS"),
-                        CST_IBSCBS = FiscalEntryService.NormalizeThreeDigitTaxCode(item.GetStringOrDefault("IBS_CBS_CST")),
-                        COD_CLASS_TRIB = item.GetStringOrDefault("CCLASSTRIB"),
+                        CST_IBSCBS = FiscalEntryService.NormalizeThreeDigitTaxCode(item.GetStringOrDefault("IBS_CBS_CST", "")),
+                        COD_CLASS_TRIB = item.GetStringOrDefault("CCLASSTRIB", ""),
                         IBS_VBC = item.GetDecimalOrNull("IBS_VBC"),
                         IBSUF_PIBSUF = item.GetDecimalOrNull("IBS_UF_PIBSUF"),
                         IBSUF_VIBSUF = item.GetDecimalOrNull("IBS_UF_VIBSUF"),

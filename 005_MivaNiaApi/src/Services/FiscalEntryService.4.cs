@@ -66,13 +66,13 @@ insert into mv_nota_entrada (
         command.Parameters.Add("cod_filial", NpgsqlDbType.Integer).Value = branchId;
         command.Parameters.Add("id_operacao", NpgsqlDbType.Integer).Value = operation.Id;
         command.Parameters.Add("cod_nota_ent", NpgsqlDbType.Integer).Value = noteCode;
-        command.Parameters.Add("numero", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("NUM_DOC");
-        command.Parameters.Add("modelo", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("COD_MOD");
-        command.Parameters.Add("serie", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("SER");
+        command.Parameters.Add("numero", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("NUM_DOC", "");
+        command.Parameters.Add("modelo", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("COD_MOD", "");
+        command.Parameters.Add("serie", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("SER", "");
         command.Parameters.Add("data_emissao", NpgsqlDbType.Date).Value = issueDate;
         command.Parameters.Add("data_lancamento", NpgsqlDbType.Date).Value = entryDate;
         command.Parameters.Add("cfop", NpgsqlDbType.Text).Value = primaryItem.EntryCfop;
-        command.Parameters.Add("chave", NpgsqlDbType.Text).Value = NormalizeFiscalAccessKey(fiscalDocument.GetStringOrDefault("CHV_NFE"));
+        command.Parameters.Add("chave", NpgsqlDbType.Text).Value = NormalizeFiscalAccessKey(fiscalDocument.GetStringOrDefault("CHV_NFE", ""));
         // The cast is unchecked by default, so a supplierId above int.MaxValue would wrap silently
         // rather than throw.
         command.Parameters.Add("id_pessoa", NpgsqlDbType.Integer).Value = (int)supplierId;
@@ -94,8 +94,8 @@ insert into mv_nota_entrada (
         command.Parameters.Add("id_portador", NpgsqlDbType.Integer).Value = defaults.PortadorId;
         command.Parameters.Add("id_conta", NpgsqlDbType.Integer).Value = defaults.PlanAccountId;
         command.Parameters.Add("id_pl_contabil", NpgsqlDbType.Integer).Value = accountingPlanId;
-        command.Parameters.Add("historico", NpgsqlDbType.Text).Value = $"Nota fiscal {fiscalDocument.GetStringOrDefault("NUM_DOC")} lancada pelo Monitor Fiscal.";
-        command.Parameters.Add("fatura", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("NUM_DOC");
+        command.Parameters.Add("historico", NpgsqlDbType.Text).Value = $"Nota fiscal {fiscalDocument.GetStringOrDefault("NUM_DOC", "")} lancada pelo Monitor Fiscal.";
+        command.Parameters.Add("fatura", NpgsqlDbType.Text).Value = fiscalDocument.GetStringOrDefault("NUM_DOC", "");
         // Counts the parcels even when shouldGenerateFinancial is false, so it can be non-zero
         // while valor_faturar is null.
         command.Parameters.Add("parcelas", NpgsqlDbType.Integer).Value = parcels.Count;

@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using MivaNia.Api.Contracts;
-using MivaNia.Api.Domain.FiscalEntry;
-using MivaNia.Api.Validation;
 using Dapper;
 using Npgsql;
 
@@ -95,8 +92,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         command.Parameters.Add("fracao", NpgsqlTypes.NpgsqlDbType.Numeric).Value = item.Fraction;
         command.Parameters.Add("fracao_tipo", NpgsqlTypes.NpgsqlDbType.Varchar).Value = item.FractionType;
         command.Parameters.Add("cst_icms", NpgsqlTypes.NpgsqlDbType.Varchar).Value = item.IcmsCst;
-        command.Parameters.Add("cst_ipi", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizeIpiEntryCst(raw.GetStringOrDefault("CST_IPI"));
-        command.Parameters.Add("cst_pis_cofins", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizePisCofinsEntryCst(FirstNotBlank(raw.GetStringOrDefault("CST_PIS"), raw.GetStringOrDefault("CST_COFINS")));
+        command.Parameters.Add("cst_ipi", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizeIpiEntryCst(raw.GetStringOrDefault("CST_IPI", ""));
+        command.Parameters.Add("cst_pis_cofins", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizePisCofinsEntryCst(FirstNotBlank(raw.GetStringOrDefault("CST_PIS", ""), raw.GetStringOrDefault("CST_COFINS", "")));
         command.Parameters.Add("item", NpgsqlTypes.NpgsqlDbType.Varchar).Value = raw.GetIntOrNull("NUM_ITEM").GetValueOrDefault().ToString("000", CultureInfo.InvariantCulture);
         command.Parameters.Add("cfop", NpgsqlTypes.NpgsqlDbType.Varchar).Value = item.EntryCfop;
         command.Parameters.Add("quantidade", NpgsqlTypes.NpgsqlDbType.Numeric).Value = item.Quantity;
@@ -196,8 +193,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         command.Parameters.Add("adremicmsret", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("ADREMICMSRET");
         command.Parameters.Add("vicmsmonoret", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("VICMSMONORET");
         command.Parameters.Add("motredadrem", NpgsqlTypes.NpgsqlDbType.Varchar).Value = TextValue("MOTREDADREM");
-        command.Parameters.Add("ibs_cbs_cst", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizeThreeDigitTaxCode(raw.GetStringOrDefault("IBS_CBS_CST"));
-        command.Parameters.Add("cclasstrib", NpgsqlTypes.NpgsqlDbType.Varchar).Value = raw.GetStringOrDefault("CCLASSTRIB");
+        command.Parameters.Add("ibs_cbs_cst", NpgsqlTypes.NpgsqlDbType.Varchar).Value = NormalizeThreeDigitTaxCode(raw.GetStringOrDefault("IBS_CBS_CST", ""));
+        command.Parameters.Add("cclasstrib", NpgsqlTypes.NpgsqlDbType.Varchar).Value = raw.GetStringOrDefault("CCLASSTRIB", "");
         command.Parameters.Add("ibs_vbc", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalOrZero(raw.GetDecimalOrNull("IBS_VBC"));
         command.Parameters.Add("ibs_uf_pibsuf", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalOrZero(raw.GetDecimalOrNull("IBS_UF_PIBSUF"));
         command.Parameters.Add("ibs_uf_vibsuf", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalOrZero(raw.GetDecimalOrNull("IBS_UF_VIBSUF"));
@@ -227,5 +224,10 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         command.Parameters.Add("ibscbsmono_vcbsmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
 
         await command.ExecuteNonQueryAsync(cancellationToken);
+
+        decimal DecimalValue(string name) => DecimalOrZero(raw.GetDecimalOrNull(name));
+        decimal FirstDecimalValue(params string[] names) => names.Select(name => raw.GetDecimalOrNull(name)).FirstOrDefault(value => value is not null) ?? 0m;
+        string TextValue(string name) => raw.GetStringOrDefault(name, "");
+        decimal PerConvertedUnit(decimal value) => item.ConvertedQuantity == 0 ? 0m : Math.Round(value / item.ConvertedQuantity, 6, MidpointRounding.AwayFromZero);
     }
 }

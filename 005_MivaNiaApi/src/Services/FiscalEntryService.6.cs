@@ -23,7 +23,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         {
             const string missingTokenMessage = "Filial sem chave MixFiscal configurada para confirmar a nota como ESCRITURADA.";
             await MarkMixFiscalStatusErrorAsync(settings.Gestores, stored.Id, missingTokenMessage, cancellationToken);
-            await axt.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "MixFiscal Escrituracao",
                 "Monitor -> MixFiscal",
                 "failed",
@@ -49,7 +49,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             // Reached only when the send returned without throwing, so the sent mark never
             // precedes a rejected request.
             await MarkMixFiscalStatusSentAsync(settings.Gestores, stored.Id, cancellationToken);
-            await axt.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "MixFiscal Escrituracao",
                 "Monitor -> MixFiscal",
                 "success",
@@ -62,7 +62,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         catch (FiscalEntryStatusUnavailableException exception)
         {
             await MarkMixFiscalStatusErrorAsync(settings.Gestores, stored.Id, exception.Message, cancellationToken);
-            await axt.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "MixFiscal Escrituracao",
                 "Monitor -> MixFiscal",
                 "failed",
@@ -76,7 +76,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             exception is HttpRequestException or TaskCanceledException or InvalidOperationException)
         {
             await MarkMixFiscalStatusErrorAsync(settings.Gestores, stored.Id, exception.Message, cancellationToken);
-            await axt.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "MixFiscal Escrituracao",
                 "Monitor -> MixFiscal",
                 "failed",
@@ -101,8 +101,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var recipient = raw.GetPropertyOrDefault("Destinatario");
         // Values from the stored key win, and the raw JSON is only a fallback. OnlyDigits drops
         // punctuation, so "12.345.678/0001-90" becomes "12345678000190".
-        var companyCnpj = OnlyDigits(FirstNotBlank(key.CompanyCnpj, recipient.GetStringOrDefault("CNPJ_CPF")));
-        var accessKey = NormalizeFiscalAccessKey(FirstNotBlank(key.AccessKey, document.GetStringOrDefault("CHV_NFE")));
+        var companyCnpj = OnlyDigits(FirstNotBlank(key.CompanyCnpj, recipient.GetStringOrDefault("CNPJ_CPF", "")));
+        var accessKey = NormalizeFiscalAccessKey(FirstNotBlank(key.AccessKey, document.GetStringOrDefault("CHV_NFE", "")));
         // With no CNPJ or no access key, no request is made and nothing is thrown, so the caller
         // still marks the status as sent.
         if (string.IsNullOrWhiteSpace(companyCnpj) || string.IsNullOrWhiteSpace(accessKey))
@@ -134,7 +134,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         using var request = new HttpRequestMessage(HttpMethod.Post, uri);
         request.Headers.TryAddWithoutValidation("X-API-Key", token.Trim());
         request.Content = JsonContent.Create(payload, options: JsonOptions);
-        using var response = await axu.SendAsync(request, cancellationToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
         // The body is read before the status check so that rejections can quote it, cut to 800
         // characters.
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -194,7 +194,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         var supplier = raw.GetPropertyOrDefault("Emitente");
-        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF"));
+        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF", ""));
         var supplierId = string.IsNullOrWhiteSpace(supplierCnpj)
             ? null
             : await ResolveSupplierIdAsync(settings.Gestores, supplierCnpj, cancellationToken);
@@ -206,10 +206,10 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var pending = new List<FiscalEntryPendingProductLinkDto>();
         foreach (var item in items.EnumerateArray())
         {
-            var itemNumber = item.GetStringOrDefault("NUM_ITEM");
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
-            var description = item.GetStringOrDefault("DESCR_ITEM");
+            var itemNumber = item.GetStringOrDefault("NUM_ITEM", "");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
+            var barcode = item.GetStringOrDefault("COD_BARRA", "");
+            var description = item.GetStringOrDefault("DESCR_ITEM", "");
             var blocker = await InspectProductLinkAsync(
                 settings.Gestores,
                 stored.BranchId,
@@ -334,7 +334,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         var supplier = raw.GetPropertyOrDefault("Emitente");
-        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF"));
+        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF", ""));
         var supplierId = string.IsNullOrWhiteSpace(supplierCnpj)
             ? null
             : await ResolveSupplierIdAsync(settings.Gestores, supplierCnpj, cancellationToken);
@@ -349,7 +349,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var result = new List<FiscalEntrySupplierFractionItemDto>();
         foreach (var item in items.EnumerateArray())
         {
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
             // Items with no supplier code or no active supplier link are left out, so the result
             // can be shorter than the document.
             if (string.IsNullOrWhiteSpace(supplierCode))
@@ -372,7 +372,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             result.Add(new FiscalEntrySupplierFractionItemDto(
                 item.GetIntOrNull("NUM_ITEM")?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
                 supplierCode,
-                item.GetStringOrDefault("DESCR_ITEM"),
+                item.GetStringOrDefault("DESCR_ITEM", ""),
                 documentQuantity,
                 DecimalOrZero(item.GetDecimalOrNull("VL_ITEM")),
                 link.ProductId,
@@ -413,7 +413,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         var supplier = raw.GetPropertyOrDefault("Emitente");
-        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF"));
+        var supplierCnpj = OnlyDigits(supplier.GetStringOrDefault("CNPJ_CPF", ""));
         var supplierId = string.IsNullOrWhiteSpace(supplierCnpj)
             ? null
             : await ResolveSupplierIdAsync(settings.Gestores, supplierCnpj, cancellationToken);
@@ -481,12 +481,12 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         // A missing or unparseable DT_DOC falls back to the server's local date.
-        var movement = ParseMixDate(document.GetStringOrDefault("DT_DOC")) ?? DateOnly.FromDateTime(DateTime.Today);
+        var movement = ParseMixDate(document.GetStringOrDefault("DT_DOC", "")) ?? DateOnly.FromDateTime(DateTime.Today);
         return new SupplierProductPurchaseContext(
             unitValue,
             movement,
             quantity,
-            TrimForGestores(document.GetStringOrDefault("NUM_DOC"), 10),
+            TrimForGestores(document.GetStringOrDefault("NUM_DOC", ""), 10),
             "EI");
     }
 

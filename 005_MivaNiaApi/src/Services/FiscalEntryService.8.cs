@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using MivaNia.Api.Models;
 using Npgsql;
-using SkiaSharp;
 
 namespace MivaNia.Api.Services;
 
@@ -44,7 +43,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         var issuer = root.GetPropertyOrDefault("Emitente");
-        var supplierDocument = OnlyDigits(issuer.GetStringOrDefault("CNPJ_CPF"));
+        var supplierDocument = OnlyDigits(issuer.GetStringOrDefault("CNPJ_CPF", ""));
         // Without an issuer document, supplierId stays null and only barcode matches can find
         // products.
         var supplierId = string.IsNullOrWhiteSpace(supplierDocument)
@@ -61,8 +60,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var products = new Dictionary<long, InactiveEntryProduct>();
         foreach (var item in items.EnumerateArray())
         {
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
+            var barcode = item.GetStringOrDefault("COD_BARRA", "");
             var inactiveProducts = await FindInactiveProductsForEntryItemAsync(
                 connection,
                 transaction,
@@ -124,7 +123,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             ? Array.Empty<string>()
             : items
                 .EnumerateArray()
-                .Select(item => OnlyDigits(item.GetStringOrDefault("CFOP")))
+                .Select(item => OnlyDigits(item.GetStringOrDefault("CFOP", "")))
                 .Where(cfop => !string.IsNullOrWhiteSpace(cfop))
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(cfop => cfop, StringComparer.Ordinal)
@@ -166,7 +165,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var result = new Dictionary<string, string>(StringComparer.Ordinal);
         var missing = new List<string>();
         var cfops = items
-            .Select(item => OnlyDigits(item.GetStringOrDefault("CFOP")))
+            .Select(item => OnlyDigits(item.GetStringOrDefault("CFOP", "")))
             .Where(cfop => !string.IsNullOrWhiteSpace(cfop))
             .Distinct(StringComparer.Ordinal)
             .OrderBy(cfop => cfop, StringComparer.Ordinal);
@@ -186,97 +185,6 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             throw new InvalidOperationException("CFOP(s) de item sem vinculo de entrada: " + string.Join(", ", missing) + ". Cadastre o CFOP de entrada antes de lancar.");
         }
         return result;
-    }
-
-    /// <summary>
-    /// Mapped items are grouped by entry CFOP and product tax code, so each pair is checked once.
-    /// Entry 1102 with tax code 060 gives key "1102|060". An item whose CFOP has no resolved entry
-    /// CFOP gets key "|060". Unmapped items are skipped here.
-    /// </summary>
-    private static async Task<IReadOnlyList<string>> ValidateProductPurchaseTaxRulesAsync(GestoresConnectionSettingsDto settings, string branchId, long supplierId, IReadOnlyList<JsonElement> items, IReadOnlyDictionary<string, string> itemEntryCfops, CancellationToken cancellationToken)
-    {
-        var blockers = new List<string>();
-        var requiredOperations = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
-        foreach (var item in items)
-        {
-            var itemNumber = item.GetStringOrDefault("NUM_ITEM");
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
-            var description = item.GetStringOrDefault("DESCR_ITEM");
-            var itemCfop = OnlyDigits(item.GetStringOrDefault("CFOP"));
-            var entryCfop = itemEntryCfops.TryGetValue(itemCfop, out var resolvedEntryCfop) ? resolvedEntryCfop : string.Empty;
-            var product = await FindMappedProductSummaryAsync(settings, branchId, supplierId, supplierCode, barcode, cancellationToken);
-            if (product is null)
-            {
-                continue;
-            }
-            var operationCode = $"{OnlyDigits(entryCfop)}|{product.TaxCode}";
-            if (!requiredOperations.TryGetValue(operationCode, out var productCodes))
-            {
-                // Case-insensitive, so several items for one product list its code once in the
-                // blocker.
-                productCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                requiredOperations[operationCode] = productCodes;
-            }
-            productCodes.Add(product.ProductCode);
-        }
-        foreach (var requiredOperation in requiredOperations.OrderBy(pair => pair.Key, StringComparer.Ordinal))
-        {
-            // Splitting back relies on neither the entry CFOP nor the tax code containing '|'.
-            var parts = requiredOperation.Key.Split('|');
-            var entryCfop = parts[0];
-            var taxCode = parts[1];
-            if (!await TaxEntryOperationExistsAsync(settings, taxCode, branchId, entryCfop, supplierId, cancellationToken))
-            {
-                blockers.Add($"Ausencia de tributacao de entrada para CFOP {OnlyDigits(entryCfop)}, icms {taxCode}, filial {branchId}, fornecedor {supplierId} ({string.Join(", ", requiredOperation.Value.OrderBy(code => code, StringComparer.OrdinalIgnoreCase))}).");
-            }
-        }
-        return blockers;
-    }
-
-    /// <summary>
-    /// A mapped product with a positive cost is blocked when its caixa price is below cost plus 5%,
-    /// rounded to cents half away from zero. Cost 10.00 needs 10.50; cost 3.33 gives 3.4965, so
-    /// 3.50; cost 0.10 gives 0.105, so 0.11. A price equal to the minimum passes.
-    /// </summary>
-    private static async Task<IReadOnlyList<ProductCostSafetyBlocker>> ValidateProductCostSafetyAsync(
-        GestoresConnectionSettingsDto settings,
-        string branchId,
-        long supplierId,
-        IReadOnlyList<JsonElement> items,
-        CancellationToken cancellationToken)
-    {
-        var results = new List<ProductCostSafetyBlocker>();
-        foreach (var item in items)
-        {
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
-            var product = await FindProductCostSummaryAsync(settings, branchId, supplierId, supplierCode, barcode, cancellationToken);
-            if (product is null)
-            {
-                continue;
-            }
-
-            // Zero or negative cost gives no basis for a minimum, so the item is not checked.
-            if (product.Cost <= 0m)
-            {
-                continue;
-            }
-
-            var minimumSuggestedPrice = Math.Round(product.Cost * 1.05m, 2, MidpointRounding.AwayFromZero);
-            if (product.CaixaPrice < minimumSuggestedPrice)
-            {
-                results.Add(new ProductCostSafetyBlocker(
-                    product.ProductCode,
-                    product.Description,
-                    product.Cost,
-                    product.CaixaPrice,
-                    minimumSuggestedPrice,
-                    false));
-            }
-        }
-
-        return results;
     }
 
     /// <summary>
@@ -367,10 +275,10 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var blockers = new List<string>();
         foreach (var item in items.EnumerateArray())
         {
-            var itemNumber = item.GetStringOrDefault("NUM_ITEM");
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
-            var description = item.GetStringOrDefault("DESCR_ITEM");
+            var itemNumber = item.GetStringOrDefault("NUM_ITEM", "");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
+            var barcode = item.GetStringOrDefault("COD_BARRA", "");
+            var description = item.GetStringOrDefault("DESCR_ITEM", "");
             var blocker = await InspectProductLinkAsync(settings, branchId, supplierId, supplierCode, barcode, cancellationToken);
             // The rentability check runs only when the link itself has no blocker. An item with a
             // link problem gets just that one message.
@@ -407,11 +315,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         var blockers = new List<string>();
         foreach (var item in items)
         {
-            var itemNumber = item.GetStringOrDefault("NUM_ITEM");
-            var supplierCode = item.GetStringOrDefault("COD_ITEM");
-            var barcode = item.GetStringOrDefault("COD_BARRA");
-            var description = item.GetStringOrDefault("DESCR_ITEM");
-            var itemType = item.GetStringOrDefault("TIPO_ITEM");
+            var itemNumber = item.GetStringOrDefault("NUM_ITEM", "");
+            var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
+            var barcode = item.GetStringOrDefault("COD_BARRA", "");
+            var description = item.GetStringOrDefault("DESCR_ITEM", "");
+            var itemType = item.GetStringOrDefault("TIPO_ITEM", "");
 
             // Imported service items skip both special-flow checks.
             if (await IsImportedServiceItemAsync(settings, item, cancellationToken))

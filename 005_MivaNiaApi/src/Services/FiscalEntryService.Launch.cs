@@ -193,7 +193,7 @@ limit 1;
         bool useProductTaxRule,
         CancellationToken cancellationToken)
     {
-        var supplierCode = item.GetStringOrDefault("COD_ITEM");
+        var supplierCode = item.GetStringOrDefault("COD_ITEM", "");
         // All joins except motivo and product_tax are inner. A product that lacks a price row for
         // this branch or an est_fornecedor link is reported as not linked. When several links
         // match the supplier code, the one with the lowest id_imp_prod wins. A fraction of 0 or
@@ -349,14 +349,14 @@ limit 1;
             reader.GetDecimal(9),
             reader.GetDecimal(10),
             reader.GetDecimal(11),
-            FirstNotBlank(item.GetStringOrDefault("NCM"), reader.GetString(12)),
-            FirstNotBlank(item.GetStringOrDefault("CEST"), reader.GetString(13)),
+            FirstNotBlank(item.GetStringOrDefault("NCM", ""), reader.GetString(12)),
+            FirstNotBlank(item.GetStringOrDefault("CEST", ""), reader.GetString(13)),
             useProductTaxRule && effectivePurchaseTaxRule is not null
                 ? effectivePurchaseTaxRule.EntryCfop
                 : entryCfop,
             useProductTaxRule && effectivePurchaseTaxRule is not null
                 ? effectivePurchaseTaxRule.IcmsCst
-                : NormalizeThreeDigitTaxCode(item.GetStringOrDefault("CST_ICMS")),
+                : NormalizeThreeDigitTaxCode(item.GetStringOrDefault("CST_ICMS", "")),
             quantity,
             convertedQuantity,
             unitValue,
@@ -402,8 +402,8 @@ limit 1;
                 // falls back to the entry date.
                 parcels.Add(new LaunchParcel(
                     index,
-                    FirstNotBlank(duplicata.GetStringOrDefault("NDUP"), index.ToString(CultureInfo.InvariantCulture)),
-                    ParseIsoDate(duplicata.GetStringOrDefault("DVENC")) ?? entryDate,
+                    FirstNotBlank(duplicata.GetStringOrDefault("NDUP", ""), index.ToString(CultureInfo.InvariantCulture)),
+                    ParseIsoDate(duplicata.GetStringOrDefault("DVENC", "")) ?? entryDate,
                     value));
                 index++;
             }

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Xml.Linq;
-using MivaNia.Api.Infrastructure;
 using MivaNia.Api.Models;
 using Dapper;
 using Npgsql;
@@ -70,11 +69,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         await _communicationEvents.LogAsync(
             settings.Gestores,
             new CommunicationEventCreateDto(
-                Integration: "MixFiscal Escrituracao",
-                Route: "MixFiscal -> Monitor",
+                System: "MixFiscal Escrituracao",
+                Direction: "MixFiscal -> Monitor",
                 Status: "processing",
                 Title: "Consulta de notas classificadas iniciada",
-                Message: "Buscando chaves com status CLASSIFICADO sem filtro de periodo."),
+                Detail: "Buscando chaves com status CLASSIFICADO sem filtro de periodo."),
             cancellationToken);
 
         foreach (var branch in enabledBranches)
@@ -204,11 +203,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         await _communicationEvents.LogAsync(
             settings.Gestores,
             new CommunicationEventCreateDto(
-                Integration: "MixFiscal Escrituracao",
-                Route: "MixFiscal -> Monitor",
+                System: "MixFiscal Escrituracao",
+                Direction: "MixFiscal -> Monitor",
                 Status: status,
                 Title: "Consulta de notas classificadas finalizada",
-                Message: message),
+                Detail: message),
             cancellationToken);
 
         return new FiscalEntrySyncResultDto(status, message, keysReceived, documentsLoaded, ready, waitingOperation, waitingProduct, rejected);
@@ -289,11 +288,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         await _communicationEvents.LogAsync(
             settings.Gestores,
             new CommunicationEventCreateDto(
-                Integration: "MixFiscal Escrituracao",
-                Route: "Monitor -> MixFiscal",
+                System: "MixFiscal Escrituracao",
+                Direction: "Monitor -> MixFiscal",
                 Status: "success",
                 Title: "XML manual enviado",
-                Message: message,
+                Detail: message,
                 BranchId: branch.BranchId,
                 BranchName: branch.BranchName),
             cancellationToken);
@@ -431,11 +430,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             await _communicationEvents.LogAsync(
                 settings.Gestores,
                 new CommunicationEventCreateDto(
-                    Integration: "Gestores",
-                    Route: "Monitor -> Gestores",
+                    System: "Gestores",
+                    Direction: "Monitor -> Gestores",
                     Status: "failed",
                     Title: "Lancamento fiscal bloqueado",
-                    Message: detail,
+                    Detail: detail,
                     BranchId: stored.BranchId),
                 cancellationToken);
             return new FiscalEntryLaunchResultDto(documentId, RejectedStatus, detail);
@@ -461,11 +460,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
             await _communicationEvents.LogAsync(
                 settings.Gestores,
                 new CommunicationEventCreateDto(
-                    Integration: "Gestores",
-                    Route: "Monitor -> Gestores",
+                    System: "Gestores",
+                    Direction: "Monitor -> Gestores",
                     Status: "failed",
                     Title: "Lancamento fiscal no Gestores falhou",
-                    Message: detail,
+                    Detail: detail,
                     BranchId: stored.BranchId),
                 cancellationToken);
             return new FiscalEntryLaunchResultDto(documentId, RejectedStatus, detail);
@@ -483,7 +482,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         }
 
         // Only Confirmed is reported as sent; every other notification result reads as pending.
-        var message = writtenStatusResult == FiscalEntryWrittenStatusNotificationResult.Confirmed
+        var message = writtenStatusResult == FiscalEntryWrittenStatusNotificationResult.Sent
             ? $"Nota fiscal lancada no Gestores. ID da entrada: {gestoresEntryId}. Status ESCRITURADA enviado para a MixFiscal."
             : $"Nota fiscal lancada no Gestores. ID da entrada: {gestoresEntryId}. Status ESCRITURADA ficou pendente para reenvio.";
 
