@@ -32,6 +32,6 @@ namespace MivaNia.Api.Models
         string? AccessKey,
         string Status,
         string Message,
-        long? DocumentId,
-        long? GestoresEntryId);
+        long? DocumentId = null,
+        long? GestoresEntryId = null);
 }
