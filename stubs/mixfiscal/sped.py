@@ -5,7 +5,9 @@ POST /v1/cenarios                      creates a scenario from the posted fields
 POST /v1/sped/0200_tabelaidentificacaoitens?apagarItems=S|N
                                        a list of items: S replaces the company's catalog, N adds/updates by cod_item
 POST /v1/sped/<record>                 one SPED record object (0000, 0150, 0190, 0220), kept in arrival order
-POST /v1/produtos | /v1/ofertas | /v1/ofertas/produtos   a list of pricing items, kept per cod_item (or idoferta)
+POST /v1/produtos | /v1/ofertas | /v1/ofertas/produtos   a list of pricing items, kept per company and cod_item (or idoferta)
+GET  /v1/precos/liberados?cnpj_empresa=   the data file's "precos_liberados" rows of that company for products it
+                                       posted to /v1/produtos, with preco_anterior = the posted valor_venda
 Items without cnpj_empresa (or cod_item where it keys) are refused with 400. What was posted is kept in the
 --store JSON file (default: none, memory only) so a test can read what arrived.
 """
@@ -34,7 +36,7 @@ def handle(handler, method):
     """Answers the routes above; False when the path is not one of them."""
     url = urlparse(handler.path)
     path = url.path[len("/v1/"):] if url.path.startswith("/v1/") else ""
-    if not (path == "cenarios" or path.startswith("sped/") or path in PRICING):
+    if not (path in ("cenarios", "precos/liberados") or path.startswith("sped/") or path in PRICING):
         return False
     with open(handler.server.data_path, encoding="utf-8") as f:
         token = handler.server.token or json.load(f).get("token", "")
@@ -75,6 +77,13 @@ def route(server, method, path, query, body):
     if path == "cenarios" and method == "GET":
         cnpj = query.get("cnpj_empresa", [""])[0]
         return 200, [s for s in data["cenarios"] if not cnpj or s.get("cnpj_empresa") == cnpj]
+    if path == "precos/liberados" and method == "GET":
+        cnpj = query.get("cnpj_empresa", [""])[0]
+        with open(server.data_path, encoding="utf-8") as f:
+            released = json.load(f).get("precos_liberados", [])
+        posted = data["pricing"].get("produtos", {})
+        return 200, [dict(r, preco_anterior=posted["%s|%s" % (cnpj, r["cod_item"])].get("valor_venda")) for r in released
+                     if r.get("cnpj_empresa") == cnpj and "%s|%s" % (cnpj, r.get("cod_item")) in posted]
     if method != "POST":
         return 405, {"error": "method_not_allowed"}
     if path == "cenarios":
@@ -102,5 +111,5 @@ def route(server, method, path, query, body):
     if not isinstance(body, list) or any(not isinstance(i, dict) or not i.get(key) for i in body):
         return 400, {"error": "bad_request", "message": "Envie uma lista de itens com " + key + "."}
     for item in body:
-        data["pricing"].setdefault(path, {})[str(item[key])] = item
+        data["pricing"].setdefault(path, {})["%s|%s" % (item.get("cnpj_empresa", ""), item[key])] = item
     return 200, {"recebidos": len(body)}

@@ -185,6 +185,12 @@ and exists (
 )
 and exists (
     select 1
+    from pg_indexes
+    where schemaname = 'public'
+      and indexname = 'uq_monitor_product_send_events_branch_product'
+)
+and exists (
+    select 1
     from information_schema.columns
     where table_schema = 'public'
     and table_name = 'monitor_pricing_price_returns'
@@ -718,6 +724,10 @@ create index if not exists ix_monitor_product_send_events_request
 
 create index if not exists ix_monitor_product_send_events_lookup_latest
     on monitor_product_send_events (branch_id, product_code, sent_at desc, received_at desc, id desc);
+
+-- One row per branch and product: the 0200 send upserts on (branch_id, product_code).
+create unique index if not exists uq_monitor_product_send_events_branch_product
+    on monitor_product_send_events (branch_id, product_code);
 
 create table if not exists monitor_pricing_item_state (
     id bigserial primary key,
