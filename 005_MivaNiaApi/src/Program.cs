@@ -54,6 +54,7 @@ builder.Services.AddHttpClient<IFiscalEntryService, FiscalEntryService>();
 // products: tax details, send preferences and audit log
 builder.Services.AddSingleton<IProductTaxDetailsService, ProductTaxDetailsService>();
 builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceService>();
+builder.Services.AddSingleton<IProductMonitorService, ProductMonitorService>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();

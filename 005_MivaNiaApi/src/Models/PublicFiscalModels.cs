@@ -46,4 +46,7 @@ public sealed record ProductMonitorDto(
     string? ReviewMessage,
     string? ApplicationIssueMessage,
     string? ApplicationIssueKind,
-    bool HasApplicationIssue);
+    bool HasApplicationIssue)
+{
+    public ProductConformanceDto? Conformance { get; init; }
+}

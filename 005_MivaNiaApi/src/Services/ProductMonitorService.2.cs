@@ -277,23 +277,23 @@ public sealed partial class ProductMonitorService : IProductMonitorService
     }
 
     /// <summary>
-    /// ReturnReceived merges "corrected" and "return_received", and WaitingUser is always 0.
+    /// Corrected merges "corrected" and "return_received", and WaitingUser is always 0.
     /// ApplicationIssues counts the flag, so a product may also appear in a condition bucket.
-    /// Pending totals changed fields, not products, so two products with 3 changes each give 6.
+    /// ChangedFields totals changed fields, not products, so two products with 3 changes each give 6.
     /// </summary>
     private static ProductSummaryDto BuildSummary(IReadOnlyList<ProductMonitorDto> products) =>
         new(
             Total: products.Count,
             LoadedFromGestores: products.Count(product => product.Condition == "loaded_from_gestores"),
             Correct: products.Count(product => product.Condition == "correct"),
-            ReturnReceived: products.Count(product =>
+            Corrected: products.Count(product =>
                 product.Condition is "corrected" or "return_received"),
             NeedsReview: products.Count(product => product.Condition == "needs_review"),
             ApplicationIssues: products.Count(product => product.HasApplicationIssue),
             WaitingUser: 0,
-            WaitingMixfiscal: products.Count(product => product.Condition == "waiting_mixfiscal"),
+            WaitingMixFiscal: products.Count(product => product.Condition == "waiting_mixfiscal"),
             Failed: products.Count(product => product.Condition == "failed"),
-            Pending: products.Sum(product => product.Changes.Count));
+            ChangedFields: products.Sum(product => product.Changes.Count));
     
     /// <summary>
     /// Precedence runs inactive first, then any return, then the latest send event. An inactive
@@ -411,7 +411,7 @@ public sealed partial class ProductMonitorService : IProductMonitorService
         DateTimeOffset CapturedAt,
         ProductSummaryDto Summary);
 
-    private sealed record ProductFilterOptionsCacheEntry(
+    private sealed partial record ProductFilterOptionsCacheEntry(
         DateTimeOffset CapturedAt,
         ProductFilterOptionsResponseDto Options);
 }

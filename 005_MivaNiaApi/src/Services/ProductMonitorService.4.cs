@@ -1,5 +1,4 @@
 using Dapper;
-using MivaNia.Api.Configuration;
 using MivaNia.Api.Models;
 using Microsoft.Extensions.Options;
 
@@ -7,8 +6,6 @@ namespace MivaNia.Api.Services;
 
 public sealed partial class ProductMonitorService : IProductMonitorService
 {
-    private sealed record TaxDashboardCacheEntry(DateTimeOffset CapturedAt, ProductTaxDashboardDto Dashboard);
-
     private sealed record ProductReturnRow(
         string Module,
         string FieldName,
@@ -53,7 +50,7 @@ public sealed partial class ProductMonitorService : IProductMonitorService
         public decimal TotalSold => Branches.Sum(branch => branch.TotalSold);
     }
 
-    private sealed record Lc224ReportBranch(
+    private sealed partial record Lc224ReportBranch(
         string Id,
         string Name,
         IReadOnlyList<Lc224SalesReportRow> Rows)

@@ -4,10 +4,8 @@ using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using MivaNia.Api.Models;
-using MivaNia.Api.Services.GestoresProgress;
 using Dapper;
 using Npgsql;
-using SkiaSharp;
 
 namespace MivaNia.Api.Services;
 
@@ -26,7 +24,7 @@ public sealed partial class ProductMonitorService : IProductMonitorService
         var sendRequestRows = new List<(long RequestId, string? LastResponse)>();
         try
         {
-            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _environment.SupportDatabaseName, 120));
+            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
             await connection.OpenAsync(cancellationToken);
 
             // A request stays eligible until some event row references it; each call handles at

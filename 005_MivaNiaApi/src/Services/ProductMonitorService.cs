@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dapper;
-using MivaNia.Api.Data;
 using MivaNia.Api.Models;
 using Npgsql;
 
@@ -32,7 +31,7 @@ public sealed partial class ProductMonitorService : IProductMonitorService
 
         try
         {
-            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, ban.SupportDatabaseName, 120));
+            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
             await connection.OpenAsync(cancellationToken);
             await using var command = new NpgsqlCommand { Connection = connection };
             // The suffix i ties each VALUES row to its own pair of parameters, so the names must
@@ -308,7 +307,7 @@ group by lf.branch_id, lf.product_code;
 
         try
         {
-            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, ban.SupportDatabaseName, 120));
+            await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120));
             await connection.OpenAsync(cancellationToken);
             // This is the same aggregation as the per-product query; only the row source differs.
             // It reads every product of the branch, or of all branches when the bound branch id is
