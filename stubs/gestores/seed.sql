@@ -81,3 +81,19 @@ insert into est_fornecedor (id_estfornecedor, cod_estfornecedor, id_produto, cod
 update seg_tabela set seq = 2 where cod_filial = 1 and tabela = 'cad_unidade';
 update seg_tabela set seq = 1 where cod_filial = 1 and tabela = 'est_fornecedor';
 -- == end of SPED 0200 block ==
+
+-- == Fiscal entry (MivaNia): branch 1 prices of the rice and the beans; the rice supplier's code
+-- ARZ5 linked to the rice (the beans are found by barcode only, with no supplier link); the purchase
+-- operation 1 (stock, billing, location 1, account 10, cost centre 20) and the purchase account. ==
+insert into est_produto_preco (id_produto, cod_filial, preco_compra, preco_venda, preco_custo, preco_custo_medio, custo_contabil) values
+(100001, 1, 19.50, 27.90, 19.50, 19.50, 19.50),
+(100002, 1, 5.80, 8.49, 5.80, 5.80, 5.80);
+insert into import_produto (id_imp_prod, cod_imp_prod, cod_filial, id_pessoa, id_produto, codfornecedor, sistema, sit, fracao, tipo_fracao) values
+(100001, 1, 1, 1, 100001, 'ARZ5', 'F', 'A', 1, 'M');
+update seg_tabela set seq = 1 where cod_filial = 1 and tabela = 'import_produto';
+insert into fis_tipo_operacao (id_operacao, cod_filial, cod_operacao, desc_operacao, tipo, movimenta_estoque, gera_faturamento,
+    compra_gera_pagar_receber, sem_pagamento, tipo_documento, id_local, id_pl_conta, id_custo, sit) values
+(100001, 1, 1, 'COMPRA PARA COMERCIALIZACAO', 'E', 'S', 'S', 'S', 'N', 'NF', 1, 10, 20, 'A');
+insert into ciap_plano_conta (id_pl_contabil, cod_filial, cod_cta, nome_cta, sit) values
+(100001, 1, '2.1.01.01.00.00', 'COMPRA DE MERCADORIAS', 'A');
+-- == end of fiscal entry block ==

@@ -334,7 +334,6 @@ public sealed partial class FiscalEntryService
             from cad_pessoa
             where regexp_replace(coalesce(cnpj_cpf, ''), '[^0-9]', '', 'g') = @document
               and coalesce(sit, 'A') = 'A'
-              and data_ex is null
             order by id_pessoa
             limit 1;
             """, connection);
