@@ -89,6 +89,100 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
         Assert.All(refused, status => Assert.Equal(HttpStatusCode.Unauthorized, status));
     }
 
+    private static string Xml(string key, string model = "55", string root = "nfeProc") => $"""
+        <{root} xmlns="http://www.portalfiscal.inf.br/nfe"><NFe><infNFe Id="NFe{key}"><ide><mod>{model}</mod><serie>1</serie><nNF>4567</nNF></ide>
+        <emit><CNPJ>98765432000198</CNPJ><xNome>DISTRIBUIDORA ALFA</xNome></emit><dest><CNPJ>12345678000195</CNPJ><xNome>LOJA UM</xNome></dest>
+        <det nItem="1"><prod><cProd>A1</cProd><cEAN>7890000000017</cEAN><xProd>ARROZ 5KG</xProd><NCM>10063021</NCM><CFOP>5102</CFOP><uCom>UN</uCom>
+        <qCom>10.0000</qCom><vUnCom>20.50</vUnCom><vProd>205.00</vProd></prod><imposto><ICMS><ICMS00><CST>00</CST><vICMS>36.90</vICMS></ICMS00></ICMS></imposto></det>
+        <det nItem="2"><prod><cProd>B2</cProd><xProd>FEIJAO 1KG</xProd><CFOP>5405</CFOP><qCom>2</qCom><vProd>16.00</vProd></prod><imposto><ICMS><ICMSSN500><CSOSN>500</CSOSN></ICMSSN500></ICMS></imposto></det>
+        </infNFe></NFe></{root}>
+        """;
+
+    /// <summary>Stores a document as the engine leaves it in the support database; returns its 44-digit key.</summary>
+    private async Task<string> StoreDocumentAsync(string? xml = null, string documentType = "procNFe", string model = "55", bool hasXml = true)
+    {
+        var key = $"35261298765432000198{model}001{Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999)}123456";
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(Settings.Gestores, "MonitorFiscal", 15));
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand("""
+            insert into monitor_fiscal_documents (branch_id, branch_name, branch_cnpj, access_key, document_type, status, issuer_name, issuer_cnpj,
+                recipient_cnpj, series, number, issued_at, total_value, protocol, nsu, xml)
+            values ('1', 'Loja 1', '12345678000195', @key, @type, 'downloaded', 'DISTRIBUIDORA ALFA', '98765432000198',
+                '12345678000195', '1', '4567', now(), 221, '135260000000001', '000000000000321', @xml)
+            """, connection);
+        command.Parameters.AddWithValue("key", key);
+        command.Parameters.AddWithValue("type", documentType);
+        command.Parameters.AddWithValue("xml", hasXml ? xml ?? Xml(key, model) : DBNull.Value);
+        await command.ExecuteNonQueryAsync();
+        return key;
+    }
+
+    [Fact]
+    public async Task Overview_lists_stored_documents_by_filter_and_hides_summaries_unless_asked()
+    {
+        var key = await StoreDocumentAsync();
+        var summary = await StoreDocumentAsync(documentType: "resNFe");
+        var overview = await _client.GetFromJsonAsync<FiscalDocumentOverviewDto>($"/api/monitor/fiscal-documents/overview?accessKey={key}");
+        var document = Assert.Single(overview!.Documents);
+        Assert.Equal((key, "55", "DISTRIBUIDORA ALFA", true, "pending"), (document.AccessKey, document.DocumentModel, document.IssuerName, document.HasXml, document.FiscalEntryStatus));
+        Assert.Contains(overview.Branches, branch => branch.BranchId == "1");
+        Assert.Empty((await _client.GetFromJsonAsync<FiscalDocumentOverviewDto>($"/api/monitor/fiscal-documents/overview?accessKey={summary}"))!.Documents);
+        Assert.Single((await _client.GetFromJsonAsync<FiscalDocumentOverviewDto>($"/api/monitor/fiscal-documents/overview?accessKey={summary}&hideSefazSummaries=false"))!.Documents);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _client.GetAsync("/api/monitor/fiscal-documents/overview?periodBasis=whenever")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Xml_details_and_danfe_come_from_the_stored_document()
+    {
+        var key = await StoreDocumentAsync();
+        var route = $"/api/monitor/fiscal-documents/branches/1/documents/{key}";
+        Assert.Equal(Xml(key), await _client.GetStringAsync($"{route}/xml"));
+        var details = await _client.GetFromJsonAsync<FiscalDocumentDetailsDto>($"{route}/details");
+        Assert.Equal("LOJA UM", details!.RecipientName);
+        Assert.Equal(new[] { ("A1", "5102", "00", (decimal?)36.90m), ("B2", "5405", "500", null) },
+            details.Items.Select(item => (item.ProductCode!, item.Cfop!, item.Cst!, item.IcmsValue)));
+        var danfe = await _client.GetAsync($"{route}/danfe");
+        Assert.Equal("application/pdf", danfe.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("ARROZ 5KG", System.Text.Encoding.Latin1.GetString(await danfe.Content.ReadAsByteArrayAsync()));
+    }
+
+    [Fact]
+    public async Task A_document_without_xml_has_no_xml_or_danfe_and_an_unknown_key_is_not_found()
+    {
+        var summary = await StoreDocumentAsync(documentType: "resNFe", hasXml: false);
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/monitor/fiscal-documents/branches/1/documents/{summary}/xml")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await _client.GetAsync($"/api/monitor/fiscal-documents/branches/1/documents/{summary}/danfe")).StatusCode);
+        Assert.False((await _client.GetFromJsonAsync<FiscalDocumentDetailsDto>($"/api/monitor/fiscal-documents/branches/1/documents/{summary}/details"))!.HasXml);
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/monitor/fiscal-documents/branches/2/documents/{summary}/xml")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Consult_reports_the_engine_state_and_manifest_leaves_the_event_pending_for_the_engine()
+    {
+        var key = await StoreDocumentAsync();
+        var consult = await (await _client.PostAsync("/api/monitor/fiscal-documents/branches/1/consult", null)).Content.ReadFromJsonAsync<FiscalDocumentConsultResultDto>();
+        Assert.Contains(consult!.Documents, document => document.AccessKey == key);
+
+        var manifest = await _client.PostAsJsonAsync($"/api/monitor/fiscal-documents/branches/1/documents/{key}/manifest", new FiscalDocumentManifestRequestDto("210210"));
+        Assert.Equal(("pending", "210210"), await manifest.Content.ReadFromJsonAsync<FiscalDocumentManifestResultDto>() is { } result ? (result.Status, result.EventCode) : default);
+        Assert.Equal("pending", await SupportScalarAsync($"select status from monitor_fiscal_document_manifest_events where access_key = '{key}'"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await _client.PostAsJsonAsync($"/api/monitor/fiscal-documents/branches/1/documents/{key}/manifest", new FiscalDocumentManifestRequestDto("999999"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Fiscal_entry_action_refuses_an_unknown_action_and_fails_events_other_models_and_bad_keys()
+    {
+        var eventFile = await StoreDocumentAsync(xml: Xml("0", root: "procEventoNFe"));
+        var nfce = await StoreDocumentAsync(model: "65");
+        const string route = "/api/monitor/fiscal-documents/documents/actions/fiscal-entry";
+        Assert.Equal(HttpStatusCode.BadRequest, (await _client.PostAsJsonAsync(route, new FiscalDocumentFiscalEntryActionRequestDto("delete", [new("1", eventFile)]))).StatusCode);
+        var result = await (await _client.PostAsJsonAsync(route, new FiscalDocumentFiscalEntryActionRequestDto("send",
+            [new("1", eventFile), new("1", nfce), new("1", "123")]))).Content.ReadFromJsonAsync<FiscalDocumentFiscalEntryActionResultDto>();
+        Assert.Equal(("failed", 3), (result!.Status, result.Failed));
+        Assert.Contains("evento", result.Items[0].Message);
+        Assert.Contains("Modelo detectado: 65", result.Items[1].Message);
+    }
+
     [Fact]
     public async Task Certificate_needs_its_passphrase_reports_expiry_and_is_missing_once_deleted()
     {
@@ -100,5 +194,75 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
         await Certificates.DeleteAsync(Settings.Gestores, "1", default);
         var status = Assert.Single(await Certificates.GetStatusesAsync(Settings.Gestores, [branch], default));
         Assert.Equal(("missing", false), (status.Status, status.HasCertificate));
+    }
+}
+
+/// <summary>C100/C170 sends of Gestores entry notes to the MixFiscal stand-in (SpedFactory: token of branch 1).</summary>
+public sealed class FiscalDocumentSendTests(SpedFactory sped) : IClassFixture<SpedFactory>
+{
+    private IFiscalDocumentSendService Send => sped.App.Services.GetRequiredService<IFiscalDocumentSendService>();
+    private static readonly BranchIntegrationSettingsDto Branch1 = new("1", "Loja 1", "12345678000195", "SP", SpedFactory.Token, true, "producao", "", "");
+    private IntegrationSettingsDto Settings => sped.Settings() with { Branches = [Branch1] };
+
+    private async Task GestoresAsync(string sql, params (string Name, object Value)[] parameters)
+    {
+        await using var db = new NpgsqlConnection(DatabaseConnectionStrings.Gestores(Settings.Gestores));
+        await db.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, db);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+        await command.ExecuteNonQueryAsync();
+    }
+
+    private async Task<(long Id, string Key, DateTime Date)> NoteAsync(decimal cost)
+    {
+        var id = Random.Shared.NextInt64(1_000_000_000, 9_000_000_000);
+        var key = $"3526121234567800019555001{id:D10}123456789"[..44];
+        var date = new DateTime(2090, 1, 1).AddDays(Random.Shared.Next(3000));
+        await GestoresAsync("""
+            insert into mv_nota_entrada (id_nota_ent, cod_filial, numero, modelo, serie, data_emissao, chave, total_nota, sit, situacao_documento, id_pessoa)
+            values (@id, 1, 321, '55', '1', @date, @key, 150, 'A', '00', 7);
+            insert into mv_nota_entrada_itens (id_item, id_nota_ent, item, cod_item, desc_item, cfop, quantidade, total, cst_icms, p_compra, p_custo)
+            values (@id, @id, 1, '1', 'ARROZ', '1102', 10, 100, '00', 9.5, @cost), (@id + 1, @id, 2, '2', 'FEIJAO', '1102', 5, 50, '00', 9, 10.2);
+            """, ("id", id), ("date", date), ("key", key), ("cost", cost));
+        return (id, key, date);
+    }
+
+    private Task DeleteAsync(long id) => GestoresAsync("delete from mv_nota_entrada_itens where id_nota_ent = @id; delete from mv_nota_entrada where id_nota_ent = @id", ("id", id));
+
+    [Fact]
+    public async Task Entry_notes_go_as_C100_with_C170_items_and_the_next_send_starts_after_the_cursor()
+    {
+        var note = await NoteAsync(10.4m);
+        try
+        {
+            Assert.True(await Send.SendFullLoadForAllEnabledBranchesAsync(Settings, 0, default) >= 1);
+            var records = sped.Posted().GetProperty("records");
+            var c100 = Assert.Single(records.GetProperty("sped/c100_documentofiscal").EnumerateArray(), r => r.GetProperty("chv_nfe").GetString() == note.Key);
+            Assert.Equal(("12345678000195", "0", "321", 150m), (c100.GetProperty("cnpj_empresa").GetString(), c100.GetProperty("ind_oper").GetString(), c100.GetProperty("num_doc").GetString(), c100.GetProperty("valor_doc").GetDecimal()));
+            var items = records.GetProperty("sped/c170").EnumerateArray().Where(r => r.GetProperty("chv_nfe").GetString() == note.Key).ToArray();
+            Assert.Equal(new[] { 10.4m, 10.2m }, items.Select(i => i.GetProperty("custo_com_imposto_erp").GetDecimal()));
+
+            Assert.Equal(0, await Send.SendForBranchAsync(Settings, 0, Branch1, default));
+            Assert.Equal(1, await Send.SendPeriodForAllEnabledBranchesAsync(Settings, 0, note.Date, note.Date, default));
+        }
+        finally
+        {
+            await DeleteAsync(note.Id);
+        }
+    }
+
+    [Fact]
+    public async Task An_item_without_cost_stops_the_send_before_MixFiscal()
+    {
+        var note = await NoteAsync(0m);
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Send.SendPeriodForAllEnabledBranchesAsync(Settings, 0, note.Date, note.Date, default));
+            Assert.Contains("fora do contrato", error.Message);
+        }
+        finally
+        {
+            await DeleteAsync(note.Id);
+        }
     }
 }
