@@ -6,7 +6,7 @@ Answers with the ICMS / PIS rows of a JSON data file: {"token": "...", "icms": [
 A row is found by its "prod_ean" (leading zeros ignored; a row may name the EAN it answers for in
 "ean_consulta" instead) or by a piece of its "descritivo_produto"; ICMS rows with "uf_origem" must
 match ufSaida. Every request needs the header X-API-Key equal to the file's token (or --token).
-SPED and pricing intake routes: see sped.py. Fiscal entry (NF-e upload, classified notes, status): fiscal_entry.py.
+SPED and pricing intake routes: see sped.py. Fiscal entry (NF-e upload, classified notes, status): fiscal_entry.py. Returns of the 0200 catalogue: see returns.py.
 usage: server.py --port N [--data FILE] [--token TOKEN] [--store FILE]
 """
 import argparse
@@ -15,6 +15,7 @@ import os
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
+import returns
 import fiscal_entry
 import sped
 
@@ -54,7 +55,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def do_GET(self):
-        if fiscal_entry.handle(self, "GET") or sped.handle(self, "GET"):
+        if fiscal_entry.handle(self, "GET") or returns.handle(self) or sped.handle(self, "GET"):
             return
         url = urlparse(self.path)
         data = load(self.server.data_path)
