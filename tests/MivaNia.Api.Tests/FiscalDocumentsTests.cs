@@ -89,7 +89,7 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
         Assert.All(refused, status => Assert.Equal(HttpStatusCode.Unauthorized, status));
     }
 
-    private static string Xml(string key, string model = "55", string root = "nfeProc") => $"""
+    internal static string Xml(string key, string model = "55", string root = "nfeProc") => $"""
         <{root} xmlns="http://www.portalfiscal.inf.br/nfe"><NFe><infNFe Id="NFe{key}"><ide><mod>{model}</mod><serie>1</serie><nNF>4567</nNF></ide>
         <emit><CNPJ>98765432000198</CNPJ><xNome>DISTRIBUIDORA ALFA</xNome></emit><dest><CNPJ>12345678000195</CNPJ><xNome>LOJA UM</xNome></dest>
         <det nItem="1"><prod><cProd>A1</cProd><cEAN>7890000000017</cEAN><xProd>ARROZ 5KG</xProd><NCM>10063021</NCM><CFOP>5102</CFOP><uCom>UN</uCom>
@@ -99,10 +99,13 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
         """;
 
     /// <summary>Stores a document as the engine leaves it in the support database; returns its 44-digit key.</summary>
-    private async Task<string> StoreDocumentAsync(string? xml = null, string documentType = "procNFe", string model = "55", bool hasXml = true)
+    private Task<string> StoreDocumentAsync(string? xml = null, string documentType = "procNFe", string model = "55", bool hasXml = true) =>
+        StoreDocumentAsync(Settings.Gestores, xml, documentType, model, hasXml);
+
+    internal static async Task<string> StoreDocumentAsync(GestoresConnectionSettingsDto gestores, string? xml = null, string documentType = "procNFe", string model = "55", bool hasXml = true)
     {
         var key = $"35261298765432000198{model}001{Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999)}123456";
-        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(Settings.Gestores, "MonitorFiscal", 15));
+        await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Support(gestores, "MonitorFiscal", 15));
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand("""
             insert into monitor_fiscal_documents (branch_id, branch_name, branch_cnpj, access_key, document_type, status, issuer_name, issuer_cnpj,
@@ -248,6 +251,28 @@ public sealed class FiscalDocumentSendTests(SpedFactory sped) : IClassFixture<Sp
         finally
         {
             await DeleteAsync(note.Id);
+        }
+    }
+
+    [Fact]
+    public async Task Fiscal_entry_action_sends_the_stored_NFe_to_MixFiscal_through_the_fiscal_entry_service()
+    {
+        var monitor = sped.App.Services.GetRequiredService<IMonitorDataService>();
+        var saved = monitor.GetSettings();
+        monitor.SaveSettings(Settings with { FiscalEntry = saved.FiscalEntry with { Enabled = true, BaseUrl = sped.BaseUrl } });
+        try
+        {
+            var key = await FiscalDocumentsTests.StoreDocumentAsync(Settings.Gestores);
+            var response = await sped.App.CreateClient().PostAsJsonAsync("/api/monitor/fiscal-documents/documents/actions/fiscal-entry",
+                new FiscalDocumentFiscalEntryActionRequestDto("send_to_fiscal_entry", [new("1", key), new(" 1", $"{key[..4]}.{key[4..]}")]));
+            var result = await response.Content.ReadFromJsonAsync<FiscalDocumentFiscalEntryActionResultDto>();
+            Assert.True(result!.Status == "success", result.Items[0].Message);
+            Assert.Equal((2, 1), (result.Requested, result.Processed));
+            Assert.Contains(key, result.Items[0].Message);
+        }
+        finally
+        {
+            monitor.SaveSettings(saved);
         }
     }
 
