@@ -19,15 +19,47 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
     [Fact]
     public async Task Pending_return_is_applied_to_the_product_tax_rows()
     {
-        // Branch 1 shares its catalog with branch 2 under no known regime, which keeps tax writes pending:
-        // this return goes to a branch of its own catalog (Simples Nacional, RJ).
+        var settings = await OwnCatalogBranchAsync();
+        using var lease = await Get<IMixFiscalCommunicationCoordinator>().WaitAsync("mixfiscal:catalog-sync", default);
+        var code = await PendingIcmsReturnAsync();
+
+        var result = await Get<IProductReturnApplicationService>().ApplyPendingAsync(settings, Branches, "41", default);
+
+        var item = Assert.Single(result.Items, i => i.ProductCode == code);
+        Assert.True(item.Status == "applied", item.Message);
+        await AssertAppliedAsync(code);
+    }
+
+    [Fact]
+    public async Task Recovery_worker_applies_pending_returns_after_start_up()
+    {
+        var settings = await OwnCatalogBranchAsync();
+        var code = await PendingIcmsReturnAsync();
+        var activities = Get<IMonitorActivityStateService>();
+        var worker = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<ProductReturnRecoveryWorker>(
+            mix.App.Services, new Configured(Get<IMonitorDataService>(), settings));
+
+        await worker.StartAsync(default);
+        for (var i = 0; i < 60 && activities.Get("mixfiscal-return-recovery") is not { IsBusy: false, Status: not "idle" }; i++) await Task.Delay(500);
+        await worker.StopAsync(default);
+
+        await AssertAppliedAsync(code);
+    }
+
+    /// <summary>Branch 1 shares its catalog with branch 2 under no known regime, which keeps tax writes
+    /// pending: these returns go to branch 41, a catalog of its own (Simples Nacional, RJ).</summary>
+    private async Task<IntegrationSettingsDto> OwnCatalogBranchAsync()
+    {
         await GestoresAsync<object>("""
             insert into cad_filiais (cod_filial, fantasia, razao_social, cnpj, cidade, uf, crt, sit) values (41, 'Loja Retorno', 'Loja Retorno Ltda', '11.222.333/0001-81', 'Rio de Janeiro', 'RJ', '1', 'A') on conflict do nothing;
             insert into seg_tabela (cod_filial, tabela, seq) select 41, t, 0 from unnest(array['cal_icms', 'cal_icms_uf', 'calc_icms_ecf']) t on conflict do nothing;
             """);
         var settings = mix.Settings();
-        settings = settings with { Branches = [.. settings.Branches, new BranchIntegrationSettingsDto("41", "Loja Retorno", "11222333000181", "RJ", "", true, "producao", "", "")] };
-        using var lease = await Get<IMixFiscalCommunicationCoordinator>().WaitAsync("mixfiscal:catalog-sync", default);
+        return settings with { Branches = [.. settings.Branches, new BranchIntegrationSettingsDto("41", "Loja Retorno", "11222333000181", "RJ", "", true, "producao", "", "")] };
+    }
+
+    private async Task<string> PendingIcmsReturnAsync()
+    {
         var (code, ean) = await NewProductAsync(41);
         var raw = JsonSerializer.Serialize(new { cod_item = code, prod_ean = ean, cst = "020", aliq_icms = "18", aliq_reducao = "33.33" });
         foreach (var (field, value) in new[] { ("cst", "020"), ("aliq_icms", "18"), ("aliq_reducao", "33.33") })
@@ -36,16 +68,29 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
                     product_code, field_name, returned_value, raw_item, raw_item_hash, application_status, received_at)
                 values ('41', 'Loja Retorno', '11222333000181', '', 'icms_saida', 'ICMS saida', @code, @field, @value, @raw::jsonb, md5(random()::text), 'pending', now())
                 """, ("code", code), ("field", field), ("value", value), ("raw", raw));
+        return code;
+    }
 
-        var result = await Get<IProductReturnApplicationService>().ApplyPendingAsync(settings, Branches, "41", default);
-
-        var item = Assert.Single(result.Items, i => i.ProductCode == code);
-        Assert.True(item.Status == "applied", item.Message);
+    private async Task AssertAppliedAsync(string code)
+    {
         Assert.Equal("020|18", await GestoresAsync<string>("""
             select u.cst || '|' || trim_scale(u.aliq_icms) from est_produto p join cal_icms_uf u on u.id_calc_icms = p.id_calc_icms
             where p.cod_filial = 41 and p.cod_produto = @code::int limit 1
             """, ("code", code)));
         Assert.Equal(3L, await SupportAsync<long>("select count(*) from monitor_mixfiscal_product_returns where product_code = @code and application_status = 'applied'", ("code", code)));
+    }
+
+    /// <summary>The monitor's data with branch 41 enabled in its settings (the worker runs only for enabled branches).</summary>
+    private sealed class Configured(IMonitorDataService inner, IntegrationSettingsDto settings) : IMonitorDataService
+    {
+        public IntegrationSettingsDto GetSettings() => settings;
+        public DashboardSummaryDto GetSummary() => inner.GetSummary();
+        public IReadOnlyList<BranchMonitorDto> GetBranches() => inner.GetBranches();
+        public IReadOnlyList<QueueStatusDto> GetQueues() => inner.GetQueues();
+        public IReadOnlyList<IntegrationEventDto> GetEvents() => inner.GetEvents();
+        public ProductMonitorResponseDto GetProducts() => inner.GetProducts();
+        public IntegrationSettingsDto SaveSettings(IntegrationSettingsDto value) => inner.SaveSettings(value);
+        public void ReplaceBranches(IReadOnlyList<BranchMonitorDto> branches) => inner.ReplaceBranches(branches);
     }
 
     [Fact]

@@ -120,11 +120,11 @@ where id_produto = @id_produto;
                 request.CodFilialOperacional,
                 new
                 {
-                    Product = product.CodProduto,
+                    productCode = product.CodProduto,
                     request.ExpectedEan,
-                    request.AuditRoundId,
+                    roundId = request.AuditRoundId,
                     Before = new { product.Ncm, product.Cest, product.Lc224Flag },
-                    Changed = changed
+                    changes = changed
                 },
                 cancellationToken);
         await transaction.CommitAsync(cancellationToken);
