@@ -10,7 +10,7 @@ public sealed partial class MonitorController : ControllerBase
     [HttpDelete("fiscal-documents/certificates/{branchId}")]
     public async Task<IActionResult> DeleteFiscalDocumentCertificate(string branchId, CancellationToken cancellationToken)
     {
-        var settings = monitor.GetSettings();
+        var settings = _monitorData.GetSettings();
         // The Gestores credentials are checked before any connection is attempted. Validation must
         // then succeed before the certificate is deleted.
         if (!IsGestoresConfigured(settings.Gestores))
@@ -18,13 +18,13 @@ public sealed partial class MonitorController : ControllerBase
             return BadRequest("Informe usuario e senha do Gestores antes de remover certificado A1.");
         }
 
-        var status = await bootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
+        var status = await _gestoresBootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
         if (!status.GestoresConnected || !status.SupportDatabaseReady)
         {
             return BadRequest(status);
         }
 
-        await certificates.DeleteAsync(settings.Gestores, branchId, cancellationToken);
+        await _fiscalDocumentCertificates.DeleteAsync(settings.Gestores, branchId, cancellationToken);
         return NoContent();
     }
 
@@ -34,20 +34,20 @@ public sealed partial class MonitorController : ControllerBase
         CancellationToken cancellationToken)
     {
         var startedAt = DateTimeOffset.UtcNow;
-        var localSettings = monitor.GetSettings();
+        var localSettings = _monitorData.GetSettings();
         // With no body, the stored settings win, read with the local Gestores credentials, and the
         // local copy is used if nothing is stored. With a body, redacted secrets are filled back
         // in from the local settings before use.
         var settings = requestSettings is null
             ? await ReadPersistedSettingsAsync(localSettings.Gestores, cancellationToken) ?? localSettings
-            : settingsSecretProtector.RestoreRedactedSecrets(requestSettings, localSettings);
+            : _settingsSecrets.RestoreRedactedSecrets(requestSettings, localSettings);
 
         var activityFinished = false;
         // Waits for the lease instead of failing, so concurrent callers are serialized. It uses
         // the same key as the returns check, so the two never run together. The lease is released
         // when the method returns.
-        using var communicationLease = await communicationCoordinator.WaitAsync("mixfiscal:catalog-sync", cancellationToken);
-        activityState.Begin(
+        using var communicationLease = await _mixFiscalCommunicationCoordinator.WaitAsync("mixfiscal:catalog-sync", cancellationToken);
+        _monitorActivities.Begin(
             MixFiscalSped0200ActivityKey,
             "Enviando produtos",
             "Preparando dados e enviando para a MixFiscal.");
@@ -55,10 +55,10 @@ public sealed partial class MonitorController : ControllerBase
         {
             // Validation must report both the Gestores connection and the support database as
             // ready. Otherwise the activity is closed as failed and the status is returned as 400.
-            var status = await bootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
+            var status = await _gestoresBootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
             if (!status.GestoresConnected || !status.SupportDatabaseReady)
             {
-                activityState.Finish(MixFiscalSped0200ActivityKey, "failed", status.Message);
+                _monitorActivities.Finish(MixFiscalSped0200ActivityKey, "failed", status.Message);
                 activityFinished = true;
                 return BadRequest(status);
             }
@@ -71,19 +71,19 @@ public sealed partial class MonitorController : ControllerBase
             };
             // The branch list and settings are updated locally before persisting, so the monitor
             // reflects this run even if persisting fails later.
-            monitor.ReplaceBranches(status.Branches);
-            monitor.SaveSettings(normalizedSettings);
+            _monitorData.ReplaceBranches(status.Branches);
+            _monitorData.SaveSettings(normalizedSettings);
             await SavePersistedSettingsAsync(normalizedSettings, cancellationToken);
             // The send uses the settings as read back after saving. The normalized copy is the
             // fallback when the read returns null.
             var persistedSettings = await ReadPersistedSettingsAsync(normalizedSettings.Gestores, cancellationToken);
             var effectiveSettings = persistedSettings ?? normalizedSettings;
-            monitor.SaveSettings(effectiveSettings);
+            _monitorData.SaveSettings(effectiveSettings);
             // CancellationToken.None means a client disconnect does not abort a send that has
             // already started. The log call below also uses None, so the outcome is still
             // recorded.
-            var result = await sped0200Requests.RequestSendNowAsync(effectiveSettings, CancellationToken.None);
-            await communicationEvents.LogAsync(
+            var result = await _sped0200SendRequests.RequestSendNowAsync(effectiveSettings, CancellationToken.None);
+            await _communicationEvents.LogAsync(
                 effectiveSettings.Gestores,
                 new CommunicationEventCreateDto(
                     "MixFiscal API",
@@ -93,7 +93,7 @@ public sealed partial class MonitorController : ControllerBase
                     BuildSped0200CommunicationDetail(result),
                     DurationMs: ElapsedMs(startedAt)),
                 CancellationToken.None);
-            activityState.Finish(
+            _monitorActivities.Finish(
                 MixFiscalSped0200ActivityKey,
                 result.Status == "sent" ? "success" : result.Status,
                 BuildSped0200CommunicationDetail(result));
@@ -102,9 +102,9 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (Exception ex)
         {
-            activityState.Finish(MixFiscalSped0200ActivityKey, "failed", FormatExternalCommunicationError(ex));
+            _monitorActivities.Finish(MixFiscalSped0200ActivityKey, "failed", FormatExternalCommunicationError(ex));
             activityFinished = true;
-            await communicationEvents.LogAsync(
+            await _communicationEvents.LogAsync(
                 settings.Gestores,
                 new CommunicationEventCreateDto(
                     "MixFiscal API",
@@ -127,7 +127,7 @@ public sealed partial class MonitorController : ControllerBase
             // "running".
             if (!activityFinished)
             {
-                activityState.Finish(
+                _monitorActivities.Finish(
                     MixFiscalSped0200ActivityKey,
                     "failed",
                     "Envio de produtos interrompido antes de concluir.");
@@ -141,23 +141,23 @@ public sealed partial class MonitorController : ControllerBase
         CancellationToken cancellationToken)
     {
         var startedAt = DateTimeOffset.UtcNow;
-        var localSettings = monitor.GetSettings();
+        var localSettings = _monitorData.GetSettings();
         var settings = requestSettings is null
             ? await ReadPersistedSettingsAsync(localSettings.Gestores, cancellationToken) ?? localSettings
-            : settingsSecretProtector.RestoreRedactedSecrets(requestSettings, localSettings);
+            : _settingsSecrets.RestoreRedactedSecrets(requestSettings, localSettings);
 
         var activityFinished = false;
-        using var communicationLease = await communicationCoordinator.WaitAsync("mixfiscal:pricing", cancellationToken);
-        activityState.Begin(
+        using var communicationLease = await _mixFiscalCommunicationCoordinator.WaitAsync("mixfiscal:pricing", cancellationToken);
+        _monitorActivities.Begin(
             PricingActivityKey,
             "Enviando documentos fiscais",
             "Enviando ofertas vigentes e documentos fiscais pela MixFiscal.");
         try
         {
-            var status = await bootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
+            var status = await _gestoresBootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
             if (!status.GestoresConnected || !status.SupportDatabaseReady)
             {
-                activityState.Finish(PricingActivityKey, "failed", status.Message);
+                _monitorActivities.Finish(PricingActivityKey, "failed", status.Message);
                 activityFinished = true;
                 return BadRequest(status);
             }
@@ -166,17 +166,17 @@ public sealed partial class MonitorController : ControllerBase
             {
                 Branches = BuildBranchSettings(status.Branches, settings.Branches, forceEnabled: true),
             };
-            monitor.ReplaceBranches(status.Branches);
-            monitor.SaveSettings(normalizedSettings);
+            _monitorData.ReplaceBranches(status.Branches);
+            _monitorData.SaveSettings(normalizedSettings);
             await SavePersistedSettingsAsync(normalizedSettings, cancellationToken);
             var persistedSettings = await ReadPersistedSettingsAsync(normalizedSettings.Gestores, cancellationToken);
             var effectiveSettings = persistedSettings ?? normalizedSettings;
-            monitor.SaveSettings(effectiveSettings);
+            _monitorData.SaveSettings(effectiveSettings);
             // Unlike the 0200 send, this passes the request token, so a client disconnect can
             // cancel the send. TaskCanceledException is in the catch filter so that case is logged
             // as failed.
-            var result = await pricingCatalogSends.RequestProductsSendNowAsync(effectiveSettings, cancellationToken);
-            await communicationEvents.LogAsync(
+            var result = await _pricingCatalogSendService.RequestProductsSendNowAsync(effectiveSettings, cancellationToken);
+            await _communicationEvents.LogAsync(
                 effectiveSettings.Gestores,
                 new CommunicationEventCreateDto(
                     "MixFiscal Documentos Fiscais",
@@ -186,7 +186,7 @@ public sealed partial class MonitorController : ControllerBase
                     BuildPricingCommunicationDetail(result),
                     DurationMs: ElapsedMs(startedAt)),
                 cancellationToken);
-            activityState.Finish(
+            _monitorActivities.Finish(
                 PricingActivityKey,
                 result.Status == "sent" ? "success" : result.Status,
                 BuildPricingCommunicationDetail(result));
@@ -195,9 +195,9 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or NpgsqlException or HttpRequestException or TaskCanceledException)
         {
-            activityState.Finish(PricingActivityKey, "failed", FormatExternalCommunicationError(ex));
+            _monitorActivities.Finish(PricingActivityKey, "failed", FormatExternalCommunicationError(ex));
             activityFinished = true;
-            await communicationEvents.LogAsync(
+            await _communicationEvents.LogAsync(
                 settings.Gestores,
                 new CommunicationEventCreateDto(
                     "MixFiscal Documentos Fiscais",
@@ -217,7 +217,7 @@ public sealed partial class MonitorController : ControllerBase
             // then the only place that closes the activity before the exception propagates.
             if (!activityFinished)
             {
-                activityState.Finish(
+                _monitorActivities.Finish(
                     PricingActivityKey,
                     "failed",
                     "Envio de documentos fiscais interrompido antes de concluir.");
@@ -233,8 +233,8 @@ public sealed partial class MonitorController : ControllerBase
         // Unlike the send endpoints, a missing body falls back to the in-memory settings without
         // reading the stored copy.
         var settings = requestSettings is null
-            ? monitor.GetSettings()
-            : settingsSecretProtector.RestoreRedactedSecrets(requestSettings, monitor.GetSettings());
+            ? _monitorData.GetSettings()
+            : _settingsSecrets.RestoreRedactedSecrets(requestSettings, _monitorData.GetSettings());
 
         return await SendFiscalDocumentsManualAsync(
             settings,
@@ -252,7 +252,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         // This endpoint reads only the period from the body, and settings always come from memory.
         // The message prints dates as yyyy-MM-dd, for example "Periodo 2024-01-01 a 2024-01-31".
-        var settings = monitor.GetSettings();
+        var settings = _monitorData.GetSettings();
         return await SendFiscalDocumentsManualAsync(
             settings,
             "period",
@@ -271,7 +271,7 @@ public sealed partial class MonitorController : ControllerBase
         try
         {
             // Null groupId and subgroupId are passed through as they are.
-            var rows = await pricingCatalogSends.ListPriceReturnsAsync(monitor.GetSettings(), groupId, subgroupId, cancellationToken);
+            var rows = await _pricingCatalogSendService.ListPriceReturnsAsync(_monitorData.GetSettings(), groupId, subgroupId, cancellationToken);
             return Ok(rows);
         }
         catch (Exception ex) when (ex is InvalidOperationException or NpgsqlException)
@@ -285,7 +285,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var result = await pricingCatalogSends.RequestPriceReturnsNowAsync(monitor.GetSettings(), cancellationToken);
+            var result = await _pricingCatalogSendService.RequestPriceReturnsNowAsync(_monitorData.GetSettings(), cancellationToken);
             return Ok(result);
         }
         catch (InvalidOperationException ex)
@@ -312,7 +312,7 @@ public sealed partial class MonitorController : ControllerBase
                 return BadRequest("Selecione pelo menos um preco para aprovar.");
             }
 
-            var result = await pricingCatalogSends.ApprovePriceReturnsAsync(monitor.GetSettings(), request.PriceReturnIds, cancellationToken);
+            var result = await _pricingCatalogSendService.ApprovePriceReturnsAsync(_monitorData.GetSettings(), request.PriceReturnIds, cancellationToken);
             return Ok(result);
         }
         catch (InvalidOperationException ex)
@@ -336,7 +336,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var result = await pricingCatalogSends.ApprovePriceReturnAsync(monitor.GetSettings(), priceReturnId, cancellationToken);
+            var result = await _pricingCatalogSendService.ApprovePriceReturnAsync(_monitorData.GetSettings(), priceReturnId, cancellationToken);
             return Ok(result);
         }
         catch (InvalidOperationException ex)
@@ -361,7 +361,7 @@ public sealed partial class MonitorController : ControllerBase
                 return BadRequest("Selecione pelo menos um preco para rejeitar.");
             }
 
-            var result = await pricingCatalogSends.RejectPriceReturnsAsync(monitor.GetSettings(), request.PriceReturnIds, cancellationToken);
+            var result = await _pricingCatalogSendService.RejectPriceReturnsAsync(_monitorData.GetSettings(), request.PriceReturnIds, cancellationToken);
             return Ok(result);
         }
         catch (InvalidOperationException ex)
@@ -370,7 +370,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (NpgsqlException ex)
         {
-            logger.LogError(ex, "Falha ao rejeitar precos selecionados no banco de apoio.");
+            _logger.LogError(ex, "Falha ao rejeitar precos selecionados no banco de apoio.");
             return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel rejeitar os precos selecionados.");
         }
     }
@@ -382,7 +382,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var result = await pricingCatalogSends.RejectPriceReturnAsync(monitor.GetSettings(), priceReturnId, cancellationToken);
+            var result = await _pricingCatalogSendService.RejectPriceReturnAsync(_monitorData.GetSettings(), priceReturnId, cancellationToken);
             return Ok(result);
         }
         catch (InvalidOperationException ex)
@@ -391,7 +391,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (NpgsqlException ex)
         {
-            logger.LogError(ex, "Falha ao rejeitar preco retornado no banco de apoio.");
+            _logger.LogError(ex, "Falha ao rejeitar preco retornado no banco de apoio.");
             return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel rejeitar o preco retornado.");
         }
     }
@@ -408,8 +408,8 @@ public sealed partial class MonitorController : ControllerBase
                 return BadRequest("Selecione pelo menos um registro para excluir.");
             }
 
-            var result = await pricingCatalogSends.DeletePriceReturnsAsync(
-                monitor.GetSettings(),
+            var result = await _pricingCatalogSendService.DeletePriceReturnsAsync(
+                _monitorData.GetSettings(),
                 request.PriceReturnIds,
                 cancellationToken);
             return Ok(result);
@@ -420,7 +420,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (NpgsqlException ex)
         {
-            logger.LogError(ex, "Falha ao excluir registros de preco no banco de apoio.");
+            _logger.LogError(ex, "Falha ao excluir registros de preco no banco de apoio.");
             return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel excluir os registros selecionados.");
         }
     }
@@ -432,8 +432,8 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var result = await pricingCatalogSends.DeletePriceReturnAsync(
-                monitor.GetSettings(),
+            var result = await _pricingCatalogSendService.DeletePriceReturnAsync(
+                _monitorData.GetSettings(),
                 priceReturnId,
                 cancellationToken);
             return Ok(result);
@@ -444,7 +444,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (NpgsqlException ex)
         {
-            logger.LogError(ex, "Falha ao excluir registro de preco no banco de apoio.");
+            _logger.LogError(ex, "Falha ao excluir registro de preco no banco de apoio.");
             return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel excluir o registro de preco.");
         }
     }
@@ -456,13 +456,13 @@ public sealed partial class MonitorController : ControllerBase
     {
         // Does not wait, unlike the send endpoints. A null lease means another exchange on this
         // key is running, and the caller gets 409 with no activity started.
-        var runLease = await communicationCoordinator.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
+        var runLease = await _mixFiscalCommunicationCoordinator.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
         if (runLease is null)
         {
             return Conflict("Ja existe uma comunicacao com a MixFiscal em andamento. Aguarde a conclusao antes de iniciar outra busca.");
         }
 
-        activityState.Begin(
+        _monitorActivities.Begin(
             MixFiscalReturnsActivityKey,
             "Buscando respostas",
             "Busca iniciada pelo Monitor. A interface pode ser fechada sem interromper o servico.");
@@ -470,7 +470,7 @@ public sealed partial class MonitorController : ControllerBase
         // Ownership of the lease passes to the background task, so it is not disposed here. The
         // task gets ApplicationStopping rather than the request token, so it outlives this request
         // and stops only on shutdown. The 202 reports only that the search started.
-        _ = Task.Run(() => RunMixFiscalReturnsNowAsync(branchId, runLease, applicationLifetime.ApplicationStopping));
+        _ = Task.Run(() => RunMixFiscalReturnsNowAsync(branchId, runLease, _applicationLifetime.ApplicationStopping));
         return Accepted(new
         {
             key = MixFiscalReturnsActivityKey,

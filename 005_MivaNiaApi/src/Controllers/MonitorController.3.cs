@@ -19,7 +19,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         CancellationToken cancellationToken)
     {
         var startedAt = DateTimeOffset.UtcNow;
-        var settings = cpz.GetSettings();
+        var settings = _monitorData.GetSettings();
         // Every exit path sets this after calling Finish. The finally block uses it so an
         // unfinished activity is still closed as failed and never stays "applying".
         var activityFinished = false;
@@ -36,10 +36,10 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         cancellationToken = ownership.Token;
         try
         {
-            var status = await cqa.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
+            var status = await _gestoresBootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
             if (!status.GestoresConnected || !status.SupportDatabaseReady)
             {
-                cqt.Finish(MixFiscalReturnsActivityKey, "failed", status.Message);
+                _monitorActivities.Finish(MixFiscalReturnsActivityKey, "failed", status.Message);
                 activityFinished = true;
                 return;
             }
@@ -48,7 +48,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
             var applicationAccumulator = new ProductReturnApplicationAccumulator();
             var processedReturnRecords = 0;
             var reviewProducts = new HashSet<string>(StringComparer.Ordinal);
-            var checkResult = await cqq.CheckNowAsync(
+            var checkResult = await _mixFiscalReturnChecks.CheckNowAsync(
                 runtimeSettings,
                 branchId,
                 cancellationToken,
@@ -65,14 +65,13 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
                     var pageStopwatch = Stopwatch.StartNew();
                     // Each page is applied inside the page callback, so records already applied
                     // stay applied if a later page or the fetch itself fails.
-                    var pageResult = await cqi.ApplyAsync(
+                    var pageResult = await _productReturnApplications.ApplyAsync(
                         runtimeSettings,
-                        cpz.GetBranches(),
+                        _monitorData.GetBranches(),
                         pageRecords,
                         pageCancellationToken,
-                        materializeRows: true,
                         progress: progress => MixFiscalReturnActivityProgress.Report(
-                            cqt,
+                            _monitorActivities,
                             MixFiscalReturnsActivityKey,
                             endpointName,
                             processedReturnRecords + pageRecords.Count,
@@ -89,14 +88,14 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
                     var productsPerSecond = pageStopwatch.Elapsed.TotalSeconds <= 0
                         ? pageResult.ProductsRead
                         : pageResult.ProductsRead / pageStopwatch.Elapsed.TotalSeconds;
-                    cqw.LogInformation(
+                    _logger.LogInformation(
                         "Manual MixFiscal return page applied for {Endpoint}: {Products} product(s) in {ElapsedMs} ms ({ProductsPerSecond:F1} product(s)/s).",
                         endpointName,
                         pageResult.ProductsRead,
                         pageStopwatch.ElapsedMilliseconds,
                         productsPerSecond);
 
-                    cqt.Update(
+                    _monitorActivities.Update(
                         MixFiscalReturnsActivityKey,
                         "applying",
                         "Conferindo " + endpointName + " no Gestores",
@@ -108,13 +107,13 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
                             accumulatedResult.ProductsSkipped,
                             accumulatedResult.ProductsFailed,
                             accumulatedResult.ProductsChanged),
-                        processedItems: processedReturnRecords,
-                        totalItems: accumulatedResult.ProductsRead,
-                        processedProducts: accumulatedResult.ProductsRead,
-                        successProducts: accumulatedResult.ProductsApplied,
-                        skippedProducts: accumulatedResult.ProductsSkipped,
-                        failedProducts: accumulatedResult.ProductsFailed,
-                        changedProducts: accumulatedResult.ProductsChanged);
+                        returnedItems: processedReturnRecords,
+                        productsTotal: accumulatedResult.ProductsRead,
+                        productsAnalyzed: accumulatedResult.ProductsRead,
+                        productsApplied: accumulatedResult.ProductsApplied,
+                        productsSkipped: accumulatedResult.ProductsSkipped,
+                        productsFailed: accumulatedResult.ProductsFailed,
+                        productsChanged: accumulatedResult.ProductsChanged);
                 });
 
             var result = checkResult;
@@ -140,7 +139,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
             {
                 issues += $" {reviewProducts.Count} produto(s) aguardam revisão solicitada pela MixFiscal.";
             }
-            await cqj.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "Gestores DB",
                 "Monitor -> Gestores",
                 allConfirmed ? "success" : "attention",
@@ -151,7 +150,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
                 ElapsedMs(startedAt)), cancellationToken);
             await LogMissingIcmsCstAlertAsync(runtimeSettings.Gestores, applicationResult, cancellationToken, ElapsedMs(startedAt));
             var applicationProgress = ProgressFromResult(applicationResult);
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalReturnsActivityKey,
                 allConfirmed ? "success" : "attention",
                 issues + " " + BuildReturnProgressMessage(returnedItems, applicationProgress));
@@ -159,7 +158,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         }
         catch (InvalidOperationException ex)
         {
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalReturnsActivityKey,
                 "failed",
                 FiscalIntegrationMessages.Safe(ex));
@@ -167,7 +166,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalReturnsActivityKey,
                 "attention",
                 "A busca foi interrompida antes de concluir. Os retornos já persistidos permanecem disponíveis para conferência e recuperação.");
@@ -175,28 +174,28 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         }
         catch (Exception ex) when (ex is ArgumentException or NpgsqlException or HttpRequestException or TaskCanceledException)
         {
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalReturnsActivityKey,
                 "failed",
                 FiscalIntegrationMessages.Safe(ex));
             activityFinished = true;
-            cqw.LogWarning(ex, "Nao foi possivel concluir a busca manual de respostas da MixFiscal.");
+            _logger.LogWarning(ex, "Nao foi possivel concluir a busca manual de respostas da MixFiscal.");
         }
         catch (Exception ex)
         {
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalReturnsActivityKey,
                 "failed",
                 FiscalIntegrationMessages.Safe(ex));
             activityFinished = true;
-            cqw.LogError(ex, "Falha inesperada na busca manual de respostas da MixFiscal.");
+            _logger.LogError(ex, "Falha inesperada na busca manual de respostas da MixFiscal.");
         }
         finally
         {
             // This is reached only if a catch block threw before marking the activity finished.
             if (!activityFinished)
             {
-                cqt.Finish(
+                _monitorActivities.Finish(
                     MixFiscalReturnsActivityKey,
                     "failed",
                     "Busca de respostas interrompida antes de concluir.");
@@ -213,8 +212,8 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         [FromQuery] string branchId,
         CancellationToken cancellationToken)
     {
-        var settings = cpz.GetSettings();
-        using var lease = await cqs.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
+        var settings = _monitorData.GetSettings();
+        using var lease = await _mixFiscalCommunicationCoordinator.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
         // A null lease means another fiscal operation holds the key, so the caller gets 409
         // instead of a concurrent run.
         if (lease is null)
@@ -229,7 +228,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         cancellationToken = ownership.Token;
         try
         {
-            var status = await cqa.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
+            var status = await _gestoresBootstrap.ValidateAndEnsureAsync(settings.Gestores, cancellationToken);
             if (!status.GestoresConnected || !status.SupportDatabaseReady)
             {
                 return BadRequest(status);
@@ -237,17 +236,17 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
             // An empty branch list leaves the cached branches in place rather than wiping them.
             if (status.Branches.Count > 0)
             {
-                cpz.ReplaceBranches(status.Branches);
+                _monitorData.ReplaceBranches(status.Branches);
             }
             var runtimeSettings = await RefreshRuntimeSettingsAsync(settings, status, cancellationToken);
 
-            var result = await cqi.ApplyPendingAsync(
+            var result = await _productReturnApplications.ApplyPendingAsync(
                 runtimeSettings,
-                cpz.GetBranches(),
+                _monitorData.GetBranches(),
                 branchId,
                 cancellationToken);
             // No returned-item count is passed because this path does not fetch from MixFiscal.
-            await cqj.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(settings.Gestores, new CommunicationEventCreateDto(
                 "Gestores DB",
                 "Monitor -> Gestores",
                 result.ProductsFailed == 0 && result.ProductsSkipped == 0 ? "success" : "attention",
@@ -273,13 +272,13 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         var startedAt = DateTimeOffset.UtcNow;
         try
         {
-            var result = await cqh.DeduplicateAsync(
-                cpz.GetSettings().Gestores,
+            var result = await _fiscalDeduplication.DeduplicateAsync(
+                _monitorData.GetSettings().Gestores,
                 request,
                 cancellationToken);
             // Settings are read again here, so the log goes to whatever Gestores connection is
             // current after deduplication.
-            await cqj.LogAsync(cpz.GetSettings().Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(_monitorData.GetSettings().Gestores, new CommunicationEventCreateDto(
                 "Gestores DB",
                 "Monitor -> Gestores",
                 result.Applied ? "success" : "attention",
@@ -303,7 +302,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
     {
         try
         {
-            var result = await cqk.PreviewAsync(cpz.GetSettings().Gestores, request, cancellationToken);
+            var result = await _lc224NcmService.PreviewAsync(_monitorData.GetSettings().Gestores, request, cancellationToken);
             return Ok(result);
         }
         catch (ArgumentException ex)
@@ -324,10 +323,10 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         var startedAt = DateTimeOffset.UtcNow;
         try
         {
-            var result = await cqk.ApplyAsync(cpz.GetSettings().Gestores, request, cancellationToken);
+            var result = await _lc224NcmService.ApplyAsync(_monitorData.GetSettings().Gestores, request, cancellationToken);
             // This event is always logged as success. Failures never reach it because ApplyAsync
             // throwing skips the log.
-            await cqj.LogAsync(cpz.GetSettings().Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(_monitorData.GetSettings().Gestores, new CommunicationEventCreateDto(
                 "Gestores DB",
                 "Monitor -> Gestores",
                 "success",
@@ -353,7 +352,7 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
     {
         // Secrets are redacted before the settings leave the API. ValidateGestores relies on this
         // shape to restore them.
-        return Ok(cqu.Redact(cpz.GetSettings()));
+        return Ok(_settingsSecrets.Redact(_monitorData.GetSettings()));
     }
 
     [HttpGet("communications")]
@@ -364,8 +363,8 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
     {
         try
         {
-            var events = await cqj.GetRecentAsync(
-                cpz.GetSettings().Gestores,
+            var events = await _communicationEvents.GetRecentAsync(
+                _monitorData.GetSettings().Gestores,
                 branchId,
                 limit,
                 cancellationToken);
@@ -384,8 +383,8 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
     {
         try
         {
-            var deleted = await cqj.ClearAsync(
-                cpz.GetSettings().Gestores,
+            var deleted = await _communicationEvents.ClearAsync(
+                _monitorData.GetSettings().Gestores,
                 branchId,
                 cancellationToken);
             return Ok(new { deleted });
@@ -401,16 +400,16 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         CancellationToken cancellationToken)
     {
         var startedAt = DateTimeOffset.UtcNow;
-        var status = await cqa.ValidateAndEnsureAsync(cpz.GetSettings().Gestores, cancellationToken);
+        var status = await _gestoresBootstrap.ValidateAndEnsureAsync(_monitorData.GetSettings().Gestores, cancellationToken);
         // Cached branches are only replaced when the connection and the support database are both
         // ready. The event is logged either way, but it is marked failed only when the connection
         // itself failed.
         if (status.GestoresConnected && status.SupportDatabaseReady)
         {
-            cpz.ReplaceBranches(status.Branches);
+            _monitorData.ReplaceBranches(status.Branches);
         }
 
-        await cqj.LogAsync(cpz.GetSettings().Gestores, new CommunicationEventCreateDto(
+        await _communicationEvents.LogAsync(_monitorData.GetSettings().Gestores, new CommunicationEventCreateDto(
             "Gestores DB",
             "Monitor -> Gestores",
             status.GestoresConnected ? "success" : "failed",
@@ -429,18 +428,18 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         // A client that round-trips the redacted settings from GET sends placeholders. The real
         // secrets must be restored from the current settings before validation, or the connection
         // test would use the placeholders.
-        gestores = cqu.RestoreRedactedSecrets(
+        gestores = _settingsSecrets.RestoreRedactedSecrets(
             gestores,
-            cpz.GetSettings().Gestores);
+            _monitorData.GetSettings().Gestores);
         var startedAt = DateTimeOffset.UtcNow;
-        var status = await cqa.ValidateAndEnsureAsync(gestores, cancellationToken);
+        var status = await _gestoresBootstrap.ValidateAndEnsureAsync(gestores, cancellationToken);
         if (!status.GestoresConnected || !status.SupportDatabaseReady)
         {
             return BadRequest(status);
         }
 
-        cpz.ReplaceBranches(status.Branches);
-        var currentSettings = cpz.GetSettings();
+        _monitorData.ReplaceBranches(status.Branches);
+        var currentSettings = _monitorData.GetSettings();
         // Stored settings are read through the newly validated connection. When none exist yet,
         // the in-memory settings are the base for the merge.
         var persistedSettings = await ReadPersistedSettingsAsync(gestores, cancellationToken) ?? currentSettings;
@@ -453,13 +452,13 @@ public sealed partial class MonitorController : Microsoft.AspNetCore.Mvc.Control
         };
         // The in-memory settings are updated before the database write. A failure while persisting
         // still leaves the new connection active for this process.
-        cpz.SaveSettings(merged);
+        _monitorData.SaveSettings(merged);
 
         await SavePersistedSettingsAsync(merged, cancellationToken);
 
         // The event is written through the new connection, so it lands in the database that was
         // just validated.
-        await cqj.LogAsync(gestores, new CommunicationEventCreateDto(
+        await _communicationEvents.LogAsync(gestores, new CommunicationEventCreateDto(
             "Gestores DB",
             "Monitor -> Gestores",
             "success",

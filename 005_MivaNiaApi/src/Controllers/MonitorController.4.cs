@@ -18,8 +18,8 @@ public sealed partial class MonitorController : ControllerBase
         if (status.Branches.Count > 0)
         {
             // An empty branch list from the bootstrap status leaves the branches already held by
-            // cpz in place rather than clearing them.
-            cpz.ReplaceBranches(status.Branches);
+            // _monitorData in place rather than clearing them.
+            _monitorData.ReplaceBranches(status.Branches);
         }
 
         var persistedSettings = await ReadPersistedSettingsAsync(settings.Gestores, cancellationToken);
@@ -33,9 +33,9 @@ public sealed partial class MonitorController : ControllerBase
             Branches = BuildBranchSettings(status.Branches, effectiveSettings.Branches, refreshTenant: true)
         };
 
-        // The in-memory copy is updated before the database write. If the upsert throws, cpz
+        // The in-memory copy is updated before the database write. If the upsert throws, _monitorData
         // already holds the new settings.
-        cpz.SaveSettings(normalizedSettings);
+        _monitorData.SaveSettings(normalizedSettings);
         await SavePersistedSettingsAsync(normalizedSettings, cancellationToken);
         return normalizedSettings;
     }
@@ -65,11 +65,11 @@ where id = 1;
             var settings = JsonSerializer.Deserialize<IntegrationSettingsDto>(json, JsonSerializerOptions.Web)
                 ?? throw new LocalConfigurationException();
 
-            // Stored settings are normalized only after cqu.Unprotect. When
-            // cqu.HasUnprotectedSecrets reports the raw row, it is rewritten at once through
-            // SavePersistedSettingsAsync, which always passes through cqu.Protect before writing.
-            var effectiveSettings = NormalizeSettings(cqu.Unprotect(settings));
-            if (cqu.HasUnprotectedSecrets(settings))
+            // Stored settings are normalized only after _settingsSecrets.Unprotect. When
+            // _settingsSecrets.HasUnprotectedSecrets reports the raw row, it is rewritten at once through
+            // SavePersistedSettingsAsync, which always passes through _settingsSecrets.Protect before writing.
+            var effectiveSettings = NormalizeSettings(_settingsSecrets.Unprotect(settings));
+            if (_settingsSecrets.HasUnprotectedSecrets(settings))
             {
                 await SavePersistedSettingsAsync(effectiveSettings, cancellationToken);
             }
@@ -107,7 +107,7 @@ set settings_json = excluded.settings_json,
 
         await using var command = new NpgsqlCommand(sql, connection);
         command.Parameters.Add("settings_json", NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(
-            cqu.Protect(settings),
+            _settingsSecrets.Protect(settings),
             JsonSerializerOptions.Web);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
@@ -183,7 +183,7 @@ set settings_json = excluded.settings_json,
         {
             Host = settings.Host.Trim(),
             Port = settings.Port,
-            Database = cqa.SupportDatabaseName,
+            Database = _gestoresBootstrap.SupportDatabaseName,
             Username = settings.User.Trim(),
             Password = settings.Password,
             Timeout = 5,
@@ -199,7 +199,7 @@ set settings_json = excluded.settings_json,
         [FromQuery] string? branchId,
         CancellationToken token)
     {
-        var settings = cpz.GetSettings();
+        var settings = _monitorData.GetSettings();
         // A blank branchId or "all" selects every enabled branch. A named branch that is disabled
         // or unknown yields no ids and the 400 below.
         var tenantIds = settings.Branches
@@ -219,14 +219,14 @@ set settings_json = excluded.settings_json,
         {
             var snapshot = await FiscalReliabilitySnapshot.ReadAsync(
                 settings,
-                cqa.SupportDatabaseName,
+                _gestoresBootstrap.SupportDatabaseName,
                 tenantIds,
                 token);
             return Ok(snapshot);
         }
         catch (Exception ex) when (ex is NpgsqlException or TimeoutException)
         {
-            cqw.LogWarning("Conferência fiscal indisponível: {ErrorType}", ex.GetType().Name);
+            _logger.LogWarning("Conferência fiscal indisponível: {ErrorType}", ex.GetType().Name);
             return StatusCode(503, FiscalIntegrationMessages.Safe(ex));
         }
     }

@@ -42,7 +42,7 @@ public sealed partial class MonitorController : ControllerBase
 
             // This uses the same key as the selected-product lookup, so a send, a return check and
             // a lookup cannot overlap. A null result means another holder has the key.
-            lease = await cqs.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
+            lease = await _mixFiscalCommunicationCoordinator.TryBeginAsync("mixfiscal:catalog-sync", cancellationToken);
             if (lease is null)
             {
                 return Conflict("A comunicacao MixFiscal ja esta ocupada. Consulte a telemetria e aguarde.");
@@ -51,7 +51,7 @@ public sealed partial class MonitorController : ControllerBase
             // The "run:" prefix keeps these records apart from the configure operation ids
             // recorded for the same branch.
             var operationRecord = $"run:{request.Action}:{request.OperationId}";
-            var start = await cqr.TryStartOperationAsync(
+            var start = await _mixFiscalRuntimeState.TryStartOperationAsync(
                 settings.Gestores,
                 branch.BranchId,
                 operationRecord,
@@ -64,7 +64,7 @@ public sealed partial class MonitorController : ControllerBase
 
             // The actual integration can exceed the browser request timeout. Keep the single
             // cross-process lease until the background work finishes, while returning at once.
-            await cqr.CompleteOperationAsync(
+            await _mixFiscalRuntimeState.CompleteOperationAsync(
                 settings.Gestores,
                 branch.BranchId,
                 operationRecord,
@@ -75,7 +75,7 @@ public sealed partial class MonitorController : ControllerBase
             var activityKey = request.Action == "send_products"
                 ? MixFiscalSped0200ActivityKey
                 : MixFiscalReturnsActivityKey;
-            cqt.Begin(activityKey,
+            _monitorActivities.Begin(activityKey,
                 request.Action == "send_products" ? "Enviando produtos" : "Buscando respostas",
                 "Operacao solicitada pelo One para a filial selecionada.");
             // Ownership of the lease passes to the background task. Nulling the local copy keeps
@@ -91,7 +91,7 @@ public sealed partial class MonitorController : ControllerBase
             {
                 if (request.Action == "check_returns")
                 {
-                    await RunMixFiscalReturnsNowAsync(branch.BranchId, ownedLease, cqv.ApplicationStopping);
+                    await RunMixFiscalReturnsNowAsync(branch.BranchId, ownedLease, _applicationLifetime.ApplicationStopping);
                 }
                 else
                 {
@@ -103,7 +103,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (Exception ex)
         {
-            cqw.LogWarning(ex, "Falha ao aceitar operacao MixFiscal pelo One.");
+            _logger.LogWarning(ex, "Falha ao aceitar operacao MixFiscal pelo One.");
             // Any failure before the hand-off lands here. The start record may already be written,
             // so the caller is told to check status instead of retrying blindly.
             return StatusCode(503, "Nao foi possivel confirmar o inicio. Consulte o status antes de solicitar novamente.");
@@ -122,15 +122,15 @@ public sealed partial class MonitorController : ControllerBase
         // The work is cancelled on application shutdown, on loss of the cross-process lease, or
         // after 30 minutes, whichever comes first.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(
-            cqv.ApplicationStopping,
+            _applicationLifetime.ApplicationStopping,
             MixFiscalCommunicationCoordinator.OwnershipLostToken(lease));
         timeout.CancelAfter(TimeSpan.FromMinutes(30));
         try
         {
-            var response = await cqn.RequestSendNowAsync(scopedSettings, timeout.Token);
+            var response = await _sped0200SendRequests.RequestSendNowAsync(scopedSettings, timeout.Token);
             // "sent" maps to success and "failed" to failed. Any other status is reported as
             // attention.
-            cqt.Finish(
+            _monitorActivities.Finish(
                 MixFiscalSped0200ActivityKey,
                 response.Status == "sent" ? "success" : response.Status == "failed" ? "failed" : "attention",
                 "Envio encerrado. Confira os eventos locais para detalhes.");
@@ -139,12 +139,12 @@ public sealed partial class MonitorController : ControllerBase
         {
             // This covers all three cancel sources, so the message cannot tell timeout, shutdown
             // and lease loss apart.
-            cqt.Finish(MixFiscalSped0200ActivityKey, "attention", "Envio interrompido ou limite de tempo atingido. Confira os eventos antes de reenviar.");
+            _monitorActivities.Finish(MixFiscalSped0200ActivityKey, "attention", "Envio interrompido ou limite de tempo atingido. Confira os eventos antes de reenviar.");
         }
         catch (Exception ex)
         {
-            cqw.LogWarning(ex, "Envio de produtos solicitado pelo One falhou.");
-            cqt.Finish(MixFiscalSped0200ActivityKey, "failed", "Falha no envio. Confira os eventos locais.");
+            _logger.LogWarning(ex, "Envio de produtos solicitado pelo One falhou.");
+            _monitorActivities.Finish(MixFiscalSped0200ActivityKey, "failed", "Falha no envio. Confira os eventos locais.");
         }
     }
 
@@ -172,7 +172,7 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (Exception ex) when (ex is InvalidOperationException or Npgsql.NpgsqlException or IOException or UnauthorizedAccessException)
         {
-            cqw.LogWarning(ex, "Falha ao ler telemetria local MixFiscal.");
+            _logger.LogWarning(ex, "Falha ao ler telemetria local MixFiscal.");
             return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel consultar a telemetria local MixFiscal agora.");
         }
     }
@@ -196,7 +196,7 @@ public sealed partial class MonitorController : ControllerBase
         var reservationStarted = false;
         // This waits rather than failing fast, so configure calls run one at a time. The key
         // differs from catalog-sync, so a configuration change can run alongside a send.
-        using var lease = await cqs.WaitAsync(
+        using var lease = await _mixFiscalCommunicationCoordinator.WaitAsync(
             "mixfiscal:runtime-configuration",
             cancellationToken);
 
@@ -216,7 +216,7 @@ public sealed partial class MonitorController : ControllerBase
                 return Conflict("Esta instalacao possui mais de um CNPJ. Horarios e switches globais nao podem ser alterados remotamente por uma unica filial.");
             }
 
-            var start = await cqr.TryStartOperationAsync(
+            var start = await _mixFiscalRuntimeState.TryStartOperationAsync(
                 settings.Gestores,
                 branch.BranchId,
                 operationId,
@@ -241,7 +241,7 @@ public sealed partial class MonitorController : ControllerBase
             {
                 // A no-op is still completed, so replaying it returns the already-applied
                 // response.
-                await cqr.CompleteOperationAsync(settings.Gestores, branch.BranchId, operationId, cancellationToken);
+                await _mixFiscalRuntimeState.CompleteOperationAsync(settings.Gestores, branch.BranchId, operationId, cancellationToken);
                 reservationStarted = false;
                 return Ok(await BuildRuntimeResponseAsync(settings, branch, operationId, alreadyApplied: true, cancellationToken));
             }
@@ -252,15 +252,15 @@ public sealed partial class MonitorController : ControllerBase
             // keeps the old values. If a later step throws, the reservation is released and a
             // retry will usually find Changed false.
             await SavePersistedSettingsAsync(normalizedSettings, cancellationToken);
-            cpz.SaveSettings(normalizedSettings);
-            await cqr.RecordAppliedAsync(
+            _monitorData.SaveSettings(normalizedSettings);
+            await _mixFiscalRuntimeState.RecordAppliedAsync(
                 normalizedSettings.Gestores,
                 applied.Branch.BranchId,
                 normalizedCnpj,
                 applied.TokenChanged,
                 appliedAt,
                 cancellationToken);
-            await cqj.LogAsync(normalizedSettings.Gestores, new CommunicationEventCreateDto(
+            await _communicationEvents.LogAsync(normalizedSettings.Gestores, new CommunicationEventCreateDto(
                 "MivaNia local",
                 "GarrobexEngine -> Monitor",
                 "success",
@@ -268,7 +268,7 @@ public sealed partial class MonitorController : ControllerBase
                 BuildRuntimeAuditDetail(request, applied.TokenChanged),
                 applied.Branch.BranchId,
                 applied.Branch.BranchName), cancellationToken);
-            await cqr.CompleteOperationAsync(
+            await _mixFiscalRuntimeState.CompleteOperationAsync(
                 normalizedSettings.Gestores,
                 applied.Branch.BranchId,
                 operationId,
@@ -287,7 +287,7 @@ public sealed partial class MonitorController : ControllerBase
                 {
                     // CancellationToken.None lets the release run even when the request was
                     // aborted.
-                    await cqr.ReleasePendingOperationAsync(
+                    await _mixFiscalRuntimeState.ReleasePendingOperationAsync(
                         reservationGestores,
                         reservationBranchId,
                         operationId,
@@ -295,11 +295,11 @@ public sealed partial class MonitorController : ControllerBase
                 }
                 catch (Exception releaseEx)
                 {
-                    cqw.LogWarning(releaseEx, "Nao foi possivel liberar reserva local da configuracao MixFiscal.");
+                    _logger.LogWarning(releaseEx, "Nao foi possivel liberar reserva local da configuracao MixFiscal.");
                 }
             }
 
-            cqw.LogWarning(ex, "Falha segura ao atualizar configuracao runtime MixFiscal.");
+            _logger.LogWarning(ex, "Falha segura ao atualizar configuracao runtime MixFiscal.");
             return StatusCode(503, "Nao foi possivel atualizar a configuracao local MixFiscal agora. Tente novamente mais tarde.");
         }
     }
@@ -308,7 +308,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         // Persisted settings take precedence over the in-memory copy. The in-memory copy is used
         // only when nothing is stored.
-        var current = cpz.GetSettings();
+        var current = _monitorData.GetSettings();
         var persisted = await ReadPersistedSettingsAsync(current.Gestores, cancellationToken);
         return persisted is null ? current : NormalizeSettings(persisted);
     }
@@ -341,8 +341,8 @@ public sealed partial class MonitorController : ControllerBase
         CancellationToken cancellationToken)
     {
         MixFiscalRuntimeContract.TryNormalizeCnpj(branch.Cnpj, out var normalizedCnpj);
-        var state = await cqr.GetAsync(settings.Gestores, branch.BranchId, cancellationToken);
-        var review = await cqd.GetSummaryAsync(settings.Gestores, normalizedCnpj, cancellationToken);
+        var state = await _mixFiscalRuntimeState.GetAsync(settings.Gestores, branch.BranchId, cancellationToken);
+        var review = await _reviewSnapshots.GetSummaryAsync(settings.Gestores, normalizedCnpj, cancellationToken);
         var telemetry = new MixFiscalRuntimeTelemetryDto(
             "mixfiscal-runtime-v1",
             normalizedCnpj,
@@ -400,7 +400,7 @@ public sealed partial class MonitorController : ControllerBase
             return BadRequest("Marque de 1 a 200 produtos para consultar.");
         }
 
-        var settings = cpz.GetSettings();
+        var settings = _monitorData.GetSettings();
         // BranchId is compared as a string against enabled in-memory branches. "07" parses as a
         // positive number but fails unless a branch id is literally "07". Codes must be 1–60
         // characters with no control characters.
@@ -416,7 +416,7 @@ public sealed partial class MonitorController : ControllerBase
         // Duplicate (branch, code) pairs collapse, and the comparison is case-sensitive. The job
         // total counts items after this step.
         var items = request.Items.DistinctBy(item => (item.BranchId, item.ProductCode)).ToArray();
-        var lease = await cqs.TryBeginAsync(
+        var lease = await _mixFiscalCommunicationCoordinator.TryBeginAsync(
             "mixfiscal:catalog-sync",
             cancellationToken);
         if (lease is null)
@@ -443,10 +443,10 @@ public sealed partial class MonitorController : ControllerBase
 
         var job = new ProductLookupBatchDto(Guid.NewGuid(), DateTimeOffset.UtcNow, "running", items.Length, 0, 0, 0, 0, null, null, []);
         ProductLookupJobs[job.Id] = job;
-        cqt.Begin(ProductLookupActivityKey, "Consultando produtos selecionados", "Consulta individual por EAN; imagens preservadas.");
+        _monitorActivities.Begin(ProductLookupActivityKey, "Consultando produtos selecionados", "Consulta individual por EAN; imagens preservadas.");
         // The lease is handed to the batch task, which must release it. Only application shutdown
         // cancels the batch.
-        _ = Task.Run(() => RunProductLookupBatchAsync(job, settings, items, lease, cqv.ApplicationStopping));
+        _ = Task.Run(() => RunProductLookupBatchAsync(job, settings, items, lease, _applicationLifetime.ApplicationStopping));
 
         return Accepted(job);
     }

@@ -19,11 +19,11 @@ public sealed partial class MonitorController : ControllerBase
             // exactly 14 digits once punctuation is stripped, so "12.345.678/0001-90" passes and a
             // 13-digit value is rejected.
             if (!string.IsNullOrWhiteSpace(branchCnpj) && normalizedCnpj.Length != 14) return BadRequest("CNPJ da filial inválido.");
-            var snapshot = await cqd.GetSummaryAsync(cpz.GetSettings().Gestores, branchCnpj, cancellationToken);
+            var snapshot = await _reviewSnapshots.GetSummaryAsync(_monitorData.GetSettings().Gestores, branchCnpj, cancellationToken);
             var tax = await ReadTaxStatusAsync(cancellationToken);
             // Configured branches whose own CNPJ does not reduce to 14 digits are dropped. The
             // remaining ones are matched digit to digit against the filter.
-            var branches = cpz.GetBranches().Where(branch => new string(branch.Cnpj.Where(char.IsDigit).ToArray()).Length == 14 && (normalizedCnpj.Length == 0 || new string(branch.Cnpj.Where(char.IsDigit).ToArray()) == normalizedCnpj)).Select(branch =>
+            var branches = _monitorData.GetBranches().Where(branch => new string(branch.Cnpj.Where(char.IsDigit).ToArray()).Length == 14 && (normalizedCnpj.Length == 0 || new string(branch.Cnpj.Where(char.IsDigit).ToArray()) == normalizedCnpj)).Select(branch =>
             {
                 // A configured branch absent from the snapshot still appears, with 0 pending items
                 // and no last completion. Snapshot branches that are not configured are never
@@ -54,16 +54,16 @@ public sealed partial class MonitorController : ControllerBase
                     return BadRequest("Informe o CNPJ da filial para o relatório de divergências.");
                 // Matching is by digits only. No match, or two configured branches sharing one
                 // CNPJ, ends in 404, because the report takes a single branch id.
-                var branch = cpz.GetBranches().Where(b => new string(b.Cnpj.Where(char.IsDigit).ToArray()) == cnpj).ToArray();
+                var branch = _monitorData.GetBranches().Where(b => new string(b.Cnpj.Where(char.IsDigit).ToArray()) == cnpj).ToArray();
                 if (branch.Length != 1)
                     return NotFound("Filial não encontrada ou vínculo ambíguo no IntegraçãoMix.");
                 // The Gestores connection settings are checked before any query, so a missing
                 // configuration yields 503 instead of a database error.
-                var connection = GestoresConnectionXmlSettings.IsConfigured(cpz.GetSettings().Gestores);
+                var connection = GestoresConnectionXmlSettings.IsConfigured(_monitorData.GetSettings().Gestores);
                 if (!connection) return StatusCode(StatusCodes.Status503ServiceUnavailable, "Conexão Gestores indisponível para gerar o relatório.");
                 // The divergences report is always requested as CSV, whatever format the caller
                 // might want.
-                var report = await cqc.GetApplicationIssuesReportAsync(cpz.GetSettings().Gestores, cpz.GetBranches(), branch[0].Id, "csv", cancellationToken);
+                var report = await _productMonitor.GetApplicationIssuesReportAsync(_monitorData.GetSettings().Gestores, _monitorData.GetBranches(), branch[0].Id, "csv", cancellationToken);
                 // The cap is 20 * 1024 * 1024 = 20,971,520 bytes of generated content. A larger
                 // report is answered with 413 instead of being downloaded.
                 if (report.Content.Length > 20 * 1024 * 1024)
@@ -71,7 +71,7 @@ public sealed partial class MonitorController : ControllerBase
                 return File(report.Content, report.ContentType, report.FileName);
             }
             // This path passes branchCnpj exactly as received, optional and unnormalised.
-            var file = await cqd.GetReportAsync(cpz.GetSettings().Gestores, branchCnpj, cancellationToken);
+            var file = await _reviewSnapshots.GetReportAsync(_monitorData.GetSettings().Gestores, branchCnpj, cancellationToken);
             return File(file.Content, file.ContentType, file.FileName);
         }
         catch (Exception exception) when (exception is InvalidOperationException or Npgsql.NpgsqlException) { return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel gerar o relatorio atual de Rever descricao."); }
@@ -84,7 +84,7 @@ public sealed partial class MonitorController : ControllerBase
         // do-not-send products shown. Here an ArgumentException maps to 503, not 400.
         try
         {
-            return Ok(await cqc.GetProductsAsync(cpz.GetSettings().Gestores, cpz.GetBranches(), branchId, condition, search, groupId, subgroupId, departmentId, sectionId, lc224, taxChanged, activityPeriod, includeInactive ?? false, hideDoNotSend ?? false, page ?? 0, pageSize ?? 50, cancellationToken));
+            return Ok(await _productMonitor.GetProductsAsync(_monitorData.GetSettings().Gestores, _monitorData.GetBranches(), branchId, condition, search, groupId, subgroupId, departmentId, sectionId, lc224, taxChanged, activityPeriod, includeInactive ?? false, hideDoNotSend ?? false, page ?? 0, pageSize ?? 50, cancellationToken));
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or Npgsql.NpgsqlException) { return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel carregar produtos do Gestores: " + exception.Message); }
     }
@@ -93,14 +93,14 @@ public sealed partial class MonitorController : ControllerBase
     public async Task<ActionResult<ProductTaxDashboardDto>> GetProductTaxDashboard([FromQuery] string? branchId, [FromQuery] bool? hideDoNotSend, [FromQuery] bool? refresh, CancellationToken cancellationToken)
     {
         // hideDoNotSend defaults to true here, unlike the product list where it defaults to false.
-        try { return Ok(await cqc.GetTaxDashboardAsync(cpz.GetSettings().Gestores, cpz.GetBranches(), branchId, hideDoNotSend ?? true, refresh ?? false, cancellationToken)); }
+        try { return Ok(await _productMonitor.GetTaxDashboardAsync(_monitorData.GetSettings().Gestores, _monitorData.GetBranches(), branchId, hideDoNotSend ?? true, refresh ?? false, cancellationToken)); }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or Npgsql.NpgsqlException) { return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel carregar indicadores fiscais dos produtos: " + exception.Message); }
     }
 
     [HttpGet("products/filters")]
     public async Task<ActionResult<ProductFilterOptionsResponseDto>> GetProductFilters([FromQuery] string branchId, [FromQuery] string? groupId, [FromQuery] string? subgroupId, [FromQuery] string? departmentId, CancellationToken cancellationToken)
     {
-        try { return Ok(await cqc.GetFilterOptionsAsync(cpz.GetSettings().Gestores, branchId, groupId, subgroupId, departmentId, cancellationToken)); }
+        try { return Ok(await _productMonitor.GetFilterOptionsAsync(_monitorData.GetSettings().Gestores, branchId, groupId, subgroupId, departmentId, cancellationToken)); }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or Npgsql.NpgsqlException) { return StatusCode(StatusCodes.Status503ServiceUnavailable, "Nao foi possivel carregar filtros de produtos: " + exception.Message); }
     }
 
@@ -116,7 +116,7 @@ public sealed partial class MonitorController : ControllerBase
             {
                 return BadRequest("Informe o periodo do relatorio.");
             }
-            var report = await cqc.GetLc224ReportAsync(cpz.GetSettings().Gestores, start, end, format ?? "csv", cancellationToken);
+            var report = await _productMonitor.GetLc224ReportAsync(_monitorData.GetSettings().Gestores, start, end, format ?? "csv", cancellationToken);
             return File(report.Content, report.ContentType, report.FileName);
         }
         catch (ArgumentException exception) { return BadRequest(exception.Message); }
@@ -128,7 +128,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var report = await cqc.GetApplicationIssuesReportAsync(cpz.GetSettings().Gestores, cpz.GetBranches(), branchId, format ?? "csv", cancellationToken);
+            var report = await _productMonitor.GetApplicationIssuesReportAsync(_monitorData.GetSettings().Gestores, _monitorData.GetBranches(), branchId, format ?? "csv", cancellationToken);
             return File(report.Content, report.ContentType, report.FileName);
         }
         catch (ArgumentException exception) { return BadRequest(exception.Message); }
@@ -140,7 +140,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            return Ok(await cqb.GetAsync(cpz.GetSettings().Gestores, branchId, cancellationToken));
+            return Ok(await _productPreferences.GetAsync(_monitorData.GetSettings().Gestores, branchId, cancellationToken));
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or Npgsql.NpgsqlException)
         {
@@ -152,7 +152,7 @@ public sealed partial class MonitorController : ControllerBase
     public ActionResult<ProductSendPreferenceAcknowledgementDto> GetProductPreferenceAcknowledgement()
     {
         // There is no exception handling here, so any failure propagates to the pipeline.
-        return Ok(cqb.GetAcknowledgement());
+        return Ok(_productPreferences.GetAcknowledgement());
     }
 
     [HttpPut("products/preferences")]
@@ -160,7 +160,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            return Ok(await cqb.SaveAsync(cpz.GetSettings().Gestores, preference, cancellationToken));
+            return Ok(await _productPreferences.SaveAsync(_monitorData.GetSettings().Gestores, preference, cancellationToken));
         }
         catch (ArgumentException exception)
         {
@@ -179,7 +179,7 @@ public sealed partial class MonitorController : ControllerBase
         {
             // activityPeriod is passed through ResolveActivitySince before the query. The
             // return-topics endpoint passes it on raw.
-            return Ok(await cqb.GetAuditLogsAsync(cpz.GetSettings().Gestores, branchId, productCode, ResolveActivitySince(activityPeriod), page, pageSize, cancellationToken));
+            return Ok(await _productPreferences.GetAuditLogsAsync(_monitorData.GetSettings().Gestores, branchId, productCode, ResolveActivitySince(activityPeriod), page, pageSize, cancellationToken));
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or Npgsql.NpgsqlException)
         {
@@ -192,7 +192,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            return Ok(await cqf.GetAsync(cpz.GetSettings().Gestores, branchId, productCode, cancellationToken));
+            return Ok(await _productTaxDetails.GetAsync(_monitorData.GetSettings().Gestores, branchId, productCode, cancellationToken));
         }
         catch (ArgumentException exception)
         {
@@ -210,7 +210,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            var image = await cqe.GetAsync(cpz.GetSettings().Gestores, branchId, productCode, cancellationToken);
+            var image = await _productImage.GetAsync(_monitorData.GetSettings().Gestores, branchId, productCode, cancellationToken);
             // A null result becomes a bodyless 404. The content type comes from the loaded image
             // itself.
             return image is null ? NotFound() : File(image.Content, image.ContentType);
@@ -230,7 +230,7 @@ public sealed partial class MonitorController : ControllerBase
     {
         try
         {
-            return Ok(await cqc.GetProductReturnTopicsAsync(cpz.GetSettings().Gestores, branchId, productCode, activityPeriod, cancellationToken));
+            return Ok(await _productMonitor.GetProductReturnTopicsAsync(_monitorData.GetSettings().Gestores, branchId, productCode, activityPeriod, cancellationToken));
         }
         catch (ArgumentException exception)
         {

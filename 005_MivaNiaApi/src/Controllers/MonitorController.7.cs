@@ -21,7 +21,7 @@ public sealed partial class MonitorController : ControllerBase
     )
     {
         var settings = GestoresConnectionXmlSettings.Resolve(
-            cpz.GetSettings().Gestores
+            _monitorData.GetSettings().Gestores
         );
         if (!GestoresConnectionXmlSettings.IsConfigured(settings))
         {
@@ -30,7 +30,7 @@ public sealed partial class MonitorController : ControllerBase
             );
         }
 
-        var branches = cpz.GetBranches();
+        var branches = _monitorData.GetBranches();
         // More than 100 branches are rejected before any query runs.
         if (branches.Count > 100)
         {
@@ -74,7 +74,7 @@ public sealed partial class MonitorController : ControllerBase
                 )
             )
             {
-                var response = await cqc.GetProductsAsync(
+                var response = await _productMonitor.GetProductsAsync(
                     settings,
                     branches,
                     branch.Id,
@@ -127,16 +127,16 @@ public sealed partial class MonitorController : ControllerBase
         var startedAt = DateTimeOffset.UtcNow;
         try
         {
-            var result = await cqg.NormalizeAsync(
-                cpz.GetSettings().Gestores,
+            var result = await _productTaxNormalization.NormalizeAsync(
+                _monitorData.GetSettings().Gestores,
                 request,
                 cancellationToken
             );
             // The log entry is written only after the correction returns. If logging throws
             // InvalidOperationException or NpgsqlException, the response is 503 even though the
             // correction already ran.
-            await cqj.LogAsync(
-                cpz.GetSettings().Gestores,
+            await _communicationEvents.LogAsync(
+                _monitorData.GetSettings().Gestores,
                 new CommunicationEventCreateDto(
                     "Gestores DB",
                     "Monitor -> Gestores",
@@ -200,8 +200,8 @@ public sealed partial class MonitorController : ControllerBase
             }
 
             // An omitted companyCode becomes "0001".
-            var file = await cqo.ExportSalesAsync(
-                cpz.GetSettings().Gestores,
+            var file = await _prosoftAccountingExport.ExportSalesAsync(
+                _monitorData.GetSettings().Gestores,
                 parsedStartDate,
                 parsedEndDate,
                 branchId,

@@ -1,19 +1,10 @@
-using MivaNia.Api.Infrastructure;
 using MivaNia.Api.Models;
-using MivaNia.Api.Services;
-using MivaNia.Api.Services.Gestores;
 using Microsoft.AspNetCore.Mvc;
 using Npgsql;
 
 namespace MivaNia.Api.Controllers;
 
-[ApiController]
-[Route("api/monitor")]
-public sealed partial class MonitorController(
-    AppJsonRepository repo,
-    GestoresBootstrapService gestoresBootstrapService,
-    GestoresDatabaseService gestoresDatabase,
-    FiscalDocumentCertificateService fiscalCertificates) : ControllerBase
+public sealed partial class MonitorController
 {
     [HttpPost("branches/{branchId}/fiscal-documents/certificate")]
     public async Task<ActionResult<FiscalDocumentCertificateStatusDto>> FiscalDocumentCertificateForm(
@@ -29,13 +20,13 @@ public sealed partial class MonitorController(
             return BadRequest("Selecione um arquivo de certificado A1.");
         }
 
-        var formSettings = repo.GetSettings();
+        var formSettings = _monitorData.GetSettings();
         if (!IsGestoresConfigured(formSettings.Gestores))
         {
             return BadRequest("Informe usuario e senha do Gestores antes de configurar certificado A1.");
         }
 
-        var effectiveGestores = await gestoresBootstrapService.ValidateAndEnsureAsync(formSettings.Gestores, cancellationToken);
+        var effectiveGestores = await _gestoresBootstrap.ValidateAndEnsureAsync(formSettings.Gestores, cancellationToken);
         if (!effectiveGestores.GestoresConnected || !effectiveGestores.SupportDatabaseReady)
         {
             return BadRequest(effectiveGestores);
@@ -43,7 +34,7 @@ public sealed partial class MonitorController(
 
         var persistedSettings = await ReadPersistedSettingsAsync(formSettings.Gestores, cancellationToken) ?? formSettings;
         var dbBranches = BuildBranchSettings(effectiveGestores.Branches, persistedSettings.Branches, preserveConfigEnabled: true);
-        var requestedBranch = dbBranches.FirstOrDefault(x => x.Id == branchId);
+        var requestedBranch = dbBranches.FirstOrDefault(x => x.BranchId == branchId);
         if (requestedBranch is null)
         {
             return NotFound("Filial nao encontrada no Gestores.");
@@ -54,7 +45,7 @@ public sealed partial class MonitorController(
         await fileStream.CopyToAsync(rawStream, cancellationToken);
         try
         {
-            var status = await fiscalCertificates.SaveAsync(
+            var status = await _fiscalDocumentCertificates.SaveAsync(
                 persistedSettings.Gestores,
                 requestedBranch,
                 environment ?? requestedBranch.Environment,
