@@ -174,25 +174,8 @@ set settings_json = excluded.settings_json,
             : new string(value.Where(char.IsDigit).ToArray());
     }
 
-    private string BuildSupportConnectionString(GestoresConnectionSettingsDto settings)
-    {
-        settings = GestoresConnectionXmlSettings.Resolve(settings);
-        // Pooling is off, so every call opens and closes a fresh physical connection. Connecting
-        // gives up after 5 seconds, while commands may run for 120.
-        var builder = new NpgsqlConnectionStringBuilder
-        {
-            Host = settings.Host.Trim(),
-            Port = settings.Port,
-            Database = _gestoresBootstrap.SupportDatabaseName,
-            Username = settings.User.Trim(),
-            Password = settings.Password,
-            Timeout = 5,
-            CommandTimeout = 120,
-            Pooling = false
-        };
-
-        return builder.ConnectionString;
-    }
+    private string BuildSupportConnectionString(GestoresConnectionSettingsDto settings) =>
+        DatabaseConnectionStrings.Support(settings, _gestoresBootstrap.SupportDatabaseName, 120);
 
     [HttpGet("products/reliability")]
     public async Task<ActionResult<FiscalReliabilitySnapshotDto>> GetFiscalReliability(
