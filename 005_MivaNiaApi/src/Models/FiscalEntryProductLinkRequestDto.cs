@@ -6,7 +6,7 @@ namespace MivaNia.Api.Models;
 /// Links a supplier code to a product. Fraction must be at least 0.001.
 /// </summary>
 public sealed record FiscalEntryProductLinkRequestDto(
-    [property: Required, MaxLength(100)] string SupplierCode,
-    [property: Range(1, long.MaxValue)] long ProductId,
-    [property: Range(typeof(decimal), "0.001", "999999999.999")] decimal Fraction,
-    [property: MaxLength(1)] string FractionType);
+    [Required, MaxLength(100)] string SupplierCode,
+    [Range(1, long.MaxValue)] long ProductId,
+    [Range(typeof(decimal), "0.001", "999999999.999")] decimal Fraction,
+    [MaxLength(1)] string FractionType);
