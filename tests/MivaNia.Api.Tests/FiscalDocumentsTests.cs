@@ -187,6 +187,23 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
     }
 
     [Fact]
+    public async Task A_launch_that_fails_for_a_note_already_in_Gestores_reports_its_entry_and_marks_the_document()
+    {
+        var key = await StoreDocumentAsync();
+        var entryId = Random.Shared.NextInt64(1_000_000_000, 9_000_000_000);
+        await using (var gestores = new NpgsqlConnection(DatabaseConnectionStrings.Gestores(Settings.Gestores)))
+        {
+            await gestores.OpenAsync();
+            await new NpgsqlCommand($"insert into mv_nota_entrada (id_nota_ent, cod_filial, chave, sit) values ({entryId}, 1, '{key}', 'A')", gestores).ExecuteNonQueryAsync();
+        }
+
+        var result = await (await _client.PostAsJsonAsync("/api/monitor/fiscal-documents/documents/actions/fiscal-entry",
+            new FiscalDocumentFiscalEntryActionRequestDto("launch", [new("1", key)]))).Content.ReadFromJsonAsync<FiscalDocumentFiscalEntryActionResultDto>();
+        Assert.Equal(("launched", (long?)entryId), (result!.Items[0].Status, result.Items[0].GestoresEntryId));
+        Assert.Equal(entryId, await SupportScalarAsync($"select gestores_entry_id from monitor_fiscal_documents where access_key = '{key}' and fiscal_entry_status = 'launched'"));
+    }
+
+    [Fact]
     public async Task Certificate_needs_its_passphrase_reports_expiry_and_is_missing_once_deleted()
     {
         var branch = Branch("1");
