@@ -194,6 +194,25 @@ public sealed class FiscalEntryTests(FiscalEntryFixture fixture) : IClassFixture
     }
 
     [Fact]
+    public async Task Activating_reactivates_the_inactive_product_of_the_note()
+    {
+        await RuleAsync();
+        var code = Random.Shared.Next(50_000, 99_999);
+        var barcode = "789" + Random.Shared.Next(100_000_000, 999_999_999) + "0";
+        await fixture.GestoresScalarAsync(
+            $"insert into est_produto (id_produto, cod_filial, cod_produto, desc_produto, cod_barra, sit, inativo) values ({100_000 + code}, 1, {code}, 'PRODUTO INATIVO', @key, 'A', 'S')", barcode);
+        var document = await QueuedAsync(FiscalEntryFixture.Note("INA" + code, barcode));
+        Assert.Contains("inativo/excluido", document.Reason);
+
+        var result = await (await Client.PostAsync($"{Route}/documents/{document.Id}/activate-products", null)).Content.ReadFromJsonAsync<FiscalEntryProductActivationResultDto>();
+
+        Assert.Equal([$"{code} - PRODUTO INATIVO"], result!.Products);
+        Assert.Equal("N", await fixture.GestoresScalarAsync("select inativo from est_produto where cod_barra = @key", barcode));
+        Assert.DoesNotContain("inativo/excluido", result.Document.Reason);
+        await Client.DeleteAsync($"{Route}/documents/{document.Id}");
+    }
+
+    [Fact]
     public async Task A_note_that_is_not_ready_is_not_launched_and_an_entry_note_CFOP_is_refused_before_MixFiscal()
     {
         await RuleAsync();
