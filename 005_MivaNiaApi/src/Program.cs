@@ -48,6 +48,7 @@ builder.Services.AddSingleton<IMixFiscalRuntimeStateService, MixFiscalRuntimeSta
 // SPED 0200 sends: the typed client's base is the MixFiscal API (setting MixFiscal:BaseUrl); start-up recovery of interrupted sends
 builder.Services.AddHttpClient<ISped0200SendRequestService, Sped0200SendRequestService>(client =>
     client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
+builder.Services.AddHttpClient<IPricingCatalogSendService, PricingCatalogSendService>();
 builder.Services.AddHostedService<MonitorSendRequestRecoveryWorker>();
 // fiscal entry: NF-e queue, CFOP rules, launches into Gestores; MixFiscal calls carry absolute URIs and the branch key
 builder.Services.AddHttpClient<IFiscalEntryService, FiscalEntryService>();

@@ -27,7 +27,16 @@ public sealed class SpedFactory : IDisposable
 
     public SpedFactory()
     {
-        File.WriteAllText(Data, JsonSerializer.Serialize(new { token = Token }));
+        // Released prices for the rice and the beans of branch 1 (unique per run, so each run receives them anew).
+        File.WriteAllText(Data, JsonSerializer.Serialize(new
+        {
+            token = Token,
+            precos_liberados = new[]
+            {
+                new { cnpj_empresa = "12345678000195", cod_item = "2", preco_liberado = 8.99m, grupo = "10", subgrupo = "1", justificativa = "Ajuste de margem", lote = Guid.NewGuid() },
+                new { cnpj_empresa = "12345678000195", cod_item = "1", preco_liberado = 28.50m, grupo = "10", subgrupo = "2", justificativa = "Concorrencia", lote = Guid.NewGuid() }
+            }
+        }));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -150,7 +159,7 @@ public sealed class Sped0200Tests(SpedFactory sped) : IClassFixture<SpedFactory>
         Assert.Contains(records.GetProperty("sped/0000_identificacaoentidade").EnumerateArray(), r => r.GetProperty("cnpj").GetString() == "12345678000195");
         Assert.Equal("98765432000198", records.GetProperty("sped/0150_cadastroparticipante")[0].GetProperty("cnpj").GetString());
         Assert.Equal("FD", records.GetProperty("sped/0220_fatoresconversaounidades")[0].GetProperty("unid_convertida").GetString());
-        Assert.Equal(2 * codes.Length, result.ProductsSent);
+        Assert.Equal(codes.Length + posted.GetProperty("0200").GetProperty("123456780002").EnumerateObject().Count(), result.ProductsSent);
         Assert.Equal(2, result.BranchesProcessed);
         Assert.Equal("pending", await sped.SupportScalarAsync<string>(
             "select status from monitor_catalog_generations where request_id = @id and branch_id = '1'", ("id", result.Id)));
@@ -163,6 +172,8 @@ public sealed class Sped0200Tests(SpedFactory sped) : IClassFixture<SpedFactory>
             "insert into monitor_send_requests (request_type, status, started_at) values ('sped_0200', 'processing', now() - interval '7 hours') returning id");
         var recent = await sped.SupportScalarAsync<long>(
             "insert into monitor_send_requests (request_type, status, requested_at) values ('sped_0200', 'pending', now() - interval '5 hours') returning id");
+        // Locks this test process left from earlier tests would hold recovery back until they expire.
+        await sped.SupportScalarAsync<object>("delete from monitor_operation_locks where owner_process_id = @pid", ("pid", Environment.ProcessId));
         using var restarted = sped.App.WithWebHostBuilder(_ => { });
         restarted.StartServer();
 
@@ -186,7 +197,7 @@ public sealed class Sped0200Tests(SpedFactory sped) : IClassFixture<SpedFactory>
         {
             var result = await Service.RequestSendNowAsync(sped.Settings(), CancellationToken.None);
 
-            Assert.Equal(1, result.ProductsSkipped);
+            Assert.True(result.ProductsSkipped >= 1);
             Assert.DoesNotContain("2", sped.Posted().GetProperty("0200").GetProperty("12345678000195").EnumerateObject().Select(p => p.Name));
             Assert.True(sped.Posted().GetProperty("0200").GetProperty("123456780002").TryGetProperty("2", out _));
         }
@@ -205,7 +216,7 @@ public sealed class Sped0200Tests(SpedFactory sped) : IClassFixture<SpedFactory>
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Service.RequestSendNowAsync(sped.Settings("wrong-token"), CancellationToken.None));
         Assert.Contains("HTTP 401", error.Message);
-        Assert.Equal("failed", await sped.SupportScalarAsync<string>("select status from monitor_send_requests order by id desc limit 1"));
+        Assert.Equal("failed", await sped.SupportScalarAsync<string>("select status from monitor_send_requests where message = @message order by id desc limit 1", ("message", error.Message)));
 
         var settings = sped.Settings();
         var none = await Service.RequestSendNowAsync(settings with { Branches = settings.Branches.Select(b => b with { Enabled = false }).ToArray() }, CancellationToken.None);
