@@ -3,9 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using MivaNia.Api.Models;
 using MivaNia.Api.Services;
 using Npgsql;
@@ -114,17 +112,7 @@ public sealed class SpedFactory : IDisposable
             builder.UseSetting("Gestores:User", MivaNiaFactory.Env("GESTORES_USER", "garrobex"));
             builder.UseSetting("Gestores:Password", MivaNiaFactory.Env("GESTORES_PASSWORD", "garrobex"));
             builder.UseSetting("MixFiscal:BaseUrl", _baseUrl);
-            // No IFiscalDocumentSendService is written yet (fiscal documents come later): C100/C170 send nothing here.
-            builder.ConfigureTestServices(services => services.TryAddSingleton<IFiscalDocumentSendService, NoFiscalDocuments>());
         }
-    }
-
-    private sealed class NoFiscalDocuments : IFiscalDocumentSendService
-    {
-        public Task<int> SendForAllEnabledBranchesAsync(IntegrationSettingsDto settings, long requestId, CancellationToken cancellationToken) => Task.FromResult(0);
-        public Task<int> SendFullLoadForAllEnabledBranchesAsync(IntegrationSettingsDto settings, long requestId, CancellationToken cancellationToken) => Task.FromResult(0);
-        public Task<int> SendPeriodForAllEnabledBranchesAsync(IntegrationSettingsDto settings, long requestId, DateTime startDate, DateTime endDate, CancellationToken cancellationToken) => Task.FromResult(0);
-        public Task<int> SendForBranchAsync(IntegrationSettingsDto settings, long requestId, BranchIntegrationSettingsDto branch, CancellationToken cancellationToken, Action<FiscalDocumentSendProgress>? progress = null) => Task.FromResult(0);
     }
 }
 
