@@ -553,3 +553,42 @@ create table if not exists est_movimentacao (
 alter table mv_nota_entrada alter column numero type varchar(20) using numero::text;
 alter table mv_nota_entrada_itens alter column item type varchar(3) using item::text;
 -- == end of fiscal entry block ==
+
+-- == Products: ICMS detail upkeep of tax normalization (MivaNia ProductTaxNormalizationService .2/.Icms) ==
+-- Retail terminal (ECF/NFC-e) rows of an ICMS rule, keyed by ST flag, origin UF, CFOP, CST and CSOSN;
+-- the cBenef catalog; the change stamps the description refresh writes.
+create table if not exists calc_icms_ecf (
+    id_calc_ecf    bigint primary key,
+    cod_calc_ecf   integer not null,
+    id_calc_icms   bigint not null,
+    cod_filial     integer not null,
+    st             varchar(1),
+    uf_origem      varchar(2),
+    cfop           varchar(4),
+    cst            varchar(3),
+    csosn          varchar(3),
+    aliq_icms      numeric(7,4),
+    aliq_reducao   numeric(7,4),
+    pfcp           numeric(7,4),
+    cbenef         varchar(10),
+    sit            varchar(1) default 'A',
+    data_in        date,
+    hora_in        time(0),
+    use_in         varchar(30)
+);
+create table if not exists fis_codigo_beneficio (
+    id_beneficio  bigint primary key,
+    cod_beneficio integer not null,
+    cod_filial    integer,
+    cbenef        varchar(10) not null,
+    uf            varchar(2),
+    sit           varchar(1) default 'A',
+    data_in       date,
+    hora_in       time(0),
+    use_in        varchar(30)
+);
+alter table cal_icms
+    add column if not exists data_al date,
+    add column if not exists hora_al time(0),
+    add column if not exists use_al varchar(30);
+-- == end of products block ==

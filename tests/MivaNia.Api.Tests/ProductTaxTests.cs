@@ -25,18 +25,21 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
     {
         var code = await NewProductAsync();
         var normalization = Get<IProductTaxNormalizationService>();
+        var aliquot = (10 + Random.Shared.Next(1, 9999) / 1000m).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-        var result = await normalization.NormalizeAsync(Gestores, Request(code, "12"), default);
+        var result = await normalization.NormalizeAsync(Gestores, Request(code, aliquot), default);
 
         Assert.Equal(["ICMS", "PIS_COFINS"], result.Changes.Select(c => c.TaxType));
-        Assert.Equal("000|12.0000|5102|01", await GestoresAsync<string>("""
-            select u.cst || '|' || u.aliq_icms || '|' || u.cfop || '|' || f.cst_venda from est_produto p
+        Assert.True(result.Changes[0].CreatedRule);
+        Assert.Equal($"000|{aliquot}|5102|01|T", await GestoresAsync<string>("""
+            select u.cst || '|' || trim_scale(u.aliq_icms) || '|' || u.cfop || '|' || f.cst_venda || '|' || e.st from est_produto p
             join cal_icms_uf u on u.id_calc_icms = p.id_calc_icms join fis_figura f on f.id_figura = p.id_figura
+            join calc_icms_ecf e on e.id_calc_icms = p.id_calc_icms
             where p.cod_filial = 1 and p.cod_produto = @code::int
             """, ("code", code)));
 
         var other = await NewProductAsync();
-        var again = await normalization.NormalizeAsync(Gestores, Request(other, "12"), default);
+        var again = await normalization.NormalizeAsync(Gestores, Request(other, aliquot), default);
         Assert.All(again.Changes, change => Assert.False(change.CreatedRule));
         Assert.Equal(result.Changes[0].NewId, again.Changes[0].NewId);
 
@@ -136,7 +139,7 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
     {
         CodFilialOperacional = 1,
         CodProduto = code,
-        Icms = new ProductIcmsTaxDto { UfOrigem = "SP", UfDestino = "SP", Cfop = "5102", Tipo = "V", Cst = "000", AliqIcms = decimal.Parse(aliquot) },
+        Icms = new ProductIcmsTaxDto { UfOrigem = "SP", UfDestino = "SP", Cfop = "5102", Tipo = "V", Cst = "000", AliqIcms = decimal.Parse(aliquot, System.Globalization.CultureInfo.InvariantCulture) },
         PisCofins = new ProductPisCofinsTaxDto { CstVenda = "01", AliqPis = 1.65m, AliqCofins = 7.6m, CstCompraJ = "50" },
         Source = "teste"
     };

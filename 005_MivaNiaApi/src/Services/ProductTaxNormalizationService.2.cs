@@ -525,13 +525,13 @@ update cal_icms
             {
                 if (ShouldUpdateExistingIcmsDetail(detail, primaryUf))
                 {
-                    inserted += await UpdateIcmsDetailByKeyAsync(
+                    inserted += await SyncIcmsDetailRowAsync(
                         connection,
                         transaction,
-                        schemas["cal_icms_uf"],
                         calcId,
                         cadastroBranch,
                         detail,
+                        schemas["cal_icms_uf"],
                         cancellationToken);
                 }
             }
@@ -561,13 +561,13 @@ update cal_icms
                 {
                     if (ShouldUpdateExistingIcmsDetail(detail, primaryUf))
                     {
-                        inserted += await UpdateIcmsEcfDetailByKeyAsync(
+                        inserted += await SyncIcmsStDetailRowAsync(
                             connection,
                             transaction,
-                            schemas["calc_icms_ecf"],
                             calcId,
                             cadastroBranch,
                             detail,
+                            schemas["calc_icms_ecf"],
                             cancellationToken);
                     }
                 }

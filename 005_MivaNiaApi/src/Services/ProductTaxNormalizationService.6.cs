@@ -47,5 +47,5 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
         long RuleId,
         bool Created,
         string Description,
-        int CompletedDetails);
+        int CompletedDetails = 0);
 }

@@ -17,7 +17,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
     /// detail's operation type, origin and destination states and CFOP. Returns the number of rows
     /// changed, which can be 0 or more than 1.
     /// </summary>
-    private async Task<int> SyncIcmsDetailRowAsync(
+    private static async Task<int> SyncIcmsDetailRowAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         long calcId,
@@ -130,7 +130,7 @@ where id_calc_icms = @id_calc_icms
     /// Same update for the retail-terminal table calc_icms_ecf. Rows are matched by ST flag, origin
     /// state, CFOP, CST and CSOSN. Neither operation type nor destination state takes part.
     /// </summary>
-    private async Task<int> SyncIcmsStDetailRowAsync(
+    private static async Task<int> SyncIcmsStDetailRowAsync(
         NpgsqlConnection connection,
         NpgsqlTransaction transaction,
         long calcId,
