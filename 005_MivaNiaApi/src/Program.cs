@@ -56,6 +56,7 @@ builder.Services.AddHttpClient<IFiscalEntryService, FiscalEntryService>();
 builder.Services.AddSingleton<IProductTaxDetailsService, ProductTaxDetailsService>();
 builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceService>();
 builder.Services.AddSingleton<IProductMonitorService, ProductMonitorService>();
+builder.Services.AddSingleton<ILc224NcmService, Lc224NcmService>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();

@@ -135,6 +135,27 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         Assert.Equal(before + 1, Assert.Single(dashboard.CumulativeChanges, c => c.Key == "ncm").Count);
     }
 
+    [Fact]
+    public async Task LC224_preview_lists_products_by_NCM_prefix_and_apply_marks_them_unless_excepted()
+    {
+        var code = await NewProductAsync();
+        var ncm = "9" + Random.Shared.Next(1000000, 9999999);
+        await GestoresAsync<object>("update est_produto set ncm = @ncm where cod_filial = 1 and cod_produto = @code::int", ("ncm", ncm), ("code", code));
+        var lc224 = Get<ILc224NcmService>();
+
+        var preview = await lc224.PreviewAsync(Gestores, new Lc224PreviewRequestDto($"{ncm[..4]}.{ncm[4..6]}", null, "2"), default);
+        Assert.Equal((1, "mark_yes"), (preview.CodFilialCadastro, Assert.Single(preview.Products).Status));
+        await Assert.ThrowsAsync<ArgumentException>(() => lc224.ApplyAsync(Gestores, new Lc224ApplyRequestDto(ncm[..6], null, "2", "stale"), default));
+
+        var applied = await lc224.ApplyAsync(Gestores, new Lc224ApplyRequestDto(ncm[..6], null, "2", preview.Fingerprint), default);
+        Assert.Equal((1, 0), (applied.MarkedYes, applied.MarkedNoException));
+        Assert.Equal("S", await GestoresAsync<string>("select participa_lei_224_2025 from est_produto where cod_filial = 1 and cod_produto = @code::int", ("code", code)));
+
+        var excepted = await lc224.ApplyAsync(Gestores, new Lc224ApplyRequestDto(ncm[..6], ncm, "1"), default);
+        Assert.Equal((0, 1), (excepted.MarkedYes, excepted.MarkedNoException));
+        await Assert.ThrowsAsync<ArgumentException>(() => lc224.PreviewAsync(Gestores, new Lc224PreviewRequestDto(" ", null), default));
+    }
+
     private static ProductTaxNormalizationRequestDto Request(string code, string aliquot) => new()
     {
         CodFilialOperacional = 1,
