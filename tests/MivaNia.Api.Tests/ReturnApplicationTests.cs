@@ -10,8 +10,9 @@ namespace MivaNia.Api.Tests;
 /// MixFiscal returns read from the MixFiscal stand-in and applied to products of the Gestores stand-in
 /// through the registered services (each test makes its own product in branch 1's catalog).
 /// </summary>
-public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<SpedFactory>
+public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<SpedFactory>, IAsyncLifetime
 {
+    private readonly List<string> _codes = ["999999"];
     private T Get<T>() where T : notnull => mix.App.Services.GetRequiredService<T>();
     private IReadOnlyList<BranchMonitorDto> Branches => Get<IMonitorDataService>().GetBranches();
     private static readonly string Cnpj = "12345678000195";
@@ -35,12 +36,11 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
     {
         var settings = await OwnCatalogBranchAsync();
         var code = await PendingIcmsReturnAsync();
-        var activities = Get<IMonitorActivityStateService>();
         var worker = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<ProductReturnRecoveryWorker>(
             mix.App.Services, new Configured(Get<IMonitorDataService>(), settings));
 
         await worker.StartAsync(default);
-        for (var i = 0; i < 60 && activities.Get("mixfiscal-return-recovery") is not { IsBusy: false, Status: not "idle" }; i++) await Task.Delay(500);
+        for (var i = 0; i < 60 && await AppliedAsync(code) < 3; i++) await Task.Delay(500);
         await worker.StopAsync(default);
 
         await AssertAppliedAsync(code);
@@ -77,7 +77,24 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
             select u.cst || '|' || trim_scale(u.aliq_icms) from est_produto p join cal_icms_uf u on u.id_calc_icms = p.id_calc_icms
             where p.cod_filial = 41 and p.cod_produto = @code::int limit 1
             """, ("code", code)));
-        Assert.Equal(3L, await SupportAsync<long>("select count(*) from monitor_mixfiscal_product_returns where product_code = @code and application_status = 'applied'", ("code", code)));
+        Assert.Equal(3L, await AppliedAsync(code));
+    }
+
+    private Task<long> AppliedAsync(string code) =>
+        SupportAsync<long>("select count(*) from monitor_mixfiscal_product_returns where product_code = @code and application_status = 'applied'", ("code", code));
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>The seeded store stays as other tests expect it: this test's products, branch 41 and their returns go.</summary>
+    public async Task DisposeAsync()
+    {
+        await GestoresAsync<object>("""
+            delete from est_produto where cod_produto = any(@codes::int[]) and id_produto >= 50000000;
+            delete from cal_icms_uf where cod_filial = 41; do $$ begin if to_regclass('calc_icms_ecf') is not null then delete from calc_icms_ecf where cod_filial = 41; end if; end $$;
+            delete from cal_icms where cod_filial = 41;
+            delete from seg_tabela where cod_filial = 41; delete from cad_filiais where cod_filial = 41;
+            """, ("codes", _codes.ToArray()));
+        await SupportAsync<object>("delete from monitor_mixfiscal_product_returns where product_code = any(@codes)", ("codes", _codes.ToArray()));
     }
 
     /// <summary>The monitor's data with branch 41 enabled in its settings (the worker runs only for enabled branches).</summary>
@@ -149,6 +166,7 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
             insert into est_produto (id_produto, cod_filial, cod_produto, desc_produto, cod_barra, ncm, participa_lei_224_2025, sit, inativo)
             values (@id, @branch, @code, 'PRODUTO RETORNO', @ean, '10063021', 'N', 'A', 'N')
             """, ("id", 50_000_000 + code), ("branch", branch), ("code", code), ("ean", ean));
+        _codes.Add(code.ToString());
         return (code.ToString(), ean);
     }
 
