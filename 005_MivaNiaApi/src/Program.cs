@@ -57,6 +57,7 @@ builder.Services.AddSingleton<IProductTaxDetailsService, ProductTaxDetailsServic
 builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceService>();
 builder.Services.AddSingleton<IProductMonitorService, ProductMonitorService>();
 builder.Services.AddSingleton<ILc224NcmService, Lc224NcmService>();
+builder.Services.AddSingleton<IMixFiscalReviewSnapshotService, MixFiscalReviewSnapshotService>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();

@@ -156,6 +156,27 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         await Assert.ThrowsAsync<ArgumentException>(() => lc224.PreviewAsync(Gestores, new Lc224PreviewRequestDto(" ", null), default));
     }
 
+    [Fact]
+    public async Task Review_snapshot_replaces_the_branch_photograph_and_reads_it_with_the_catalog_product()
+    {
+        var code = await NewProductAsync();
+        var snapshots = Get<IMixFiscalReviewSnapshotService>();
+        var branch = new BranchIntegrationSettingsDto("1", "Mercado Centro", "12.345.678/0001-95", "SP", "", true, "producao", "", "");
+        var raw = System.Text.Json.JsonSerializer.SerializeToElement(new { cod_item = code, mensagem = "Descricao generica" });
+        MixFiscalNormalizedReturnRecord[] records = [new("1", "Mercado Centro", "12345678000195", "", "descricao", "Rever descricao", code, "descricao", "needs_review", null, null, raw),
+            new("1", "Mercado Centro", "12345678000195", "", "ncm_cest", "NCM", "1", "ncm", "return_received", null, "22021000", raw)];
+
+        await snapshots.ReplaceBranchSnapshotAsync(Gestores, branch, records, default);
+
+        var item = Assert.Single(await snapshots.GetCurrentItemsAsync(Gestores, "1", default)).Value;
+        Assert.Equal((code, "PRODUTO TAX", "Descricao generica"), (item.ProductCode, item.Description, item.Error));
+        Assert.Equal(1, Assert.Single((await snapshots.GetSummaryAsync(Gestores, "12345678000195", default)).Branches).PendingItems);
+        Assert.Contains(code, System.Text.Encoding.UTF8.GetString((await snapshots.GetReportAsync(Gestores, null, default)).Content));
+
+        await snapshots.ReplaceBranchSnapshotAsync(Gestores, branch, [], default);
+        Assert.Empty(await snapshots.GetCurrentItemsAsync(Gestores, "1", default));
+    }
+
     private static ProductTaxNormalizationRequestDto Request(string code, string aliquot) => new()
     {
         CodFilialOperacional = 1,
