@@ -46,7 +46,7 @@ public sealed partial class ProductReturnApplicationService
 
         if (build.Request.Icms is not null || build.Request.PisCofins is not null || build.Request.IbsCbs is not null)
         {
-            var result = await _productTaxNormalization.NormalizeAsync(GestoresConnectionXmlSettings.Resolve(settings.Gestores), build.Request, cancellationToken);
+            var result = await _productTaxNormalization.NormalizeAsync(settings.Gestores, build.Request, cancellationToken);
             foreach (var change in result.Changes)
             {
                 var module = change.TaxType switch

@@ -759,7 +759,7 @@ where cod_filial = @cod_filial;
     /// <summary>
     /// Expects canonical lower-case keys. Anything else is shown upper-cased.
     /// </summary>
-    private static string ModuleLabel(string module)
+    internal static string ModuleLabel(string module)
     {
         return module switch
         {
@@ -774,7 +774,7 @@ where cod_filial = @cod_filial;
     /// <summary>
     /// Unknown modules sort after the four known ones.
     /// </summary>
-    private static int ModuleOrder(string module)
+    internal static int ModuleOrder(string module)
     {
         return module switch
         {
