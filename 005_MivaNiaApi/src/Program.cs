@@ -58,6 +58,7 @@ builder.Services.AddSingleton<IProductPreferenceService, ProductPreferenceServic
 builder.Services.AddSingleton<IProductMonitorService, ProductMonitorService>();
 builder.Services.AddSingleton<ILc224NcmService, Lc224NcmService>();
 builder.Services.AddSingleton<IMixFiscalReviewSnapshotService, MixFiscalReviewSnapshotService>();
+builder.Services.AddSingleton<IProductImageService, ProductImageService>();
 // fiscal documents: A1 certificates and NSU state for the engine, received documents
 builder.Services.AddSingleton<IFiscalDocumentCertificateService, FiscalDocumentCertificateService>();
 builder.Services.AddSingleton<IFiscalDocumentMonitorService, FiscalDocumentMonitorService>();

@@ -591,4 +591,13 @@ alter table cal_icms
     add column if not exists data_al date,
     add column if not exists hora_al time(0),
     add column if not exists use_al varchar(30);
+-- ProductImageService: a product's photos (the first one is shown).
+create table if not exists est_produto_foto (
+    id_foto    bigint primary key,
+    cod_foto   integer not null,
+    cod_filial integer not null,
+    id_produto integer not null,
+    foto       bytea,
+    sit        varchar(1) default 'A'
+);
 -- == end of products block ==

@@ -177,6 +177,23 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         Assert.Empty(await snapshots.GetCurrentItemsAsync(Gestores, "1", default));
     }
 
+    [Fact]
+    public async Task Product_image_is_the_first_catalog_photo_with_the_type_its_bytes_show()
+    {
+        var code = await NewProductAsync();
+        await GestoresAsync<object>("""
+            insert into est_produto_foto (id_foto, cod_foto, cod_filial, id_produto, foto)
+            values (60000000 + @code::int, 1, 1, 60000000 + @code::int, decode('89504e470d0a1a0a0000', 'hex'))
+            """, ("code", code));
+        var images = Get<IProductImageService>();
+
+        var image = await images.GetAsync(Gestores, "2", code, default);
+
+        Assert.Equal(("image/png", 10), (image!.ContentType, image.Content.Length));
+        Assert.Null(await images.GetAsync(Gestores, "1", "999999999", default));
+        await Assert.ThrowsAsync<ArgumentException>(() => images.GetAsync(Gestores, "x", code, default));
+    }
+
     private static ProductTaxNormalizationRequestDto Request(string code, string aliquot) => new()
     {
         CodFilialOperacional = 1,
