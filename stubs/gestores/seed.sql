@@ -97,9 +97,3 @@ insert into fis_tipo_operacao (id_operacao, cod_filial, cod_operacao, desc_opera
 insert into ciap_plano_conta (id_pl_contabil, cod_filial, cod_cta, nome_cta, sit) values
 (100001, 1, '2.1.01.01.00.00', 'COMPRA DE MERCADORIAS', 'A');
 -- == end of fiscal entry block ==
-
--- == Products (MivaNia tax normalization): the retail terminal (ECF) row of branch 1's ICMS 18% rule ==
-insert into calc_icms_ecf (id_calc_ecf, cod_calc_ecf, id_calc_icms, cod_filial, st, uf_origem, cfop, cst, aliq_icms, sit) values
-(11, 1, 11, 1, 'T', 'SP', '5102', '000', 18, 'A') on conflict do nothing;
-update seg_tabela set seq = greatest(seq, 1) where cod_filial = 1 and tabela = 'calc_icms_ecf';
--- == end of products block ==
