@@ -43,6 +43,9 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         Assert.All(again.Changes, change => Assert.False(change.CreatedRule));
         Assert.Equal(result.Changes[0].NewId, again.Changes[0].NewId);
 
+        await FiscalAuditOutbox.DeliverAsync(Gestores, "MonitorFiscal", default);
+        Assert.Equal(2L, await SupportAsync<long>("select count(*) from monitor_audit_logs where action_type = 'product_tax_normalized' and product_code = @code", ("code", code)));
+
         var details = await Get<IProductTaxDetailsService>().GetAsync(Gestores, "1", code, default);
         Assert.Equal(["ICMS", "PIS/COFINS"], details!.Rules.Select(r => r.TaxType));
         Assert.Contains(details.Rules[0].Conditions, c => c.Values.Values.Contains("000"));

@@ -119,7 +119,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
         insert.Parameters.Add("payload", NpgsqlTypes.NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(new
         {
             origin = GestoresWriteOrigin,
-            codProduct = product.CodProduto,
+            productCode = product.CodProduto,
             operationalBranchId = request.CodFilialOperacional,
             product = cadastroBranch,
             expectedEan = request.ExpectedEan,
@@ -127,7 +127,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
             links = new { icmsId = product.IdCalcIcms, pisCofinsId = product.IdFigura, ibsCbsId = product.IdCalcIbsCbs },
             changes,
             requested = new { request.Icms, request.PisCofins, request.IbsCbs },
-            auditRoundId = request.AuditRoundId
+            roundId = request.AuditRoundId
         });
         await insert.ExecuteNonQueryAsync(token);
     }
