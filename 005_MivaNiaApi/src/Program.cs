@@ -73,6 +73,9 @@ builder.Services.AddHttpClient(MixFiscalReturnCheckService.HttpClientName, clien
     client.BaseAddress = new Uri((builder.Configuration["MixFiscal:BaseUrl"] ?? "https://integracao.mixfiscal.com.br/v1").TrimEnd('/') + "/"));
 builder.Services.AddSingleton<IMixFiscalReturnCheckService, MixFiscalReturnCheckService>();
 builder.Services.AddHostedService<ProductReturnRecoveryWorker>();
+// monitor routes: duplicate tax rules, Prosoft export
+builder.Services.AddSingleton<IFiscalDeduplicationService, FiscalDeduplicationService>();
+builder.Services.AddSingleton<IProsoftAccountingExportService, ProsoftAccountingExportService>();
 
 var app = builder.Build();
 GestoresConnectionXmlSettings.FilePath = app.Configuration["Gestores:ConnectionXmlPath"] ?? GestoresConnectionXmlSettings.DefaultPath;
