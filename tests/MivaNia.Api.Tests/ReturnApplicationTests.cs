@@ -94,7 +94,10 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
             delete from cal_icms where cod_filial = 41;
             delete from seg_tabela where cod_filial = 41; delete from cad_filiais where cod_filial = 41;
             """, ("codes", _codes.ToArray()));
-        await SupportAsync<object>("delete from monitor_mixfiscal_product_returns where product_code = any(@codes)", ("codes", _codes.ToArray()));
+        await SupportAsync<object>("""
+            delete from monitor_mixfiscal_product_returns where product_code = any(@codes);
+            delete from monitor_product_tax_last_changes where branch_id = '1' and product_code = '' and field_name = 'cst_ean';
+            """, ("codes", _codes.ToArray()));
     }
 
     /// <summary>The monitor's data with branch 41 enabled in its settings (the worker runs only for enabled branches).</summary>
@@ -152,6 +155,17 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
         Assert.Equal("failed", Assert.Single(result.Items, i => i.ProductCode == other).Status);
         Assert.Equal("retry", await SupportAsync<string>("select application_status from monitor_mixfiscal_product_returns where product_code = @code order by id desc limit 1", ("code", other)));
         Assert.Equal("10063021", await GestoresAsync<string>("select ncm from est_produto where cod_filial = 1 and cod_produto = @code::int", ("code", other)));
+    }
+
+    [Fact]
+    public async Task ICMS_entrada_CST_becomes_the_branch_cest_ean()
+    {
+        var (code, ean) = await NewProductAsync();
+
+        var result = await Get<IProductReturnApplicationService>().ApplyAsync(mix.Settings(), Branches, [Record(code, "icms_entrada", "cst", "60", ean)], default);
+
+        Assert.Equal(["icms_entrada:ICMS_ENTRADA"], Assert.Single(result.Items).AppliedFields);
+        Assert.Equal("60", await SupportAsync<string>("select current_value from monitor_product_tax_last_changes where branch_id = '1' and product_code = '' and field_name = 'cst_ean'"));
     }
 
     private static MixFiscalNormalizedReturnRecord Record(string code, string module, string field, string value, string ean) =>

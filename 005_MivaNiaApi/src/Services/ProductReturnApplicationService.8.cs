@@ -38,6 +38,8 @@ public sealed partial class ProductReturnApplicationService
             ? BuildDirectProductFieldsRequest(bag, operationalBranch, productCode)
             : BuildNormalizationRequest(bag, branchInfo, branchSettings?.DefaultOutputCode ?? "SNC", operationalBranch, productCode,
                 settings.IcmsCfopRules, settings.IcmsCstCsosnMappings);
+        // ICMS entrada has no rule to build here: its CST goes to the branch's cest_ean counter (the loop's next step).
+        if (!build.CanApply && first.Module.Equals(MonitorTaxModuleNames.IcmsInput, StringComparison.OrdinalIgnoreCase)) return changes;
         if (!build.CanApply) throw new InvalidOperationException(build.Message);
         build.Request.ExpectedEan = ExpectedEan(first);
         build.Request.AuditRoundId = $"mixfiscal-return-{first.Id}";
