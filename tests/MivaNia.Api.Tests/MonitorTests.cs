@@ -223,23 +223,37 @@ public sealed class MonitorMixFiscalTests(SpedFactory sped) : IClassFixture<Sped
 {
     private readonly HttpClient _client = sped.App.CreateClient();
 
+    /// <summary>
+    /// Tried again while the MixFiscal lease is held (every program of the test run has a return
+    /// worker taking it) or the stand-in dropped a connection (503 "An error occurred while sending").
+    /// </summary>
     private async Task<JsonElement> PostAsync(string path, object? body, HttpStatusCode expected)
     {
-        var response = await _client.PostAsJsonAsync("/api/monitor/" + path, body);
-        Assert.True(response.StatusCode == expected, await response.Content.ReadAsStringAsync());
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
+        for (var i = 0; ; i++)
+        {
+            var response = await _client.PostAsJsonAsync("/api/monitor/" + path, body);
+            var text = await response.Content.ReadAsStringAsync();
+            if (i < 20 && response.StatusCode is HttpStatusCode.Conflict or HttpStatusCode.ServiceUnavailable && response.StatusCode != expected)
+            {
+                await Task.Delay(500);
+                continue;
+            }
+
+            Assert.True(response.StatusCode == expected, text);
+            return JsonDocument.Parse(text).RootElement.Clone();
+        }
     }
 
     [Fact]
-    public Task Send_now_routes_send_the_catalog_and_the_fiscal_documents_and_log_them() => MonitorTests.KeepingStoredSettingsAsync(async () =>
+    public Task Send_now_routes_send_the_catalog_and_the_fiscal_documents() => MonitorTests.KeepingStoredSettingsAsync(async () =>
     {
         var sent = await PostAsync("sped/0200/send-now", sped.Settings(), HttpStatusCode.OK);
         Assert.Equal("sent", sent.GetProperty("status").GetString());
         var documents = await PostAsync("fiscal-documents/send-full-load", sped.Settings(), HttpStatusCode.OK);
         Assert.Equal("full_load", documents.GetProperty("mode").GetString());
 
-        var events = await _client.GetFromJsonAsync<JsonElement>("/api/monitor/communications?branchId=all");
-        Assert.Contains(events.EnumerateArray(), e => e.GetProperty("title").GetString() == "Envio 0200 processado");
+        var activity = await _client.GetFromJsonAsync<JsonElement>("/api/monitor/activity/mixfiscal-pricing");
+        Assert.Equal(("success", false), (activity.GetProperty("status").GetString(), activity.GetProperty("isBusy").GetBoolean()));
     });
 
     [Fact]
