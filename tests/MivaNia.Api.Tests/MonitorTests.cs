@@ -98,13 +98,19 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
                 insert into monitor_mixfiscal_product_returns (branch_id, branch_name, module, endpoint_name, product_code, field_name,
                     raw_item, raw_item_hash, application_status, application_message)
                 values ('1', 'Mercado Centro', 'icms', 'ICMS saida', @code, 'cst', '{}', md5(random()::text), 'failed', @message)
-                """, ("code", code), ("message", $"Nao foi possivel cadastrar o detalhe de ICMS por UF: campo faltante cal_icms_uf.cfop (CFOP do detalhe ICMS). Contexto: tipo={tipo}, UF origem=SP, CST={cst}. Configure a regra."));
+                """, ("code", code), ("message", $"Produto {code}: campo faltante cal_icms_uf.cfop (CFOP do detalhe ICMS). Contexto: tipo={tipo}, UF origem=SP, CST={cst}. Configure a regra."));
+        try
+        {
+            var cards = (await GetAsync("fiscal-rules/pending-cfop")).EnumerateArray().Where(c => c.GetProperty("sampleProducts").EnumerateArray().Any(p => p.GetString() == code)).ToArray();
 
-        var cards = (await GetAsync("fiscal-rules/pending-cfop")).EnumerateArray().Where(c => c.GetProperty("sampleProducts").EnumerateArray().Any(p => p.GetString() == code)).ToArray();
-
-        var card = Assert.Single(cards);
-        Assert.Equal("Z", card.GetProperty("operation").GetString());
-        Assert.Equal("041", Assert.Single(card.GetProperty("csts").EnumerateArray()).GetString());
+            var card = Assert.Single(cards);
+            Assert.Equal(("Z", $"Produto {code}: campo faltante cal_icms_uf.cfop (CFOP do detalhe ICMS)."), (card.GetProperty("operation").GetString(), card.GetProperty("reason").GetString()));
+            Assert.Equal("041", Assert.Single(card.GetProperty("csts").EnumerateArray()).GetString());
+        }
+        finally
+        {
+            await SupportAsync("delete from monitor_mixfiscal_product_returns where product_code = @code", ("code", code));
+        }
     }
 
     [Fact]
