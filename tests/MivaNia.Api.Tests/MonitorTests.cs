@@ -128,16 +128,23 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
                 ({branch}01, {branch}, 1, 'A', {branch}01), ({branch}02, {branch}, 2, 'B', {branch}02), ({branch}03, {branch}, 3, 'C', {branch}02);
             """);
 
-        var preview = await DeduplicateAsync(branch, apply: false);
-        var group = Assert.Single(preview.GetProperty("groups").EnumerateArray());
-        Assert.Equal(($"{branch}02", 1, 2), (group.GetProperty("survivorId").GetInt64().ToString(), group.GetProperty("productsToMove").GetInt32(), group.GetProperty("productsOnSurvivor").GetInt32()));
-        Assert.Equal(0L, await GestoresAsync($"select count(*) from est_produto where cod_filial = {branch} and id_calc_icms = {branch}02 and cod_produto = 1"));
+        try
+        {
+            var preview = await DeduplicateAsync(branch, apply: false);
+            var group = Assert.Single(preview.GetProperty("groups").EnumerateArray());
+            Assert.Equal(($"{branch}02", 1, 2), (group.GetProperty("survivorId").GetInt64().ToString(), group.GetProperty("productsToMove").GetInt32(), group.GetProperty("productsOnSurvivor").GetInt32()));
+            Assert.Equal(0L, await GestoresAsync($"select count(*) from est_produto where cod_filial = {branch} and id_calc_icms = {branch}02 and cod_produto = 1"));
 
-        var applied = await DeduplicateAsync(branch, apply: true);
-        Assert.Equal((1, 1, 1), (applied.GetProperty("groupsApplied").GetInt32(), applied.GetProperty("productsMoved").GetInt32(), applied.GetProperty("rulesExcluded").GetInt32()));
-        Assert.Equal(3L, await GestoresAsync($"select count(*) from est_produto where cod_filial = {branch} and id_calc_icms = {branch}02"));
-        Assert.Equal(2L, await GestoresAsync($"select count(*) from cal_icms_uf where cod_filial = {branch} and data_ex is null"));
-        Assert.Empty((await DeduplicateAsync(branch, apply: false)).GetProperty("groups").EnumerateArray());
+            var applied = await DeduplicateAsync(branch, apply: true);
+            Assert.Equal((1, 1, 1), (applied.GetProperty("groupsApplied").GetInt32(), applied.GetProperty("productsMoved").GetInt32(), applied.GetProperty("rulesExcluded").GetInt32()));
+            Assert.Equal(3L, await GestoresAsync($"select count(*) from est_produto where cod_filial = {branch} and id_calc_icms = {branch}02"));
+            Assert.Equal(2L, await GestoresAsync($"select count(*) from cal_icms_uf where cod_filial = {branch} and data_ex is null"));
+            Assert.Empty((await DeduplicateAsync(branch, apply: false)).GetProperty("groups").EnumerateArray());
+        }
+        finally
+        {
+            await GestoresAsync($"delete from est_produto where cod_filial = {branch}; delete from cal_icms_uf where cod_filial = {branch}; delete from cal_icms where cod_filial = {branch}");
+        }
     }
 
     [Fact]
