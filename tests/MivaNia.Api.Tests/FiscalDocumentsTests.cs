@@ -255,7 +255,19 @@ public sealed class FiscalDocumentSendTests(SpedFactory sped) : IClassFixture<Sp
         var note = await NoteAsync(10.4m);
         try
         {
-            Assert.True(await Send.SendFullLoadForAllEnabledBranchesAsync(Settings, 0, default) >= 1);
+            // The branch's cursor just before this note (the stand-in MixFiscal drops a connection now and then: few posts).
+            await using (var support = new NpgsqlConnection(DatabaseConnectionStrings.Support(Settings.Gestores, "MonitorFiscal", 15)))
+            {
+                await support.OpenAsync();
+                await using var cursor = new NpgsqlCommand("""
+                    insert into monitor_fiscal_document_send_state (branch_id, cursor_date, cursor_document_key) values ('1', @date, '')
+                    on conflict (branch_id) do update set cursor_date = @date, cursor_document_key = ''
+                    """, support);
+                cursor.Parameters.AddWithValue("date", note.Date.AddDays(-1));
+                await cursor.ExecuteNonQueryAsync();
+            }
+
+            Assert.Equal(1, await Send.SendForBranchAsync(Settings, 0, Branch1, default));
             var records = sped.Posted().GetProperty("records");
             var c100 = Assert.Single(records.GetProperty("sped/c100_documentofiscal").EnumerateArray(), r => r.GetProperty("chv_nfe").GetString() == note.Key);
             Assert.Equal(("12345678000195", "0", "321", 150m), (c100.GetProperty("cnpj_empresa").GetString(), c100.GetProperty("ind_oper").GetString(), c100.GetProperty("num_doc").GetString(), c100.GetProperty("valor_doc").GetDecimal()));
