@@ -188,6 +188,31 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
         Assert.Equal("idle", runtime.GetProperty("mixFiscalRuntime").GetProperty("operations").GetProperty("sendProducts").GetProperty("status").GetString());
     }
 
+    [Fact]
+    public Task Runtime_configure_applies_a_branch_token_once_per_operation() => KeepingStoredSettingsAsync(async () =>
+    {
+        var request = new { targetCnpj = "12345678000195", operationId = "op-" + Guid.NewGuid().ToString("N"), token = "runtime-token-" + Guid.NewGuid().ToString("N") };
+
+        var first = await _client.PostAsJsonAsync("/api/monitor/mixfiscal/runtime/configure", request);
+        var again = await _client.PostAsJsonAsync("/api/monitor/mixfiscal/runtime/configure", request);
+
+        Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+        Assert.False((await first.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("alreadyApplied").GetBoolean());
+        Assert.True((await again.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("alreadyApplied").GetBoolean());
+        Assert.Equal(request.token, factory.Services.GetRequiredService<IMonitorDataService>().GetSettings().Branches.Single(b => b.BranchId == "1").TokenAlias);
+    });
+
+    [Fact]
+    public async Task Product_read_routes_answer_from_the_product_services()
+    {
+        Assert.NotEmpty((await GetAsync("products/tax-details?branchId=1&productCode=1")).GetProperty("rules").EnumerateArray());
+        Assert.Equal(JsonValueKind.Array, (await GetAsync("products/return-topics?branchId=1&productCode=1")).ValueKind);
+        Assert.Equal(JsonValueKind.Array, (await GetAsync("products/preferences?branchId=1")).ValueKind);
+        Assert.Equal(JsonValueKind.Object, (await GetAsync("products/tax-dashboard?branchId=1")).ValueKind);
+        Assert.Equal(JsonValueKind.Array, (await GetAsync("review-description/summary")).GetProperty("branches").ValueKind);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await _client.GetAsync("/api/monitor/accounting/prosoft/export?startDate=2026-01-01&endDate=2026-01-31")).StatusCode);
+    }
+
     private async Task<JsonElement> DeduplicateAsync(int branch, bool apply)
     {
         var response = await _client.PostAsJsonAsync("/api/monitor/products/tax-deduplication", new { codFilialCadastro = branch, apply, includePisCofins = false });
