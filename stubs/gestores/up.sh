@@ -65,6 +65,6 @@ SQL
 
 export PGPASSWORD=garrobex PGCLIENTENCODING=UTF8
 for f in schema.sql seed.sql; do
-  psql -q -X -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$port" -U garrobex -d gestores -f "$here/$f" >/dev/null
+  PGOPTIONS="-c client_min_messages=warning" psql -q -X -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$port" -U garrobex -d gestores -f "$here/$f" >/dev/null
 done
 echo "Gestores stand-in ready: postgresql://garrobex@127.0.0.1:$port/gestores"

@@ -46,6 +46,9 @@ def find(rows, query, uf=None):
 
 
 class Handler(BaseHTTPRequestHandler):
+    # keep-alive answers: .NET's HttpClient loses some answers of a server that closes after each one
+    protocol_version = "HTTP/1.1"
+
     def reply(self, status, body):
         data = json.dumps(body, ensure_ascii=False).encode("utf-8")
         self.send_response(status)
@@ -72,6 +75,8 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(404, {"error": "not_found", "message": "Rota desconhecida: " + url.path})
 
     def do_POST(self):
+        vars(self).pop("body", None)  # a kept-alive connection's previous request
+        self.body = sped.read_body(self)  # read once, so that an early answer leaves no body on the connection
         if not (fiscal_entry.handle(self, "POST") or sped.handle(self, "POST")):
             self.reply(404, {"error": "not_found", "message": "Rota desconhecida: " + self.path})
 

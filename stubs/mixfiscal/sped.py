@@ -60,6 +60,8 @@ def handle(handler, method):
 
 
 def read_body(handler):
+    if hasattr(handler, "body"):
+        return handler.body
     if handler.headers.get("Transfer-Encoding", "").lower() != "chunked":
         return handler.rfile.read(int(handler.headers.get("Content-Length") or 0))
     chunks = []
