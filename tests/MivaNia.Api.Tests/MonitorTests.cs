@@ -28,9 +28,34 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
     {
         Assert.False(string.IsNullOrEmpty((await GetAsync("summary")).GetProperty("status").GetString()));
         Assert.Contains("1", (await GetAsync("branches")).EnumerateArray().Select(b => b.GetProperty("id").GetString()));
-        Assert.Equal(JsonValueKind.Array, (await GetAsync("queues")).ValueKind);
-        Assert.Equal(JsonValueKind.Array, (await GetAsync("events")).ValueKind);
         Assert.Equal("idle", (await GetAsync("activity/nothing-running")).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Queues_count_the_support_tables_and_events_read_the_communication_log()
+    {
+        async Task<Dictionary<string, int[]>> QueuesAsync() => (await GetAsync("queues")).EnumerateArray().ToDictionary(
+            q => q.GetProperty("name").GetString()!,
+            q => new[] { q.GetProperty("pending").GetInt32(), q.GetProperty("processedToday").GetInt32(), q.GetProperty("failed").GetInt32() });
+        var before = await QueuesAsync();
+        var sendId = await SupportAsync("insert into monitor_send_requests (request_type, status, finished_at) values ('queue-test', 'sent', now()) returning id");
+        var noteId = await SupportAsync("insert into monitor_fiscal_entry_documents (branch_id, access_key, workflow_status, raw_json) values ('1', 'queue-test', 'rejected', '{}') returning id");
+        var eventId = await SupportAsync("insert into monitor_communication_events (event_key, system_name, direction, status, title, detail, branch_id, branch_name, occurred_at) values ('queue-test', 'Teste', 'Monitor', 'failed', 'Fila de teste', 'detalhe', '1', 'Matriz', now() + interval '1 hour') returning id");
+        try
+        {
+            var after = await QueuesAsync();
+            Assert.Equal(4, after.Count);
+            Assert.Equal([before["Envios MixFiscal"][0], before["Envios MixFiscal"][1] + 1, before["Envios MixFiscal"][2]], after["Envios MixFiscal"]);
+            Assert.Equal([before["Entrada de notas"][0], before["Entrada de notas"][1], before["Entrada de notas"][2] + 1], after["Entrada de notas"]);
+            var latest = (await GetAsync("events"))[0];
+            Assert.Equal(["Matriz", "Fila de teste", "detalhe", "failed"], new[] { "branch", "title", "detail", "state" }.Select(p => latest.GetProperty(p).GetString()));
+        }
+        finally
+        {
+            await SupportAsync("delete from monitor_send_requests where id = @id", ("id", sendId!));
+            await SupportAsync("delete from monitor_fiscal_entry_documents where id = @id", ("id", noteId!));
+            await SupportAsync("delete from monitor_communication_events where id = @id", ("id", eventId!));
+        }
     }
 
     [Fact]
