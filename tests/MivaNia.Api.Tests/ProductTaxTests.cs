@@ -52,14 +52,15 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
     }
 
     [Fact]
-    public async Task A_replaced_ICMS_rule_keeps_its_untouched_UF_rows_and_a_new_cBenef_is_catalogued()
+    public async Task A_replaced_ICMS_rule_holds_one_row_per_operation_keeps_its_untouched_UF_rows_and_a_new_cBenef_is_catalogued()
     {
         var code = await NewProductAsync();
         var old = 90_000_000L + long.Parse(code);
         await GestoresAsync<object>("""
             insert into cal_icms (id_calc_icms, cod_calc_icms, cod_filial, desc_calc_icms, sit) values (@id, 1, 1, 'ICMS ANTIGO', 'A');
             insert into cal_icms_uf (id_calc_uf, cod_calc_uf, id_calc_icms, cod_filial, uf_origem, uf_destino, cfop, tipo, cst, aliq_icms, sit) values
-                (@id, 1, @id, 1, 'SP', 'SP', '5102', 'V', '000', 18, 'A'), (@id + 1, 2, @id, 1, 'SP', 'RJ', '6102', 'V', '000', 12, 'A');
+                (@id, 1, @id, 1, 'SP', 'SP', '5405', 'V', '060', 0, 'A'), (@id + 1, 2, @id, 1, 'SP', 'RJ', '6102', 'V', '000', 12, 'A');
+            insert into calc_icms_ecf (id_calc_ecf, cod_calc_ecf, id_calc_icms, cod_filial, st, uf_origem, cfop, cst, sit) values (@id, 1, @id, 1, 'F', 'SP', '5405', '060', 'A');
             update est_produto set id_calc_icms = @id where id_produto = 60000000 + @code::int;
             """, ("id", old), ("code", code));
         var cbenef = "SP" + Random.Shared.Next(100000, 999999);
@@ -72,6 +73,7 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         var icms = Assert.Single(result.Changes, c => c.FieldName == "id_calc_icms");
         Assert.Equal((old, true), (icms.OldId, icms.CreatedRule));
         Assert.Equal("RJ6102,SP5102", await GestoresAsync<string>("select string_agg(uf_destino || cfop, ',' order by uf_destino) from cal_icms_uf where id_calc_icms = @id", ("id", icms.NewId)));
+        Assert.Equal("T5102", await GestoresAsync<string>("select string_agg(st || cfop, ',') from calc_icms_ecf where id_calc_icms = @id", ("id", icms.NewId)));
         Assert.Contains(result.Changes, c => c.FieldName == "cbenef");
         Assert.Equal("SP", await GestoresAsync<string>("select uf from fis_codigo_beneficio where cbenef = @cbenef", ("cbenef", cbenef)));
     }
