@@ -114,12 +114,13 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
     }
 
     [Fact]
-    public async Task Tax_deduplication_previews_then_moves_products_to_one_rule_and_excludes_the_copies()
+    public async Task Tax_deduplication_previews_then_moves_products_to_one_rule_and_excludes_the_copies_edited_or_not()
     {
         var branch = Random.Shared.Next(100, 30000);
         await GestoresAsync($"""
             insert into cal_icms (id_calc_icms, cod_calc_icms, cod_filial, desc_calc_icms, sit) values
                 ({branch}01, 1, {branch}, 'ICMS 18', 'A'), ({branch}02, 2, {branch}, 'ICMS 18 copia', 'A'), ({branch}03, 3, {branch}, 'ICMS 12', 'A');
+            update cal_icms set data_al = current_date, hora_al = localtime(0), use_al = 'ana' where id_calc_icms = {branch}02;
             insert into cal_icms_uf (id_calc_uf, cod_calc_uf, id_calc_icms, cod_filial, uf_origem, uf_destino, cfop, tipo, cst, aliq_icms, sit) values
                 ({branch}01, 1, {branch}01, {branch}, 'SP', 'SP', '5102', 'V', '000', 18, 'A'),
                 ({branch}02, 2, {branch}02, {branch}, 'SP', 'SP', '5102', 'V', '000', 18, 'A'),
