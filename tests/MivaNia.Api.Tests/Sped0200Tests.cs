@@ -147,6 +147,7 @@ public sealed class Sped0200Tests(SpedFactory sped) : IClassFixture<SpedFactory>
         Assert.Contains(records.GetProperty("sped/0000_identificacaoentidade").EnumerateArray(), r => r.GetProperty("cnpj").GetString() == "12345678000195");
         Assert.Equal("98765432000198", records.GetProperty("sped/0150_cadastroparticipante")[0].GetProperty("cnpj").GetString());
         Assert.Equal("FD", records.GetProperty("sped/0220_fatoresconversaounidades")[0].GetProperty("unid_convertida").GetString());
+        Assert.Contains(records.GetProperty("sped/0190_identificacaounidadesmedidas").EnumerateArray(), r => r.GetProperty("unidade").GetString() == "FD");
         Assert.Equal(codes.Length + posted.GetProperty("0200").GetProperty("123456780002").EnumerateObject().Count(), result.ProductsSent);
         Assert.Equal(2, result.BranchesProcessed);
         Assert.Equal("pending", await sped.SupportScalarAsync<string>(
