@@ -600,4 +600,38 @@ create table if not exists est_produto_foto (
     foto       bytea,
     sit        varchar(1) default 'A'
 );
+-- ProductMonitorService: the group > subgroup > department > section tree that products/filters
+-- lists (each narrowed by its parent) and the product list filters by.
+create table if not exists est_grupo (
+    id_grupo     integer primary key,
+    cod_filial   integer not null,
+    desc_grupo   varchar(60),
+    data_ex      timestamp
+);
+create table if not exists est_subgrupo (
+    id_subgrupo   integer primary key,
+    cod_filial    integer not null,
+    id_grupo      integer,
+    desc_subgrupo varchar(60),
+    data_ex       timestamp
+);
+create table if not exists est_departamento (
+    id_departamento   integer primary key,
+    cod_filial        integer not null,
+    id_subgrupo       integer,
+    desc_departamento varchar(60),
+    data_ex           timestamp
+);
+create table if not exists est_secao (
+    id_secao        integer primary key,
+    cod_filial      integer not null,
+    id_departamento integer,
+    desc_secao      varchar(60),
+    data_ex         timestamp
+);
+alter table est_produto
+    add column if not exists id_grupo integer,
+    add column if not exists id_subgrupo integer,
+    add column if not exists id_departamento integer,
+    add column if not exists id_secao integer;
 -- == end of products block ==

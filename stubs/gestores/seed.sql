@@ -97,3 +97,15 @@ insert into fis_tipo_operacao (id_operacao, cod_filial, cod_operacao, desc_opera
 insert into ciap_plano_conta (id_pl_contabil, cod_filial, cod_cta, nome_cta, sit) values
 (100001, 1, '2.1.01.01.00.00', 'COMPRA DE MERCADORIAS', 'A');
 -- == end of fiscal entry block ==
+
+-- == Products (MivaNia product list and products/filters): branch 1's catalog groups MERCEARIA
+-- (subgroup GRAOS, department CEREAIS, section CESTA BASICA: the rice and the beans) and BEBIDAS
+-- (subgroup REFRIGERANTES: the soda). ==
+insert into est_grupo (id_grupo, cod_filial, desc_grupo) values (100001, 1, 'MERCEARIA'), (100002, 1, 'BEBIDAS');
+insert into est_subgrupo (id_subgrupo, cod_filial, id_grupo, desc_subgrupo) values (100001, 1, 100001, 'GRAOS'), (100002, 1, 100002, 'REFRIGERANTES');
+insert into est_departamento (id_departamento, cod_filial, id_subgrupo, desc_departamento) values (100001, 1, 100001, 'CEREAIS');
+insert into est_secao (id_secao, cod_filial, id_departamento, desc_secao) values (100001, 1, 100001, 'CESTA BASICA');
+update est_produto set id_grupo = 100001, id_subgrupo = 100001, id_departamento = 100001, id_secao = 100001 where id_produto in (100001, 100002);
+update est_produto set id_grupo = 100002, id_subgrupo = 100002 where id_produto = 100003;
+update seg_tabela set seq = 2 where cod_filial = 1 and tabela in ('est_grupo', 'est_subgrupo');
+-- == end of products block ==

@@ -157,6 +157,17 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
     }
 
     [Fact]
+    public async Task Product_filters_list_the_catalog_groups_each_narrowed_by_its_parent_and_the_list_filters_by_group()
+    {
+        var filters = await GetAsync("products/filters?branchId=2&groupId=100001&subgroupId=100001");
+        Assert.Equal(["BEBIDAS", "MERCEARIA"], filters.GetProperty("groups").EnumerateArray().Select(g => g.GetProperty("description").GetString()));
+        Assert.Equal("GRAOS", Assert.Single(filters.GetProperty("subgroups").EnumerateArray()).GetProperty("description").GetString());
+        Assert.Equal("CEREAIS", Assert.Single(filters.GetProperty("departments").EnumerateArray()).GetProperty("description").GetString());
+        var products = await GetAsync("products?branchId=1&groupId=100001");
+        Assert.Equal(["1", "2"], products.GetProperty("products").EnumerateArray().Select(p => p.GetProperty("code").GetString()));
+    }
+
+    [Fact]
     public async Task Certificate_upload_stores_the_branch_A1_and_delete_removes_it()
     {
         using var rsa = System.Security.Cryptography.RSA.Create(2048);
