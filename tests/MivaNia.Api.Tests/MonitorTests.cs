@@ -139,12 +139,13 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
     }
 
     [Fact]
-    public async Task Tax_deduplication_previews_then_moves_products_to_one_rule_and_excludes_the_copies()
+    public async Task Tax_deduplication_previews_then_moves_products_to_one_rule_and_excludes_the_copies_edited_or_not()
     {
         var branch = Random.Shared.Next(100, 30000);
         await GestoresAsync($"""
             insert into cal_icms (id_calc_icms, cod_calc_icms, cod_filial, desc_calc_icms, sit) values
                 ({branch}01, 1, {branch}, 'ICMS 18', 'A'), ({branch}02, 2, {branch}, 'ICMS 18 copia', 'A'), ({branch}03, 3, {branch}, 'ICMS 12', 'A');
+            update cal_icms set data_al = current_date, hora_al = localtime(0), use_al = 'ana' where id_calc_icms = {branch}02;
             insert into cal_icms_uf (id_calc_uf, cod_calc_uf, id_calc_icms, cod_filial, uf_origem, uf_destino, cfop, tipo, cst, aliq_icms, sit) values
                 ({branch}01, 1, {branch}01, {branch}, 'SP', 'SP', '5102', 'V', '000', 18, 'A'),
                 ({branch}02, 2, {branch}02, {branch}, 'SP', 'SP', '5102', 'V', '000', 18, 'A'),
@@ -178,6 +179,17 @@ public sealed class MonitorTests(MivaNiaFactory factory) : IClassFixture<MivaNia
         var products = await GetAsync("products?branchId=1");
         Assert.True(products.GetProperty("totalItems").GetInt32() > 0);
         Assert.Contains((await GetAsync("fiscal-documents/certificates")).EnumerateArray(), c => c.GetProperty("branchId").GetString() == "1");
+    }
+
+    [Fact]
+    public async Task Product_filters_list_the_catalog_groups_each_narrowed_by_its_parent_and_the_list_filters_by_group()
+    {
+        var filters = await GetAsync("products/filters?branchId=2&groupId=100001&subgroupId=100001");
+        Assert.Equal(["BEBIDAS", "MERCEARIA"], filters.GetProperty("groups").EnumerateArray().Select(g => g.GetProperty("description").GetString()));
+        Assert.Equal("GRAOS", Assert.Single(filters.GetProperty("subgroups").EnumerateArray()).GetProperty("description").GetString());
+        Assert.Equal("CEREAIS", Assert.Single(filters.GetProperty("departments").EnumerateArray()).GetProperty("description").GetString());
+        var products = await GetAsync("products?branchId=1&groupId=100001");
+        Assert.Equal(["1", "2"], products.GetProperty("products").EnumerateArray().Select(p => p.GetProperty("code").GetString()));
     }
 
     [Fact]
