@@ -77,6 +77,15 @@ public class SpedConsolidationEngineTests
     }
 
     [Fact]
+    public void ApplyOverrides_drops_the_missing_tax_id_critique_once_the_participant_has_a_cnpj()
+    {
+        var blocks = Build(participantCnpj: "");
+        Assert.EndsWith("-missing-tax-id", Assert.Single(blocks[0].Critiques).Id);
+
+        Assert.Empty(SpedConsolidationEngine.ApplyOverrides(blocks, [Update("12345678000195", true, 1)])[0].Critiques);
+    }
+
+    [Fact]
     public void MergeCatalogStructure_adds_missing_blocks_and_records_as_not_generated()
     {
         var catalog = Catalog.Select(b => b.Code == "0" ? b with { Records = [.. b.Records.Take(3), R("0190", false), b.Records[3]] } : b).Append(B("E", R("E001"))).ToArray();

@@ -220,7 +220,8 @@ internal static class SpedConsolidationEngine
             var retainedCritiques = block.Critiques
                 .Where(critique => !critique.Id.Contains("-missing-field", StringComparison.OrdinalIgnoreCase)
                     && !critique.Id.Contains("-invalid-format", StringComparison.OrdinalIgnoreCase)
-                    && !critique.Id.Contains("-apuracao-periodo", StringComparison.OrdinalIgnoreCase));
+                    && !critique.Id.Contains("-apuracao-periodo", StringComparison.OrdinalIgnoreCase)
+                    && !critique.Id.EndsWith("-missing-tax-id", StringComparison.OrdinalIgnoreCase));
 
             var fieldCritiques = ValidateRequiredFields(block, records);
             var formatCritiques = ValidateFieldFormats(block, records);
