@@ -179,7 +179,7 @@ public sealed class FiscalEntryTests(FiscalEntryFixture fixture) : IClassFixture
         Assert.Equal("waiting_product_link", document.WorkflowStatus);
 
         var pending = await Client.GetFromJsonAsync<FiscalEntryPendingProductLinkDto[]>($"{Route}/documents/{document.Id}/pending-product-links");
-        Assert.Equal(code, Assert.Single(pending!).SupplierCode);
+        Assert.Equal((code, 10m, 6m), (Assert.Single(pending!).SupplierCode, pending![0].Quantity, pending[0].UnitValue));
         var beans = (await Client.GetFromJsonAsync<FiscalEntryGestoresProductOptionDto[]>($"{Route}/products?branchId=1&query=feijao"))!.First(p => p.Barcode == "7891000200209");
         var linked = await (await Client.PostAsJsonAsync($"{Route}/documents/{document.Id}/product-links",
             new FiscalEntryProductLinkRequestDto(code, beans.ProductId, 1, "M"))).Content.ReadFromJsonAsync<FiscalEntryProductLinkResultDto>();

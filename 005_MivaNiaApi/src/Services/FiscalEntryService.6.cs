@@ -229,8 +229,8 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
                 supplierCode,
                 barcode,
                 description,
-                DecimalOrZero(item.GetDecimalOrNull("QTD_ITEM")),
-                DecimalOrZero(item.GetDecimalOrNull("VL_ITEM")),
+                ReadFiscalEntryItemQuantity(item),
+                DecimalOrZero(item.GetDecimalOrNull("VL_UNIT")),
                 FormatProductBlocker(itemNumber, supplierCode, barcode, description, blocker)));
         }
 
