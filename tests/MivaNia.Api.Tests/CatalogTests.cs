@@ -64,7 +64,7 @@ public sealed class CatalogTests : IClassFixture<MivaNiaFactory>
     {
         var rice = await _core.FindProductAsync(Branch(2), "7891000100103", default);
         Assert.True(rice!.Exists);
-        Assert.Equal((100001L, 1, "TIO GRAO", "ICMS CST 000 18%"), (rice.ProductId!.Value, rice.ProductCode!.Value, rice.Brand, rice.IcmsDescription));
+        Assert.Equal((100001L, 1, "TIO GRAO", "UN", "ICMS CST 000 18%"), (rice.ProductId!.Value, rice.ProductCode!.Value, rice.Brand, rice.Unit, rice.IcmsDescription));
         Assert.Equal("01", rice.PisCofins["cst_venda"]);
 
         var missing = await _core.FindProductAsync(Branch(1), "7890000000001", default);

@@ -53,12 +53,13 @@ public sealed class GestoresProductRepository(Services.ProductTaxNormalizationSe
         await using var connection = await OpenAsync(settings, ct);
         var row = await connection.QuerySingleOrDefaultAsync<ProductRow>(new CommandDefinition("""
             select p.id_produto::bigint as Id, p.cod_produto as Code, p.inativo as Inativo, p.cod_barra as Barcode,
-                   p.desc_produto as Description, p.ncm as Ncm, p.cest as Cest, m.desc_marca as Brand,
+                   p.desc_produto as Description, p.ncm as Ncm, p.cest as Cest, upper(trim(u.sigla)) as Unit, m.desc_marca as Brand,
                    p.id_calc_icms is not null and i.id_calc_icms is null as IcmsExcluded,
                    p.id_figura is not null and f.id_figura is null as PisCofinsExcluded,
                    p.id_calc_ibs_cbs is not null and b.id_calc_ibs_cbs is null as IbsCbsExcluded,
                    to_jsonb(i)::text as Icms, to_jsonb(f)::text as PisCofins, to_jsonb(b)::text as IbsCbs
             from est_produto p
+            left join cad_unidade u on u.id_unidade = p.id_unidade
             left join est_marca m on m.id_marca = p.id_marca
             left join cal_icms i on i.id_calc_icms = p.id_calc_icms and i.data_ex is null
             left join fis_figura f on f.id_figura = p.id_figura and f.data_ex is null
@@ -84,6 +85,7 @@ public sealed class GestoresProductRepository(Services.ProductTaxNormalizationSe
             Description = row.Description ?? string.Empty,
             Ncm = row.Ncm ?? string.Empty,
             Cest = row.Cest ?? string.Empty,
+            Unit = row.Unit ?? string.Empty,
             Brand = row.Brand ?? string.Empty,
             IcmsExcluded = row.IcmsExcluded,
             PisCofinsExcluded = row.PisCofinsExcluded,
@@ -202,5 +204,5 @@ public sealed class GestoresProductRepository(Services.ProductTaxNormalizationSe
     }
 
     private sealed record ProductRow(long Id, int Code, string? Inativo, string? Barcode, string? Description, string? Ncm, string? Cest,
-        string? Brand, bool IcmsExcluded, bool PisCofinsExcluded, bool IbsCbsExcluded, string? Icms, string? PisCofins, string? IbsCbs);
+        string? Unit, string? Brand, bool IcmsExcluded, bool PisCofinsExcluded, bool IbsCbsExcluded, string? Icms, string? PisCofins, string? IbsCbs);
 }
