@@ -70,11 +70,14 @@ internal static class DiagnosticsReader
         {
             var settings = ReadConnectionXml(path);
             var current = ReadConnection();
-            await SaveGestoresConnectionAsync(settings with
+            settings = settings with
             {
                 Username = settings.Username.Length > 0 ? settings.Username : current.Username,
                 Password = settings.Password.Length > 0 ? settings.Password : current.Password
-            });
+            };
+            // A file without NOM_USU takes the saved connection's user; with none saved it is incomplete.
+            if (settings.Username.Length == 0) throw new InvalidOperationException("Arquivo de conexao do Gestores sem NOM_USU: " + path + ".");
+            await SaveGestoresConnectionAsync(settings);
             Console.WriteLine($"Conexao do Gestores salva: {Summary(settings)}.");
             return 0;
         }

@@ -32,6 +32,11 @@ public sealed class TorveRaTests : IDisposable
     [Fact]
     public async Task SaveGestoresConfigFromFile_SavesGoodFile_AndRefusesBadOne()
     {
+        var noUser = Path.Combine(DataDir, "no-user.xml");
+        File.WriteAllText(noUser, "<DATAPACKET><ROWDATA><ROW NOM_SVR=\"outro\" NUM_POR=\"5432\" NOM_DB=\"x\" /></ROWDATA></DATAPACKET>");
+        Assert.Equal(1, await DiagnosticsReader.SaveGestoresConnectionFromFileAsync(noUser));
+        Assert.False(File.Exists(Path.Combine(DataDir, "gestores-connection.json")));
+
         Assert.Equal(0, await SaveStandInConnectionAsync());
         var saved = DiagnosticsReader.GetGestoresConnectionSettings();
         Assert.Equal((Env("GESTORES_HOST", "127.0.0.1"), Env("GESTORES_DB", "gestores"), Env("GESTORES_USER", "garrobex"), true, ""),
