@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using MivaNia.Api.Services;
 using Npgsql;
@@ -308,6 +309,21 @@ public sealed class MonitorMixFiscalTests(SpedFactory sped) : IClassFixture<Sped
         Assert.Equal(1, done.GetProperty("processed").GetInt32());
         var again = await _client.PostAsJsonAsync("/api/monitor/products/consult-selected", new { items = new[] { new { branchId = "1", productCode = "1" } } });
         Assert.Equal(HttpStatusCode.TooManyRequests, again.StatusCode);
+    });
+
+    [Fact]
+    public Task Returns_check_now_fills_the_review_description_queue() => MonitorTests.KeepingStoredSettingsAsync(async () =>
+    {
+        var data = JsonNode.Parse(await File.ReadAllTextAsync(sped.Data))!;
+        data["retornos"] = JsonSerializer.SerializeToNode(new { ncm_cest = new[] { new { cod_item = "999999", cnpj_empresa = "12345678000195", status = "needs_review", ncm = "10063021", mensagem = "Descricao generica" } } });
+        await File.WriteAllTextAsync(sped.Data, data.ToJsonString());
+        await PostAsync("branches/refresh", sped.Settings(), HttpStatusCode.OK);
+
+        await PostAsync("mixfiscal/returns/check-now?branchId=1", null, HttpStatusCode.Accepted);
+        await WaitAsync("activity/mixfiscal-returns", a => !a.GetProperty("isBusy").GetBoolean());
+
+        var summary = await _client.GetFromJsonAsync<JsonElement>("/api/monitor/review-description/summary");
+        Assert.Equal(1, summary.GetProperty("branches").EnumerateArray().Single(b => b.GetProperty("branchId").GetString() == "1").GetProperty("pendingItems").GetInt32());
     });
 
     private async Task<JsonElement> WaitAsync(string path, Func<JsonElement, bool> done)
