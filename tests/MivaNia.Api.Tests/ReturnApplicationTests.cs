@@ -32,6 +32,18 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
     }
 
     [Fact]
+    public async Task ICMS_rule_changed_by_a_return_is_counted_in_the_cumulative_totals()
+    {
+        var settings = await OwnCatalogBranchAsync();
+        using var lease = await Get<IMixFiscalCommunicationCoordinator>().WaitAsync("mixfiscal:catalog-sync", default);
+        await PendingIcmsReturnAsync();
+
+        await Get<IProductReturnApplicationService>().ApplyPendingAsync(settings, Branches, "41", default);
+
+        Assert.Equal(1, await SupportAsync<int>("select correction_count from monitor_tax_correction_totals where branch_id = '41' and topic_key = 'icms'"));
+    }
+
+    [Fact]
     public async Task Recovery_worker_applies_pending_returns_after_start_up()
     {
         var settings = await OwnCatalogBranchAsync();
@@ -46,8 +58,7 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
         await AssertAppliedAsync(code);
     }
 
-    /// <summary>Branch 1 shares its catalog with branch 2 under no known regime, which keeps tax writes
-    /// pending: these returns go to branch 41, a catalog of its own (Simples Nacional, RJ).</summary>
+    /// <summary>These returns go to branch 41, a catalog of its own (Simples Nacional, RJ).</summary>
     private async Task<IntegrationSettingsDto> OwnCatalogBranchAsync()
     {
         await GestoresAsync<object>("""
@@ -97,6 +108,7 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
         await SupportAsync<object>("""
             delete from monitor_mixfiscal_product_returns where product_code = any(@codes);
             delete from monitor_product_tax_last_changes where branch_id = '1' and product_code = '' and field_name = 'cst_ean';
+            delete from monitor_tax_correction_state where branch_id = '41'; delete from monitor_tax_correction_totals where branch_id = '41'; delete from monitor_product_tax_last_changes where branch_id = '41';
             """, ("codes", _codes.ToArray()));
     }
 
@@ -155,6 +167,18 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
         Assert.Equal("failed", Assert.Single(result.Items, i => i.ProductCode == other).Status);
         Assert.Equal("retry", await SupportAsync<string>("select application_status from monitor_mixfiscal_product_returns where product_code = @code order by id desc limit 1", ("code", other)));
         Assert.Equal("10063021", await GestoresAsync<string>("select ncm from est_produto where cod_filial = 1 and cod_produto = @code::int", ("code", other)));
+    }
+
+    [Fact]
+    public async Task Each_scenario_group_of_a_product_keeps_its_own_outcome()
+    {
+        var (code, ean) = await NewProductAsync();
+
+        await Get<IProductReturnApplicationService>().ApplyAsync(mix.Settings(), Branches,
+            [Record(code, "ncm_cest", "ncm", "22021000", ean), Record(code, "ibs_cbs", "cst_ibs_cbs", "000", ean) with { ScenarioCode = "2" }], default, catalogIdentityValidated: true);
+
+        Assert.Equal("ibs_cbs:skipped ncm_cest:applied", await SupportAsync<string>(
+            "select string_agg(module || ':' || application_status, ' ' order by module) from monitor_mixfiscal_product_returns where product_code = @code", ("code", code)));
     }
 
     [Fact]

@@ -14,8 +14,8 @@ public sealed partial class ProductReturnApplicationService
     /// <summary>
     /// Writes one group: NCM/CEST straight into est_produto (with audit and counters), every other
     /// module through the tax normalization service, which finds or creates the ICMS, PIS/COFINS and
-    /// IBS/CBS rules of the cadastro branch and links them to the product. Each rule used is added to
-    /// writes ("existente" when reused).
+    /// IBS/CBS rules of the cadastro branch and links them to the product (a changed link is counted
+    /// in the tax counters). Each rule used is added to writes ("existente" when reused).
     /// </summary>
     private async Task<IReadOnlyList<ProductTaxNormalizationChangeDto>> WriteProductFieldsAsync(
         IntegrationSettingsDto settings,
@@ -62,6 +62,12 @@ public sealed partial class ProductReturnApplicationService
                 writes.Add(new ProductTaxCounterWriteDto(change.TaxType, module, MonitorTaxModuleNames.Name(module),
                     change.NewId.ToString(CultureInfo.InvariantCulture), change.Description, change.CreatedRule ? "criada" : "existente"));
             }
+
+            // The rule links that changed count as corrections, as the NCM/CEST path counts its fields.
+            await _taxCounters.RecordAsync(settings.Gestores, first.BranchId!, build.Request.AuditRoundId,
+                result.Changes.Select(change => new ProductTaxCounterChange(result.CodProduto, change.FieldName,
+                    change.OldId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty, change.NewId.ToString(CultureInfo.InvariantCulture))).ToArray(),
+                cancellationToken);
         }
 
         if (!string.IsNullOrWhiteSpace(build.Ncm) || !string.IsNullOrWhiteSpace(build.Cest) || !string.IsNullOrWhiteSpace(build.Lc224Flag))
@@ -106,21 +112,16 @@ public sealed partial class ProductReturnApplicationService
         TryParseInt(branch?.Id ?? first.BranchId, out var number) ? number : 0;
 
     /// <summary>
-    /// Marks each group's stored records with its item's outcome (applied, skipped, or retry with
+    /// Marks each group's stored records with its own item's outcome (applied, skipped, or retry with
     /// backoff for a failure) and refreshes the product's monitor event.
     /// </summary>
     private async Task WriteMonitorRecordStatesAsync(
         GestoresConnectionSettingsDto settings,
-        IEnumerable<IGrouping<ReturnGroupKey, ReturnRecord>> groups,
-        IEnumerable<ProductReturnApplicationItemDto> items,
+        IEnumerable<(IGrouping<ReturnGroupKey, ReturnRecord> Group, ProductReturnApplicationItemDto Item)> groups,
         CancellationToken cancellationToken)
     {
-        var itemList = items.ToArray();
-        foreach (var group in groups)
+        foreach (var (group, item) in groups)
         {
-            var item = itemList.LastOrDefault(candidate =>
-                candidate.BranchId == group.First().BranchId && candidate.ProductCode == group.Key.ProductCode);
-            if (item is null) continue;
             var status = item.Status == "failed" ? "retry" : item.Status;
             await TryMarkAsync(settings, group.ToArray(), status, item.Message, cancellationToken);
             await TryInsertProductEventAsync(settings, group.Key.BranchId, group.First().BranchName ?? string.Empty,

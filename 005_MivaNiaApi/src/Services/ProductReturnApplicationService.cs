@@ -231,9 +231,13 @@ where cod_filial = @cod_filial;
         _ = progress;
 
         var progressLock = new object();
-        // Each group's record state is written once its item is known, after the loop.
-        var recordStates = new ConcurrentBag<IGrouping<ReturnGroupKey, ReturnRecord>>();
-        void WriteMonitorRecordState(IGrouping<ReturnGroupKey, ReturnRecord> group, bool preserveLc224) => recordStates.Add(group);
+        // Each group's item is kept with the group; their record states are written after the loop.
+        var recordStates = new ConcurrentBag<(IGrouping<ReturnGroupKey, ReturnRecord> Group, ProductReturnApplicationItemDto Item)>();
+        void WriteMonitorRecordState(IGrouping<ReturnGroupKey, ReturnRecord> group, ProductReturnApplicationItemDto item)
+        {
+            items.Add(item);
+            recordStates.Add((group, item));
+        }
 
         // At most four groups run at once. Items and summary lines arrive in no fixed order, which
         // is why the summary is deduplicated and sorted before returning.
@@ -287,7 +291,7 @@ where cod_filial = @cod_filial;
                     // "failed". Both paths record monitor state and stop.
                     if (IsProductUnavailableForAutomaticReturn(exception))
                     {
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped", exception.Message, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped", exception.Message, [], ModulesFromRecords(group)));
                         _logger.LogInformation(
                             "Retorno MixFiscal ignorado para produto {Product} na filial {Branch} porque o cadastro nao esta em condicao de atualizacao automatica: {Message}",
                             group.Key.ProductCode,
@@ -301,10 +305,9 @@ where cod_filial = @cod_filial;
                             "Falha ao normalizar produto {Product} do retorno MixFiscal para branch {Branch}",
                             group.Key.ProductCode,
                             first.BranchId);
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
                     }
 
-                    WriteMonitorRecordState(group, preserveLc224Flag);
                     return;
                 }
             }
@@ -325,7 +328,7 @@ where cod_filial = @cod_filial;
                 {
                     if (IsProductUnavailableForAutomaticReturn(exception))
                     {
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped", exception.Message, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped", exception.Message, [], ModulesFromRecords(group)));
                         _logger.LogInformation(
                             "Retorno MixFiscal ignorado para produto {Product} na filial {Branch} porque o cadastro nao esta em condicao de atualizacao automatica: {Message}",
                             group.Key.ProductCode,
@@ -340,10 +343,9 @@ where cod_filial = @cod_filial;
                             first.FieldName,
                             group.Key.ProductCode,
                             first.BranchId);
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
                     }
 
-                    WriteMonitorRecordState(group, preserveLc224Flag);
                     return;
                 }
             }
@@ -375,9 +377,8 @@ where cod_filial = @cod_filial;
                     if (change is null)
                     {
                         var missingResult = $"O campo {MonitorTaxModuleNames.Name(module)} ja veio parametrizado no cadastro do Gestores; pacote MixFiscal manteve o cadastro original.";
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped", missingResult, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped", missingResult, [], ModulesFromRecords(group)));
                         _logger.LogInformation("Retorno MixFiscal manteve IBS/CBS do produto {Product}: {Message}", group.Key.ProductCode, missingResult);
-                        WriteMonitorRecordState(group, preserveLc224Flag);
                         return;
                     }
 
@@ -394,9 +395,8 @@ where cod_filial = @cod_filial;
                     if (!ProductTaxAutomaticDecisionPolicy.AllowsAutomaticIbsCbs(fields, change.Verification))
                     {
                         const string blocked = "Classificação IBS/CBS da Mix exigiu prova (3 campos) + IA 90%; produto mantido pendente.";
-                        items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped", blocked, [], ModulesFromRecords(group)));
+                        WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped", blocked, [], ModulesFromRecords(group)));
                         _logger.LogWarning("Retorno MixFiscal não IBS/CBS automático para {Product}.", group.Key.ProductCode);
-                        WriteMonitorRecordState(group, preserveLc224Flag);
                         return;
                     }
                 }
@@ -413,10 +413,9 @@ where cod_filial = @cod_filial;
             var governedFields = ProductTaxAutomaticDecisionPolicy.MergeMissingOrZero(new Dictionary<string, object?>(), fields);
             if (governedFields.Count == 0)
             {
-                items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped",
+                WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped",
                     "Retorno MixFiscal mantido: somente código tributário já parametrizado na filial pode ser gravado (API/IA não preenchem).",
                     [], ModulesFromRecords(group)));
-                WriteMonitorRecordState(group, preserveLc224Flag);
                 return;
             }
 
@@ -479,9 +478,8 @@ where cod_filial = @cod_filial;
                     var counterSkippedResult = requestedFields.Length == 0
                         ? "Retorno MixFiscal mantido: nenhum tipo tributario retornado precisava ser gravado."
                         : $"Retorno MixFiscal mantido: os campos {string.Join(", ", requestedFields)} ja estavam iguais ao codigo parametrizado na filial; nenhuma completacao automatica foi aplicada.";
-                    items.Add(Item(first.BranchId, group.Key.ProductCode, "skipped", counterSkippedResult, [], ModulesFromRecords(group)));
+                    WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "skipped", counterSkippedResult, [], ModulesFromRecords(group)));
                     _logger.LogInformation("Retorno MixFiscal sem alteracao para produto {Product} na filial {Branch}: {Message}", group.Key.ProductCode, first.BranchId, counterSkippedResult);
-                    WriteMonitorRecordState(group, preserveLc224Flag);
                     return;
                 }
 
@@ -525,8 +523,7 @@ where cod_filial = @cod_filial;
                 resultMessage = writes.Count > 0
                     ? $"Criadas no padrao Gestores: {string.Join(" | ", partDescriptions)}."
                     : $"Campos atualizados: {string.Join(", ", appliedFields)}.";
-                items.Add(Item(first.BranchId, group.Key.ProductCode, "applied", resultMessage, appliedFields, appliedModules));
-                WriteMonitorRecordState(group, preserveLc224Flag);
+                WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "applied", resultMessage, appliedFields, appliedModules));
                 summaryLines.Add(summaryDescription);
                 // Only summaries containing "mantido" get the detailed log line.
                 if (summaryDescription.Contains("mantido", StringComparison.OrdinalIgnoreCase))
@@ -539,11 +536,10 @@ where cod_filial = @cod_filial;
                     "Falha ao aplicar retorno MixFiscal em produto {Product} na branch {Branch}",
                     group.Key.ProductCode,
                     first.BranchId);
-                items.Add(Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
-                WriteMonitorRecordState(group, preserveLc224Flag);
+                WriteMonitorRecordState(group, Item(first.BranchId, group.Key.ProductCode, "failed", exception.Message, [], ModulesFromRecords(group)));
             }
         });
-        await WriteMonitorRecordStatesAsync(settings.Gestores, recordStates, items, cancellationToken);
+        await WriteMonitorRecordStatesAsync(settings.Gestores, recordStates, cancellationToken);
 
         return new ProductReturnApplicationResultDto(
             DateTimeOffset.UtcNow,
