@@ -4,13 +4,15 @@
 -- Each part appends its own block below, headed by a comment naming the part.
 
 -- == Base (issue 4) ==
+-- regime_tributario '2' (Lucro Real) on every branch: the ICMS/PIS return path refuses to write a
+-- catalog that branches 1 and 2 share until their regime is known and equal (CRT 3 names none).
 insert into cad_filiais (cod_filial, fantasia, razao_social, cnpj, cidade, uf, cod_municipio, regime_tributario,
     crt, perfil_sped_fiscal, tipo_atividade, insc_estadual, logradouro, numero, bairro, sit) values
-(1, 'Mercado Centro', 'Mercado Exemplo Ltda', '12.345.678/0001-95', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+(1, 'Mercado Centro', 'Mercado Exemplo Ltda', '12.345.678/0001-95', 'Campinas', 'SP', '3509502', '2', '3', 'A', '1',
     '244123456119', 'Rua das Flores', '100', 'Centro', 'A'),
-(2, 'Mercado Bairro', 'Mercado Exemplo Ltda', '12.345.678/0002', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+(2, 'Mercado Bairro', 'Mercado Exemplo Ltda', '12.345.678/0002', 'Campinas', 'SP', '3509502', '2', '3', 'A', '1',
     '244123457117', 'Avenida Brasil', '2500', 'Jardim', 'A'),
-(3, 'Deposito Antigo', 'Mercado Exemplo Ltda', '12.345.678/0003-57', 'Campinas', 'SP', '3509502', '3', '3', 'A', '1',
+(3, 'Deposito Antigo', 'Mercado Exemplo Ltda', '12.345.678/0003-57', 'Campinas', 'SP', '3509502', '2', '3', 'A', '1',
     '244123458115', 'Rua do Porto', '7', 'Industrial', 'I');
 
 insert into cad_filiais_compartilhar_dados (cod_filial, filial_comp, sit) values (1, 2, 'A');
