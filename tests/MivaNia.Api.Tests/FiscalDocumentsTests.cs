@@ -146,7 +146,9 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
             details.Items.Select(item => (item.ProductCode!, item.Cfop!, item.Cst!, item.IcmsValue)));
         var danfe = await _client.GetAsync($"{route}/danfe");
         Assert.Equal("application/pdf", danfe.Content.Headers.ContentType?.MediaType);
-        Assert.Contains("ARROZ 5KG", System.Text.Encoding.Latin1.GetString(await danfe.Content.ReadAsByteArrayAsync()));
+        var pdf = System.Text.Encoding.Latin1.GetString(await danfe.Content.ReadAsByteArrayAsync());
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Matches(@"/Type\s*/Page\b", pdf);
     }
 
     [Fact]

@@ -127,6 +127,10 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         Assert.True(Assert.Single(issues.Products).HasApplicationIssue);
         var report = await monitor.GetApplicationIssuesReportAsync(Gestores, Branches, "1", "csv", default);
         Assert.Contains(code, System.Text.Encoding.UTF8.GetString(report.Content));
+        var pdf = await monitor.GetApplicationIssuesReportAsync(Gestores, Branches, "1", "pdf", default);
+        Assert.Equal(("application/pdf", ".pdf"), (pdf.ContentType, Path.GetExtension(pdf.FileName)));
+        Assert.StartsWith("%PDF", System.Text.Encoding.Latin1.GetString(pdf.Content));
+        Assert.Matches(@"/Type\s*/Page\b", System.Text.Encoding.Latin1.GetString(pdf.Content));
         await Assert.ThrowsAsync<ArgumentException>(() => monitor.GetProductReturnTopicsAsync(Gestores, "1", " ", null, default));
     }
 

@@ -282,7 +282,7 @@ public sealed class FiscalDocumentMonitorService(
             items);
     }
 
-    /// <summary>A plain-text DANFE (one PDF page per 60 lines, Courier) built from the stored XML.</summary>
+    /// <summary>A plain-text DANFE (monospaced lines, drawn by ProductMonitorService.DrawPdf) built from the stored XML.</summary>
     public async Task<FiscalDocumentFileDto> GetDanfeAsync(IntegrationSettingsDto settings, string branchId, string accessKey, CancellationToken cancellationToken)
     {
         var details = await GetDetailsAsync(settings, branchId, accessKey, cancellationToken);
@@ -306,7 +306,7 @@ public sealed class FiscalDocumentMonitorService(
             $"{item.ItemNumber,-4} {Cut(item.ProductCode, 12),-12} {Cut(item.Description, 30),-30} {Cut(item.Ncm, 8),-8} {Cut(item.Cfop, 4),-4} {Cut(item.Unit, 3),-3} {item.Quantity,10:0.####} {item.UnitValue,10:0.00##} {item.TotalValue,11:0.00}"));
         lines.Add(string.Empty);
         lines.Add($"Valor total da nota: {details.TotalValue:0.00}   ICMS: {details.Items.Sum(item => item.IcmsValue ?? 0):0.00}");
-        return new FiscalDocumentFileDto(TextPdf(lines), "application/pdf", $"danfe-{details.AccessKey}.pdf");
+        return new FiscalDocumentFileDto(ProductMonitorService.DrawPdf(lines), "application/pdf", $"danfe-{details.AccessKey}.pdf");
     }
 
     public async Task MarkFiscalEntryWrittenAsync(GestoresConnectionSettingsDto settings, string branchId, string accessKey, long? gestoresEntryId, CancellationToken cancellationToken)
@@ -389,40 +389,4 @@ public sealed class FiscalDocumentMonitorService(
     private static decimal? Number(string? value) => decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var number) ? number : null;
 
     private static string Cut(string? value, int length) => value is null ? string.Empty : value.Length > length ? value[..length] : value;
-
-    /// <summary>PDF 1.4 with the standard Courier font (nothing embedded), 60 text lines per A4 page.</summary>
-    private static byte[] TextPdf(IReadOnlyList<string> lines)
-    {
-        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", string.Empty, "<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>" };
-        var kids = new List<string>();
-        foreach (var page in lines.Chunk(60))
-        {
-            var text = new StringBuilder("BT /F1 8 Tf 12 TL 30 800 Td\n");
-            foreach (var line in page)
-            {
-                text.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*\n");
-            }
-
-            text.Append("ET");
-            objects.Add($"<< /Length {text.Length} >>\nstream\n{text}\nendstream");
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count} 0 R >>");
-            kids.Add($"{objects.Count} 0 R");
-        }
-
-        objects[1] = $"<< /Type /Pages /Kids [{string.Join(' ', kids)}] /Count {kids.Count} >>";
-        using var output = new MemoryStream();
-        void Write(string value) => output.Write(Encoding.Latin1.GetBytes(value));
-        Write("%PDF-1.4\n");
-        var offsets = new List<long>();
-        for (var index = 0; index < objects.Count; index++)
-        {
-            offsets.Add(output.Position);
-            Write($"{index + 1} 0 obj\n{objects[index]}\nendobj\n");
-        }
-
-        var xref = output.Position;
-        Write($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n{string.Concat(offsets.Select(offset => $"{offset:D10} 00000 n \n"))}");
-        Write($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return output.ToArray();
-    }
 }

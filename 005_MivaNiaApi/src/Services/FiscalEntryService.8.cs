@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using MivaNia.Api.Models;
 using Npgsql;
+using SkiaSharp;
 
 namespace MivaNia.Api.Services;
 

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using MivaNia.Api.Models;
 using Dapper;
 using Npgsql;
+using SkiaSharp;
 
 namespace MivaNia.Api.Services;
 
@@ -16,6 +17,43 @@ public sealed partial class ProductMonitorService : IProductMonitorService
     private sealed record Lc224SalesReportRow(string BranchId, string InternalCode, string Barcode, string Description, decimal Quantity, decimal TotalSold);
 
     private sealed record PdfLine(string Text, bool Bold);
+
+    /// <summary>The program's PDF writer, for lines that are all regular (the DANFE).</summary>
+    internal static byte[] DrawPdf(IEnumerable<string> lines) => DrawPdf(lines.Select(text => new PdfLine(text, false)));
+
+    /// <summary>Lines in the monospace font, 8 pt, on A4 pages of a SkiaSharp PDF document; a new page when one is full, a line past 110 characters goes on below.</summary>
+    private static byte[] DrawPdf(IEnumerable<PdfLine> lines)
+    {
+        using var output = new MemoryStream();
+        using (var document = SKDocument.CreatePdf(output))
+        using (var regular = new SKFont(SKTypeface.FromFamilyName("monospace"), 8))
+        using (var bold = new SKFont(SKTypeface.FromFamilyName("monospace", SKFontStyle.Bold), 8))
+        using (var paint = new SKPaint { Color = SKColors.Black })
+        {
+            var canvas = document.BeginPage(595, 842);
+            var y = 40f;
+            foreach (var line in lines)
+            {
+                foreach (var text in line.Text.Length == 0 ? [string.Empty] : line.Text.Chunk(110).Select(part => new string(part)))
+                {
+                    if (y > 812)
+                    {
+                        document.EndPage();
+                        canvas = document.BeginPage(595, 842);
+                        y = 40;
+                    }
+
+                    canvas.DrawText(text, 30, y, line.Bold ? bold : regular, paint);
+                    y += 12;
+                }
+            }
+
+            document.EndPage();
+            document.Close();
+        }
+
+        return output.ToArray();
+    }
 
     private async Task EnsureMonitorReadyAsync(GestoresConnectionSettingsDto settings, CancellationToken cancellationToken)
     {
