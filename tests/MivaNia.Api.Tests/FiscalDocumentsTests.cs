@@ -90,7 +90,7 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
     }
 
     internal static string Xml(string key, string model = "55", string root = "nfeProc") => $"""
-        <{root} xmlns="http://www.portalfiscal.inf.br/nfe"><NFe><infNFe Id="NFe{key}"><ide><mod>{model}</mod><serie>1</serie><nNF>4567</nNF></ide>
+        <{root} xmlns="http://www.portalfiscal.inf.br/nfe"><NFe><infNFe Id="NFe{key}"><ide><mod>{model}</mod><serie>1</serie><nNF>4567</nNF><dhEmi>2026-03-10T10:00:00-03:00</dhEmi></ide>
         <emit><CNPJ>98765432000198</CNPJ><xNome>DISTRIBUIDORA ALFA</xNome></emit><dest><CNPJ>12345678000195</CNPJ><xNome>LOJA UM</xNome></dest>
         <det nItem="1"><prod><cProd>A1</cProd><cEAN>7890000000017</cEAN><xProd>ARROZ 5KG</xProd><NCM>10063021</NCM><CFOP>5102</CFOP><uCom>UN</uCom>
         <qCom>10.0000</qCom><vUnCom>20.50</vUnCom><vProd>205.00</vProd></prod><imposto><ICMS><ICMS00><CST>00</CST><vICMS>36.90</vICMS></ICMS00></ICMS></imposto></det>
@@ -111,7 +111,7 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
             insert into monitor_fiscal_documents (branch_id, branch_name, branch_cnpj, access_key, document_type, status, issuer_name, issuer_cnpj,
                 recipient_cnpj, series, number, issued_at, total_value, protocol, nsu, xml)
             values ('1', 'Loja 1', '12345678000195', @key, @type, 'downloaded', 'DISTRIBUIDORA ALFA', '98765432000198',
-                '12345678000195', '1', '4567', now(), 221, '135260000000001', '000000000000321', @xml)
+                '12345678000195', '1', '4567', '2026-03-10T10:00:00-03:00', 221, '135260000000001', '000000000000321', @xml)
             """, connection);
         command.Parameters.AddWithValue("key", key);
         command.Parameters.AddWithValue("type", documentType);
@@ -141,7 +141,7 @@ public sealed class FiscalDocumentsTests(MivaNiaFactory factory) : IClassFixture
         var route = $"/api/monitor/fiscal-documents/branches/1/documents/{key}";
         Assert.Equal(Xml(key), await _client.GetStringAsync($"{route}/xml"));
         var details = await _client.GetFromJsonAsync<FiscalDocumentDetailsDto>($"{route}/details");
-        Assert.Equal("LOJA UM", details!.RecipientName);
+        Assert.Equal(("LOJA UM", "10/03/2026 10:00"), (details!.RecipientName, details.IssuedAt?.ToString("dd/MM/yyyy HH:mm")));
         Assert.Equal(new[] { ("A1", "5102", "00", (decimal?)36.90m), ("B2", "5405", "500", null) },
             details.Items.Select(item => (item.ProductCode!, item.Cfop!, item.Cst!, item.IcmsValue)));
         var danfe = await _client.GetAsync($"{route}/danfe");

@@ -273,7 +273,7 @@ public sealed class FiscalDocumentMonitorService(
             document.RecipientCnpj,
             document.Series,
             document.Number,
-            document.IssuedAt,
+            DateTimeOffset.TryParse(Value(root, "dhEmi"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var issuedAt) ? issuedAt : document.IssuedAt,
             document.TotalValue,
             document.Protocol,
             document.Nsu,
