@@ -131,6 +131,7 @@ internal sealed class StatusForm : Form
         _snapshot = snapshot;
         _summary.Text = $"{snapshot.ConfiguredCount}/2 tokens configurados - {snapshot.Services.Count(s => s.IsRunning)}/{snapshot.Services.Count(s => s.Installed)} servicos ativos - {snapshot.CheckedAt:dd/MM/yyyy HH:mm}";
 
+        foreach (var oldCard in _cards.Controls.Cast<Control>().ToArray()) oldCard.Dispose();
         _cards.Controls.Clear();
         _cards.Controls.Add(StatusCard("One", snapshot.OneToken.Status, snapshot.OneToken.Message, snapshot.OneToken.IsOk, () => ShowOneActivationTokenDialog(snapshot.OneToken)));
         _cards.Controls.Add(StatusCard("MixFiscal", snapshot.MixFiscalToken.Status, snapshot.MixFiscalToken.Message, snapshot.MixFiscalToken.IsOk, () => ShowMixFiscalTokenDialog(snapshot.MixFiscalToken)));
@@ -308,7 +309,7 @@ internal sealed class StatusForm : Form
         _addProgram.Click += (_, _) => AddProgram();
         actions.Resize += (_, _) =>
         {
-            _programPath.Width = Math.Max(180, actions.Width - 438 - 2 - 64 - 86 - 16 - 92);
+            _programPath.Width = Math.Max(180, actions.Width - 92 - 64 - 86 - 16 - 8);
             browse.Left = actions.Width - 92 - 64 - 86 - 16;
             _monitorEnabled.Left = actions.Width - 64 - 86 - 8;
             _addProgram.Left = actions.Width - 86;
@@ -575,6 +576,7 @@ internal sealed class StatusForm : Form
         if (onClick is not null)
         {
             var tooltip = new ToolTip();
+            card.Disposed += (_, _) => tooltip.Dispose();
             tooltip.SetToolTip(card, "Clique para abrir");
             foreach (var child in new Control[] { dot, label, state, details })
             {
