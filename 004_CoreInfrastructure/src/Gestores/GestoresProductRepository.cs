@@ -63,7 +63,7 @@ public sealed class GestoresProductRepository : IGestoresProductRepository, IGes
             if (!response.IsSuccessStatusCode)
                 throw new InvalidOperationException($"O IntegraçãoMix recusou a operacao de cadastro (HTTP {(int)response.StatusCode}). Confira a configuracao e a versao do servico local.");
             return await response.Content.ReadFromJsonAsync<T>(ct)
-                ?? throw new InvalidOperationException("Resposta vazia do motor fiscal local.");
+                ?? (typeof(T) == typeof(ProductGestoresInfo) ? default(T)! : throw new InvalidOperationException("Resposta vazia do motor fiscal local."));
         }
         catch (HttpRequestException)
         {
