@@ -61,7 +61,7 @@ public sealed class GestoresSequenceService : IGestoresSequenceService
             select tabela
             from seg_tabela
             where cod_filial = @CadastroBranch
-              and tabela = any(@Tables)
+              and lower(tabela) = any(select lower(t) from unnest(@Tables) as t)
             """,
             new { CadastroBranch = resolution.CadastroBranch, Tables = required },
             cancellationToken: cancellationToken));
