@@ -50,7 +50,7 @@ public sealed class MixFiscalConsultaClientTests(MixFiscalStandIn standIn) : ICl
         Assert.Equal(new ProductLookupOption("7894900011517", "REFRIGERANTE COCA-COLA 2L"), Assert.Single(options));
 
         var product = await _client.LookupProductAsync(Settings(), new ProductLookupRequest("coca-cola", "SP"), CancellationToken.None);
-        Assert.Equal(("7894900011517", "060"), (product!.Barcode, product.Icms.CstSaida));
+        Assert.Equal(("7894900011517", "060", "04"), (product!.Barcode, product.Icms.CstSaida, product.PisCofins.CstSaidaPis));
     }
 
     [Fact]

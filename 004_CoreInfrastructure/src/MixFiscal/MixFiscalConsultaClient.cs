@@ -57,7 +57,9 @@ public sealed class MixFiscalConsultaClient : IMixFiscalConsultaClient
 
         var baseUrl = settings.BaseUrl.TrimEnd('/');
         var icmsTask = GetFirstAsync(baseUrl, settings.Token, "v1/consultas/produtos_mix/icms", BuildIcmsQuery(request), cancellationToken);
-        var pisTask = GetFirstAsync(baseUrl, settings.Token, "v1/consultas/produtos_mix/pis", BuildPisQuery(request), cancellationToken);
+        var pisTask = request.Query.All(char.IsDigit)
+            ? GetFirstAsync(baseUrl, settings.Token, "v1/consultas/produtos_mix/pis", BuildPisQuery(request), cancellationToken)
+            : Task.FromResult<JsonElement?>(null);
         await Task.WhenAll(icmsTask, pisTask);
 
         var icmsElement = await icmsTask;
@@ -67,6 +69,25 @@ public sealed class MixFiscalConsultaClient : IMixFiscalConsultaClient
         }
 
         var pisElement = await pisTask;
+        if (!request.Query.All(char.IsDigit))
+        {
+            var icmsEan = ReadString(icmsElement.Value, "prod_ean", "ean", "codigo_barras");
+            if (!string.IsNullOrWhiteSpace(icmsEan) && icmsEan.All(char.IsDigit))
+            {
+                pisElement = await GetFirstAsync(
+                    baseUrl,
+                    settings.Token,
+                    "v1/consultas/produtos_mix/pis",
+                    new Dictionary<string, string> { ["ean"] = icmsEan.TrimStart('0'), ["version"] = "v2" },
+                    cancellationToken);
+                var pisEan = pisElement is null ? string.Empty : ReadString(pisElement.Value, "prod_ean", "ean", "codigo_barras");
+                if (!string.IsNullOrWhiteSpace(pisEan) && pisEan.TrimStart('0') != icmsEan.TrimStart('0'))
+                {
+                    pisElement = null;
+                }
+            }
+        }
+
         if (request.Query.All(char.IsDigit))
         {
             var candidates = pisElement is null ? [icmsElement.Value] : new[] { icmsElement.Value, pisElement.Value };
