@@ -54,7 +54,7 @@ public sealed class SefazGtinCertificateStore : ISefazGtinCertificateStore
             throw new InvalidOperationException("O certificado A1 precisa estar em formato .pfx ou .p12.");
         }
 
-        var certificate = LoadCertificate(certificateBytes, password);
+        using var certificate = LoadCertificate(certificateBytes, password);
         if (!certificate.HasPrivateKey)
         {
             throw new InvalidOperationException("O arquivo informado não possui chave privada. A consulta GTIN exige certificado A1 completo.");
