@@ -48,7 +48,7 @@ limit 1
 select tabela
 from seg_tabela
 where cod_filial = @CadastroBranch
-  and tabela = any(@Tables)
+  and lower(tabela) = any(select lower(t) from unnest(@Tables) as t)
 """;
         var existing = (await connection.QueryAsync<string>(new CommandDefinition(sql, new
         {
