@@ -97,8 +97,7 @@ public sealed class FiscalDocumentsController : ControllerBase
             HttpRequestException or
             TaskCanceledException or
             NpgsqlException or
-            JsonException or
-            NullReferenceException)
+            JsonException)
         {
             return StatusCode(StatusCodes.Status503ServiceUnavailable, exception.Message);
         }
