@@ -185,7 +185,7 @@ public sealed partial class MonitorController : ControllerBase
                     "Documentos fiscais enviados a MixFiscal",
                     BuildPricingCommunicationDetail(result),
                     DurationMs: ElapsedMs(startedAt)),
-                cancellationToken);
+                CancellationToken.None);
             _monitorActivities.Finish(
                 PricingActivityKey,
                 result.Status == "sent" ? "success" : result.Status,
@@ -206,7 +206,7 @@ public sealed partial class MonitorController : ControllerBase
                     "Envio de documentos fiscais falhou",
                     FormatExternalCommunicationError(ex),
                     DurationMs: ElapsedMs(startedAt)),
-                cancellationToken);
+                CancellationToken.None);
 
             var statusCode = ExtractHttpStatusCode(ex.Message) ?? StatusCodes.Status503ServiceUnavailable;
             return StatusCode(statusCode, FormatExternalCommunicationError(ex));
