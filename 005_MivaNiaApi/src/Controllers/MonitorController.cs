@@ -312,7 +312,8 @@ public sealed partial class MonitorController : ControllerBase
         }
         catch (Exception ex) when (ex is NpgsqlException or JsonException or InvalidOperationException)
         {
-            return Ok(Array.Empty<FiscalRulePendingCfopDto>());
+            _logger.LogError(ex, "Failed to read pending CFOP rules from the support database.");
+            return StatusCode(503, "Nao foi possivel ler as regras CFOP pendentes no banco de apoio.");
         }
     }
 
