@@ -145,10 +145,10 @@ public class AdminDeskSettingsDto
     public EmailNotificationSettings EmailNotification { get; set; } = new();
 
     // Computed properties
-    public decimal GlobalTargetVfcp => GlobalTargetVfcpCents;
-    public decimal GlobalCurrentVfcp => GlobalCurrentVfcpCents;
-    public decimal GlobalTargetFeatureTax => GlobalTargetFeatureTaxCents;
-    public decimal GlobalCurrentFeatureTax => GlobalCurrentFeatureTaxCents;
+    public decimal GlobalTargetVfcp => GlobalTargetVfcpCents / 100m;
+    public decimal GlobalCurrentVfcp => GlobalCurrentVfcpCents / 100m;
+    public decimal GlobalTargetFeatureTax => GlobalTargetFeatureTaxCents / 100m;
+    public decimal GlobalCurrentFeatureTax => GlobalCurrentFeatureTaxCents / 100m;
     /// <summary>
     /// Both goals must be met, but the feature-tax goal counts only while ShowFeatureTax is true.
     /// With the defaults (0 against 355000000) this is false, and a target of 0 counts as reached
