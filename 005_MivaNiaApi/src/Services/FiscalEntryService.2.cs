@@ -496,6 +496,7 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         await using var connection = new NpgsqlConnection(DatabaseConnectionStrings.Gestores(settings.Gestores));
         await connection.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+        var committed = false;
 
         try
         {
@@ -680,13 +681,14 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
 
             // The document status is recorded only after the commit succeeds.
             await transaction.CommitAsync(cancellationToken);
+            committed = true;
             await UpdateDocumentStatusAsync(
                 settings.Gestores,
                 documentId,
                 LaunchedStatus,
                 $"Nota fiscal lancada no Gestores. ID da entrada: {noteId}.",
                 FirstItemText(items, "CFOP"),
-                cancellationToken,
+                CancellationToken.None,
                 stored.OperationRule.Id,
                 noteId);
             return noteId;
@@ -694,7 +696,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         catch
         {
             // The bare throw rethrows the original exception with its stack after the rollback.
-            await transaction.RollbackAsync(cancellationToken);
+            if (!committed)
+            {
+                await transaction.RollbackAsync(cancellationToken);
+            }
+
             throw;
         }
     }
