@@ -18,6 +18,9 @@ public sealed partial class ProductMonitorService : IProductMonitorService
 
     private sealed record PdfLine(string Text, bool Bold);
 
+    // Upper bound (exclusive) on request ids for the next scan; 0 starts again from the newest.
+    private long _sendRequestScanBefore;
+
     /// <summary>The program's PDF writer, for lines that are all regular (the DANFE).</summary>
     internal static byte[] DrawPdf(IEnumerable<string> lines) => DrawPdf(lines.Select(text => new PdfLine(text, false)));
 
@@ -66,12 +69,14 @@ public sealed partial class ProductMonitorService : IProductMonitorService
             await connection.OpenAsync(cancellationToken);
 
             // A request stays eligible until some event row references it; each call handles at
-            // most the 20 newest.
+            // most 20, continuing below the previous batch and starting from the newest once
+            // the older ones run out.
             await using var sendRequestsCommand = new NpgsqlCommand("""
 select id, last_response
 from monitor_send_requests request
 where request.status = 'sent'
   and request.last_response is not null
+  and (@before = 0 or request.id < @before)
   and not exists (
         select 1
         from monitor_product_send_events event
@@ -80,6 +85,7 @@ where request.status = 'sent'
 order by request.id desc
 limit 20;
 """, connection);
+            sendRequestsCommand.Parameters.AddWithValue("before", Interlocked.Read(ref _sendRequestScanBefore));
 
             await using (var reader = await sendRequestsCommand.ExecuteReaderAsync(cancellationToken))
             {
@@ -88,6 +94,8 @@ limit 20;
                     sendRequestRows.Add((reader.GetInt64(0), GetString(reader, 1)));
                 }
             }
+
+            Interlocked.Exchange(ref _sendRequestScanBefore, sendRequestRows.Count < 20 ? 0 : sendRequestRows[^1].RequestId);
         }
         catch (PostgresException exception) when (exception.SqlState == "42P01")
         {
