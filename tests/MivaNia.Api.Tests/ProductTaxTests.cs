@@ -112,6 +112,22 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
     }
 
     [Fact]
+    public async Task A_return_awaiting_review_marks_the_product_as_needing_review_with_its_message()
+    {
+        var code = await NewProductAsync();
+        await SupportAsync<object>("""
+            insert into monitor_mixfiscal_product_returns (branch_id, branch_name, module, endpoint_name, product_code, field_name, status, raw_item, raw_item_hash)
+            values ('1', 'Mercado Centro', 'descricao', 'Descricao', @code, 'descricao', 'needs_review', '{"mensagem": "Rever descricao"}'::jsonb, md5(random()::text))
+            """, ("code", code));
+
+        var list = await Get<IProductMonitorService>().GetProductsAsync(Gestores, Branches, "1", null, code, null, null, null, null, null, null, null, false, false, 0, 50, default);
+
+        var product = Assert.Single(list.Products);
+        Assert.Equal(("needs_review", 1), (product.Condition, list.Summary.NeedsReview));
+        Assert.Contains("Rever descricao", product.ReviewMessage);
+    }
+
+    [Fact]
     public async Task A_failed_ICMS_return_without_CFOP_is_an_application_issue_with_guidance()
     {
         var code = await NewProductAsync();

@@ -68,7 +68,7 @@ latest_fields as (
         returns.application_status,
         case
             when application_status = 'applied' then 'corrected'
-            when status = 'needs_review' then 'return_received'
+            when status = 'needs_review' then 'needs_review'
             when status = 'needs_user'
                  and (
                     upper(concat_ws(' ',
@@ -336,7 +336,7 @@ with latest_fields as (
         application_status,
         case
             when application_status = 'applied' then 'corrected'
-            when status = 'needs_review' then 'return_received'
+            when status = 'needs_review' then 'needs_review'
             when status = 'needs_user'
                  and (
                     upper(concat_ws(' ',
