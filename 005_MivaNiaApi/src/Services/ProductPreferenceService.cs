@@ -319,7 +319,8 @@ public sealed class ProductPreferenceService : IProductPreferenceService
             """
             select branch_id, product_code, ean, ncm, barcode, do_not_send, reason, source, updated_at
             from monitor_product_preferences
-            where branch_id = @branch_id and product_code = @product_code;
+            where branch_id = @branch_id and product_code = @product_code
+            for update;
             """,
             connection,
             transaction);
