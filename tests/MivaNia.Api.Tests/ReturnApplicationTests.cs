@@ -44,6 +44,20 @@ public sealed class ReturnApplicationTests(SpedFactory mix) : IClassFixture<Sped
     }
 
     [Fact]
+    public async Task A_CSOSN_only_ICMS_return_is_applied_on_a_Simples_Nacional_branch()
+    {
+        var settings = await OwnCatalogBranchAsync();
+        using var lease = await Get<IMixFiscalCommunicationCoordinator>().WaitAsync("mixfiscal:catalog-sync", default);
+        var (code, ean) = await NewProductAsync(41);
+
+        var result = await Get<IProductReturnApplicationService>().ApplyAsync(settings, Branches,
+            [Record(code, "icms_saida", "csosn", "500", ean) with { BranchId = "41", BranchName = "Loja Retorno", BranchCnpj = "11222333000181" }], default);
+
+        var item = Assert.Single(result.Items);
+        Assert.True(item.Status == "applied", item.Message);
+    }
+
+    [Fact]
     public async Task Recovery_worker_applies_pending_returns_after_start_up()
     {
         var settings = await OwnCatalogBranchAsync();

@@ -44,7 +44,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
                     scenarioCode,
                     message,
                     cancellationToken,
-                    null);
+                    failure);
                 return;
             }
             catch (Exception ex) when (ex is NpgsqlException or TimeoutException)
@@ -593,6 +593,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         // message is added.
         if (!fields.HasModule("icms_saida")
             || !fields.HasAny(cstNames
+                .Concat(csosnNames)
                 .Concat(aliqNames)
                 .Concat(reductionNames)
                 .Concat(aliqStNames)
