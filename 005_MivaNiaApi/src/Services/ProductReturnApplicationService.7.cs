@@ -17,7 +17,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         await _appConfigurationService.InitializeIfNeededAsync(cancellationToken);
 
         var validation = Validate(request);
-        var connection = await _connectionFactory.CreateConnectionAsync(cancellationToken);
+        await using var connection = await _connectionFactory.CreateConnectionAsync(cancellationToken);
         await _performanceIndexService.EnsureRequiredIndexesAsync(connection, cancellationToken);
         var records = await LoadRecordsAsync(connection, request, cancellationToken);
         // The portal XML is loaded once per run and shared by all workers. The cache is null when
@@ -83,9 +83,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
         await Parallel.ForEachAsync(groups, new ParallelOptions
         {
             MaxDegreeOfParallelism = groupWorkerCount,
-            CancellationToken = connection.State == System.Data.ConnectionState.Open
-                ? CancellationToken.None
-                : CancellationToken.None
+            CancellationToken = cancellationToken
         }, async (group, groupCancellationToken) =>
         {
             // Null when the branch id is not a positive integer. Such groups fail only after the
@@ -394,7 +392,7 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
                         {
                             failures = recordApplications.Keys.ToDictionary(
                                 module => module,
-                                _ => new FiscalIntegrationFailure(
+                                module => new FiscalIntegrationFailure(
                                     FiscalIntegrationFailureCode.SourceMissing,
                                     $"Dados {ModuleLabel(module)} não retornados para o produto {group.Key.ProductCode}."),
                                 StringComparer.OrdinalIgnoreCase);
@@ -461,7 +459,13 @@ public sealed partial class ProductReturnApplicationService : IProductReturnAppl
             {
                 if (groupTransaction is not null)
                 {
-                    await groupTransaction.RollbackAsync(groupCancellationToken);
+                    try
+                    {
+                        await groupTransaction.RollbackAsync(CancellationToken.None);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
 
                 // Any exception fails the whole group. Every pending record gets a failed item
