@@ -50,7 +50,10 @@ public sealed class ProductReturnRecoveryWorker : BackgroundService
 
                 try
                 {
-                    await RecoverOnceAsync(settings, stoppingToken);
+                    if (await RecoverOnceAsync(settings, stoppingToken))
+                    {
+                        return;
+                    }
                 }
                 catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
                 {
