@@ -183,6 +183,12 @@ public sealed class ProductTaxTests(MivaNiaFactory factory) : IClassFixture<Miva
         Assert.Equal("22021000", await SupportAsync<string>("select current_value from monitor_product_tax_last_changes where branch_id = '1' and product_code = @code and field_name = 'ncm'", ("code", code)));
         var dashboard = await Get<IProductMonitorService>().GetTaxDashboardAsync(Gestores, Branches, "1", false, true, default);
         Assert.Equal(before + 1, Assert.Single(dashboard.CumulativeChanges, c => c.Key == "ncm").Count);
+
+        var pair = await NewProductAsync();
+        ProductTaxCounterChange[] both = [new(pair, "ncm", "10063021", "22021000"), new(pair, "cod_ncm", "10063021", "22021000")];
+        await counters.RecordAsync(Gestores, "1", "op-" + pair, both, default);
+        await counters.RecordAsync(Gestores, "1", "op-" + pair, both, default);
+        Assert.Equal(before + 3, await SupportAsync<long>("select sum(correction_count)::bigint from monitor_tax_correction_totals where branch_id = '1' and topic_key = 'ncm'"));
     }
 
     [Fact]

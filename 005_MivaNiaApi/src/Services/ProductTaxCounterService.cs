@@ -55,11 +55,13 @@ public sealed partial class ProductTaxCounterService(
             await connection.OpenAsync(cancellationToken);
             await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
 
+            var countedRows = new HashSet<(string, string)>();
             foreach (var entry in entries)
             {
-                // Keying by field as well as operation lets ncm and cod_ncm in one operation both
-                // count, even though they share a topic and state row.
-                var eventKey = normalizedOperation + ":" + entry.FieldName;
+                // Keying by operation alone makes a retried operation count nothing. ncm and
+                // cod_ncm share a topic and state row, so the first of them to claim the row in
+                // this call lets the other count too.
+                var eventKey = normalizedOperation;
                 var inserted = await UpsertCurrentStateAsync(
                     connection,
                     transaction,
@@ -68,11 +70,12 @@ public sealed partial class ProductTaxCounterService(
                     eventKey,
                     cancellationToken);
                 // A repeated event leaves the totals and the last-change row untouched.
-                if (!inserted)
+                if (!inserted && !countedRows.Contains((entry.TopicKey, entry.ProductCode)))
                 {
                     continue;
                 }
 
+                countedRows.Add((entry.TopicKey, entry.ProductCode));
                 await IncrementTotalAsync(connection, transaction, normalizedBranch, entry.TopicKey, cancellationToken);
                 await UpsertLastChangeAsync(connection, transaction, normalizedBranch, entry, cancellationToken);
             }
@@ -98,7 +101,7 @@ public sealed partial class ProductTaxCounterService(
         CancellationToken cancellationToken)
     {
         // Returns a row only on first insert or when the stored event key differs, so replaying
-        // the same operation and field never counts twice.
+        // the same operation never counts twice.
         var command = new NpgsqlCommand(
             """
             insert into monitor_tax_correction_state (
