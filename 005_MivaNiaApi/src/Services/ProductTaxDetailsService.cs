@@ -437,7 +437,7 @@ public sealed class ProductTaxDetailsService : IProductTaxDetailsService
     {
         // Invariant culture is tried first because JSON numbers from the database use a dot. pt-BR
         // is the fallback for text columns.
-        if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant) ||
+        if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant) ||
             decimal.TryParse(raw, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out invariant))
         {
             // The value is shown with a pt-BR comma and at most four decimals, e.g. "12.50"
