@@ -474,7 +474,13 @@ update cal_icms
             command.Parameters.Add("integration_user", NpgsqlDbType.Varchar).Value = IntegrationUser;
             command.Parameters.Add("id_calc_icms", NpgsqlDbType.Bigint).Value = calcId;
             command.Parameters.Add("cod_filial", NpgsqlDbType.Integer).Value = cadastroBranch;
-            await command.ExecuteNonQueryAsync(cancellationToken);
+            var updated = await command.ExecuteNonQueryAsync(cancellationToken);
+            if (updated > 0)
+            {
+                // The claim is kept only when the stored description already matched, because a
+                // change written here is not final until the caller's transaction commits.
+                _refreshedIcmsDescriptions.TryRemove(cacheKey, out _);
+            }
         }
         catch
         {
