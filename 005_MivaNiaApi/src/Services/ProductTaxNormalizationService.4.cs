@@ -45,7 +45,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
         {
             // Out-of-range rates are rejected, never clamped. Null rates do not match the pattern,
             // so omitted values pass.
-            if (values.Any(value => value is < 0 or > IcmsDescriptionMaxLength)) throw FiscalIntegrationMessages.Incomplete("percentuais entre 0 e 100, sem ajustar o valor recebido");
+            if (values.Any(value => value is < 0 or > 100)) throw FiscalIntegrationMessages.Incomplete("percentuais entre 0 e 100, sem ajustar o valor recebido");
         }
         if (request.Icms is not null) Percent([request.Icms.AliqIcms,request.Icms.AliqReducao,request.Icms.Pfcp,request.Icms.AliqIcmsSt,request.Icms.StReducao,request.Icms.AliqIcmsDiferido,request.Icms.Pcredpresumido]);
         if (request.PisCofins is not null) Percent([request.PisCofins.AliqPis,request.PisCofins.AliqCofins,request.PisCofins.AliqCredJPis,request.PisCofins.AliqCredJCofins,request.PisCofins.AliqCredFPis,request.PisCofins.AliqCredFCofins]);
