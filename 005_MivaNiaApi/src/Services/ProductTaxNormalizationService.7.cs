@@ -41,7 +41,10 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
             "sit",
             "data_in",
             "hora_in",
-            "use_in"
+            "use_in",
+            "data_al",
+            "hora_al",
+            "use_al"
         }, StringComparer.OrdinalIgnoreCase);
 
         // Column names are placed straight into the SQL and reused as parameter names, so only
@@ -154,7 +157,10 @@ where id_calc_icms = @id_calc_icms
             "sit",
             "data_in",
             "hora_in",
-            "use_in"
+            "use_in",
+            "data_al",
+            "hora_al",
+            "use_al"
         }, StringComparer.OrdinalIgnoreCase);
 
         var updateColumns = detailValues.Keys
