@@ -532,7 +532,7 @@ public sealed partial class ProductTaxNormalizationService : IProductTaxNormaliz
         // Invariant culture is tried first and pt-BR only when it fails. For example, "1.234,5" is
         // rejected by invariant and read by pt-BR as 1234.5. Text neither culture can parse gives
         // 0.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
             || decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out parsed))
         {
             return Math.Round(parsed, 4, MidpointRounding.AwayFromZero);
