@@ -457,12 +457,8 @@ public sealed partial class Sped0200SendRequestService : ISped0200SendRequestSer
         foreach (var definition in desiredDefinitions)
         {
             // A definition counts as present only when origin, output and both UFs all compare
-            // equal, ignoring case. Otherwise exactly one scenario is created for it.
-            if (scenarios.All(scenario =>
-                    !string.Equals(scenario.Origin, definition.Origin, StringComparison.OrdinalIgnoreCase) ||
-                    !string.Equals(scenario.Output, definition.Output, StringComparison.OrdinalIgnoreCase) ||
-                    !string.Equals(scenario.UfEntrada, definition.UfEntrada, StringComparison.OrdinalIgnoreCase) ||
-                    !string.Equals(scenario.UfSaida, definition.UfSaida, StringComparison.OrdinalIgnoreCase)))
+            // equal after normalization. Otherwise exactly one scenario is created for it.
+            if (scenarios.All(scenario => !ScenarioMatchesDefinition(scenario, definition)))
             {
                 var scenario = await EnsureScenarioAsync(settings, branch, token, cnpjEmpresa, profile, definition, cancellationToken);
                 scenarios.Add(scenario);
