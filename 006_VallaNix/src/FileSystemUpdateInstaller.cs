@@ -85,6 +85,7 @@ public sealed class FileSystemUpdateInstaller
 
         IReadOnlyList<ComponentUpdate> originalComponents = Array.Empty<ComponentUpdate>();
         IReadOnlyList<string> stoppedServices = Array.Empty<string>();
+        var installedComponents = new List<ComponentUpdate>();
         try
         {
             ZipFile.ExtractToDirectory(packagePath, stagingRoot);
@@ -114,9 +115,17 @@ public sealed class FileSystemUpdateInstaller
             foreach (var component in components)
             {
                 await InstallComponentPayloadAsync(component, preservePath, backupPath, cancellationToken);
+                installedComponents.Add(component);
             }
 
-            WriteInstalledVersion(manifest);
+            if (components.Length == stopOutcome.OriginalComponents.Count && components.Any(component => component.Name == "engine"))
+            {
+                WriteInstalledVersion(manifest);
+            }
+            else
+            {
+                WriteInstalledComponentVersions(components, manifest);
+            }
             try
             {
                 await StartServicesAsync(stoppedServices, components, cancellationToken);
@@ -132,12 +141,15 @@ public sealed class FileSystemUpdateInstaller
                     RestoreBackup(component, Path.Combine(backupPath, component.Name));
                 }
 
+                installedComponents.Clear();
+
                 await TryStartStoppedServicesAsync(stoppedServices, stopOutcome.OriginalComponents, "rollback_service_start", ex, cancellationToken);
                 throw;
             }
         }
         catch (Exception ex)
         {
+            TryRestoreBackups(installedComponents, backupPath);
             await TryStartStoppedServicesAsync(stoppedServices, originalComponents, "install_recovery", ex, CancellationToken.None);
             await _telemetry.SendAsync("update_cycle_failed", "error", "install", null, null, null, "Falha ao instalar pacote completo do runtime Garrobex.", ex, CancellationToken.None);
             throw;
@@ -250,6 +262,7 @@ public sealed class FileSystemUpdateInstaller
         IReadOnlyList<ComponentUpdate> originalComponents = Array.Empty<ComponentUpdate>();
         IReadOnlyList<string> stoppedServices = Array.Empty<string>();
         MivaNiaUpdateRecovery? mivaNiaRecovery = null;
+        var installedComponents = new List<ComponentUpdate>();
         try
         {
             var components = new List<ComponentUpdate>();
@@ -292,6 +305,7 @@ public sealed class FileSystemUpdateInstaller
             foreach (var component in components)
             {
                 await InstallComponentPayloadAsync(component, preservePath, backupPath, cancellationToken);
+                installedComponents.Add(component);
             }
 
             WriteInstalledComponentVersions(components, manifest);
@@ -311,6 +325,8 @@ public sealed class FileSystemUpdateInstaller
                     RestoreBackup(component, Path.Combine(backupPath, component.Name));
                 }
 
+                installedComponents.Clear();
+
                 await TryStartStoppedServicesAsync(stoppedServices, stopOutcome.OriginalComponents, "rollback_service_start", ex, cancellationToken);
                 throw;
             }
@@ -318,6 +334,7 @@ public sealed class FileSystemUpdateInstaller
         catch (Exception ex)
         {
             mivaNiaRecovery?.Fail(ex);
+            TryRestoreBackups(installedComponents, backupPath);
             await TryStartStoppedServicesAsync(stoppedServices, originalComponents, "install_recovery", ex, CancellationToken.None);
             await _telemetry.SendAsync("update_cycle_failed", "error", "install", null, null, null, "Falha ao instalar componentes Garrobex.", ex, CancellationToken.None);
             throw;
@@ -451,6 +468,8 @@ public sealed class FileSystemUpdateInstaller
         var orderedServices = StopOrder(components);
         var stoppedServices = new List<string>();
         var blockedServices = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
         foreach (var service in orderedServices)
         {
             var component = ComponentForService(components, service);
@@ -534,6 +553,12 @@ public sealed class FileSystemUpdateInstaller
                     ex,
                     CancellationToken.None);
             }
+        }
+        }
+        catch (Exception ex)
+        {
+            await TryStartStoppedServicesAsync(stoppedServices, components, "service_stop", ex, CancellationToken.None);
+            throw;
         }
 
         var updatableComponents = components
@@ -666,11 +691,13 @@ public sealed class FileSystemUpdateInstaller
         string backupRoot,
         CancellationToken cancellationToken)
     {
+        var backedUp = false;
         try
         {
             await _telemetry.SendAsync("component_update_started", "in_progress", "replace_files", ServiceNameFor(component), component.Product, component.Version, $"Comecando update de {component.Product} {component.Version}.", null, cancellationToken);
             PreserveLocalFiles(component, Path.Combine(preserveRoot, component.Name));
             BackupCurrentInstall(component, Path.Combine(backupRoot, component.Name));
+            backedUp = true;
             TerminateProcessesUsingInstallDir(component);
             await ReplaceInstallFilesAsync(component, cancellationToken);
             RestoreLocalFiles(component, Path.Combine(preserveRoot, component.Name));
@@ -679,6 +706,11 @@ public sealed class FileSystemUpdateInstaller
         }
         catch (Exception ex)
         {
+            if (backedUp)
+            {
+                TryRestoreBackups(new[] { component }, backupRoot);
+            }
+
             await _telemetry.SendAsync("component_update_failed", "error", "replace_files", ServiceNameFor(component), component.Product, component.Version, $"Falha ao atualizar {component.Product} {component.Version}.", ex, CancellationToken.None);
             throw;
         }
@@ -688,7 +720,10 @@ public sealed class FileSystemUpdateInstaller
     {
         if (!string.IsNullOrWhiteSpace(component.ServiceName))
         {
-            var imagePath = Path.Combine(component.InstallDir, component.ExpectedExecutable);
+            var executable = string.IsNullOrWhiteSpace(component.ExpectedExecutable)
+                ? OperatingSystem.IsWindows() ? component.Product + ".exe" : component.Product
+                : component.ExpectedExecutable;
+            var imagePath = Path.Combine(component.InstallDir, executable);
             await _serviceControl.EnsureInstalledAsync(component.ServiceName, imagePath, component.Product, cancellationToken);
         }
 
@@ -1048,6 +1083,21 @@ public sealed class FileSystemUpdateInstaller
         }
 
         CopyDirectory(backupPath, component.InstallDir, overwrite: true);
+    }
+
+    private void TryRestoreBackups(IEnumerable<ComponentUpdate> components, string backupRoot)
+    {
+        foreach (var component in components)
+        {
+            try
+            {
+                RestoreBackup(component, Path.Combine(backupRoot, component.Name));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Falha ao restaurar backup de {Product}.", component.Product);
+            }
+        }
     }
 
     private void WriteInstalledVersion(UpdateManifest manifest)
