@@ -10,6 +10,8 @@ public sealed class MivaNiaUpdateRecovery : IDisposable
 
     private readonly string _backendRoot;
     private bool _completed;
+    private string? _version;
+    private string[] _products = [];
 
     private MivaNiaUpdateRecovery(string backendRoot)
     {
@@ -25,8 +27,9 @@ public sealed class MivaNiaUpdateRecovery : IDisposable
 
         Directory.CreateDirectory(backendRoot);
         EnsureLocalControlKey(backendRoot);
-        WriteState(backendRoot, "updating", "Atualizando componentes locais do MivaNia.", version, products);
-        return new MivaNiaUpdateRecovery(backendRoot);
+        var pendingProducts = products.ToArray();
+        WriteState(backendRoot, "updating", "Atualizando componentes locais do MivaNia.", version, pendingProducts);
+        return new MivaNiaUpdateRecovery(backendRoot) { _version = version, _products = pendingProducts };
     }
 
     public static void EnsureLocalControlKey(string backendRoot)
@@ -64,8 +67,8 @@ public sealed class MivaNiaUpdateRecovery : IDisposable
             _backendRoot,
             "recovery_required",
             "A atualizacao local foi interrompida. Execute o reparo do MivaNia antes de usar operacoes fiscais.",
-            string.Empty,
-            []);
+            _version,
+            _products);
         _completed = true;
     }
 

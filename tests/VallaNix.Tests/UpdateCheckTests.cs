@@ -110,6 +110,8 @@ public sealed class UpdateCheckTests(UpdateServerFixture server) : IClassFixture
         var installDir = options.Components[0].InstallDir;
         Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(installDir, ".garrobex-version")));
         Assert.Contains("exit 0", File.ReadAllText(Path.Combine(installDir, "MivaNia.Api")));
+        var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(installDir, "..", "..", MivaNiaUpdateRecovery.StateFileName))).RootElement;
+        Assert.Equal(("recovery_required", "2.0.0", "MivaNia"), (state.GetProperty("status").GetString(), state.GetProperty("version").GetString(), state.GetProperty("pendingProducts")[0].GetString()));
     }
 
     [Fact]
