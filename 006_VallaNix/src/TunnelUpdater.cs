@@ -148,9 +148,9 @@ public sealed class TunnelUpdater(ServiceControl services,ILogger<TunnelUpdater>
   using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromSeconds(30));
   while(!deadline.IsCancellationRequested)
   {
-   try{using var pipe=await ConnectAsync("status",deadline.Token,version);if(pipe!=null)return;}
+   try{using var pipe=await ConnectAsync("status",deadline.Token,version);if(pipe!=null)return;await Task.Delay(500,deadline.Token);}
    catch(IOException){}
-   await Task.Delay(500,deadline.Token);
+   catch(OperationCanceledException) when(!token.IsCancellationRequested){}
   }
   throw new IOException("Novo servico nao confirmou saude.");
  }
