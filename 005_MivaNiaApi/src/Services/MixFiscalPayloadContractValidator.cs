@@ -468,9 +468,9 @@ public static class MixFiscalPayloadContractValidator
             return decimal.TryParse(raw.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         }
 
-        // Invariant is tried first, so text valid in both cultures takes the invariant reading.
-        // For example "1,5" reads as fifteen. The callers only compare the result with a minimum.
-        return decimal.TryParse(raw.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+        // Invariant is tried first, without thousands separators, so "1.5" reads as one and a half
+        // and "1,5" falls through to pt-BR, which reads it the same.
+        return decimal.TryParse(raw.ToString(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
                || decimal.TryParse(raw.ToString(), NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out value);
     }
 
