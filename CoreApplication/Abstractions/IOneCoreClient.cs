@@ -39,7 +39,7 @@ public interface IOneCoreClient
         string ticket,
         CancellationToken cancellationToken);
 
-    // Migration catalog (added by the migration issue, 12).
+    // Migration catalog.
 
     /// <summary>The legacy ERPs and query sets One publishes; erp (id or name) narrows the list.</summary>
     Task<MigrationCatalog> GetMigrationCatalogAsync(

@@ -1,4 +1,4 @@
-"""Garrobex One stand-in, the migration catalog the CORE reads (added by the migration issue, 12).
+"""Garrobex One stand-in, the migration catalog the CORE reads.
 
 Data (key of the stand-in's data file):
   migrationCatalog {legacyErps [{id, name, versions [{id, label, databaseType}]}],

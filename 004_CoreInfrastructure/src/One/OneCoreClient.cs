@@ -61,7 +61,7 @@ public sealed class OneCoreClient : IOneCoreClient
     public Task<OneJobTicket> ValidateJobTicketAsync(OneSettings settings, string ticket, CancellationToken cancellationToken)
         => SendAsync<OneJobTicket>(settings, HttpMethod.Get, "/api/core/job-tickets/current", ticket, null, cancellationToken);
 
-    // Migration catalog (added by the migration issue, 12).
+    // Migration catalog.
     public Task<MigrationCatalog> GetMigrationCatalogAsync(OneSettings settings, string bearerToken, string? erp, CancellationToken cancellationToken)
         => SendAsync<MigrationCatalog>(
             settings,
