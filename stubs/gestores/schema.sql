@@ -26,7 +26,7 @@ create table cad_filiais (
     data_ex           timestamp
 );
 
--- GestoresSequenceService (004 and 005), ProductReturnApplicationService.2: operational branch
+-- GestoresSequenceService (004 and 005), ProductReturnApplicationService.PendingRecords: operational branch
 -- filial_comp registers in the catalog of branch cod_filial.
 create table cad_filiais_compartilhar_dados (
     cod_filial  integer not null,
@@ -50,7 +50,7 @@ create table tab_configuracao (
 );
 
 -- Products (ProductReturnApplicationService, ProductTaxDetailsService, FiscalEntryService, FiscalConformanceEvidence):
--- id_produto = cod_filial * 100000 + cod_produto (ProductTaxNormalizationService.5 sequence rule).
+-- id_produto = cod_filial * 100000 + cod_produto (ProductTaxNormalizationService.Audit sequence rule).
 create table est_produto (
     id_produto        integer primary key,
     cod_filial        integer not null,

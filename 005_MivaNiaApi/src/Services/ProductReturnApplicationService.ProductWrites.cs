@@ -6,7 +6,7 @@ namespace MivaNia.Api.Services;
 
 /// <summary>
 /// The members the application loop (.cs) calls that no other piece holds: the product-row lock
-/// (LoadProductAsync of piece .7, which stays out of the build), the write of a group's returned
+/// (LoadProductAsync of ProductReturnApplicationService.ParallelApply.cs, which stays out of the build), the write of a group's returned
 /// fields through the tax normalization service, and the record state written after the loop.
 /// </summary>
 public sealed partial class ProductReturnApplicationService
