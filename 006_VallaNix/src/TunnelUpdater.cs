@@ -27,10 +27,10 @@ public sealed class TunnelUpdater(ServiceControl services,ILogger<TunnelUpdater>
   using FileStream? owner=TryLock();if(owner==null)return;
   string pending=Path.Combine(Root,"update-pending.json"),backup=Path.Combine(Root,"UpdateBackup"),stage=Path.Combine(Root,"UpdateStage");
   if(File.Exists(pending)){await RecoverAsync(backup,pending,token);return;}
-  string florest=Path.Combine(Install,".update-in-progress"),flag=Path.Combine(Root,"maintenance.flag");
-  if(File.Exists(florest)&&File.ReadAllText(florest)=="Garrobex Updater")
+  string inProgressMarker=Path.Combine(Install,".update-in-progress"),flag=Path.Combine(Root,"maintenance.flag");
+  if(File.Exists(inProgressMarker)&&File.ReadAllText(inProgressMarker)=="Garrobex Updater")
   {
-   File.Delete(florest);
+   File.Delete(inProgressMarker);
    if(File.Exists(flag)&&File.ReadAllText(flag)=="Garrobex Updater")File.Delete(flag);
    await StartTrayAsync(token);
   }
@@ -65,14 +65,14 @@ public sealed class TunnelUpdater(ServiceControl services,ILogger<TunnelUpdater>
   Directory.CreateDirectory(backup);RejectLinks(backup);
   foreach(var file in Files)Copy(Install,backup,file);
   WriteDurable(pending,JsonSerializer.Serialize(release,Json));
-  WriteDurable(flag,"Garrobex Updater");WriteDurable(florest,"Garrobex Updater");
+  WriteDurable(flag,"Garrobex Updater");WriteDurable(inProgressMarker,"Garrobex Updater");
   try
   {
    await services.StopAsync(Service,token);await CloseUiAsync(token);
    foreach(var file in Files)Copy(stage,Install,file);
    await services.StartAsync(Service,token);
    await WaitHealthyAsync(release.Version,token);
-   File.Delete(pending);File.Delete(flag);File.Delete(florest);
+   File.Delete(pending);File.Delete(flag);File.Delete(inProgressMarker);
    await StartTrayAsync(token);
    logger.LogInformation("Tunnel atualizado para {Version}; identidades e autorizacoes preservadas.",release.Version);
   }
