@@ -71,16 +71,16 @@ insert into mivania_fiscal_outbox(event_id,product_id,branch_id,payload)
             for (var i = 0; i < changes.Length; i++)
             {
                 var change = changes[i];
-                string A(string key) => change.TryGetProperty(key, out var x) ? x.ToString() : "";
-                var field = A("FieldName");
+                string Read(string key) => change.TryGetProperty(key, out var x) ? x.ToString() : "";
+                var field = Read("FieldName");
                 // For these fields value and description are joined without a separator, so "A"
                 // and "B" give "AB".
                 var old = field is "ncm" or "cest" or "participa_lei_224_2025"
-                    ? A("OldValue") + A("OldDescription")
-                    : A("OldId");
-                var nv = field is "ncm" or "cest" or "participa_lei_224_2025"
-                    ? A("NewValue") + A("NewDescription")
-                    : A("NewId");
+                    ? Read("OldValue") + Read("OldDescription")
+                    : Read("OldId");
+                var newValue = field is "ncm" or "cest" or "participa_lei_224_2025"
+                    ? Read("NewValue") + Read("NewDescription")
+                    : Read("NewId");
                 // Deterministic key so that a redelivered change is not logged twice.
                 var key = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes($"{row.Event}:{i}"))[..16]);
                 await using var insert = new NpgsqlCommand(
@@ -101,15 +101,15 @@ on conflict(integration_event_id) do nothing;
                     root.TryGetProperty("roundId", out var r) ? r.ToString() : "");
                 insert.Parameters.AddWithValue("field", field);
                 insert.Parameters.AddWithValue("old", old);
-                insert.Parameters.AddWithValue("new", nv);
+                insert.Parameters.AddWithValue("new", newValue);
                 insert.Parameters.AddWithValue("details", field + ": correção fiscal conferida e gravada no Gestores.");
                 insert.Parameters.Add("payload", NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(
                     new
                     {
-                        provider = A("TaxType"), current = A("NewDescription"), changes = root
+                        provider = Read("TaxType"), current = Read("NewDescription"), changes = root
                     });
                 insert.Parameters.Add("before", NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize(
-                    new { provider = A("TaxType"), previous = A("OldDescription") });
+                    new { provider = Read("TaxType"), previous = Read("OldDescription") });
                 await insert.ExecuteNonQueryAsync(token);
             }
             // Marked only after all its log entries are written; without a shared transaction a
