@@ -61,13 +61,12 @@ public sealed partial class ProductTaxCounterService(
                 // Keying by operation alone makes a retried operation count nothing. ncm and
                 // cod_ncm share a topic and state row, so the first of them to claim the row in
                 // this call lets the other count too.
-                var eventKey = normalizedOperation;
                 var inserted = await UpsertCurrentStateAsync(
                     connection,
                     transaction,
                     normalizedBranch,
                     entry,
-                    eventKey,
+                    normalizedOperation,
                     cancellationToken);
                 // A repeated event leaves the totals and the last-change row untouched.
                 if (!inserted && !countedRows.Contains((entry.TopicKey, entry.ProductCode)))
