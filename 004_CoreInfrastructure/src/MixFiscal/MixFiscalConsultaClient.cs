@@ -78,7 +78,7 @@ public sealed class MixFiscalConsultaClient : IMixFiscalConsultaClient
                     baseUrl,
                     settings.Token,
                     "v1/consultas/produtos_mix/pis",
-                    new Dictionary<string, string> { ["ean"] = icmsEan.TrimStart('0'), ["version"] = "v2" },
+                    BuildPisQuery(request with { Query = icmsEan }),
                     cancellationToken);
                 var pisEan = pisElement is null ? string.Empty : ReadString(pisElement.Value, "prod_ean", "ean", "codigo_barras");
                 if (!string.IsNullOrWhiteSpace(pisEan) && pisEan.TrimStart('0') != icmsEan.TrimStart('0'))
