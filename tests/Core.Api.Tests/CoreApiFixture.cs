@@ -17,6 +17,7 @@ public sealed class CoreApiFixture : IDisposable
 {
     private readonly List<Process> _processes = [];
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "core-api-tests", Guid.NewGuid().ToString("N"));
+    private readonly string _coreDll;
     private string? _staff;
 
     public CoreApiFixture()
@@ -49,7 +50,8 @@ public sealed class CoreApiFixture : IDisposable
             one = new { baseUrl = $"http://127.0.0.1:{one}" },
             remoteEngine = new { baseUrl = $"http://127.0.0.1:{remote}" }
         }));
-        Start(core, "dotnet", [Path.Combine(root.FullName, "003_Api", "bin", config, "net10.0", "Core.Api.dll"), "--urls", $"http://127.0.0.1:{core}"], new()
+        _coreDll = Path.Combine(root.FullName, "003_Api", "bin", config, "net10.0", "Core.Api.dll");
+        Start(core, "dotnet", [_coreDll, "--urls", $"http://127.0.0.1:{core}"], new()
         {
             ["CORE_DATA_DIR"] = data,
             ["CORE_MIVANIA_URL"] = $"http://127.0.0.1:{mivaNia}",
@@ -59,6 +61,18 @@ public sealed class CoreApiFixture : IDisposable
     }
 
     public HttpClient Anonymous { get; }
+
+    /// <summary>
+    /// Another Core.Api started without --urls, as outside Development, so it serves HTTPS with the certificate it
+    /// creates in that folder; the client trusts that certificate.
+    /// </summary>
+    public HttpClient StartWithAutomaticHttps(string certificateDirectory)
+    {
+        var port = FreePort();
+        Start(port, "dotnet", [_coreDll, $"--Core:AutomaticHttps:CertificateDirectory={certificateDirectory}"],
+            new() { ["CORE_HTTPS_PORT"] = $"{port}", ["CORE_DATA_DIR"] = Path.Combine(_dir, "https-data") });
+        return new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }) { BaseAddress = new Uri($"https://127.0.0.1:{port}") };
+    }
 
     public static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : fallback;
 

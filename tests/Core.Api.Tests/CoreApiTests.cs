@@ -36,6 +36,17 @@ public sealed class CoreApiTests(CoreApiFixture core) : IClassFixture<CoreApiFix
     }
 
     [Fact]
+    public async Task Automatic_https_serves_the_api_with_a_key_file_only_its_account_reads()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "core-api-tests", Guid.NewGuid().ToString("N"));
+        using var https = core.StartWithAutomaticHttps(directory);
+
+        Assert.Equal(HttpStatusCode.OK, (await https.GetAsync("/api/health")).StatusCode);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(directory, "core-local.pfx")));
+        Directory.Delete(directory, true);
+    }
+
+    [Fact]
     public async Task One_login_with_2fa_then_context_selects_the_business_group()
     {
         var (_, login) = await ReadAsync(core.Anonymous.PostAsJsonAsync("/api/one/login", new { email = "suporte@garrobex.example", password = "suporte-123" }));
