@@ -55,7 +55,7 @@ public sealed class FiscalEntryFixture : IDisposable
     /// A one-item NF-e from the rice supplier to branch 1, with a fresh number and access key so runs
     /// against the same database never meet an earlier note.
     /// </summary>
-    public static (string Key, string Xml) Note(string code = "ARZ5", string barcode = "7891000100103", string cfop = "5102", decimal unit = 20m)
+    public static (string Key, string Xml) Note(string code = "ARZ5", string barcode = "7891000100103", string cfop = "5102", decimal unit = 20m, string ibsCbs = "")
     {
         var number = Random.Shared.Next(100_000_000, 999_999_999).ToString();
         var key = "35261298765432000198550010" + number + "1" + Random.Shared.Next(10_000_000, 99_999_999);
@@ -67,7 +67,7 @@ public sealed class FiscalEntryFixture : IDisposable
             <dest><CNPJ>12345678000195</CNPJ></dest>
             <det nItem="1"><prod><cProd>{code}</cProd><cEAN>{barcode}</cEAN><xProd>ITEM {code}</xProd><CFOP>{cfop}</CFOP><uCom>UN</uCom>
             <qCom>10</qCom><vUnCom>{unit.ToString(System.Globalization.CultureInfo.InvariantCulture)}</vUnCom><vProd>{total}</vProd></prod>
-            <imposto><ICMS><ICMS00><CST>00</CST><vBC>{total}</vBC><pICMS>18</pICMS></ICMS00></ICMS></imposto></det>
+            <imposto><ICMS><ICMS00><CST>00</CST><vBC>{total}</vBC><pICMS>18</pICMS></ICMS00></ICMS>{ibsCbs}</imposto></det>
             <total><ICMSTot><vProd>{total}</vProd><vNF>{total}</vNF></ICMSTot></total>
             <cobr><dup><nDup>001</nDup><dVenc>2027-01-15</dVenc><vDup>{total}</vDup></dup></cobr>
             </infNFe></NFe></nfeProc>
@@ -248,5 +248,27 @@ public sealed class FiscalEntryTests(FiscalEntryFixture fixture) : IClassFixture
         Assert.Equal("already_registered", second!.Status);
         Assert.Contains($"ID da entrada: {first.GestoresEntryId}", second.Message);
         Assert.Equal(1L, await fixture.GestoresScalarAsync("select count(*) from mv_nota_entrada where chave = @key", note.Key));
+    }
+
+    [Fact]
+    public async Task A_launched_note_keeps_its_IBS_CBS_refunds_and_monophase_values()
+    {
+        await RuleAsync();
+        var refund = FiscalEntryFixture.Note(ibsCbs: "<IBSCBS><CST>000</CST><gIBSCBS><vBC>200.00</vBC>"
+            + "<gIBSUF><pIBSUF>0.10</pIBSUF><gDevTrib><vDevTrib>0.07</vDevTrib></gDevTrib><vIBSUF>0.20</vIBSUF></gIBSUF>"
+            + "<gIBSMun><pIBSMun>0</pIBSMun><gDevTrib><vDevTrib>0.03</vDevTrib></gDevTrib><vIBSMun>0</vIBSMun></gIBSMun>"
+            + "<gCBS><pCBS>0.90</pCBS><gDevTrib><vDevTrib>0.40</vDevTrib></gDevTrib><vCBS>1.80</vCBS></gCBS></gIBSCBS></IBSCBS>");
+        var monophase = FiscalEntryFixture.Note(ibsCbs: "<IBSCBS><CST>620</CST><gIBSCBSMono><qBCMono>10</qBCMono>"
+            + "<adRemIBS>0.5</adRemIBS><adRemCBS>0.9</adRemCBS><vIBSMono>5.00</vIBSMono><vCBSMono>9.00</vCBSMono></gIBSCBSMono></IBSCBS>");
+
+        foreach (var note in new[] { refund, monophase })
+        {
+            Assert.Equal("launched", (await (await fixture.PostXml("xml/launch", note.Xml)).Content.ReadFromJsonAsync<FiscalEntryLaunchResultDto>())!.Status);
+        }
+
+        const string Item = "select {0} from mv_nota_entrada_itens i join mv_nota_entrada n using (id_nota_ent) where n.chave = @key";
+        Assert.Equal("0.0700|0.0300|0.4000", await fixture.GestoresScalarAsync(string.Format(Item, "concat_ws('|', i.ibs_uf_vdevtrib, i.ibs_mun_vdevtrib, i.cbs_vdevtrib)"), refund.Key));
+        Assert.Equal("10.0000|0.5000|0.9000|5.0000|9.0000", await fixture.GestoresScalarAsync(string.Format(Item,
+            "concat_ws('|', i.ibscbsmono_qbcmono, i.ibscbsmono_adremibs, i.ibscbsmono_adremcbs, i.ibscbsmono_vibsmono, i.ibscbsmono_vcbsmono)"), monophase.Key));
     }
 }

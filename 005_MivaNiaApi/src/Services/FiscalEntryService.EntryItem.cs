@@ -217,11 +217,11 @@ public sealed partial class FiscalEntryService : IFiscalEntryService
         command.Parameters.Add("cbs_vdevtrib", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("CBS_VDEVTRIB");
         command.Parameters.Add("cbs_predaliq", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("CBS_PREDALIQ");
         command.Parameters.Add("cbs_paliqefet", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("CBS_PALIQEFET");
-        command.Parameters.Add("ibscbsmono_qbcmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
-        command.Parameters.Add("ibscbsmono_adremibs", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
-        command.Parameters.Add("ibscbsmono_adremcbs", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
-        command.Parameters.Add("ibscbsmono_vibsmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
-        command.Parameters.Add("ibscbsmono_vcbsmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("");
+        command.Parameters.Add("ibscbsmono_qbcmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("IBSCBSMONO_QBCMONO");
+        command.Parameters.Add("ibscbsmono_adremibs", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("IBSCBSMONO_ADREMIBS");
+        command.Parameters.Add("ibscbsmono_adremcbs", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("IBSCBSMONO_ADREMCBS");
+        command.Parameters.Add("ibscbsmono_vibsmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("IBSCBSMONO_VIBSMONO");
+        command.Parameters.Add("ibscbsmono_vcbsmono", NpgsqlTypes.NpgsqlDbType.Numeric).Value = DecimalValue("IBSCBSMONO_VCBSMONO");
 
         await command.ExecuteNonQueryAsync(cancellationToken);
 
